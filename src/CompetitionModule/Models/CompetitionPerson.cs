@@ -1,0 +1,27 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using System.Data.Entity;
+using System.Linq;
+using LanriZa.FinancingOrganizationModule.Models;
+using GalsaRio.EntityData;
+using GalsaRio.EntityData.Models;
+using GalsaRio.Register;
+
+namespace LanriZa.CompetitionModule.Models
+{
+    public class CompetitionPerson : Entity
+    {
+        public string Name { get; set; }
+        public string Phone { get; set; }
+        public string Email { get; set; }
+    }
+
+    public class CompetitionPersonPart : Part<CompetitionPerson>, IEntityIncludes<CompetitionPersonPart>
+    {
+        public IQueryable<CompetitionPersonPart> GetAggregateRootIncludes(IDbContext context)
+        {
+            return context.Set<CompetitionPersonPart>()
+              .AsQueryable()
+              .Include(t => t.Entity);
+        }
+    }
+}

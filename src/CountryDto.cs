@@ -1,0 +1,11 @@
+namespace LanriZa
+{
+    using LanriZa.Infrastructure.Dtos;
+
+    /// <summary>
+    /// Модель для страны.
+    /// </summary>
+    public class CountryDto : NomenclatureCodeDto
+    {
+    }
+}

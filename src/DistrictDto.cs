@@ -1,0 +1,11 @@
+using LanriZa.Infrastructure.Dtos;
+
+namespace LanriZa
+{
+    /// <summary>
+    /// Модель для района.
+    /// </summary>
+    public class DistrictDto : NomenclatureCodeDto
+    {
+    }
+}

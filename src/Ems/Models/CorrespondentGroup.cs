@@ -1,0 +1,12 @@
+namespace LanriZa.Ems.Models
+{
+    /// <summary>
+    /// Has no members here, so it holds no data.
+    /// </summary>
+    public class CorrespondentGroup
+    {
+        public CorrespondentGroup()
+        {
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
+
+namespace LanriZa.FinancingOrganizationModule.Models.Parts
+{
+    /// <summary>
+    /// Each act has a plain field and an Alt field in the correspondence language.
+    /// </summary>
+    public class FinancingOrganizationOther : Entity //Други данни
+    {
+        /// <summary>
+        /// Акт за създаване
+        /// </summary>
+        public string CreationAct { get; set; }
+
+        /// <summary>
+        /// Акт за създаване на езикът за кореспонденция
+        /// </summary>
+        public string CreationActAlt { get; set; }
+
+        /// <summary>
+        /// Акт за промяна
+        /// </summary>
+        public string ChangeAct { get; set; }
+
+        /// <summary>
+        /// Акт за промяна на езикът за кореспонденция
+        /// </summary>
+        public string ChangeActAlt { get; set; }
+
+        /// <summary>
+        /// Акт за прекратяване
+        /// </summary>
+        public string TerminateAct { get; set; }
+
+        /// <summary>
+        /// Акт за прекратяване на езикът за кореспонденция
+        /// </summary>
+        public string TerminateActAlt { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Reflection;
+
+namespace LanriZa.Infrastructure.Attributes
+{
+    /// <summary>
+    /// Marker that only properties may carry, checked through reflection.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class KeyComparePropertyAttribute : Attribute
+    {
+        public static bool IsDeclared(PropertyInfo propertyInfo)
+        {
+            return propertyInfo.GetCustomAttribute(typeof(KeyComparePropertyAttribute)) != null;
+        }
+    }
+}

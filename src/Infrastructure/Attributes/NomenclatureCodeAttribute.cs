@@ -1,0 +1,16 @@
+using System;
+using System.Reflection;
+
+namespace LanriZa.Infrastructure.Attributes
+{
+    /// <summary>
+    /// Marker attribute, checked through reflection on a property.
+    /// </summary>
+    public class NomenclatureCodeAttribute : Attribute
+    {
+        public static bool IsDeclared(PropertyInfo propertyInfo)
+        {
+            return propertyInfo.GetCustomAttribute(typeof(NomenclatureCodeAttribute)) != null;
+        }
+    }
+}

@@ -1,0 +1,23 @@
+namespace LanriZa.Infrastructure.Owin
+{
+    using System.Collections.Generic;
+    using System.Web.Http.Controllers;
+    using System.Web.Http.Routing;
+
+    /// <summary>
+    /// Поставщик маршрутов для контроллеров.
+    /// </summary>
+    public class CustomDirectRouteProvider : DefaultDirectRouteProvider
+    {
+        /// <summary>
+        /// Получает фабрики маршрута.
+        /// </summary>
+        /// <returns>
+        /// Фабрики маршрута.
+        /// </returns>
+        protected override IReadOnlyList<IDirectRouteFactory> GetActionRouteFactories(HttpActionDescriptor actionDescriptor)
+        {
+            return actionDescriptor.GetCustomAttributes<IDirectRouteFactory>(inherit: true);
+        }
+    }
+}

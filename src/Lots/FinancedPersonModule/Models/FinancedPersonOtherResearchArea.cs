@@ -1,0 +1,29 @@
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.EntityData.Nomenclature;
+using LanriZa.Nomenclatures.Models;
+
+namespace LanriZa.Lots.FinancedPersonModule.Models
+{
+	public class FinancedPersonOtherResearchArea : Entity
+	{
+		public int FinancedPersonOtherId { get; set; }
+
+		/// <summary>
+		/// This is nullable, so a row may exist without a research area.
+		/// </summary>
+		public int? ResearchAreaId { get; set; }
+
+		/// <summary>
+		/// Marked SkipUpdate, and the link is held by ResearchAreaId.
+		/// </summary>
+		[SkipUpdate]
+		public ResearchArea ResearchArea { get; set; }
+
+
+
+
+		public FinancedPersonOtherResearchArea()
+		{
+		}
+	}
+}

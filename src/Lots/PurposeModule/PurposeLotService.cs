@@ -1,0 +1,104 @@
+using System;
+using System.Linq;
+using System.Data.Entity;
+using GalsaRio.Register;
+using GalsaRio.EntityData.Linq;
+using LanriZa.Infrastructure.OAuth;
+using LanriZa.Infrastructure.DomainValidation;
+using LanriZa.PurposeModule.Models;
+
+namespace LanriZa.Lots.PurposeModule
+{
+    public class PurposeLotService
+    {
+        private readonly RisDbContext context;
+        private readonly LotService<PurposeLot, PurposeCommit> lotService;
+        private readonly UserContext userContext;
+        private readonly DomainValidator validator;
+
+        public PurposeLotService(RisDbContext context, LotService<PurposeLot, PurposeCommit> lotService, UserContext userContext, DomainValidator validator)
+        {
+            this.context = context;
+            this.lotService = lotService;
+            this.userContext = userContext;
+            this.validator = validator;
+        }
+
+        /// <summary>
+        /// Opens a modification commit for the lot. Each part is started from the lot's Current
+        /// commit, and the new commit is saved before it is returned.
+        /// </summary>
+        public PurposeCommit StartModification(int lotId)
+        {
+            var modificationCommit = new PurposeCommit()
+                .GetAggregateRootIncludes(context)
+                .SingleOrDefault(e => e.LotId == lotId && e.State == Commit.CommitState.Current);
+
+            // A lot without a Current commit stops here with Lot_CommitAlreadyHasModification.
+            if (modificationCommit is null)
+            {
+                validator.ThrowErrorMessage(SystemErrorCode.Lot_CommitAlreadyHasModification);
+            }
+
+            var commit = lotService.StartModification(lotId, userContext.UserId);
+
+            // A single-lot modification is never tied to a group modification.
+            commit.GroupModificationId = null;
+            
+            commit.PurposeBasicPart = SinglePartService.StartModification(modificationCommit.PurposeBasicPart);
+            commit.PurposeFinancingInformationPart = SinglePartService.StartModification(modificationCommit.PurposeFinancingInformationPart);
+
+            context.PurposeCommits.Add(commit);
+            context.SaveChanges();
+            return commit;
+        }
+
+        /// <summary>
+        /// Parts are cancelled before the commit itself, and everything is persisted by one
+        /// SaveChanges.
+        /// </summary>
+        public PurposeCommit CancelModification(int lotId)
+        {
+            var modificationCommit = lotService.GetModificationCommit(lotId);
+
+            SinglePartService.CancelModification(modificationCommit.PurposeBasicPart, context);
+            SinglePartService.CancelModification(modificationCommit.PurposeFinancingInformationPart, context);
+
+            var commit = lotService.CancelModification(modificationCommit);
+            context.SaveChanges();
+            return commit;
+        }
+
+        /// <summary>
+        /// Restores a deleted lot. Single throws unless there is exactly one Deleted commit for the
+        /// lot.
+        /// </summary>
+        public PurposeCommit RevertEraseModification(int lotId, bool intermediate = false, int? userId = null)
+        {
+            var deletedCommit = new PurposeCommit()
+                .GetAggregateRootIncludes(context)
+                .Single(e => e.LotId == lotId && e.State == Commit.CommitState.Deleted);
+
+            PurposeCommit commit;
+
+            // In intermediate mode userId is required. userId.Value throws
+            // InvalidOperationException when it is null.
+            if (intermediate)
+            {
+                commit = lotService.StartModificationRevertErase(lotId, userId.Value);
+            }
+            else
+            {
+                commit = lotService.RevertEraseModification(deletedCommit.LotId);
+            }
+
+            // The parts are started from the Deleted commit's parts, so the restored commit
+            // carries the deleted content.
+            commit.PurposeBasicPart = SinglePartService.StartModification(deletedCommit.PurposeBasicPart);
+            commit.PurposeFinancingInformationPart = SinglePartService.StartModification(deletedCommit.PurposeFinancingInformationPart);
+            
+            // Nothing is saved here. The caller must call SaveChanges.
+            return commit;
+        }
+    }
+}

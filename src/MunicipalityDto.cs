@@ -1,0 +1,11 @@
+using LanriZa.Infrastructure.Dtos;
+
+namespace LanriZa
+{
+    /// <summary>
+    /// Модель для муниципалитета.
+    /// </summary>
+    public class MunicipalityDto : NomenclatureCodeDto
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace LanriZa.Nomenclatures
+{
+    using Infrastructure.Dtos;
+
+    /// <summary>
+    /// The educational qualification Dto.
+    /// </summary>
+    public class EducationalQualificationDto : NomenclatureIdDto
+    {
+    }
+}

@@ -1,0 +1,20 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using LanriZa.ActionWorkflows.Models;
+using LanriZa.Integrations.EmsIntegration;
+using AbInfrastructure.Register;
+using AbInfrastructure.EntityData;
+using System.Linq;
+using System.Data.Entity;
+using AbInfrastructure.EntityData.Models;
+using System.Web.Hosting;
+
+namespace LanriZa.ProgramModule.Models
+{
+    public class ProgramPurposePart : SinglePart<ProgramPurpose>, IEntityIncludes<ProgramPurposePart>
+    {
+        public IQueryable<ProgramPurposePart> GetAggregateRootIncludes(IDbContext context)
+        {
+            return context.Set<ProgramPurposePart>().AsQueryable().Include(t => t.Entity);
+        }
+    }
+}

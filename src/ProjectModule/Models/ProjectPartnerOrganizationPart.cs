@@ -1,0 +1,23 @@
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
+using LanriZa.ProjectModule.Entities;
+using System.Data.Entity;
+using System.Linq;
+
+namespace LanriZa.ProjectModule.Models
+{
+    /// <summary>
+    /// Part wrapper for a partner organisation entity, so it can be loaded as a part of a project.
+    /// </summary>
+    public class ProjectPartnerOrganizationPart : Part<ProjectPartnerOrganization>, IEntityIncludes<ProjectPartnerOrganizationPart>
+    {
+        /// <summary>
+        /// Loads the wrapped entity eagerly, so callers can read Entity without a second query.
+        /// </summary>
+        public IQueryable<ProjectPartnerOrganizationPart> GetAggregateRootIncludes(IDbContext context)
+        {
+            return context.Set<ProjectPartnerOrganizationPart>().AsQueryable().Include(t => t.Entity);
+        }
+    }
+}

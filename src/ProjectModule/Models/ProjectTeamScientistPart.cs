@@ -1,0 +1,20 @@
+using GalsaRio.EntityData;
+using GalsaRio.EntityData.Models;
+using GalsaRio.Register;
+using System.Data.Entity;
+using System.Linq;
+
+namespace LanriZa.ProjectModule.Models
+{
+    /// <summary>
+    /// A multi-value part, so a commit may hold any number of team members.
+    /// </summary>
+    public class ProjectTeamScientistPart : Part<ProjectTeamScientist>, IEntityIncludes<ProjectTeamScientistPart>
+    {
+        public IQueryable<ProjectTeamScientistPart> GetAggregateRootIncludes(IDbContext context)
+        {
+            return context.Set<ProjectTeamScientistPart>().AsQueryable()
+                .Include(t => t.Entity);
+        }
+    }
+}

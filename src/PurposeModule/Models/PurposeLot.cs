@@ -1,0 +1,9 @@
+using AbInfrastructure.Register;
+
+namespace LanriZa.PurposeModule.Models
+{
+    public class PurposeLot : Lot
+	{
+		public int? ParentLotId { get; set; }
+    }
+}
