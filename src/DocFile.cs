@@ -28,4 +28,20 @@ namespace LanriZa
         [Description("Прикачен файл на обработена преписка")]
         AttachedFileProccessedDoc = 5
     }
+
+    /// <summary>
+    /// File attached to a document of the document system; DocId names the document it belongs to.
+    /// </summary>
+    public class DocFile
+    {
+        public int Id { get; set; }
+
+        public int DocId { get; set; }
+
+        public string Name { get; set; }
+
+        public DocFileKind DocFileKind { get; set; }
+
+        public DocFileOriginType DocFileOriginType { get; set; }
+    }
 }

@@ -5,7 +5,7 @@ namespace LanriZa
     using LanriZa.Infrastructure;
     using LanriZa.Nomenclatures;
 
-    using GalsaRio.EntityData.Nomenclature;
+    using AbInfrastructure.EntityData.Nomenclature;
 
     /// <summary>
     /// Формы образования.

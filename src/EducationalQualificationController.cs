@@ -9,8 +9,8 @@ namespace LanriZa
     using LanriZa.Infrastructure;
     using LanriZa.Nomenclatures;
 
-    using GalsaRio.EntityData.Models;
-    using GalsaRio.EntityData.Nomenclature;
+    using AbInfrastructure.EntityData.Models;
+    using AbInfrastructure.EntityData.Nomenclature;
 
     /// <summary>
     /// Образовательные квалификации.

@@ -4,9 +4,9 @@ namespace LanriZa
 {
     using System.Data.Entity;
     using System.Net.Http;
-    using GalsaRio.EntityData;
-    using GalsaRio.EntityData.Nomenclature;
-    using GalsaRio.Register;
+    using AbInfrastructure.EntityData;
+    using AbInfrastructure.EntityData.Nomenclature;
+    using AbInfrastructure.Register;
     using ActionWorkflows.Services;
     using Autofac;
     using Autofac.Core;

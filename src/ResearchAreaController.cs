@@ -4,21 +4,16 @@ using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Http;
-using AbInfrastructure.EntityData.Infrastructure;
-using AbInfrastructure.EntityData.Infrastructure.Providers;
-using AbInfrastructure.EntityData.Infrastructure.Repositories;
 using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa;
 using LanriZa.Infrastructure;
-using LanriZa.Infrastructure.EntityData;
 using LanriZa.Infrastructure.Linq;
-using LanriZa.Infrastructure.Messages;
 using LanriZa.Lots;
 using LanriZa.Nomenclatures;
 using LanriZa.Nomenclatures.Models;
 using LanriZa.OrganizationModule.Models;
-using LanriZa.Registries;
 using LanriZa.Services;
+using OrganizationState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa
 {

@@ -37,7 +37,6 @@ using LanriZa.PurposeModule.Models;
 using LanriZa.ResultModule.Models;
 using LanriZa.RisNews;
 using LanriZa.ScientistModule;
-using LanriZa.Lots.ScientistModule.Models.Parts;
 using LanriZa.ScientistModule.Models;
 using LanriZa.UserAddress;
 
@@ -385,7 +384,7 @@ namespace LanriZa
 
         #region UserAddresses
 
-        public DbSet<UserAddress> UserAddresses { get; set; }
+        public DbSet<UserAddress.UserAddress> UserAddresses { get; set; }
 
         #endregion
 

@@ -2,7 +2,6 @@ using AbInfrastructure.EntityData.Nomenclature;
 using Dapper;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
-using LanriZa.Files.Services;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
 using LanriZa.Infrastructure;
 using LanriZa.Infrastructure.Attributes;
@@ -12,9 +11,6 @@ using LanriZa.Infrastructure.ExcelProcessor;
 using LanriZa.Infrastructure.Linq;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
-using LanriZa.Infrastructure.Reports.Models;
-using LanriZa.Infrastructure.Repositories;
-using LanriZa.Infrastructure.Tables.Exports;
 using LanriZa.Integrations.EmsIntegration;
 using LanriZa.Lots.OrganizationModule.Models.Parts;
 using LanriZa.Nomenclatures;
@@ -33,6 +29,8 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
+using OrganizationStates = AbInfrastructure.Register.CommitState;
+using PartStates = AbInfrastructure.Register.PartState;
 
 namespace LanriZa
 {

@@ -142,7 +142,7 @@ namespace LanriZa.Application
             permissionVerificator.Verify("registerRnd#edit", organization.Id, typeof(OrganizationLot));
 
             // Ако работната група не е активна или нямм такава Organization
-            var groupModification = context.GroupModifications.SingleOrDefault(e => e.Id == groupModificationId && e.LotType == LotType.Organization && e.State == GroupModificationState.Active);
+            var groupModification = context.GroupModifications.SingleOrDefault(e => e.Id == groupModificationId && e.LotType == AuthorizedRepresentative.LotType.ScientificOrganization && e.State == GroupModificationState.Draft);
             // The working group must exist, be active, be of organization type and belong to this
             // exact organization. Otherwise the whole import stops with an error.
             if (groupModification == null || groupModification.LotId != organization.Id)

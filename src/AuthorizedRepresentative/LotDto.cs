@@ -1,6 +1,5 @@
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
-using LanriZa.Requests.Nomenclatures;
 using System.Collections.Generic;
 
 namespace LanriZa.AuthorizedRepresentative

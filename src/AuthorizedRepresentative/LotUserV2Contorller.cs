@@ -1,7 +1,6 @@
 using AbInfrastructure.EntityData;
 using Dapper;
 using Newtonsoft.Json;
-using LanriZa.Documents;
 using LanriZa.Infrastructure.Configuration;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
@@ -9,17 +8,13 @@ using LanriZa.Integrations;
 using LanriZa.Integrations.EmsIntegration;
 using LanriZa.OrganizationModule;
 using LanriZa.Portal.Models;
-using LanriZa.Scientists;
 using System;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using LanriZa.Infrastructure.DomainValidation;
-using LanriZa.Portal.DomainModel.Dto;
-using LanriZa.Portal.DomainModel;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
-using LanriZa.Portal.Models.PublicUser;
 
 namespace LanriZa.AuthorizedRepresentative
 {

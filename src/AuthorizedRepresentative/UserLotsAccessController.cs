@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.ComplexModule.Models;
 using LanriZa.FinancedOrganizationModule.Models;
 using LanriZa.FinancedPersonModule.Models;

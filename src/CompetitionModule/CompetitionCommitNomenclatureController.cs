@@ -12,6 +12,7 @@ using LanriZa.Infrastructure.Commits;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Portal.Models;
+using AbInfrastructure.Register;
 
 namespace LanriZa.CompetitionModule
 {

@@ -148,7 +148,7 @@ namespace LanriZa.CompetitionModule
             // The initial commit must exist exactly once for the lot; Single throws when there is
             // none or several.
             var lastInitialCommit = new CompetitionCommit().GetAggregateRootIncludes(context)
-                .Single(e => e.LotId == commitDto.LotId && e.State == CommitState.Initial);
+                .Single(e => e.LotId == commitDto.LotId && e.State == CommitState.Actual);
 
             var commit = lotService.EraseModification(commitDto.LotId);
 
@@ -279,7 +279,7 @@ namespace LanriZa.CompetitionModule
 
             // Exactly one current commit must be in the actual, modification or erase state;
             // otherwise Single throws.
-            var lastCommit = context.CompetitionCommits.Single(e => e.LotId == commitDto.LotId && (e.State == CommitState.Actual || e.State == CommitState.Modification || e.State == CommitState.EraseModification));
+            var lastCommit = context.CompetitionCommits.Single(e => e.LotId == commitDto.LotId && (e.State == CommitState.Draft || e.State == CommitState.Modification || e.State == CommitState.EraseModification));
 
             // Commits that belong to a group modification cannot be finished one at a time here.
             if (lastCommit.GroupModificationId.HasValue)

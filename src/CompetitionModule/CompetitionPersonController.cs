@@ -1,5 +1,4 @@
 using System.Web.Http;
-using AbInfrastructure.UserManagements;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.CompetitionModule.Models;
 using LanriZa.Infrastructure;

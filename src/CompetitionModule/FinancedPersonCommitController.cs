@@ -2,17 +2,16 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
-using GalsaRio.EntityData.Linq;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register.Enums;
+using AbInfrastructure.EntityData.Linq;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.FinancedPersonModule.Dtos;
 using LanriZa.FinancedPersonModule.Models;
-using LanriZa.Infrastructure.Controllers;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Portal.Models;
+using AbInfrastructure.Register;
 
 namespace LanriZa.CompetitionModule
 {

@@ -1,10 +1,8 @@
 using System.Linq;
 using System.Web.Http;
 using AbInfrastructure.EntityData;
-using AbInfrastructure.EntityData.kendoui;
 using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
-using LanriZa.ActionWorkflows.Models.Enum;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.ComplexModule.Dtos;
 using LanriZa.ComplexModule.Models;
@@ -77,7 +75,7 @@ namespace LanriZa.ComplexModule
             // audit entry is written.
             if (part.State == PartState.PendingDeleting)
             {
-                part.State = PartState.Active;
+                part.State = PartState.Unchanged;
                 context.SaveChanges();
                 GetCustomLogic(part.Entity);
                 return Ok(part);
@@ -89,7 +87,7 @@ namespace LanriZa.ComplexModule
             var currentCommit = context.Set<ComplexCommit>().Single(e => e.Id == part.Id);
             // Assumes at most one active commit per lot; SingleOrDefault throws if there are two.
             var previousCommit = context.Set<ComplexCommit>()
-                .SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.Active);
+                .SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
             // With no active commit there is no earlier version to roll back to.
             if (previousCommit == null)
                 validator.ThrowErrorMessage(SystemErrorCode.Part_CannotBeDeleted);
@@ -101,7 +99,7 @@ namespace LanriZa.ComplexModule
             // The pending entity is removed before the part is pointed at the earlier entity, and
             // one SaveChanges stores both steps.
             EntityService.RemoveComplexEntity(part.Entity, context, false);
-            part.State = PartState.Active;
+            part.State = PartState.Unchanged;
             part.Entity = previousPart.Entity;
             part.EntityId = previousPart.EntityId;
             context.SaveChanges();

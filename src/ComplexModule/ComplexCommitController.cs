@@ -1,7 +1,8 @@
 using System.Data.Entity;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Http;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.ComplexModule.Dtos;
@@ -89,7 +90,7 @@ namespace LanriZa.ComplexModule
             {
                 var ids = lotUserService.GetAuthorizedLotIds(typeof(ComplexLot));
 
-                predicate = GalsaRio.EntityData.Linq.PredicateBuilder.And(predicate, e => ids.Contains(e.LotId));
+                predicate = AbInfrastructure.EntityData.Linq.PredicateBuilder.And(predicate, e => ids.Contains(e.LotId));
             }
 
             var searched = commitRepository.Where(e =>

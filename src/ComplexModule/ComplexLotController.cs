@@ -1,7 +1,8 @@
 using System.Data.Entity;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Http;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.ComplexModule.Models;

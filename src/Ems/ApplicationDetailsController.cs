@@ -21,8 +21,6 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
-using LanriZa.OrganizationModule.Models.Parts;
-using LanriZa.ScientistModule.Models.Parts;
 
 namespace LanriZa.Ems
 {

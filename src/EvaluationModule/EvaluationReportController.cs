@@ -16,11 +16,11 @@ using LanriZa.Infrastructure.ExcelProcessor;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Integrations.EmsIntegration;
-using LanriZa.IntegrationServices.Services;
 using LanriZa.Nomenclatures.Models;
 using LanriZa.OrganizationModule;
 using LanriZa.OrganizationModule.Models;
 using LanriZa.Portal.Models;
+using OrganizationState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.EvaluationModule
 {
@@ -71,7 +71,7 @@ namespace LanriZa.EvaluationModule
             {
                 var report = resultItems[i];
 
-                var res = context.OrganizationCommits.Where(e => e.LotId == report.Basic.OrganizationLotId && (e.State == OrganizationState.Draft || e.State == OrganizationState.Submitted)).Select(e => e.OrganizationBasicPart.Entity).Single();
+                var res = context.OrganizationCommits.Where(e => e.LotId == report.Basic.OrganizationLotId && (e.State == OrganizationState.ActualWithModification || e.State == OrganizationState.Submitted)).Select(e => e.OrganizationBasicPart.Entity).Single();
 
                 report.Basic.Organization = new EvaluationOrganizationDto
                 {
@@ -278,7 +278,7 @@ namespace LanriZa.EvaluationModule
                     .Include(e => e.OrganizationBasicPart.Entity.OrganizationType)
                     .Include(e => e.OrganizationFinancingInformationPart)
                     .Include(e => e.OrganizationFinancingInformationPart.Entity)
-                    .Where(e => e.LotId == item.Basic.OrganizationLotId && (e.State == OrganizationState.Draft || e.State == OrganizationState.Submitted))
+                    .Where(e => e.LotId == item.Basic.OrganizationLotId && (e.State == OrganizationState.ActualWithModification || e.State == OrganizationState.Submitted))
                     .Single();
 
                 item.Basic.Organization = new EvaluationOrganizationDto

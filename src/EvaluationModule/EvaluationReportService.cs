@@ -5,10 +5,10 @@ using LanriZa.EvaluationModule.Nomenclatures.Models;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Nomenclatures.Models;
 using LanriZa.OrganizationModule;
-using LanriZa.OrganizationModule.Enums;
 using LanriZa.OrganizationModule.Models;
 using System.Data.Entity;
 using System.Linq;
+using AbInfrastructure.Register;
 
 namespace LanriZa.EvaluationModule
 {

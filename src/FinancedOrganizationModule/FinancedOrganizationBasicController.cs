@@ -1,5 +1,5 @@
 using System.Linq;
-using GalsaRio.EntityData;
+using AbInfrastructure.EntityData;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.FinancedOrganizationModule.Models.Parts;
 using LanriZa.Infrastructure.DomainValidation;
@@ -9,7 +9,7 @@ using LanriZa.Infrastructure.WebApi;
 using LanriZa.FinancedOrganizationModule.Models;
 using System.Web.Http;
 using LanriZa.ActionWorkflows.Models;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 
 namespace LanriZa.FinancedOrganizationModule
 {
@@ -57,7 +57,7 @@ namespace LanriZa.FinancedOrganizationModule
             var currentCommit = context.Set<FinancedOrganizationCommit>().Single(e => e.Id == part.Id);
             // SingleOrDefault throws if more than one commit in the lot is Unchanged, so at most
             // one is expected.
-            var previousCommit = context.Set<FinancedOrganizationCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == PartState.Unchanged);
+            var previousCommit = context.Set<FinancedOrganizationCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
 
             // With no Unchanged commit there is nothing to restore, so the change is refused
             // rather than leaving the part empty.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web.Http;
 using AbInfrastructure.EntityData.Linq;
 using AbInfrastructure.Register;
-using AbInfrastructure.Register.Registration;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.FinancedOrganizationModule.Dtos;

@@ -4,17 +4,12 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Http;
 using AbInfrastructure.EntityData.Linq;
-using AbInfrastructure.EntityData.Services;
 using AbInfrastructure.Register;
-using AbInfrastructure.Register.Registration;
-using AbInfrastructure.Sql;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.FinancedOrganizationModule.Dtos;
 using LanriZa.FinancedOrganizationModule.Models;
 using LanriZa.FinancedOrganizationModule.Models.Parts;
-using LanriZa.Infrastructure.Utils;
-using LanriZa.Infrastructure.Exceptions;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.DomainValidation;
@@ -132,8 +127,8 @@ namespace LanriZa.FinancedOrganizationModule
         {
 
             this.permissionVerificator.Verify("registerRnd#edit", commitDto.LotId, typeof(FinancedOrganizationLot));
-            var previousCommit= context.FinancedOrganizationCommits
-                .Single(new FinancedOrganizationCommit().GetAggregateRootIncludes(context), e => e.LotId == commitDto.LotId && e.State == CommitState.Commit);
+            var previousCommit= new FinancedOrganizationCommit().GetAggregateRootIncludes(context)
+                .Single(e => e.LotId == commitDto.LotId && e.State == CommitState.Commit);
 
 
             var commit = lotService.EraseModification(commitDto.LotId);
@@ -164,8 +159,8 @@ namespace LanriZa.FinancedOrganizationModule
         {
 
             this.permissionVerificator.Verify("registerRnd#edit", commitDto.LotId, typeof(FinancedOrganizationLot));
-            var previousCommit = context.FinancedOrganizationCommits
-                .Single(new FinancedOrganizationCommit().GetAggregateRootIncludes(context), e => e.LotId == commitDto.LotId && e.State == CommitState.DeleteModification);
+            var previousCommit = new FinancedOrganizationCommit().GetAggregateRootIncludes(context)
+                .Single(e => e.LotId == commitDto.LotId && e.State == CommitState.Erased);
 
 
             var commit = lotService.RevertEraseModification(commitDto.LotId);

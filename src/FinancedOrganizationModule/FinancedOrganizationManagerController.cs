@@ -1,4 +1,4 @@
-using GalsaRio.EntityData;
+using AbInfrastructure.EntityData;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.RegisterServices;
 using LanriZa.FinancedOrganizationModule.Models;

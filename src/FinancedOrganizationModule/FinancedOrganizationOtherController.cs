@@ -1,4 +1,4 @@
-using GalsaRio.EntityData;
+using AbInfrastructure.EntityData;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.FinancedOrganizationModule.Models.Parts;
 using LanriZa.Infrastructure.Permissions;

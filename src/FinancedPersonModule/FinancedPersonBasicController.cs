@@ -5,7 +5,6 @@ using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.RegisterServices;
-using LanriZa.Nomenclatures.Enums;
 using AbInfrastructure.Register;
 using AbInfrastructure.EntityData;
 using LanriZa.FinancedPersonModule.Models;
@@ -96,7 +95,7 @@ namespace LanriZa.FinancedPersonModule
             }
 
             var currentCommit = context.Set<FinancedPersonCommit>().Single(e => e.Id == part.Id);
-            var previousCommit = context.Set<FinancedPersonCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == PartState.Disposed);
+            var previousCommit = context.Set<FinancedPersonCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
 
             if (previousCommit == null)
             {

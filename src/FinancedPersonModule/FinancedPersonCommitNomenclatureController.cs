@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Linq;
+using AbInfrastructure.EntityData.Linq;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.FinancedPersonModule.Models;
@@ -43,7 +43,7 @@ namespace LanriZa.FinancedPersonModule
             var commit = context.FinancedPersonCommits
                 .Include(e => e.FinancedPersonBasicPart.Entity)
                 .Include(e => e.Lot)
-                .Single(e => e.LotId == id && (e.State == GalsaRio.Register.CommitState.Actual || e.State == GalsaRio.Register.CommitState.ActualWithModification || e.State == GalsaRio.Register.CommitState.InitialDraft));
+                .Single(e => e.LotId == id && (e.State == AbInfrastructure.Register.CommitState.Actual || e.State == AbInfrastructure.Register.CommitState.ActualWithModification || e.State == AbInfrastructure.Register.CommitState.InitialDraft));
 
             // The permission check runs after the load, so an unknown id fails in Single before
             // any permission result is given.
@@ -76,7 +76,7 @@ namespace LanriZa.FinancedPersonModule
 
             actionWorkflowService.Create(actionWorkflow);
 
-            var predicate = GalsaRio.EntityData.Linq.PredicateBuilder.True<FinancedPersonCommit>();
+            var predicate = AbInfrastructure.EntityData.Linq.PredicateBuilder.True<FinancedPersonCommit>();
 
             // Public users see only lots they are authorized for; internal users are not filtered
             // here.
@@ -107,7 +107,7 @@ namespace LanriZa.FinancedPersonModule
                 .Include(e => e.FinancedPersonBasicPart.Entity)
                 .Include(e => e.Lot)
                 .Where(predicate)
-                .Where(e => e.State == GalsaRio.Register.CommitState.Actual || e.State == GalsaRio.Register.CommitState.Modification || e.State == GalsaRio.Register.CommitState.InitialDraft)
+                .Where(e => e.State == AbInfrastructure.Register.CommitState.Actual || e.State == AbInfrastructure.Register.CommitState.Modification || e.State == AbInfrastructure.Register.CommitState.InitialDraft)
                 .OrderBy(e => e.FinancedPersonBasicPart.Entity.Name);
 
             return Ok(commits.ToList());

@@ -1,6 +1,6 @@
-using GalsaRio.EntityData.Linq;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData.Linq;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.FinancedPersonModule.Models;
 using LanriZa.Infrastructure.DomainValidation;

@@ -8,6 +8,7 @@ using LanriZa.Portal.Models;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
+using DocumentState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.FinancingOrganizationModule
 {

@@ -54,7 +54,7 @@ namespace LanriZa.FinancingOrganizationModule
                 .Include(e => e.FinancedOrganizationBasicPart.Entity)
                 .Include(e => e.Lot)
                 .Single(e => e.LotId == id &&
-                (e.State == PartState.Actual || e.State == PartState.Verified || e.State == PartState.Discontinued));
+                (e.State == CommitState.Actual || e.State == CommitState.ActualWithModification || e.State == CommitState.Draft));
 
             // Checked only after the load because the lot id comes from the commit; an unknown id
             // fails in Single first.
@@ -117,7 +117,7 @@ namespace LanriZa.FinancingOrganizationModule
                 .Include(e => e.FinancedOrganizationBasicPart.Entity)
                 .Include(e => e.Lot)
                 .Where(predicate)
-                .Where(e => e.State == PartState.Actual || e.State == PartState.Modified || e.State == PartState.Discontinued)
+                .Where(e => e.State == CommitState.Actual || e.State == CommitState.Modification || e.State == CommitState.Draft)
                 .OrderBy(e => e.FinancedOrganizationBasicPart.Entity.Name);
 
             return Ok(query.ToList());

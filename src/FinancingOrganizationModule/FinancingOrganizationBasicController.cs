@@ -43,7 +43,7 @@ namespace LanriZa.FinancingOrganizationModule
             VerifyGroupModificationAuthor(id);
 
             var part = new FinancingOrganizationBasicPart().GetAggregateRootIncludes(context)
-                .Single(e => e.Id == id && (e.State == PartState.Actual || e.State == PartState.Deleted));
+                .Single(e => e.Id == id && (e.State == PartState.Modified || e.State == PartState.Deleted));
 
             if (part.State == PartState.Deleted)
             {
@@ -55,7 +55,7 @@ namespace LanriZa.FinancingOrganizationModule
 
             // The commit shares its id with the part, so the part id finds it.
             var currentCommit = context.Set<FinancingOrganizationCommit>().Single(e => e.Id == part.Id);
-            var previousCommit = context.Set<FinancingOrganizationCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == PartState.Verified);
+            var previousCommit = context.Set<FinancingOrganizationCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
 
             // Without a Verified commit there is nothing to return to, so the change cannot be
             // undone.

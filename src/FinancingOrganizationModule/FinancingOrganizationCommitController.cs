@@ -18,12 +18,10 @@ namespace LanriZa.FinancingOrganizationModule
     using LanriZa.ActionWorkflows.Services;
     using LanriZa.FinancingOrganizationModule.Dtos;
     using LanriZa.FinancingOrganizationModule.Models.Parts;
-    using LanriZa.Infrastructure.Exceptions;
-    using LanriZa.Infrastructure.Models;
     using LanriZa.Infrastructure.OAuth;
     using LanriZa.Infrastructure.Permissions;
-    using LanriZa.Infrastructure.Utils;
     using LanriZa.Portal.Models;
+    using AbInfrastructure.Register;
 
     [Authorize]
     [RoutePrefix("api/FinancingOrganizationCommit")]

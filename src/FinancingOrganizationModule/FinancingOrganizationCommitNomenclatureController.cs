@@ -11,6 +11,7 @@ using LanriZa.Infrastructure.OAuth;
 using LanriZa.Portal.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.ActionWorkflows.Models;
+using RisModule = AbInfrastructure;
 
 namespace LanriZa.FinancingOrganizationModule
 {

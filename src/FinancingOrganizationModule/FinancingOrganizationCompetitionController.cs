@@ -7,7 +7,7 @@ namespace LanriZa.FinancingOrganizationModule
 
     using LanriZa.ActionWorkflows.Models;
     using LanriZa.ActionWorkflows.Services;
-    using LanriZa.Infrastructure.Models;
+    using AbInfrastructure.Register;
 
     [RoutePrefix("api/FinancingOrganizationCompetition")]
     public class FinancingOrganizationCompetitionController : ApiController

@@ -5,26 +5,15 @@ using System.Web.Http;
 using System.Data.Entity;
 using AbInfrastructure.EntityData.Models;
 using AbInfrastructure.Register;
-using AbInfrastructure.Register.EntityData;
 using FilesStorage.Model;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.FinancingOrganizationModule.Models;
 using LanriZa.FinancingOrganizationModule.Models.Parts;
-using LanriZa.FinancingOrganizationModule.Models.Parts.Dtos;
-using LanriZa.IntegrityNomenclatures;
 using LanriZa.Integrations.EmsIntegration;
 using LanriZa.Lots.FinancingOrganizationModule;
-using LanriZa.Models;
-using LanriZa.Models.Dtos;
-using LanriZa.Models.Extensions;
-using LanriZa.Models.Security;
 using LanriZa.Nomenclatures;
-using LanriZa.RiskGroups;
 using LanriZa.Infrastructure.DomainValidation;
-using LanriZa.Infrastructure.Exceptions;
-using LanriZa.Infrastructure.Extensions;
-using LanriZa.Infrastructure.Manipulate;
 using LanriZa.Infrastructure.Permissions;
 
 namespace LanriZa.FinancingOrganizationModule
@@ -112,7 +101,7 @@ namespace LanriZa.FinancingOrganizationModule
 
             var lastCommit = new FinancingOrganizationCommit()
                 .GetAggregateRootIncludes(this.context)
-                .Single(e => e.LotId == commitDto.LotId && e.State == CommitState.New);
+                .Single(e => e.LotId == commitDto.LotId && e.State == CommitState.Actual);
 
             var commit = this.lotService.EraseModification(commitDto.LotId);
             commit.FinancingOrganizationBasicPart = SinglePartService.StartModification(lastCommit.FinancingOrganizationBasicPart);
@@ -221,7 +210,7 @@ namespace LanriZa.FinancingOrganizationModule
         public IHttpActionResult FinishModification(FinancingOrganizationCommit commitDto)
         {
             permissionVerificator.VerifyInternalUser("registerRnd#edit");
-            var group = this.context.FinancingOrganizationCommits.Single(e => e.LotId == commitDto.LotId && (e.State == CommitState.Active || e.State == CommitState.Modification || e.State == CommitState.DeleteModification)).GroupModificationId;
+            var group = this.context.FinancingOrganizationCommits.Single(e => e.LotId == commitDto.LotId && (e.State == CommitState.Draft || e.State == CommitState.Modification || e.State == CommitState.DeleteModification)).GroupModificationId;
             if (group.HasValue)
             {
                 domainValidator.ThrowErrorMessage( SystemErrorCode.Lot_CommitIsUnderGroupModification);

@@ -4,10 +4,10 @@ using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Http;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Linq;
-using GalsaRio.EntityData.Models;
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Linq;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.Nomenclatures.Dtos;
 using System.Reflection;
 using System.Data.Entity;
@@ -17,7 +17,7 @@ using LanriZa.EvaluationModule.Nomenclatures.Models;
 
 namespace LanriZa.Infrastructure
 {
-    public class NomenclatureV2Controller<T, TFilter> : ApiController where T : GalsaRio.EntityData.Nomenclature.Nomenclature, new()
+    public class NomenclatureV2Controller<T, TFilter> : ApiController where T : AbInfrastructure.EntityData.Nomenclature.Nomenclature, new()
     where TFilter : INomenclatureFilter, new()
     {
         protected readonly DbSet<T> repository;

@@ -11,7 +11,6 @@ using LanriZa.Infrastructure;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.Linq;
 using LanriZa.Infrastructure.Permissions;
-using LanriZa.Infrastructure.Results;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.OrganizationModule.Models;
 using LanriZa.Lots.OrganizationModule.Services;
@@ -22,13 +21,8 @@ using Dapper;
 using LanriZa.Lots.OrganizationModule.Models.Parts;
 using LanriZa.Nomenclatures;
 using LanriZa.ScientistModule;
-using LanriZa.EUZLModule.Models;
-using LanriZa.InvestigationModule;
-using LanriZa.Integrations.CommonDocIntegration;
 using LanriZa.Integrations.EmsIntegration;
-using LanriZa.LinkToMC;
 using Newtonsoft.Json;
-using static LanriZa.Import.Controllers.ExcelController;
 
 namespace LanriZa.OrganizationModule
 {

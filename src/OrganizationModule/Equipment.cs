@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using System.ComponentModel.DataAnnotations.Schema;
 
 namespace LanriZa.OrganizationModule

@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 using System.ComponentModel.DataAnnotations.Schema;
 
 namespace LanriZa.OrganizationModule

@@ -6,7 +6,7 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
-using Register;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.Permissions;
 

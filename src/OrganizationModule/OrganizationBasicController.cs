@@ -54,7 +54,7 @@ namespace LanriZa.OrganizationModule
 
             var currentCommit = context.Set<OrganizationCommit>().Single(e => e.Id == part.Id);
 
-            var previousCommit = context.Set<OrganizationCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == PartState.Erased);
+            var previousCommit = context.Set<OrganizationCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
 
             if (previousCommit == null)
             {

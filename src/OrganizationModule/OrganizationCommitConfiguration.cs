@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 using System.Linq.Expressions;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using System.Data.Entity;
 using System.Data.Entity.ModelConfiguration;
 using LanriZa.OrganizationModule.Models;

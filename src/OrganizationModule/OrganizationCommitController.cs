@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using GalsaRio.EntityData.Linq;
+using AbInfrastructure.EntityData.Linq;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
@@ -16,6 +16,7 @@ using LanriZa.OrganizationModule.Dtos;
 using LanriZa.OrganizationModule.Models;
 using LanriZa.Portal.Models;
 using LanriZa.ProjectModule.Models;
+using AbInfrastructure.Register;
 
 namespace LanriZa.OrganizationModule
 {

@@ -39,7 +39,7 @@ namespace LanriZa.OrganizationModule
         {
             permissionVerificator.Verify("registerRnd#read", id, typeof(OrganizationLot));
             var organization = context.OrganizationCommits.Include(e => e.OrganizationBasicPart.Entity).Include(e => e.Lot)
-                .Single(e => e.LotId == id && (e.State == PartState.Submitted || e.State == PartState.Erased || e.State == PartState.Unchanged));
+                .Single(e => e.LotId == id && (e.State == CommitState.Actual || e.State == CommitState.ActualWithModification || e.State == CommitState.Draft));
 
             var actionWorkflow = new ActionWorkflow
             {
@@ -100,7 +100,7 @@ namespace LanriZa.OrganizationModule
 
             var query = context.OrganizationCommits.Include(e => e.OrganizationBasicPart.Entity)
                 .Include(e => e.Lot).Where(predicate)
-                .Where(e => e.State == PartState.Submitted || e.State == PartState.Modified || e.State == PartState.Unchanged)
+                .Where(e => e.State == CommitState.Actual || e.State == CommitState.Modified || e.State == CommitState.ActualWithModification)
                 .OrderBy(e => e.OrganizationBasicPart.Entity.Name);
 
             var result = filter.Limit == null
@@ -144,7 +144,7 @@ namespace LanriZa.OrganizationModule
             }
 
             var query = context.OrganizationCommits.Include(e => e.OrganizationBasicPart.Entity)
-                .Include(e => e.Lot).Where(predicate).Where(e => e.State == PartState.Submitted || e.State == PartState.Modified || e.State == PartState.Unchanged);
+                .Include(e => e.Lot).Where(predicate).Where(e => e.State == CommitState.Actual || e.State == CommitState.Modified || e.State == CommitState.ActualWithModification);
 
             var organizations = query.OrderByDescending(e => e.LotId)
                 .Skip(filter.Offset.Value).Take(filter.Limit.Value).AsNoTracking().ToList();

@@ -4,8 +4,6 @@ using System.Data.Entity;
 using System.Web;
 
 using LanriZa.Lots.OrganizationModule.Models;
-using LanriZa.Lots.EquipmentTypeModule.Models;
-using LanriZa.Protocols.Models;
 
 namespace LanriZa.OrganizationModule
 {

@@ -1,3 +1,4 @@
+using AbInfrastructure.Register;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
@@ -23,8 +24,8 @@ namespace LanriZa.OrganizationModule
             var query = context.OrganizationCommits
                 .Include(e => e.Lot)
                 .Include(e => e.OrganizationBasicPart.Entity)
-                .Where(e => e.State == Infrastructure.Commits.CommitState.Activated
-                    || e.State == Infrastructure.Commits.CommitState.ActivatedAfterCreate)
+                .Where(e => e.State == CommitState.Activated
+                    || e.State == CommitState.ActivatedAfterCreate)
                 .Select(e => new
                 {
                     number = e.Lot.Number,

@@ -1,4 +1,3 @@
-using LanriZa.Application.Filters;
 using LanriZa.Infrastructure.RegisterServices;
 using LanriZa.OrganizationModule.Models;
 using LanriZa.ProgramModule.Models;

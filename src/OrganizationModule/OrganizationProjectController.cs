@@ -7,6 +7,7 @@ using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Lots.OrganizationModule.Models;
 using LanriZa.ProjectModule.Models;
+using AbInfrastructure.Register;
 
 namespace LanriZa.OrganizationModule
 {

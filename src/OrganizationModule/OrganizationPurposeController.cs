@@ -6,6 +6,7 @@ using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Lots.OrganizationModule.Models;
 using LanriZa.PurposeModule.Models;
+using AbInfrastructure.Register;
 
 namespace LanriZa.OrganizationModule
 {

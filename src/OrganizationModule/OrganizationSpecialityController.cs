@@ -1,5 +1,5 @@
 using System;
-using Register;
+using AbInfrastructure.Register;
 using System.Web.Http;
 using System.Linq;
 using LanriZa.Infrastructure.RegisterServices;

@@ -3,18 +3,17 @@ using System.Data.Entity;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
-using LanriZa.Application.Filters;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.RegisterServices;
 using LanriZa.Lots.OrganizationModule.Models.Parts;
-using LanriZa.Application.Filters;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.RegisterServices;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Application.Interfaces;
 using System.ComponentModel.DataAnnotations;
+using AbInfrastructure.Register;
 
 namespace LanriZa.OrganizationModule
 {

@@ -1,8 +1,7 @@
 using LanriZa.Infrastructure;
 using System.Linq.Expressions;
 using System.Web.Http;
-using GalsaRio.EntityData.Nomenclature;
-using LanriZa.Controllers;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.Infrastructure.Linq;
 using LanriZa.OrganizationModule;
 

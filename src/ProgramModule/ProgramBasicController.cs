@@ -42,7 +42,7 @@ namespace LanriZa.ProgramModule
 
             ProgramCommit currentCommit = context.Set<ProgramCommit>().Single(e => e.Id == part.Id);
 
-            ProgramCommit previousCommit = context.Set<ProgramCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == PartState.NotActual);
+            ProgramCommit previousCommit = context.Set<ProgramCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
 
             if (previousCommit == null)
             {

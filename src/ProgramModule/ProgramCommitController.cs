@@ -2,7 +2,6 @@ using AbInfrastructure.EntityData.Linq;
 using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
-using LanriZa.Infrastructure.Controllers;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Portal.Models;
@@ -87,11 +86,11 @@ namespace LanriZa.ProgramModule
                 predicate = predicate.And(e => ids.Contains(e.LotId));
             }
 
-            var source = commitRepository.Where(e => (e.State == PartState.Commited
-                                || e.State == PartState.Modified
-                                || e.State == PartState.ModificationDeclined
-                                || e.State == PartState.Entered
-                                || e.State == PartState.NotActualEdited)).Where(predicate)
+            var source = commitRepository.Where(e => (e.State == CommitState.Commited
+                                || e.State == CommitState.Modified
+                                || e.State == CommitState.Modification
+                                || e.State == CommitState.Draft
+                                || e.State == CommitState.Erased)).Where(predicate)
                                 .Include(e => e.ProgramBasicPart.Entity).
                                 Include(e => e.Lot);
 

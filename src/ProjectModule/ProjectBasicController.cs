@@ -4,14 +4,11 @@ using System.Net.Http;
 using System.Web.Http;
 using AbInfrastructure.EntityData;
 using AbInfrastructure.Register;
-using AbInfrastructure.Security.Permissions;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.DomainValidation;
-using LanriZa.Infrastructure.EntityServices.DataService;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.RegisterServices;
-using LanriZa.Models;
 using LanriZa.OrganizationModule;
 using LanriZa.ProjectModule.Models;
 using LanriZa.Services;
@@ -88,7 +85,7 @@ namespace LanriZa.ProjectModule
 
             // SingleOrDefault expects at most one committed version per lot; with none there is
             // nothing to roll back to.
-            var previousCommit = context.Set<ProjectCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == PartState.ActualCommited);
+            var previousCommit = context.Set<ProjectCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
 
             if (previousCommit == null)
             {

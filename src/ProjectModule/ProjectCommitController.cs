@@ -17,6 +17,7 @@ namespace LanriZa.ProjectModule
     using Dtos;
     using ActionWorkflows.Models;
     using ActionWorkflows.Services;
+    using ProjectStateType = AbInfrastructure.Register.CommitState;
 
     [Authorize]
     [RoutePrefix("api/ProjectCommit")]

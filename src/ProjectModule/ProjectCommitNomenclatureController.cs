@@ -2,7 +2,6 @@ using System.Data.Entity;
 using System.Data.Entity.SqlServer;
 using System.Linq;
 using System.Web.Http;
-using AbInfrastructure.EntityData.Infrastructure;
 using AbInfrastructure.EntityData.Linq;
 using AbInfrastructure.EntityData.Models;
 using AbInfrastructure.Register;

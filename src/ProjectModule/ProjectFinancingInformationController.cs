@@ -3,7 +3,6 @@ using LanriZa.ActionWorkflows.Services;
 using LanriZa.CompetitionModule.Models;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.RegisterServices;
-using LanriZa.Models;
 using LanriZa.ProgramModule.Models;
 using LanriZa.ProjectModule.Models;
 using LanriZa.Services;

@@ -1,17 +1,11 @@
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
-using AbInfrastructure.EntityData.Infrastructure;
-using AbInfrastructure.EntityData.Validation;
 using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.Commits;
-using LanriZa.Infrastructure.DataAccessLayer.Constants;
 using LanriZa.Infrastructure.DomainValidation;
-using LanriZa.Infrastructure.EntityData;
-using LanriZa.Infrastructure.Infrastructure;
-using LanriZa.Infrastructure.Links;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Integrations.EmsIntegration;

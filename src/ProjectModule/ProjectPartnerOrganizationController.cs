@@ -2,7 +2,6 @@ using System.Web.Http;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.RegisterServices;
-using LanriZa.Models;
 using LanriZa.OrganizationModule;
 using LanriZa.ProjectModule.Models;
 using LanriZa.Services;

@@ -1,16 +1,13 @@
 using System.Linq;
 using System.Web.Http;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Services.GroupModifications;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure;
 using LanriZa.ResultModule.Models;
 using LanriZa.Services;
-using LanriZa.Exceptions;
 using System.Data.Entity;
-using LanriZa.MessageModule;
 using LanriZa.ProjectModule.Models;
 
 namespace LanriZa.ProjectModule

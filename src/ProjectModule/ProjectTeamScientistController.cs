@@ -1,9 +1,7 @@
 using System.Web.Http;
-using AbInfrastructure.Security.Permissions;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Infrastructure.RegisterServices;
-using LanriZa.Models;
 using LanriZa.ProjectModule.Models;
 
 namespace LanriZa.ProjectModule

@@ -94,7 +94,7 @@ namespace LanriZa.PurposeModule
                 .Where(e => e.State == CommitState.Approved ||
                             e.State == CommitState.VersionApproved ||
                             e.State == CommitState.Revoked ||
-                            e.State == CommitState.Active ||
+                            e.State == CommitState.Modification ||
                             e.State == CommitState.Expired)
                 .Where(predicate)
                 .Include(e=>e.PurposeBasicPart.Entity)
@@ -138,7 +138,7 @@ namespace LanriZa.PurposeModule
             var data = context.PurposeCommits
                 .Include(e => e.Lot)
                 .Include(e => e.PurposeBasicPart.Entity)
-                .Where(e => e.Lot.Number == number && (e.State == CommitState.Approved || e.State == CommitState.VersionApproved || e.State == CommitState.Active))
+                .Where(e => e.Lot.Number == number && (e.State == CommitState.Approved || e.State == CommitState.VersionApproved || e.State == CommitState.Modification))
                 .Select(e => new
                 {
                     Name = e.PurposeBasicPart.Entity.Name,

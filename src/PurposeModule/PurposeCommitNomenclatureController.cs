@@ -44,7 +44,7 @@ namespace LanriZa.PurposeModule
             var commit = context.PurposeCommits
                 .Include(e => e.PurposeBasicPart.Entity)
                 .Include(e => e.Lot)
-                .Single(e => e.LotId == id && (e.State == CommitState.Approved || e.State == CommitState.Draft || e.State == CommitState.Active));
+                .Single(e => e.LotId == id && (e.State == CommitState.Approved || e.State == CommitState.Draft || e.State == CommitState.Modification));
 
             this.permissionVerificator.Verify("registerRnd#read", commit.LotId, typeof(PurposeLot));
 
@@ -86,7 +86,7 @@ namespace LanriZa.PurposeModule
             var filteredDataQuery = context.PurposeCommits
                 .Include(e=>e.PurposeBasicPart.Entity)
                 .Include(e=>e.Lot)
-                .Where(e => e.State == CommitState.Approved || e.State == CommitState.VersionApproved || e.State == CommitState.Active || (includeDeleted ? e.State == CommitState.Expired : false))
+                .Where(e => e.State == CommitState.Approved || e.State == CommitState.VersionApproved || e.State == CommitState.Modification || (includeDeleted ? e.State == CommitState.Expired : false))
                 .Where(e => organizationLotId != null ? e.PurposeBasicPart.Entity.OrganizationLotId == organizationLotId : true)
                 .Where(predicate)
                 .OrderBy(e => e.PurposeBasicPart.Entity.Name);

@@ -44,9 +44,9 @@ namespace LanriZa.PurposeModule
 			var part = new PurposeBasicPart().GetAggregateRootIncludes(context)
 				.Single(e => e.Id == id
 				&& (e.State == PartState.New
-				|| e.State == PartState.Edited));
+				|| e.State == PartState.Deleted));
 
-			if (part.State == PartState.Edited)
+			if (part.State == PartState.Deleted)
 			{
 				part.State = PartState.Current;
 				context.SaveChanges();
@@ -60,7 +60,7 @@ namespace LanriZa.PurposeModule
 
 			var previousCommit = context.Set<PurposeCommit>()
 					.SingleOrDefault(e => e.LotId == currentCommit.LotId
-					&& e.State == PartState.Current);
+					&& e.State == CommitState.ActualWithModification);
 
 			// With no Current commit on the lot, a New part has nothing to revert to;
 			// ThrowErrorMessage is expected to stop execution here.

@@ -1,12 +1,8 @@
 using AbInfrastructure.EntityData.Models;
-using AbInfrastructure.Extensions;
-using AbInfrastructure.Interfaces;
 using AbInfrastructure.Register;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.RegisterServices;
-using LanriZa.Infrastructure.Utilities;
 using LanriZa.OrganizationModule;
-using LanriZa.PurposeModule.Report;
 using LanriZa.Services;
 
 namespace LanriZa.PurposeModule

@@ -12,7 +12,7 @@ namespace LanriZa.Reports
 	/// Writes a single worksheet: a header row from the column expressions, then one row per
 	/// entity, with bold and column width set per cell.
 	/// </summary>
-	public class ExcelProcessorReport
+	public partial class ExcelProcessorReport
 	{
 		public MemoryStream ExportScientist<T, TResult>(IEnumerable<T> list,
 			params Expression<Func<T, TResult>>[] expr)

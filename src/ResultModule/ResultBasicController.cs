@@ -58,7 +58,7 @@ namespace LanriZa.ResultModule
             }
             var currentCommit = context.Set<ResultCommit>().Single(e => e.Id == part.Id);
             var previousCommit =
-                context.Set<ResultCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == PartState.Actual);
+                context.Set<ResultCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
             if(previousCommit == null)
             {
                 this.validator.ThrowErrorMessage(SystemErrorCode.Part_CannotBeDeleted);

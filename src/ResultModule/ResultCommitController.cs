@@ -1,7 +1,6 @@
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
-using AbInfrastructure.EntityData.Extensions;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.Permissions;
@@ -12,6 +11,7 @@ using LanriZa.ResultModule.Models;
 using LanriZa.ActionWorkflows.Models;
 using System.Collections.Generic;
 using AbInfrastructure.EntityData.Linq;
+using AbInfrastructure.Register;
 
 
 namespace LanriZa.ResultModule

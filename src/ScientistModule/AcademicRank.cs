@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.Infrastructure.NomenclatureCode;
 using System.ComponentModel.DataAnnotations.Schema;
 using LanriZa.Infrastructure;
@@ -9,7 +9,7 @@ namespace LanriZa.ScientistModule
     /// <summary>
     /// Rank lookup identified by id, with an alternative name.
     /// </summary>
-    public class AcademicRank : GalsaRio.EntityData.Nomenclature.Nomenclature
+    public class AcademicRank : AbInfrastructure.EntityData.Nomenclature.Nomenclature
     {
         public string NameAlt { get; set; }
     }

@@ -1,9 +1,8 @@
-using MySql.Data.MySqlClient;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using Dapper;
 using LanriZa.Infrastructure;
 using LanriZa.Infrastructure.NomenclatureCode;

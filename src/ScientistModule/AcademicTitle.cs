@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.Infrastructure.NomenclatureCode;
 using System.ComponentModel.DataAnnotations.Schema;
 using LanriZa.Infrastructure;
@@ -9,7 +9,7 @@ namespace LanriZa.ScientistModule
     /// <summary>
     /// Title lookup identified by id, with an alternative name.
     /// </summary>
-    public class AcademicTitle : GalsaRio.EntityData.Nomenclature.Nomenclature
+    public class AcademicTitle : AbInfrastructure.EntityData.Nomenclature.Nomenclature
     {
         public string NameAlt { get; set; }
     }

@@ -1,10 +1,10 @@
-using GalsaRio.EntityData.Models;
-using GalsaRio.EntityData.Nomenclature;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.EntityData.Nomenclature;
+using AbInfrastructure.Register;
 using LanriZa.Infrastructure;
 using System.Web.Http;
 using System.Linq;
-using GalsaRio.EntityData.Linq;
+using AbInfrastructure.EntityData.Linq;
 using LanriZa.Nomenclatures;
 
 namespace LanriZa.ScientistModule

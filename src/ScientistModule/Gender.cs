@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.Infrastructure.NomenclatureCode;
 using System.ComponentModel.DataAnnotations.Schema;
 using LanriZa.Infrastructure;
@@ -9,7 +9,7 @@ namespace LanriZa.ScientistModule
     /// <summary>
     /// Gender lookup identified by id.
     /// </summary>
-    public class Gender : GalsaRio.EntityData.Nomenclature.Nomenclature
+    public class Gender : AbInfrastructure.EntityData.Nomenclature.Nomenclature
     {
         public string NameAlt { get; set; }
     }

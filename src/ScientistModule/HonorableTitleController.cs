@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.Infrastructure;
 using LanriZa.ScientistModule.Nomenclatures.Models;
 using System.Web.Http;

@@ -1,10 +1,8 @@
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using LanriZa.Infrastructure;
 using LanriZa.Application.Interfaces;
 using LanriZa.Infrastructure.Attributes;
-using LanriZa.OrganizationModule.Enums;
-using static LanriZa.ScientistModule.Models.ScientistCommon;
 
 namespace LanriZa.ScientistModule
 {

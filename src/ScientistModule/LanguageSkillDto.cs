@@ -1,9 +1,7 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Infrastructure;
 using LanriZa.Application.Interfaces;
 using LanriZa.Infrastructure.Attributes;
-using LanriZa.OrganizationModule.Enums;
-using static LanriZa.ScientistModule.Models.ScientistCommon;
 
 namespace LanriZa.ScientistModule
 {
@@ -26,7 +24,7 @@ namespace LanriZa.ScientistModule
         /// State and InitialPartId describe the part's place in a commit and are skipped on update.
         /// </summary>
         [SkipUpdate]
-        public GalsaRio.Register.PartState? State { get; set; }
+        public AbInfrastructure.Register.PartState? State { get; set; }
 
         [SkipUpdate]
         public int? InitialPartId { get; set; }

@@ -1,9 +1,8 @@
 using System.Linq;
-using LanriZa.BasicModule.Models;
 using System.Web.Http;
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 using System.Data.Entity;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure;
 using LanriZa.Infrastructure.Permissions;
@@ -32,7 +31,7 @@ namespace LanriZa.ScientistModule
         {
             // Only Created or Actual commits are listed, so each lot's current version appears.
             var scientistCommits = context.ScientistCommits.Include(e => e.Lot).Include(e => e.ScientistBasicPart.Entity)
-                .Where(e => (e.State == PartState.Created || e.State == PartState.Actual));
+                .Where(e => (e.State == CommitState.Actual || e.State == CommitState.ActualWithModification));
 
             // Only the lot number and both name forms are returned.
             var scientists = scientistCommits.Select(e => new

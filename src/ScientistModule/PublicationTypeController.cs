@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.Infrastructure;
 using System.Web.Http;
 

@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Infrastructure.Dtos;
 using LanriZa.Lots.OrganizationModule.Enums;
 using LanriZa.Nomenclatures.Models;
@@ -8,12 +8,8 @@ using System.ComponentModel.DataAnnotations.Schema;
 using LanriZa.Infrastructure;
 using LanriZa.Application.Interfaces;
 using LanriZa.Infrastructure.Attributes;
-using LanriZa.Nomenclatures.Models.MigrationDto;
-using LanriZa.OrganizationModule.Enums;
 using LanriZa.Portal.PublicSearch.RasDtos;
 using LanriZa.ScientistModule.Nomenclatures.Models;
-using LanriZa.ScientistModule.Nomenclatures.Models.MigrationDto;
-using static LanriZa.ScientistModule.Models.ScientistCommon;
 
 namespace LanriZa.ScientistModule
 {
@@ -99,7 +95,7 @@ namespace LanriZa.ScientistModule
         public CommitDto OrganizationCommit { get; set; }
 
         [SkipUpdate]
-        public GalsaRio.Register.PartState? State { get; set; }
+        public AbInfrastructure.Register.PartState? State { get; set; }
 
         [SkipUpdate]
         public int? InitialPartId { get; set; }

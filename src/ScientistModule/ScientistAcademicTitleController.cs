@@ -1,40 +1,20 @@
 using System;
 using System.Web.Http;
-using GalsaRio.EntityData.Validation;
 using LanriZa.ActionWorkflows;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure.RegisterServices;
 using LanriZa.OrganizationModule;
 using LanriZa.RegisterDissertationsIntegrationModule;
 using Npgsql;
-using GalsaRio.EntityData;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.Register;
 using LanriZa.Infrastructure;
-using LanriZa.Infrastructure.ArangoDB;
-using LanriZa.Infrastructure.ArangoDB.Dtos;
-using LanriZa.Infrastructure.Migrations.Arango;
 using System.Data.Entity;
 using System.Linq;
-using ActionWorkflows.Arango.Repositories;
-using LanriZa.Infrastructure.Migrations.Arango.MigrationDtos;
-using LanriZa.OrganizationModule.Model;
-using LanriZa.OrganizationModule.Model.MigrationDto;
-using LanriZa.OrganizationModule.MigrationDtoToGraph;
-using LanriZa.OrganizationModule.Nomenclatures.Model;
-using LanriZa.OrganizationModule.Nomenclatures.Model.MigrationDto;
-using LanriZa.ScientistModule.Models.MigrationDtos;
-using LanriZa.ScientistModule.MigrationDtoToGraph;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Lots.OrganizationModule.Enums;
-using LanriZa.OrganizationModule.Enums;
 using LanriZa.RegisterDissertationsIntegrationModule.Models;
 using LanriZa.Services;
-using LanriZa.UserModule.Models;
-using LanriZa.Infrastructure.Ras;
-using LanriZa.ActionWorkflows.ArangoActionChain.Services;
-using LanriZa.Infrastructure.Ras.EProc;
-using LanriZa.Infrastructure.Ras.Export;
-using LanriZa.Infrastructure.Ras.Export.Services;
 using LanriZa.ScientistModule.Models;
 
 namespace LanriZa.ScientistModule
@@ -148,7 +128,7 @@ namespace LanriZa.ScientistModule
             // The commit must be Modified or Unchanged; in any other state Single throws and
             // nothing is erased.
             var commit = context.Set<ScientistCommit>().Single(e =>
-                e.Id == part.CommitId && (e.State == PartState.Modified || e.State == PartState.Unchanged));
+                e.Id == part.CommitId && (e.State == CommitState.Modified || e.State == CommitState.ActualWithModification));
 
             // Permission checks come after the lookup because the part id is only known once the
             // part is found.

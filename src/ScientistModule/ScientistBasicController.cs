@@ -1,8 +1,8 @@
 using System;
 using System.Data.Entity;
 using System.Web.Http;
-using GalsaRio.EntityData;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.Register;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
@@ -104,7 +104,7 @@ namespace LanriZa.ScientistModule
             // SingleOrDefault assumes a lot has at most one unchanged commit; a second one would
             // throw.
             var previousCommit = context.Set<ScientistCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State ==
-                PartState.Unchanged);
+                CommitState.ActualWithModification);
 
             // Without an unchanged predecessor there is nothing to revert to, so the cancel is
             // refused.
@@ -178,10 +178,10 @@ namespace LanriZa.ScientistModule
                 {
                     if (context.Set<ScientistCommit>().Include(e => e.ScientistBasicPart.Entity)
                         .Where(e =>
-                            e.State == PartState.PropertyChanged ||
-                            e.State == PartState.ValidationCompleted ||
-                            e.State == PartState.ValidationStarted ||
-                            e.State == PartState.Deleted)
+                            e.State == CommitState.Actual ||
+                            e.State == CommitState.Draft ||
+                            e.State == CommitState.Modification ||
+                            e.State == CommitState.Deleted)
                         .Where(e => e.ScientistBasicPart.Entity.Uic != null)
                         .Where(e => e.ScientistBasicPart.Entity.Uic.Trim() == entity.Uic.Trim()).Any())
                         validator.ThrowErrorMessage(SystemErrorCode.Person_UicExists);

@@ -1,26 +1,22 @@
 using AbInfrastructure.EntityData.Models;
 using AbInfrastructure.EntityData.Nomenclature;
-using AbInfrastructure.Register.PortableEntities;
-using AbInfrastructure.Services;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
-using LanriZa.AuthorizedRepresentative.PersonModule.Models;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
-using LanriZa.Infrastructure.Permissions.Attributes;
 using LanriZa.OrganizationModule;
 using LanriZa.Portal.Models;
 using LanriZa.ScientistModule.Dtos;
 using LanriZa.ScientistModule.Models;
 using LanriZa.Services;
-using registerXmlPortableEntities;
 using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Http;
 using PredicateBuilder = AbInfrastructure.EntityData.Linq.PredicateBuilder;
+using CommitStates = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.ScientistModule
 {

@@ -1,9 +1,6 @@
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
-using LanriZa.Infrastructure.Logic.Errors;
 using LanriZa.Infrastructure.Permissions;
-using LanriZa.Infrastructure.Pocos;
-using LanriZa.Infrastructure.Services;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Lots.ScientistModule;
 using LanriZa.Portal.Models;

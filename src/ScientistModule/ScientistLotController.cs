@@ -2,28 +2,17 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
-using AbInfrastructure.EntityData.Utils;
 using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Application.Services;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
-using LanriZa.Console.ExecutionBatches.Services;
 using LanriZa.Ems.Models;
-using LanriZa.Infrastructure.Conditions;
-using LanriZa.Infrastructure.Constants;
 using LanriZa.Infrastructure.DomainValidation;
-using LanriZa.Infrastructure.DtoTranslation;
-using LanriZa.Infrastructure.DtoTranslation.Services;
-using LanriZa.Infrastructure.HttpRequests;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.Permissions;
-using LanriZa.Infrastructure.SharedServices;
-using LanriZa.Lots.InstituteModuleTest.Models;
 using LanriZa.Lots.ScientistModule;
 using LanriZa.Lots.ScientistModule.Dtos;
 using LanriZa.Lots.ScientistModule.Models;
-using LanriZa.Lots.SpecializedCouncilModuleTest.Models;
-using LanriZa.Nomenclatures.Specifications;
 using LanriZa.OrganizationModule;
 using LanriZa.ScientistModule.Models;
 
@@ -269,7 +258,7 @@ namespace LanriZa.ScientistModule
             
             // Exactly one open modification must exist for the lot; Single throws otherwise.
             var registrationCommit = context.ScientistCommits
-                .Single(e => e.LotId == commitDto.LotId && (e.State == CommitState.Modification || e.State == CommitState.EraseModification || e.State == CommitState.StartModificationGroupErase));
+                .Single(e => e.LotId == commitDto.LotId && (e.State == CommitState.Modification || e.State == CommitState.Draft || e.State == CommitState.StartModificationGroupErase));
 
             // Commits that belong to a group modification cannot be finished one at a time through
             // this action.

@@ -1,12 +1,11 @@
 using LanriZa.Application.Interfaces;
 using LanriZa.Infrastructure.Attributes;
 using System.Collections.Generic;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using LanriZa.Infrastructure;
 using LanriZa.Lots.ScientistModule.Models;
 using LanriZa.Portal.PublicSearch.RasDtos;
-using static LanriZa.ScientistModule.Models.ScientistCommon;
 
 namespace LanriZa.ScientistModule
 {

@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Integrations.EmsIntegration;
 using LanriZa.OrganizationModule;
 using LanriZa.ScientistModule;

@@ -1,4 +1,4 @@
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.Infrastructure.OAuth;
 using System;

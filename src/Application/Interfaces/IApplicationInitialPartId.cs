@@ -1,4 +1,4 @@
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Application.Interfaces
 {

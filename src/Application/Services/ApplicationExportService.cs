@@ -1,13 +1,11 @@
 using AbInfrastructure.EntityData.Models;
 using AbInfrastructure.Register;
-using LanriZa.Lots.OrganizationModule.Attachments;
 using LanriZa.Lots.OrganizationModule.Models.Parts;
 using LanriZa.Lots.ProjectModule.Dtos;
 using LanriZa.Nomenclatures.Models;
 using LanriZa.OrganizationModule;
 using LanriZa.OrganizationModule.Models;
 using LanriZa.ProjectModule.Models;
-using LanriZa.ScientistModule.Attachments;
 using LanriZa.Lots.ScientistModule.Models;
 using LanriZa.ScientistModule.Models;
 using System;
@@ -66,7 +64,7 @@ namespace LanriZa.Application.Services
                 .Include(e => e.OrganizationAdditionalPart.Entity.OrganizationResearchAreas.Select(s => s.ResearchArea))
                 .Include(e => e.EquipmentParts.Select(s => s.Entity))
                 .Include(e => e.OrganizationProgramInterestParts.Select(s => s.Entity))
-                .Where(e => e.LotId == organizationLotId && (e.State == Register.CommitState.Completed || e.State == Register.CommitState.Rejected || e.State == Register.CommitState.Returned))
+                .Where(e => e.LotId == organizationLotId && (e.State == AbInfrastructure.Register.CommitState.Completed || e.State == AbInfrastructure.Register.CommitState.Rejected || e.State == AbInfrastructure.Register.CommitState.Returned))
                 .Single();
 
             // The basic part refers to another organization by lot only. Its current commit is
@@ -170,8 +168,8 @@ namespace LanriZa.Application.Services
             var organizationCommit = context.OrganizationCommits
                 .Include(e => e.OrganizationBasicPart.Entity)
                 .Where(e => e.LotId == organizationLotId
-                    && (e.State == Register.CommitState.Completed || e.State == Register.CommitState.CompletedAttachments)
-                    && (e.OrganizationBasicPart.State == Register.CommitState.Completed || e.OrganizationBasicPart.State == Register.CommitState.CompletedAttachments))
+                    && (e.State == AbInfrastructure.Register.CommitState.Completed || e.State == AbInfrastructure.Register.CommitState.CompletedAttachments)
+                    && (e.OrganizationBasicPart.State == AbInfrastructure.Register.PartState.Modified || e.OrganizationBasicPart.State == AbInfrastructure.Register.PartState.Unchanged))
                 .Single();
 
             // A basic part with no OrganizationLotId marks the organization itself as the parent;
@@ -205,8 +203,8 @@ namespace LanriZa.Application.Services
                 .Where(t => t.ScientistAcademicTitleParts.Any(e => !isParent
                         ? e.Entity.OrganizationFacultyLotId == organizationCommit.LotId
                         : e.Entity.OrganizationLotId == organizationCommit.LotId && e.Entity.OrganizationFacultyLotId == null)
-                    && (t.State == Register.CommitState.Completed
-                        || t.State == Register.CommitState.Rejected || t.State == Register.CommitState.Returned))
+                    && (t.State == AbInfrastructure.Register.CommitState.Completed
+                        || t.State == AbInfrastructure.Register.CommitState.Rejected || t.State == AbInfrastructure.Register.CommitState.Returned))
                 .ToList();
 
             var result = new List<ScientistDto>();
@@ -329,7 +327,7 @@ namespace LanriZa.Application.Services
                 .Include(e => e.ProjectTeamScientistParts.Select(s => s.Entity))
                 .Include(e => e.ProjectFinancingInformationPart.Entity)
                 .Where(e => e.ProjectBasicPart.Entity.OrganizationLotId == organizationLotId
-                    && (e.State == Register.CommitState.Completed || e.State == Register.CommitState.Rejected || e.State == Register.CommitState.Returned))
+                    && (e.State == AbInfrastructure.Register.CommitState.Completed || e.State == AbInfrastructure.Register.CommitState.Rejected || e.State == AbInfrastructure.Register.CommitState.Returned))
                 .ToList();
 
             var result = new List<ProjectDto>();

@@ -1,8 +1,5 @@
 using AbInfrastructure.Register;
-using LanriZa.AmmModule.Models;
-using LanriZa.ApplicationModule.Models;
 using LanriZa.Application.Models;
-using LanriZa.AuthentificationModule.Models;
 using LanriZa.CompetitionModule.Models;
 using LanriZa.Infrastructure.Linq;
 using LanriZa.Infrastructure.OAuth;
@@ -15,7 +12,6 @@ using LanriZa.OrganizationModule;
 using LanriZa.OrganizationModule.Models;
 using LanriZa.ProgramModule.Models;
 using LanriZa.ProjectModule.Models;
-using LanriZa.ReportModule.Models;
 using LanriZa.ScientistModule;
 using LanriZa.ScientistModule.Models;
 using LanriZa.Services;

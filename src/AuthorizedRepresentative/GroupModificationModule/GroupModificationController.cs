@@ -1,14 +1,14 @@
+using AbInfrastructure.Register;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
-using LanriZa.Infrastructure.AttachmentStorage;
 using LanriZa.Infrastructure.Configuration;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.EmailSender.Services;
@@ -237,11 +237,11 @@ namespace LanriZa.AuthorizedRepresentative.GroupModificationModule
                 .Include(e => e.OrganizationSpecialityParts.Select(s => s.Entity.NationalStatisticalInstitute))
                 .Include(e => e.OrganizationSpecialityParts.Select(s => s.Entity.NsiRegion))
                 .Include(e => e.OrganizationSpecialityParts.Select(s => s.Entity.ResearchArea))
-                .Where(e => e.LotId == groupModification.LotId && (e.State == AbInfrastructure.Register.PartState.Appointed
-                                                                   || e.State == AbInfrastructure.Register.PartState.Appointing
-                                                                   || e.State == AbInfrastructure.Register.PartState.Draft
-                                                                   || e.State == AbInfrastructure.Register.PartState.Reconfirming
-                                                                   || e.State == AbInfrastructure.Register.PartState.Reonfirming))
+                .Where(e => e.LotId == groupModification.LotId && (e.State == AbInfrastructure.Register.CommitState.Actual
+                                                                   || e.State == AbInfrastructure.Register.CommitState.Modification
+                                                                   || e.State == AbInfrastructure.Register.CommitState.Draft
+                                                                   || e.State == AbInfrastructure.Register.CommitState.EraseModification
+                                                                   || e.State == AbInfrastructure.Register.CommitState.RevertEraseModification))
                 .Single();
 
 

@@ -1,13 +1,11 @@
 using AbInfrastructure.EntityData.Linq;
 using AbInfrastructure.EntityData.Models;
-using LanriZa.Agreements.Models;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.Integrations.EmsIntegration;
 using LanriZa.Nomenclatures;
 using LanriZa.Nomenclatures.Dtos;
 using LanriZa.OrganizationModule;
 using LanriZa.Portal.Models;
-using LanriZa.Scientists;
 using System;
 using System.Linq;
 using System.Web.Http;

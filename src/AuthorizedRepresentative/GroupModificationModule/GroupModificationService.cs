@@ -1,4 +1,4 @@
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
 using LanriZa.ComplexModule.Models;

@@ -2,9 +2,9 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
 using System.Linq;
 using LanriZa.FinancingOrganizationModule.Models;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 
 namespace LanriZa.CompetitionModule.Models
 {

@@ -5,9 +5,9 @@ using LanriZa.CompetitionModule.Models;
 using LanriZa.Infrastructure.Commits;
 using LanriZa.Integrations.EmsIntegration;
 using LanriZa.Nomenclatures;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
 

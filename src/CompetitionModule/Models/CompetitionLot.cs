@@ -1,7 +1,6 @@
 using System.Data.Entity;
-using GalsaRio.Register;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register.Enums;
+using AbInfrastructure.Register;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Portal.Models;
 
 namespace LanriZa.CompetitionModule.Models

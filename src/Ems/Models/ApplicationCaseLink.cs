@@ -1,7 +1,6 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Ems.Enums;
 using LanriZa.Integrations.EmsIntegration;
-using LanriZa.Requests.Nomenclatures;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
 

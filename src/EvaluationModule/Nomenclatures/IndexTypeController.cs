@@ -1,5 +1,5 @@
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.EvaluationModule.Nomenclatures.Models;
 using LanriZa.Infrastructure;

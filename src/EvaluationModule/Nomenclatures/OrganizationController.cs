@@ -9,6 +9,7 @@ using System.Linq;
 using System.Web.Http;
 using LanriZa.Extensions;
 using AbInfrastructure.EntityData.Linq;
+using LotState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.EvaluationModule.Nomenclatures
 {

@@ -1,10 +1,10 @@
 using System.Data.Entity;
 using System.Linq;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Nomenclatures;
 using LanriZa.Nomenclatures.Models;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 
 namespace LanriZa.FinancedPersonModule.Models
 {

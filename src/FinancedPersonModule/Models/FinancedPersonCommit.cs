@@ -1,14 +1,14 @@
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Ems.Models;
 using LanriZa.Infrastructure.Commits;
 using LanriZa.Integrations.EmsIntegration;
 using LanriZa.Nomenclatures;
 using LanriZa.Nomenclatures.Models;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using LanriZa.Lots.FinancedPersonModule.Models;
 
 namespace LanriZa.FinancedPersonModule.Models

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.FinancedOrganizationModule.Enums;
 using LanriZa.Lots.FinancedPersonModule.Models;
 

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using LanriZa.FinancingOrganizationModule.Models;
 using LanriZa.Infrastructure.Linq;

@@ -29,5 +29,10 @@ namespace LanriZa.Infrastructure.Configuration
 
         public FeedbackConfiguration FeedbackConfiguration { get; set; }
         public PortalConfigurations PortalConfigurations { get; set; }
+
+        /// <summary>
+        /// Key that protects the bearer tickets of the sign-in service.
+        /// </summary>
+        public string AuthenticationKey { get; set; }
     }
 }

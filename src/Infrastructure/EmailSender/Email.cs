@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
 
 namespace LanriZa.Infrastructure.EmailSender
 {

@@ -1,7 +1,7 @@
 using System.Net.Mail;
 using System.Text;
 using LanriZa.Infrastructure.Configuration;
-using GalsaRio.EntityData;
+using AbInfrastructure.EntityData;
 using LanriZa.Infrastructure.Logger;
 using System;
 

@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa;
 using LanriZa.Infrastructure.Configuration;
 using LanriZa.Lots.OrganizationModule.Models.Parts;

@@ -8,7 +8,7 @@ using Autofac.Features.OwnedInstances;
 using LanriZa.Infrastructure.Configuration;
 using LanriZa.Infrastructure.Jobs;
 using LanriZa.Infrastructure.Logger;
-using GalsaRio.EntityData;
+using AbInfrastructure.EntityData;
 
 namespace LanriZa.Infrastructure.EmailSender
 {

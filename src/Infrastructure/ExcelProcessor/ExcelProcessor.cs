@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
-using GalsaRio.EntityData;
+using AbInfrastructure.EntityData;
 using LanriZa.EvaluationModule;
 using LanriZa.EvaluationModule.Models;
 using LanriZa.Nomenclatures.Models;

@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 
 namespace LanriZa.Infrastructure.NomenclatureCode
 {

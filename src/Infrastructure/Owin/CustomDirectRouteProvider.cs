@@ -1,6 +1,7 @@
 namespace LanriZa.Infrastructure.Owin
 {
     using System.Collections.Generic;
+    using System.Linq;
     using System.Web.Http.Controllers;
     using System.Web.Http.Routing;
 
@@ -17,7 +18,8 @@ namespace LanriZa.Infrastructure.Owin
         /// </returns>
         protected override IReadOnlyList<IDirectRouteFactory> GetActionRouteFactories(HttpActionDescriptor actionDescriptor)
         {
-            return actionDescriptor.GetCustomAttributes<IDirectRouteFactory>(inherit: true);
+            // Mono reports an inherited attribute once per level of the hierarchy; equal copies count once.
+            return actionDescriptor.GetCustomAttributes<IDirectRouteFactory>(inherit: true).Distinct().ToList();
         }
     }
 }

@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LanriZa.Infrastructure.Configuration;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.AuthorizedRepresentative;
 using LanriZa.Portal.Models;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using FilesStorage.Configurations;
 using Dapper;
 

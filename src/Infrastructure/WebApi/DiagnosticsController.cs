@@ -1,7 +1,7 @@
 namespace LanriZa.Infrastructure.WebApi
 {
     using Dapper;
-    using MySql.Data.MySqlClient;
+    using MySqlConnection = Npgsql.NpgsqlConnection;
     using System;
     using System.Collections.Generic;
     using System.Data.Entity;
@@ -37,7 +37,7 @@ namespace LanriZa.Infrastructure.WebApi
         {
             var persons = new List<Rd>();
 
-            using (var connection = new MySqlConnection(Configuration.ConfigurationProvider.Configuration.RegisterDissertationsConnectionString))
+            using (var connection = new MySqlConnection(Infrastructure.Configuration.ConfigurationProvider.Configuration.RegisterDissertationsConnectionString))
             {
                 persons = connection.Query<Rd>("select p.id, p.egn as uic from peoples p").ToList();
             }

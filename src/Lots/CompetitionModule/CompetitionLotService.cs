@@ -5,6 +5,7 @@ using LanriZa.Infrastructure.OAuth;
 using System;
 using System.Data.Entity;
 using System.Linq;
+using CompetitionState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.Lots.CompetitionModule
 {

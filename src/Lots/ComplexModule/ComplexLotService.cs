@@ -5,6 +5,7 @@ using LanriZa.Infrastructure.OAuth;
 using System;
 using System.Data.Entity;
 using System.Linq;
+using ComplexState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.Lots.ComplexModule
 {

@@ -5,6 +5,7 @@ using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.OAuth;
 using System.Data.Entity;
 using System.Linq;
+using FinancedOrganizationState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.Lots.FinancedOrganizationModule
 {

@@ -4,6 +4,7 @@ using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.OAuth;
 using System.Data.Entity;
 using System.Linq;
+using FinancedPersonState = AbInfrastructure.Register.CommitState;
 
 
 namespace LanriZa.Lots.FinancedPersonModule

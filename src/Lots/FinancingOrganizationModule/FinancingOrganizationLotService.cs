@@ -1,6 +1,6 @@
 using System.Linq;
-using GalsaRio.EntityData;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.Register;
 using LanriZa.FinancingOrganizationModule.Models;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.Infrastructure.OAuth;

@@ -8,19 +8,15 @@ using System.Data.Entity;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
-using GalsaRio.Register;
-using LanriZa.ActionWorkflows.Filters;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.ComplexModule.Enums;
 using LanriZa.ComplexModule.Models;
-using LanriZa.ComplexModule.Service.Filters;
-using LanriZa.ComplexModule.Service.Flows;
-using LanriZa.ComplexModule.Service.LastParts;
 using LanriZa.Infrastructure;
-using LanriZa.Infrastructure.Assemblers;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.OrganizationModule;
+using ComplexCommitState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.Lots.OrganizationModule
 {

@@ -4,7 +4,7 @@ namespace LanriZa.Lots.OrganizationModule
     using System.Linq;
     using System.Web.Http;
 
-    using GalsaRio.Register;
+    using AbInfrastructure.Register;
     using LanriZa.ActionWorkflows.Models;
     using LanriZa.ActionWorkflows.Services;
     using LanriZa.OrganizationModule;
@@ -46,7 +46,7 @@ namespace LanriZa.Lots.OrganizationModule
             // are listed; any other state is left out.
             var entities = this.commitRepository.Include(e => e.OrganizationBasicPart.Entity)
                 .Where(e => e.OrganizationBasicPart.Entity.OrganizationLotId == parentLotId
-                   && (e.State == PartState.Added || e.State == PartState.Changed || e.State == PartState.Accepted) && e.OrganizationBasicPart.Entity.IsActive)
+                   && (e.State == CommitState.Draft || e.State == CommitState.Actual || e.State == CommitState.ActualWithModification) && e.OrganizationBasicPart.Entity.IsActive)
                 .OrderBy(e => e.OrganizationBasicPart.Entity.Name);
 
             // The query runs here; an organization with no matching units gives an empty list, not

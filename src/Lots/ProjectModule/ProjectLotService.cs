@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using System.Data.Entity;
-using GalsaRio.Register;
-using GalsaRio.EntityData.Linq;
+using AbInfrastructure.Register;
+using AbInfrastructure.EntityData.Linq;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Infrastructure.DomainValidation;
 using LanriZa.OrganizationModule;
@@ -106,7 +106,7 @@ namespace LanriZa.Lots.ProjectModule
         {
             var modificationCommit = new ProjectCommit()
                 .GetAggregateRootIncludes(context)
-                .SingleOrDefault(e => e.LotId == lotId && e.State == Commit.CommitState.Current);
+                .SingleOrDefault(e => e.LotId == lotId && e.State == CommitState.Actual);
 
             // A lot without a Current commit stops here with Lot_CommitAlreadyHasModification.
             if (modificationCommit is null)
@@ -159,7 +159,7 @@ namespace LanriZa.Lots.ProjectModule
         {
             var deletedCommit = new ProjectCommit()
                 .GetAggregateRootIncludes(context)
-                .Single(e => e.LotId == lotId && e.State == Commit.CommitState.Deleted);
+                .Single(e => e.LotId == lotId && e.State == CommitState.Deleted);
 
             ProjectCommit commit;
 

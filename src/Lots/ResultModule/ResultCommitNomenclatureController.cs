@@ -2,8 +2,8 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
-using GalsaRio.Register;
-using GalsaRio.EntityData.Linq;
+using AbInfrastructure.Register;
+using AbInfrastructure.EntityData.Linq;
 using LanriZa.Infrastructure.Commits;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.Portal.Models;
@@ -81,7 +81,7 @@ namespace LanriZa.Lots.ResultModule
             var query = context.ResultCommits
                .Include(e => e.ResultBasicPart.Entity)
                .Include(e => e.Lot)
-               .Where(e => e.State == Commit.CommitState.Current || e.State == Commit.CommitState.New || e.State == Commit.CommitState.Modification || (includeDeleted ? e.State == Commit.CommitState.Deleted : false))
+               .Where(e => e.State == CommitState.Actual || e.State == CommitState.New || e.State == CommitState.Modification || (includeDeleted ? e.State == CommitState.Deleted : false))
                .Where(e => organizationLotId != null ? e.ResultBasicPart.Entity.OrganizationLotId == organizationLotId : true)
                .Where(predicate)
                .OrderBy(e => e.ResultBasicPart.Entity.Name);

@@ -7,6 +7,8 @@ using System.Data.Entity;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
+using AbInfrastructure.Register;
+using CommitPartState = AbInfrastructure.Register.PartState;
 
 namespace LanriZa.Lots.ScientistModule
 {

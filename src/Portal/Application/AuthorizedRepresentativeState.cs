@@ -1,4 +1,3 @@
-using GalsaRio.Auth;
 using LanriZa.Portal.Application.Enums;
 
 namespace LanriZa.Portal.Application

@@ -1,4 +1,4 @@
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using LanriZa.Ems.Enums;
 using LanriZa.Ems.Models;
 using LanriZa.Portal.Application.Dtos;

@@ -26,7 +26,7 @@ namespace LanriZa.Portal.Feedback
 
             using (var httpClient = new HttpClient())
             {
-                httpClient.BaseAddress = new Uri("http://integration.helpdesk.example");
+                httpClient.BaseAddress = new Uri(ConfigurationProvider.Configuration.Urls["helpdesk"]);
 
                 var postContent = new FormUrlEncodedContent(new[]
                     {

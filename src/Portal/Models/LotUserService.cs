@@ -14,11 +14,9 @@ using LanriZa.ResultModule.Models;
 using Dapper;
 using LanriZa.CompetitionModule.Models;
 using LanriZa.ProgramModule.Models;
-using LanriZa.CommitterModule.Models;
-using LanriZa.Infrastructure.ModelState;
 using LanriZa.ComplexModule.Models;
 using LanriZa.ScientistModule;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 
 namespace LanriZa.Portal.Models
 {

@@ -1,13 +1,9 @@
 using System.Web.Http;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
-using LanriZa.ActionWorkflows.Dtos;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
-using LanriZa.Infrastructure.Security;
-using LanriZa.Infrastructure.Web.Controllers;
 using LanriZa.Portal.Preview.Services;
-using ICreated = LanriZa.Infrastructure.EntityData.Interfaces.ICreated;
 
 namespace LanriZa.Portal.Preview
 {

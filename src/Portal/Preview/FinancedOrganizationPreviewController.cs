@@ -1,10 +1,9 @@
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using System.Linq;
 using System.Web.Http;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using Dapper;
-using EntityData.Meta;
 using LanriZa.FinancedOrganizationModule.Models;
 using LanriZa.FinancedOrganizationModule.Models.Parts;
 using LanriZa.Infrastructure.Configuration;
@@ -13,6 +12,7 @@ using LanriZa.Nomenclatures.Models;
 using LanriZa.Portal.Preview.Models;
 using LanriZa.Portal.Preview.Services;
 using LanriZa.Portal.PublicSearch;
+using InformationState = AbInfrastructure.Register.PartState;
 
 namespace LanriZa.Portal.Preview
 {

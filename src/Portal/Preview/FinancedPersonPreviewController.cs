@@ -1,15 +1,15 @@
 using System;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using System.Linq;
 using System.Web.Http;
 using Dapper;
-using EntityData.Meta;
 using LanriZa.FinancedPersonModule.Models;
 using LanriZa.Infrastructure.Configuration;
 using LanriZa.Nomenclatures.Models;
 using LanriZa.Portal.Preview.Models;
 using LanriZa.Portal.PublicSearch;
 using LanriZa.ScientistModule;
+using InformationState = AbInfrastructure.Register.PartState;
 
 namespace LanriZa.Portal.Preview
 {

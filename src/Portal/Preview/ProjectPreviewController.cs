@@ -11,9 +11,11 @@ using LanriZa.ProgramModule.Models;
 using LanriZa.ProjectModule.Models;
 using LanriZa.ProjectModule.Nomenclatures.Models;
 using LanriZa.ResultModule.Models;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using System.Linq;
 using System.Web.Http;
+using AbInfrastructure.Register;
+using State = AbInfrastructure.Register.PartState;
 
 namespace LanriZa.Portal.Preview
 {

@@ -5,7 +5,7 @@ using LanriZa.Infrastructure.Configuration;
 using LanriZa.Infrastructure.Dtos;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using System.Linq;
 using System.Web.Http;
 
@@ -97,7 +97,7 @@ namespace LanriZa.Portal.PublicSearch
                             left join {typeof(TEntity).Name} e on p.EntityId = e.Id
                             where c.LotId = @Id and
                                   (c.State = {(int)PartState.Active} or
-                                  c.State = {(int)PartState.Edited})";
+                                  c.State = {(int)CommitState.ActualWithModification})";
 
             // Create a Dapper connection
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
@@ -128,7 +128,7 @@ namespace LanriZa.Portal.PublicSearch
                             left join {typeof(TPart).Name} p on c.Id = p.Id
                             left join {typeof(TEntity).Name} e on p.EntityId = e.Id
                             where (c.State = {(int)PartState.Active} or
-                                  c.State = {(int)PartState.Edited}) ";
+                                  c.State = {(int)CommitState.ActualWithModification}) ";
 
             if (!string.IsNullOrWhiteSpace(textFilter))
             {

@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using Dapper;
 using Newtonsoft.Json;
 using LanriZa.CompetitionModule.Dtos;
@@ -36,7 +36,7 @@ using LanriZa.ScientistModule.Dtos;
 using LanriZa.Portal.PublicSearch.RasDtos;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -44,6 +44,8 @@ using System.Web;
 
 namespace LanriZa.Portal.PublicSearch
 {
+    using LanriZa.Portal.PublicSearch.RasDtos;
+
     public class PublicLotService : Services.IPublicLotService
     {
         /// <summary>
@@ -66,7 +68,7 @@ namespace LanriZa.Portal.PublicSearch
             }
         }
 
-        public (IEnumerable<OrganizationCommit> organizationCommits, int? totalCount) GetOrganizations(OrganizationFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<OrganizationCommit> results, int? totalCount) GetOrganizations(OrganizationFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -245,7 +247,7 @@ namespace LanriZa.Portal.PublicSearch
             }
         }
 
-        public (IEnumerable<FinancingOrganizationCommit> financingOrganizationCommits, int? totalCount) GetFinancingOrganizations(FinancingOrganizationFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<FinancingOrganizationCommit> results, int? totalCount) GetFinancingOrganizations(FinancingOrganizationFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -349,7 +351,7 @@ namespace LanriZa.Portal.PublicSearch
             }
         }
 
-        public (IEnumerable<FinancedOrganizationCommit> financedOrganizationCommits, int? totalCount) GetFinancedOrganizations(FinancedOrganizationFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<FinancedOrganizationCommit> results, int? totalCount) GetFinancedOrganizations(FinancedOrganizationFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -422,7 +424,7 @@ namespace LanriZa.Portal.PublicSearch
             }
         }
 
-        public (IEnumerable<FinancedPersonCommit> financedPersonCommits, int? totalCount) GetFinancedPeople(FinancedPersonFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<FinancedPersonCommit> results, int? totalCount) GetFinancedPeople(FinancedPersonFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -524,7 +526,7 @@ namespace LanriZa.Portal.PublicSearch
             return null;
         }
 
-        public (IEnumerable<ProjectCommit> projectCommits, int? totalCount) GetProjects(ProjectFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<ProjectCommit> results, int? totalCount) GetProjects(ProjectFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -756,7 +758,7 @@ namespace LanriZa.Portal.PublicSearch
         /// <summary>
         /// Programme dates are filtered on the purpose's duration dates, not on the basic part.
         /// </summary>
-        public (IEnumerable<ProgramCommit> programCommits, int? totalCount) GetPrograms(ProgramFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<ProgramCommit> results, int? totalCount) GetPrograms(ProgramFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -880,7 +882,7 @@ namespace LanriZa.Portal.PublicSearch
             }
         }
 
-        public (IEnumerable<CompetitionCommit> competitionCommits, int? totalCount) GetCompetitions(CompetitionFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<CompetitionCommit> results, int? totalCount) GetCompetitions(CompetitionFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -1013,7 +1015,7 @@ namespace LanriZa.Portal.PublicSearch
             }
         }
 
-        public (IEnumerable<PurposeCommit> purposeCommits, int? totalCount) GetPurposes(PurposeFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<PurposeCommit> results, int? totalCount) GetPurposes(PurposeFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -1133,7 +1135,7 @@ namespace LanriZa.Portal.PublicSearch
             }
         }
 
-        public (IEnumerable<ResultCommit> resultCommits, int? totalCount) GetResults(ResultFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<ResultCommit> results, int? totalCount) GetResults(ResultFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
@@ -1365,7 +1367,7 @@ namespace LanriZa.Portal.PublicSearch
             }
         }
 
-        public (IEnumerable<ComplexCommit> relationCommits, int? totalCount) GetComplexes(ComplexFilterDto filter, bool hasOnlyTotalCount = false)
+        public (IEnumerable<ComplexCommit> results, int? totalCount) GetComplexes(ComplexFilterDto filter, bool hasOnlyTotalCount = false)
         {
             using (var connection = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {

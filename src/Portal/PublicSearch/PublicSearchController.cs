@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Web.Http;
-using LanriZa.ActionWorkflows.Filters;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Portal.PublicSearch.Services;

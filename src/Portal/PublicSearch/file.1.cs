@@ -1,10 +1,6 @@
 using AbInfrastructure.EntityData;
-using AbInfrastructure.EntityData.Criterias;
-using AbInfrastructure.EntityData.EntityFramework;
 using Dapper;
 using Microsoft.Owin.Security.OAuth;
-using LanriZa.Core;
-using LanriZa.Core.Tree;
 using LanriZa.FinancedOrganizationModule.Models;
 using LanriZa.FinancedOrganizationModule.Models.Parts;
 using LanriZa.FinancingOrganizationModule.Models;
@@ -14,10 +10,9 @@ using LanriZa.Infrastructure.Configuration;
 using LanriZa.OrganizationModule;
 using LanriZa.OrganizationModule.Models;
 using LanriZa.ProjectModule.Models;
-using LanriZa.UserModule;
 using System;
 using System.Net.Http;
-using System.Data.SqlClient;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using System.Linq;
 using System.Web.Http;
 using System.Web.Http.Description;
@@ -29,6 +24,7 @@ using System.Linq.Expressions;
 using LanriZa.ProgramModule.Models;
 using LanriZa.CompetitionModule.Models;
 using LanriZa.ComplexModule.Models;
+using LotState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.Portal.PublicSearch
 {
@@ -315,7 +311,7 @@ namespace LanriZa.Portal.PublicSearch
             // service as nameOrSec, along with the paging values, and each result is mapped to
             // LotDto.
             var result = (await this.rasScientistCommitNomenclatureService.GetScientistsFromRasAsync(
-                nameOrSec: textFilter,
+                textFilter: textFilter,
                 limit: limit.Value,
                 offset: offset))
                 .Select(t => new LotDto

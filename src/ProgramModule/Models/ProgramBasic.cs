@@ -1,13 +1,9 @@
-using AbInfrastructure.EntityData.Attributes;
 using AbInfrastructure.EntityData.Models;
 using AbInfrastructure.Register;
-using LanriZa.FinancingOrganizationModule.Enums;
 using LanriZa.FinancingOrganizationModule.Models;
 using LanriZa.Infrastructure.Commits;
-using LanriZa.Integrations.EmsIntegration.Models.Ems;
 using LanriZa.Nomenclatures;
 using LanriZa.ProgramModule.Enums;
-using LanriZa.ResearchModule.Models;
 using System.ComponentModel.DataAnnotations.Schema;
 
 namespace LanriZa.ProgramModule.Models

@@ -1,6 +1,4 @@
 using System.Data.Entity.ModelConfiguration;
-using LanriZa.ResearchModule.Models;
-using LanriZa.Integrations.EmsIntegration.Models.Ems;
 
 namespace LanriZa.ProgramModule.Models
 {

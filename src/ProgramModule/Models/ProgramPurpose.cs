@@ -1,10 +1,8 @@
-using AbInfrastructure.EntityData.Attributes;
 using AbInfrastructure.Register;
 using LanriZa.Nomenclatures;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using static LanriZa.Nomenclatures.Enums.TechnologyParameter.MethodMetadata;
 
 namespace LanriZa.ProgramModule.Models
 {

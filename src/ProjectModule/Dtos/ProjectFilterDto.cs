@@ -1,9 +1,6 @@
-using LanriZa.Infrastructure.Interfaces;
 using LanriZa.Infrastructure.Linq;
 using LanriZa.Lots.ProjectModule.Enums;
-using LanriZa.ProjectModule.Entities;
 using LanriZa.ProjectModule.Models;
-using LanriZa.ProjectModule.Parts;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;

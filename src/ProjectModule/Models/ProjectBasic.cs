@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Lots.ProjectModule.Models;
 using LanriZa.OrganizationModule;
 using LanriZa.ProjectModule.Nomenclatures.Models;

@@ -1,5 +1,5 @@
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using LanriZa.Integrations.EmsIntegration;
 using LanriZa.Nomenclatures;
 using System.Collections.Generic;
@@ -8,7 +8,7 @@ using System.Linq;
 using System.Data.Entity;
 using System.Data.Entity.ModelConfiguration;
 using LanriZa.Infrastructure.Commits;
-using GalsaRio.EntityData;
+using AbInfrastructure.EntityData;
 
 namespace LanriZa.ProjectModule.Models
 {

@@ -1,5 +1,4 @@
-using GalsaRio.EntityData.Models;
-using LanriZa.Lots.ProgramModule.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.ProgramModule.Models;
 using System.ComponentModel.DataAnnotations.Schema;
 

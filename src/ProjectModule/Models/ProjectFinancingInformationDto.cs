@@ -1,5 +1,5 @@
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using LanriZa.Application.Interfaces;
 using LanriZa.Infrastructure.Attributes;
 using LanriZa.Infrastructure.Dtos;

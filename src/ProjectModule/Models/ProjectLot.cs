@@ -1,5 +1,5 @@
 using System.Data.Entity;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 
 namespace LanriZa.ProjectModule.Models
 {

@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Lots.OrganizationModule.Enums;
 using System.ComponentModel.DataAnnotations.Schema;
 using LanriZa.OrganizationModule;

@@ -6,9 +6,6 @@ using LanriZa.Infrastructure.Dtos;
 using LanriZa.Lots.OrganizationModule.Enums;
 using LanriZa.OrganizationModule.Dtos;
 using LanriZa.OrganizationModule.Models;
-using LanriZa.OrganizationModule.Parts;
-using LanriZa.ProjectModule.Entities;
-using LanriZa.ProjectModule.Parts;
 using System.Data.Entity;
 
 namespace LanriZa.ProjectModule.Models

@@ -1,7 +1,6 @@
 using AbInfrastructure.EntityData;
 using AbInfrastructure.EntityData.Models;
 using AbInfrastructure.Register;
-using LanriZa.ProjectModule.Entities;
 using System.Data.Entity;
 using System.Linq;
 

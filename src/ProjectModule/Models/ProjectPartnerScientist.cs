@@ -1,6 +1,5 @@
 using AbInfrastructure.EntityData.Models;
 using LanriZa.ProjectModule.Dtos;
-using LanriZa.ProjectModule.Entities;
 using System.ComponentModel.DataAnnotations.Schema;
 
 namespace LanriZa.ProjectModule.Models

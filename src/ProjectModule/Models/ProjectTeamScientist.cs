@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 
 namespace LanriZa.ProjectModule.Models
 {

@@ -1,4 +1,3 @@
-using LanriZa.Exceptions;
 using System.Linq;
 using System.Web.Http;
 using System.Data.Entity;
@@ -23,7 +22,7 @@ namespace LanriZa.ProjectModule.Nomenclatures
             // Only projects that are Active or InPlanning appear in the pick-list.
             var projects = this.context.ProjectCommits.Include(e => e.Lot)
                 .Include(e => e.ProjectBasicPart.Entity)
-                .Where(e => e.State == GalsaRio.Register.RegisterState.Active || e.State == GalsaRio.Register.RegisterState.InPlanning);
+                .Where(e => e.State == AbInfrastructure.Register.RegisterState.Active || e.State == AbInfrastructure.Register.RegisterState.InPlanning);
 
             // The projection keeps the lot number as the key the client selects, with the name in
             // both languages for display.

@@ -13,7 +13,6 @@ using System.Net;
 using OfficeOpenXml.Style;
 using LanriZa.Infrastructure.Permissions;
 using LanriZa.ActionWorkflows.Services;
-using LanriZa.ActionWorkflows.Enums;
 using LanriZa.Infrastructure.OAuth;
 using LanriZa.ActionWorkflows.Models;
 

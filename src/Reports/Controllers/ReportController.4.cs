@@ -7,7 +7,6 @@ using LanriZa.Reports.Dtos;
 
 namespace LanriZa.Reports.Controllers
 {
-    [RoutePrefix("api/Report")]
     public partial class ReportController : ApiController
     {
         /// <summary>

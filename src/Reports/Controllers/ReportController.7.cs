@@ -1,13 +1,5 @@
-using LanriZa.Dtos.Enums;
-using LanriZa.Dtos.Report;
-using LanriZa.Dtos.ScientistPreviewFacultyResearchArea;
-using LanriZa.Dtos.ScientistPreviewFacultyResearchArea.ResearchArea;
 using LanriZa.Reports.Dtos;
 using LanriZa.Reports.Enums;
-using LanriZa.Services.Auth;
-using LanriZa.Services.Controllers.Base;
-using LanriZa.Services.Services.Interfaces;
-using LanriZa.Services.Utils;
 using Newtonsoft.Json;
 using System.Net;
 using System.Net.Http;
@@ -15,9 +7,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web.Http;
 using LanriZa.Reports;
-using LanriZa.Reports.Extensions;
-using LanriZa.Reports.Models;
-using LanriZa.Services.Services.Interfaces.Report;
 using System;
 using System.Linq.Expressions;
 using System.Web;
@@ -25,7 +14,6 @@ using RazorEngine;
 
 namespace LanriZa.Reports.Controllers
 {
-    [RoutePrefix("api/Report")]
     public partial class ReportController : ApiController
     {
         #region action

@@ -1,5 +1,4 @@
 using System.Web.Http;
-using LanriZa.Reports.Models;
 using System.Net.Http;
 using System.Data.Entity;
 using System.Runtime.InteropServices.ComTypes;
@@ -15,7 +14,6 @@ using System.Threading.Tasks;
 
 namespace LanriZa.Reports.Controllers
 {
-    [RoutePrefix("api/Report")]
     public partial class ReportController : ApiController
     {
 

@@ -25,7 +25,7 @@ namespace LanriZa.Reports.Controllers
     /// Public users are limited to the organisation lots linked to them in OrganizationLotUsers.
     /// </summary>
     [RoutePrefix("api/Report")]
-    public class ReportController : ApiController
+    public partial class ReportController : ApiController
     {
         private readonly PermissionVerificator permissionVerificator;
         private readonly ScientistReportService scientistReportService;

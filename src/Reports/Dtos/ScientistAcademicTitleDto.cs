@@ -1,6 +1,5 @@
 namespace LanriZa.Reports.Dtos
 {
-    using AbInfrastructure.Infrastructure.Service.Semantic;
     using System.Collections.Generic;
 
     /// <summary>

@@ -59,7 +59,7 @@ namespace LanriZa.Reports.Services
 												order by p.name asc, pb.year desc";
 
                 // Value throws if OrganizationLotId is null.
-                return cn.Query<PublicationReportDto>(sql, new { p3 = CommitState.Deletion, p4 = CommitState.Approved, id = filter.OrganizationLotId.Value }).ToList();
+                return cn.Query<PublicationReportDto>(sql, new { p3 = CommitState.Deletion, p4 = CommitState.ActualWithModification, id = filter.OrganizationLotId.Value }).ToList();
             }
         }        
     }

@@ -1,6 +1,5 @@
 using Dapper;
-using EntityData.Enums;
-using LanriZa.DataContext;
+using AbInfrastructure.Register;
 using LanriZa.Infrastructure.Configuration;
 using LanriZa.OrganizationModule;
 using LanriZa.OrganizationModule.Models;
@@ -67,12 +66,12 @@ namespace LanriZa.Reports.Services
                 var organizations = context.OrganizationCommits.Include(a => a.OrganizationBasicPart.Entity)
                                                                .Include(a => a.Lot)
                                                                .Include(a => a.OrganizationFinancingInformationPart.Entity)
-                                                               .Where(s => ((s.State == PartState.Received)
-                                                                               || (s.State == PartState.Distributed))
+                                                               .Where(s => ((s.State == CommitState.Actual)
+                                                                               || (s.State == CommitState.ActualWithModification))
                                                                                && s.OrganizationBasicPart.Entity.IsActive == true)
-                                                               .Where(s => filter.OrganizationLotIds.Any() ? filter.OrganizationLotIds.Contains(s.LotId) || filter.OrganizationLotIds.Contains(s.OrganizationBasicPart.Entity.OrganizationLotId) : true)
+                                                               .Where(s => filter.OrganizationLotIds.Any() ? filter.OrganizationLotIds.Contains(s.LotId) || filter.OrganizationLotIds.Contains(s.OrganizationBasicPart.Entity.OrganizationLotId.Value) : true)
 
-                                                               .Where(s => filter.OrganizationTypeId.HasValue ? s.OrganizationBasicPart.Entity.OrganizationTypeId == filter.OrganizationTypeId || parentLotIdsByOrganizationType.Contains(s.OrganizationBasicPart.Entity.OrganizationLotId) : true)
+                                                               .Where(s => filter.OrganizationTypeId.HasValue ? s.OrganizationBasicPart.Entity.OrganizationTypeId == filter.OrganizationTypeId || parentLotIdsByOrganizationType.Contains(s.OrganizationBasicPart.Entity.OrganizationLotId.Value) : true)
                                                                .Where(s => filter.CurrentLotId.HasValue ? filter.CurrentLotId == s.LotId || s.OrganizationBasicPart.Entity.OrganizationLotId == filter.CurrentLotId : true)
                                                                .Select(t => new ScientistPreviewFacultyReportDto
                                                                {

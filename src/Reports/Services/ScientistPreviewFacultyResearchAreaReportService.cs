@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace LanriZa.Reports.Services
 {
-    public class ScientistPreviewFacultyResearchAreaReportService
+    public partial class ScientistPreviewFacultyResearchAreaReportService
     {
         public ICollection<ScientistPreviewFacultyResearchAreaReportDto> GetScientistPreviewFacultyResearchAreaReport(RisDbContext context, ScientistPreviewFacultyResearchAreaFilterDto filter)
         {

@@ -1,6 +1,5 @@
 using LanriZa.Infrastructure.Configuration;
 using Dapper;
-using EntityData.Enums;
 using LanriZa.Reports.Dtos;
 using Npgsql;
 using System.Collections.Generic;

@@ -1,8 +1,3 @@
-using AbInfrastructure.Extensions;
-using AbInfrastructure.Infrastructure.Entity;
-using AbInfrastructure.Infrastructure.Log;
-using AbInfrastructure.Infrastructure.Security;
-using AbInfrastructure.Infrastructure.Service;
 using AbInfrastructure.Register;
 using Dapper;
 using LanriZa.Infrastructure.Configuration;

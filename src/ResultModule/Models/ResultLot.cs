@@ -1,5 +1,4 @@
 using AbInfrastructure.Register;
-using LanriZa.Infrastructure.Register;
 
 namespace LanriZa.ResultModule.Models
 {

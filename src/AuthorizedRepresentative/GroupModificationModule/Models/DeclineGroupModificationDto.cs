@@ -1,4 +1,3 @@
-using AbInfrastructure.EntityData.Helpers;
 using AbInfrastructure.EntityData.Models;
 using AbInfrastructure.Register;
 using LanriZa.Ems;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using AbInfrastructure.EntityData.Helpers;
 using AbInfrastructure.EntityData.Models;
-using AbInfrastructure.Register.Models;
 using AbInfrastructure.Register;
 using LanriZa.CompetitionModule.Models;
 using LanriZa.ComplexModule.Models;

@@ -1,6 +1,5 @@
 using AbInfrastructure.EntityData;
 using AbInfrastructure.EntityData.Nomenclature;
-using AbInfrastructure.EntityData.Validations;
 
 namespace LanriZa.ComplexModule.Nomenclatures.Models
 {

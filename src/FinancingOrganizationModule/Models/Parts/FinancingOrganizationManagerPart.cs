@@ -1,7 +1,8 @@
+using System.Linq;
 using System.Data.Entity;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 
 namespace LanriZa.FinancingOrganizationModule.Models.Parts;
 public class FinancingOrganizationManagerDO

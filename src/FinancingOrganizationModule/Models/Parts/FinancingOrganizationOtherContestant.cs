@@ -3,7 +3,7 @@ using AbInfrastructure.EntityData.Models;
 
 namespace LanriZa.FinancingOrganizationModule.Models.Parts
 {
-    public class FinancingOrganizationOtherContestant : Entity // Други кандидати/съучастници
+    public partial class FinancingOrganizationOtherContestant : Entity // Други кандидати/съучастници
     {
         /// <summary>
         /// Имена на лицето, представляващо източника

@@ -1,14 +1,15 @@
+using System.Linq;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using LanriZa.OrganizationModule;
 using LanriZa.ProgramModule.Enums;
 
 namespace LanriZa.FinancingOrganizationModule.Models.Parts;
 
-public class FinancingOrganizationOtherContestant : Entity
+public partial class FinancingOrganizationOtherContestant : Entity
 {
     public ContestantType? ContestantType { get; set; }
 

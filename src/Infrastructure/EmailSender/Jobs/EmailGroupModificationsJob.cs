@@ -3,7 +3,7 @@ using System.Data.Entity;
 using System.Linq;
 using LanriZa.Infrastructure.Jobs;
 using LanriZa.Infrastructure.Logger;
-using GalsaRio.EntityData;
+using AbInfrastructure.EntityData;
 using LanriZa.Infrastructure.EmailSender.Services;
 using Autofac.Features.OwnedInstances;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;

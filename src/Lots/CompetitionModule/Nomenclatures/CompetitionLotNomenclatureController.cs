@@ -1,10 +1,9 @@
-using AbInfrastructure.WebApi.Filters;
 using LanriZa.CompetitionModule.Models;
-using LanriZa.Infrastructure.Models.Nomenclature;
 using LanriZa.Infrastructure.OAuth;
 using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
+using CompetitionState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.Lots.CompetitionModule.Nomenclatures
 {

@@ -1,7 +1,6 @@
 using AbInfrastructure.EntityData.Models;
 using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.AuthorizedRepresentative;
-using LanriZa.OrganizationModule.Models.Nomenclatures;
 
 
 

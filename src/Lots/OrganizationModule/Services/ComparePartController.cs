@@ -4,8 +4,8 @@ using System.Reflection;
 using System.Web;
 using System.Web.Http;
 using LanriZa.Lots.OrganizationModule.Models.Parts;
-using LanriZa.Lots.OrganizationModule.Models.Queries;
 using LanriZa.OrganizationModule;
+using HistoryState = AbInfrastructure.Register.CommitState;
 
 namespace LanriZa.Lots.OrganizationModule.Services
 {

@@ -1,57 +1,30 @@
 using LanriZa.Lots.OrganizationModule.Models.Parts;
-using AbInfrastructure.NetworkService.OwinService;
 using Autofac;
 using NpgsqlTypes;
 using System.ComponentModel.DataAnnotations.Schema;
-using Register;
 using Newtonsoft.Json;
-using AbInfrastructureDatabase.Repositories;
 using System.Linq;
 using System;
 using RegiX.Client;
 using System.Collections.Generic;
 using System.Net.Http;
-using EntityData.Functions;
 using AbInfrastructure.Register;
-using AbInfrastructureTaskService.Interfaces;
-using AbInfrastructure.NetworkService.ServiceInterface;
-using AbInfrastructure.NetworkService.ODataService;
-using AbInfrastructure.NetworkService.Models;
 using Newtonsoft.Json.Serialization;
-using AbInfrastructure.NetworkService;
-using AbInfrastructure.EntityData.Auth;
-using AbInfrastructureFileProvider.Dto;
-using AbInfrastructure.RazorEngine;
-using AbInfrastructureTaskService.Extensions;
 using Dapper;
-using LanriZa.Note.Repository;
 using Npgsql;
 using System.Data;
-using System.Data.SqlClient;
-using AbInfrastructure.NetworkService.Interfaces;
-using LanriZa.Infrastructure.GraoNN;
+using SqlConnection = Npgsql.NpgsqlConnection;
 using LanriZa.OrganizationModule;
-using AbInfrastructure.NetworkService.GraoEgnEndpoint;
 using Npgsql.Schema;
 using LanriZa.Infrastructure.Configuration;
-using LanriZa.Lots.OrganizationModule.Models.Dto;
-using LanriZa.Note.Enums;
-using LanriZa.Infrastructure.Enums;
-using LanriZa.Infrastructure.Helpers;
-using LanriZa.Models.Dto;
-using LanriZa.Models.Parts;
-using LanriZa.Models.Reports;
 using LanriZa.Nomenclatures;
 using LanriZa.Nomenclatures.Models;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 using OfficeOpenXml.Table.PivotTable;
 using static OfficeOpenXml.ExcelErrorValue;
-using LanriZa.Regix;
-using LanriZa.Infrastructure.Exceptions;
 using LanriZa.Infrastructure;
 using System.Data.Entity;
-using LanriZa.Nomenclatures.Dto;
 
 namespace LanriZa.Lots.OrganizationModule.Services
 {
@@ -70,7 +43,7 @@ namespace LanriZa.Lots.OrganizationModule.Services
                         // allow publishing. Single throws when no commit or more than one commit
                         // matches, so the whole sync stops before anything is written.
                         var organizationView = context.Set<OrganizationCommit>().Where(s => s.LotId == lotId &&
-                        (s.State == PartState.Approved || s.State == PartState.Revoked || s.State == PartState.Annulled || s.State == PartState.Active)
+                        (s.State == CommitState.ActualWithModification || s.State == CommitState.Actual || s.State == CommitState.Erased || s.State == CommitState.Active)
                         && (s.OrganizationBasicPart.State == PartState.Approved || s.OrganizationBasicPart.State == PartState.Revoked))
                            .Select(s => new OrganizationView
                            {

@@ -1,4 +1,4 @@
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using System.Data.Entity;
 using System.Linq;
 using LanriZa.Infrastructure.Attributes;
@@ -7,7 +7,7 @@ using LanriZa.Infrastructure.OAuth;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Lots.OrganizationModule.Models.Parts;
 using LanriZa.OrganizationModule;
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using System.Collections.Generic;
 
 namespace LanriZa.Lots.OrganizationModule.Services

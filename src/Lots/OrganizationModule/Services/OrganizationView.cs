@@ -1,4 +1,4 @@
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 using System;
 
 namespace LanriZa.Lots.OrganizationModule.Services

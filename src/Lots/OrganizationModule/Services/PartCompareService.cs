@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Infrastructure.Attributes;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,9 @@
 using System.Linq;
 using System.Web.Http;
 using Autofac;
-using LanriZa.Models.Dto;
 using LanriZa.ProgramModule.Models;
 using System.Data.Entity;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Lots.ProgramModule.Nomenclatures {
     [RoutePrefix("api/Program/Nomenclature/ProgramLot")]

@@ -1,4 +1,4 @@
-using GalsaRio.EntityData.Models;
+using AbInfrastructure.EntityData.Models;
 using LanriZa.Nomenclatures.Models;
 
 namespace LanriZa.Lots.ResultModule.Models

@@ -1,16 +1,10 @@
-using AbInfrastructure.EntityData.Exceptions;
 using LanriZa.CompetitionModule.Models;
-using LanriZa.DataModule.Models;
-using LanriZa.Lots.FinancingOrganizationModule.Nomenclatures.Models;
-using LanriZa.Lots.CompetitionModule.Nomenclatures.Models;
-using LanriZa.Lots.ExpertModule.Nomenclatures.Models;
 using LanriZa.Portal.Preview.Models;
 using LanriZa.Portal.Preview.Models.Competition;
-using LanriZa.RightModule.Models;
 using System.Data.Entity;
 using System.Linq;
 using LanriZa.FinancingOrganizationModule.Models;
-using LanriZa.Models.Enums;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Portal.Preview.Services
 {

@@ -1,20 +1,15 @@
-using AbInfrastructure.EntityData.Exceptions;
 using LanriZa.ComplexModule.Enums;
 using LanriZa.ComplexModule.Models;
-using LanriZa.DataModule.Models;
 using LanriZa.FinancingOrganizationModule.Models;
 using LanriZa.Lots.ComplexModule.Nomenclatures.Models;
-using LanriZa.Lots.FinancingOrganizationModule.Nomenclatures.Models;
-using LanriZa.Lots.ExpertModule.Nomenclatures.Models;
 using LanriZa.OrganizationModule;
 using LanriZa.Portal.Preview.Models;
 using LanriZa.Portal.Preview.Models.Complex;
-using LanriZa.RightModule.Models;
 using LanriZa.Services;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using LanriZa.Models.Enums;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Portal.Preview.Services
 {
@@ -75,7 +70,7 @@ namespace LanriZa.Portal.Preview.Services
             // ToList materializes the parts so the commit lookups below run against loaded
             // entities, one call per referenced lot.
             var parts = context.ComplexOrganizationParts.Include(p => p.Entity)
-                .Where(p => p.CommitId == commitId && p.State != CommitState.DELETED).ToList();
+                .Where(p => p.CommitId == commitId && p.State != PartState.Deleted).ToList();
 
             parts.ForEach(p =>
             {

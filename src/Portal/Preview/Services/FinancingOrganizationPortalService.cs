@@ -1,23 +1,18 @@
 using LanriZa.ComplexModule.Enums;
 using LanriZa.ComplexModule.Models;
 using LanriZa.CompetitionModule.Models;
-using LanriZa.Lots.FinancingOrganizationModule.Nomenclatures.Models;
-using LanriZa.DataModule.Models;
-using LanriZa.Lots.ExpertModule.Nomenclatures.Models;
 using LanriZa.FinancingOrganizationModule.Models;
 using LanriZa.FinancingOrganizationModule.Models.Parts;
-using LanriZa.Lots.ProgramModule.Nomenclatures.Models;
 using LanriZa.OrganizationModule;
 using LanriZa.Portal.Preview.Models;
 using LanriZa.Portal.Preview.Models.FinacningOrganization;
 using LanriZa.Portal.Preview.Models.FinancingOrganization;
 using LanriZa.ProgramModule.Models;
-using LanriZa.RightModule.Models;
 using LanriZa.Services;
-using LanriZa.Models.Enums;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Portal.Preview.Services
 {

@@ -1,5 +1,3 @@
-using AbInfrastructure.EntityData.Interfaces;
-using AbInfrastructure.EntityData.Services;
 using LanriZa.ComplexModule.Enums;
 using LanriZa.ComplexModule.Models;
 using LanriZa.Lots.OrganizationModule.Models;
@@ -8,22 +6,19 @@ using LanriZa.Lots.ScientistModule;
 using LanriZa.Nomenclatures.Models;
 using LanriZa.OrganizationModule;
 using LanriZa.OrganizationModule.Models;
-using LanriZa.PeopleModule.Models;
 using LanriZa.ProgramModule.Models;
 using LanriZa.ProjectModule.Models;
 using LanriZa.PurposeModule.Models;
 using LanriZa.Services;
-using LanriZa.OrganizationModule.Participant.Private;
 using LanriZa.Portal.Preview.Models;
 using LanriZa.Portal.Preview.Models.Organization;
-using LanriZa.Schemes.Models;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using LanriZa.Portal.Models;
 using LanriZa.Portal.PublicSearch.RasDtos;
-using MlsOrganizationPart = LanriZa.Portal.Preview.Models.Organization.MlsOrganizationPart;
 using LanriZa.ProjectModule.Nomenclatures.Models;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Portal.Preview.Services
 {
@@ -163,8 +158,8 @@ namespace LanriZa.Portal.Preview.Services
             var isNoSecondary = context.OrganizationCommits
                 .Include(e => e.OrganizationBasicPart.Entity)
                 .Single(e => e.LotId == lotId && (e.State == CommitStates.Confirmed || e.State == CommitStates.Current) &&
-                             (e.OrganizationBasicPart.State == CommitStates.Confirmed ||
-                              e.OrganizationBasicPart.State == CommitStates.Current)).OrganizationBasicPart.Entity.OrganizationLotId == null;
+                             (e.OrganizationBasicPart.State == PartState.Modified ||
+                              e.OrganizationBasicPart.State == PartState.Unchanged)).OrganizationBasicPart.Entity.OrganizationLotId == null;
             var scientists = rasScientistCommitNomenclatureService.GetScientistsFromRas(null, int.MaxValue, 0, lotId, isNoSecondary, true);
             var institutions = new Dictionary<int, OrganizationCommit>();
             foreach (var scientist in scientists)

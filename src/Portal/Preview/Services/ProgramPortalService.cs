@@ -3,7 +3,7 @@ using LanriZa.Portal.Preview.Models;
 using LanriZa.Portal.Preview.Models.Program;
 using System.Data.Entity;
 using System.Linq;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Portal.Preview.Services
 {

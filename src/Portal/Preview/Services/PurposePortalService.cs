@@ -5,7 +5,7 @@ using LanriZa.Portal.Preview.Models.Purpose;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Portal.Preview.Services
 {

@@ -3,7 +3,7 @@ using LanriZa.Portal.Preview.Models;
 using LanriZa.Portal.Preview.Models.Result;
 using System.Linq;
 using System.Data.Entity;
-using GalsaRio.Register;
+using AbInfrastructure.Register;
 
 namespace LanriZa.Portal.Preview.Services
 {

@@ -1,9 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 using LanriZa.OrganizationModule;
-using LanriZa.OrganizationModule.Dtos.Commits;
-using LanriZa.OrganizationModule.Dtos.Parts;
 
 namespace LanriZa.Portal.PublicSearch.RasDtos
 {

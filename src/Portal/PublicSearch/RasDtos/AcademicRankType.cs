@@ -1,5 +1,5 @@
 using System.ComponentModel.DataAnnotations.Schema;
-using GalsaRio.EntityData.Nomenclature;
+using AbInfrastructure.EntityData.Nomenclature;
 
 namespace LanriZa.Portal.PublicSearch.RasDtos
 {

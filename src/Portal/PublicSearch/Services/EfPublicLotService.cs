@@ -4,10 +4,9 @@ using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using GalsaRio.EntityData;
-using GalsaRio.EntityData.Models;
-using GalsaRio.EntityData.Utils;
-using GalsaRio.Register;
+using AbInfrastructure.EntityData;
+using AbInfrastructure.EntityData.Models;
+using AbInfrastructure.Register;
 using Dapper;
 using LanriZa.Portal.PublicSearch.RasDtos;
 using LanriZa.CompetitionModule.Dtos;
@@ -28,7 +27,6 @@ using LanriZa.ProgramModule.Dtos;
 using LanriZa.ProgramModule.Models;
 using LanriZa.ProjectModule.Dtos;
 using LanriZa.ProjectModule.Models;
-using LanriZa.PublicSearchModule.Models;
 using LanriZa.PurposeModule.Dtos;
 using LanriZa.PurposeModule.Models;
 using LanriZa.ResultModule.Dtos;
@@ -37,6 +35,8 @@ using LanriZa.ScientistModule.Dtos;
 
 namespace LanriZa.Portal.PublicSearch.Services
 {
+    using LanriZa.Portal.PublicSearch.RasDtos;
+
     /// <summary>
     /// Answers most searches by passing them to the inner service; only complexes are queried here
     /// directly against the context.

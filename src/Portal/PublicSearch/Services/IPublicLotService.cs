@@ -39,13 +39,13 @@ namespace LanriZa.Portal.PublicSearch.Services
         /// </summary>
         int GetActualCommit(int lotId, Type commitType);
 
-        (IEnumerable<OrganizationCommit> organizations, int? totalCount) GetOrganizations(OrganizationFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<OrganizationCommit> results, int? totalCount) GetOrganizations(OrganizationFilterDto filter, bool hasOnlyTotalCount = false);
 
-        (IEnumerable<FinancingOrganizationCommit> organizations, int? totalCount) GetFinancingOrganizations(FinancingOrganizationFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<FinancingOrganizationCommit> results, int? totalCount) GetFinancingOrganizations(FinancingOrganizationFilterDto filter, bool hasOnlyTotalCount = false);
 
-        (IEnumerable<FinancedOrganizationCommit> organizations, int? totalCount) GetFinancedOrganizations(FinancedOrganizationFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<FinancedOrganizationCommit> results, int? totalCount) GetFinancedOrganizations(FinancedOrganizationFilterDto filter, bool hasOnlyTotalCount = false);
 
-        (IEnumerable<FinancedPersonCommit> people, int? totalCount) GetFinancedPeople(FinancedPersonFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<FinancedPersonCommit> results, int? totalCount) GetFinancedPeople(FinancedPersonFilterDto filter, bool hasOnlyTotalCount = false);
 
         /// <summary>
         /// The only asynchronous search: scientists come back as a SearchResultDto of RAS DTOs
@@ -53,17 +53,17 @@ namespace LanriZa.Portal.PublicSearch.Services
         /// </summary>
         Task<SearchResultDto<ScientistCommitFromRasDto>> GetScientists(ScientistFilterDto filter);
 
-        (IEnumerable<ProjectCommit> projects, int? totalCount) GetProjects(ProjectFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<ProjectCommit> results, int? totalCount) GetProjects(ProjectFilterDto filter, bool hasOnlyTotalCount = false);
 
-        (IEnumerable<ProgramCommit> programs, int? totalCount) GetPrograms(ProgramFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<ProgramCommit> results, int? totalCount) GetPrograms(ProgramFilterDto filter, bool hasOnlyTotalCount = false);
 
-        (IEnumerable<CompetitionCommit> competitions, int? totalCount) GetCompetitions(CompetitionFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<CompetitionCommit> results, int? totalCount) GetCompetitions(CompetitionFilterDto filter, bool hasOnlyTotalCount = false);
 
-        (IEnumerable<PurposeCommit> purposes, int? totalCount) GetPurposes(PurposeFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<PurposeCommit> results, int? totalCount) GetPurposes(PurposeFilterDto filter, bool hasOnlyTotalCount = false);
 
         (IEnumerable<ResultCommit> results, int? totalCount) GetResults(ResultFilterDto filter, bool hasOnlyTotalCount = false);
 
-        (IEnumerable<ComplexCommit> complexes, int? totalCount) GetComplexes(ComplexFilterDto filter, bool hasOnlyTotalCount = false);
+        (IEnumerable<ComplexCommit> results, int? totalCount) GetComplexes(ComplexFilterDto filter, bool hasOnlyTotalCount = false);
 
         /// <summary>
         /// Takes no filter and has no paging or count, so it yields the whole indicator set.

@@ -2,9 +2,9 @@ namespace LanriZa.Lots.OrganizationModule.Models.Parts
 {
     using System.Data.Entity;
     using System.Linq;
-    using GalsaRio.EntityData;
-    using GalsaRio.EntityData.Models;
-    using GalsaRio.Register;
+    using AbInfrastructure.EntityData;
+    using AbInfrastructure.EntityData.Models;
+    using AbInfrastructure.Register;
     using LanriZa.Application.Interfaces;
 
     public class OrganizationSupportStaffPart : Part<OrganizationSupportStaff>, IEntityIncludes<OrganizationSupportStaffPart>

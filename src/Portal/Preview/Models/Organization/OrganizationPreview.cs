@@ -1,4 +1,3 @@
-using LanriZa.Lots.OrganizationModule.Models.Nomenclatures;
 using LanriZa.Lots.OrganizationModule.Models.Parts;
 using LanriZa.Lots.ScientistModule;
 using LanriZa.OrganizationModule;

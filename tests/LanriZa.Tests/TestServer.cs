@@ -1,0 +1,48 @@
+using System;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Web.Http;
+using LanriZa.Infrastructure.Configuration;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SignIn;
+
+namespace LanriZa.Tests
+{
+    /// <summary>
+    /// The program's own configuration, built once through Program and called in memory.
+    /// </summary>
+    public static class TestServer
+    {
+        private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(
+            () => new HttpServer(Program.CreateHttpConfiguration(Program.BuildContainer())));
+
+        public static HttpClient Anonymous() =>
+            new HttpClient(Server.Value, false) { BaseAddress = new Uri("http://localhost/") };
+
+        public static HttpClient As(string userType, int userId, params string[] permissions)
+        {
+            var client = Anonymous();
+            var token = new SignInService(ConfigurationProvider.Configuration.AuthenticationKey)
+                .Issue(userId, userType, permissions);
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return client;
+        }
+
+        /// <summary>An internal user holding every register permission.</summary>
+        public static HttpClient Admin() =>
+            As("rndUser", 1, "system#access", "registerRnd#access", "registerRnd#read", "registerRnd#edit");
+
+        public static HttpContent Json(object value) =>
+            new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
+
+        public static JToken Read(this HttpResponseMessage response)
+        {
+            var text = response.Content.ReadAsStringAsync().Result;
+            if (!response.IsSuccessStatusCode)
+                throw new Exception($"{(int)response.StatusCode}: {text}");
+            return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
+        }
+    }
+}
