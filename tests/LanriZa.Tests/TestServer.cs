@@ -19,7 +19,17 @@ namespace LanriZa.Tests
             () => new HttpServer(Program.CreateHttpConfiguration(Program.BuildContainer())));
 
         public static HttpClient Anonymous() =>
-            new HttpClient(Server.Value, false) { BaseAddress = new Uri("http://localhost/") };
+            new HttpClient(new LocalRequests { InnerHandler = Server.Value }, false) { BaseAddress = new Uri("http://localhost/") };
+
+        /// <summary>Marks requests as local, as the listener does for this machine, so errors carry their details.</summary>
+        private class LocalRequests : DelegatingHandler
+        {
+            protected override System.Threading.Tasks.Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+            {
+                request.Properties["MS_IsLocal"] = new Lazy<bool>(() => true);
+                return base.SendAsync(request, cancellationToken);
+            }
+        }
 
         public static HttpClient As(string userType, int userId, params string[] permissions)
         {
@@ -30,9 +40,9 @@ namespace LanriZa.Tests
             return client;
         }
 
-        /// <summary>An internal user holding every register permission.</summary>
+        /// <summary>An internal user (the EMS user type) holding every register permission.</summary>
         public static HttpClient Admin() =>
-            As("rndUser", 1, "system#access", "registerRnd#access", "registerRnd#read", "registerRnd#edit");
+            As("emsUser", 1, "system#access", "registerRnd#access", "registerRnd#read", "registerRnd#edit");
 
         public static HttpContent Json(object value) =>
             new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json");
