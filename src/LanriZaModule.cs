@@ -13,6 +13,7 @@ namespace LanriZa
     using FilesStorage.Configurations;
     using LanriZa.Infrastructure.ExcelProcessor;
     using LanriZa.Infrastructure.Jobs;
+    using LanriZa.Infrastructure.Logger;
     using LanriZa.Infrastructure.OAuth;
     using LanriZa.Infrastructure.Permissions;
     using LanriZa.Portal.Application;
@@ -106,6 +107,9 @@ namespace LanriZa
             moduleBuilder.RegisterType<DomainValidator>()
                 .AsSelf()
                 .InstancePerLifetimeScope();
+
+            moduleBuilder.RegisterType<CustomLogger>().As<ICustomLogger>().InstancePerDependency();
+            moduleBuilder.RegisterType<EnumUtility>().As<IEnumUtility>().InstancePerDependency();
 
             moduleBuilder.RegisterType<PermissionVerificator>()
                 .AsSelf()
