@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Web.Http;

@@ -379,6 +379,7 @@ namespace LanriZa
         public DbSet<ComplexCorrespondencePart> ComplexCorrespondenceParts { get; set; }
         public DbSet<ComplexOrganization> ComplexOrganizations { get; set; }
         public DbSet<ComplexOrganizationPart> ComplexOrganizationParts { get; set; }
+        public DbSet<ComplexModule.Nomenclatures.Models.Category> Categories { get; set; }
 
         #endregion
 

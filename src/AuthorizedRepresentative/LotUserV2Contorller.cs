@@ -9,7 +9,7 @@ using LanriZa.Integrations.EmsIntegration;
 using LanriZa.OrganizationModule;
 using LanriZa.Portal.Models;
 using System;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;

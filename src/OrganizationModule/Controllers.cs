@@ -108,7 +108,7 @@ namespace LanriZa.OrganizationModule
                 context.OrganizationBasicParts.Add(part);
                 context.OrganizationBasics.Add(model);
 
-                var organizationAdditionalModel = new OrganizationAdditional();
+                var organizationAdditionalModel = new OrganizationAdditional { Id = commit.Id };
 
                 var organizationAdditionalPart = new OrganizationAdditionalPart
                 {

@@ -49,7 +49,7 @@ namespace LanriZa.Tests
 
         public static JToken Read(this HttpResponseMessage response)
         {
-            var text = response.Content.ReadAsStringAsync().Result;
+            var text = response.Content?.ReadAsStringAsync().Result;
             if (!response.IsSuccessStatusCode)
                 throw new Exception($"{(int)response.StatusCode}: {text}");
             return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);

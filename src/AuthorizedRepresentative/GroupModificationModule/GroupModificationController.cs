@@ -2,7 +2,7 @@ using AbInfrastructure.Register;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;

@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Text;
 using Dapper;
 using LanriZa.Infrastructure.Configuration;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 
 namespace LanriZa.Infrastructure.Logger
 {

@@ -7,7 +7,7 @@ using LanriZa.Infrastructure.OAuth;
 using LanriZa.AuthorizedRepresentative;
 using LanriZa.Portal.Models;
 using LanriZa.AuthorizedRepresentative.GroupModificationModule.Models;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using FilesStorage.Configurations;
 using Dapper;
 

@@ -1,7 +1,7 @@
 namespace LanriZa.Infrastructure.WebApi
 {
     using Dapper;
-    using MySqlConnection = Npgsql.NpgsqlConnection;
+    using MySqlConnection = SqlClient.SqlConnection;
     using System;
     using System.Collections.Generic;
     using System.Data.Entity;

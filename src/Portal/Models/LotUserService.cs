@@ -16,7 +16,7 @@ using LanriZa.CompetitionModule.Models;
 using LanriZa.ProgramModule.Models;
 using LanriZa.ComplexModule.Models;
 using LanriZa.ScientistModule;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 
 namespace LanriZa.Portal.Models
 {

@@ -1,5 +1,5 @@
 using System;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.Linq;
 using System.Web.Http;
 using Dapper;

@@ -11,7 +11,7 @@ using LanriZa.ProgramModule.Models;
 using LanriZa.ProjectModule.Models;
 using LanriZa.ProjectModule.Nomenclatures.Models;
 using LanriZa.ResultModule.Models;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.Linq;
 using System.Web.Http;
 using AbInfrastructure.Register;

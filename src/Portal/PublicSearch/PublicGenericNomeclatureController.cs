@@ -5,7 +5,7 @@ using LanriZa.Infrastructure.Configuration;
 using LanriZa.Infrastructure.Dtos;
 using System;
 using System.Collections.Generic;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.Linq;
 using System.Web.Http;
 

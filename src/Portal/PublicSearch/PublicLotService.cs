@@ -36,7 +36,7 @@ using LanriZa.ScientistModule.Dtos;
 using LanriZa.Portal.PublicSearch.RasDtos;
 using System;
 using System.Collections.Generic;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;

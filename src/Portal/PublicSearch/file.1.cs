@@ -12,7 +12,7 @@ using LanriZa.OrganizationModule.Models;
 using LanriZa.ProjectModule.Models;
 using System;
 using System.Net.Http;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.Linq;
 using System.Web.Http;
 using System.Web.Http.Description;

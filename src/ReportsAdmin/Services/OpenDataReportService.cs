@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using System.IO;
 using System.Linq;
 using System.Text;

@@ -13,7 +13,7 @@ using Newtonsoft.Json.Serialization;
 using Dapper;
 using Npgsql;
 using System.Data;
-using SqlConnection = Npgsql.NpgsqlConnection;
+using SqlConnection = SqlClient.SqlConnection;
 using LanriZa.OrganizationModule;
 using Npgsql.Schema;
 using LanriZa.Infrastructure.Configuration;
