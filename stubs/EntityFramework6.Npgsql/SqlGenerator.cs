@@ -12,6 +12,7 @@ using System.Data.Entity.Core.Metadata.Edm;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -570,8 +571,16 @@ namespace EntityFramework6.Npgsql
                     continue;
                 }
 
+                // A key that comes out as a bare literal (a constant column of an inner projection)
+                // orders nothing; PostgreSQL refuses it or reads a number as a column position.
+                var key = Sql(clause.Expression);
+                if (Regex.IsMatch(key, @"^(TRUE|FALSE|-?\d+|'([^']|'')*')$"))
+                {
+                    continue;
+                }
+
                 // SQL Server puts NULLs first when ascending; PostgreSQL last: keep SQL Server's order.
-                keys.Add(Sql(clause.Expression) + (clause.Ascending ? " ASC NULLS FIRST" : " DESC NULLS LAST"));
+                keys.Add(key + (clause.Ascending ? " ASC NULLS FIRST" : " DESC NULLS LAST"));
             }
 
             return keys;

@@ -79,7 +79,7 @@ namespace LanriZa.Lots.ProjectModule
 
                 // An empty financing record is created, so every new project has one from the
                 // start.
-                var detail = new ProjectFinancingInformation { };
+                var detail = new ProjectFinancingInformation { Id = commit.Id };
 
                 var projectFinancingInformationPart = new ProjectFinancingInformationPart
                 {

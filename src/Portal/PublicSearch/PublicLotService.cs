@@ -771,7 +771,7 @@ namespace LanriZa.Portal.PublicSearch
                 left join {nameof(FinancingOrganizationBasicPart)} fobp on foc.Id = fobp.Id
                 left join {nameof(FinancingOrganizationBasic)} fob on fobp.EntityId = fob.Id
                 left join {nameof(ProgramPurposePart)} ppp on pc.Id = ppp.Id
-                left join {nameof(ProgramPurpose)} pp on pc.Id = pp.Id
+                left join {nameof(ProgramPurpose)} pp on ppp.EntityId = pp.Id
                 where (pc.State = 3 or
                       pc.State = 4)";
 

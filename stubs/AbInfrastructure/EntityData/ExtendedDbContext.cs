@@ -11,7 +11,9 @@ namespace AbInfrastructure.EntityData
     /// <summary>
     /// DbContext base of the register contexts. Builds the model from the EntityTypeConfiguration
     /// and ComplexTypeConfiguration classes of the derived context's assembly, keeps table names
-    /// singular, and keeps the Version of IConcurrency rows.
+    /// singular, deletes a row's dependents only where a configuration asks for it
+    /// (WillCascadeOnDelete; a part outlives the entity it pointed at until it is given another),
+    /// and keeps the Version of IConcurrency rows.
     /// </summary>
     public abstract class ExtendedDbContext : DbContext, IDbContext
     {
@@ -63,6 +65,7 @@ namespace AbInfrastructure.EntityData
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
+            modelBuilder.Conventions.Remove<OneToManyCascadeDeleteConvention>();
             modelBuilder.Configurations.AddFromAssembly(GetType().Assembly);
             modelBuilder.Properties<int>()
                 .Where(p => p.Name == nameof(IConcurrency.Version) && typeof(IConcurrency).IsAssignableFrom(p.DeclaringType))

@@ -12,6 +12,16 @@ namespace SqlClient
     {
         private readonly NpgsqlConnection inner;
 
+        static SqlConnection()
+        {
+            // SQL Server's nvarchar, as the schema scripts create it in PostgreSQL, reads as text.
+            NpgsqlConnection.GlobalTypeMapper.AddMapping(new Npgsql.TypeMapping.NpgsqlTypeMappingBuilder
+            {
+                PgTypeName = "nvarchar",
+                TypeHandlerFactory = new Npgsql.TypeHandlers.TextHandlerFactory()
+            }.Build());
+        }
+
         public SqlConnection()
             : this(null)
         {
@@ -102,7 +112,7 @@ namespace SqlClient
         public override string CommandText
         {
             get { return inner.CommandText; }
-            set { inner.CommandText = value; }
+            set { inner.CommandText = TSql.Translate(value); }
         }
 
         public override int CommandTimeout

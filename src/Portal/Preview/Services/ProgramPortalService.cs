@@ -29,7 +29,7 @@ namespace LanriZa.Portal.Preview.Services
             ProgramPreview programPreview = new ProgramPreview
             {
                 ProgramBasicPreview = programBasicPreview,
-                ProgramPurpose = commit.ProgramPurposePart.Entity,
+                ProgramPurpose = commit.ProgramPurposePart?.Entity,
                 ProgramPriorities = commit.ProgramPriorityParts.Where(p => p.State != PartState.Deleted)
                                                                 .Select(p => p.Entity).ToList(),
             };

@@ -1,0 +1,216 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using Dapper;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Xunit;
+
+namespace LanriZa.Tests
+{
+    /// <summary>
+    /// The scientist register (job 5) and the project register (job 6): lots, their versions and
+    /// parts, and the lists that join projects and scientists.
+    /// </summary>
+    public class ScientistProjectTests
+    {
+        private const string Ris = "Host=127.0.0.1;Port=5433;Database=ris;Username=postgres";
+
+        private const string Ras = "Host=127.0.0.1;Port=5433;Database=ras;Username=postgres";
+        private const string Dissertations = "Host=127.0.0.1;Port=5433;Database=dissertations;Username=postgres";
+
+        private static readonly Random Random = new Random();
+
+        private static readonly Lazy<bool> StandInsStarted = new Lazy<bool>(() =>
+        {
+            // Another test run may hold the stand-ins' ports; its stand-ins answer the same way.
+            try { Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); return true; }
+            catch (Exception) { return false; }
+        });
+
+        [Fact]
+        public void ScientistIsRegisteredChangedAndListed()
+        {
+            var client = Editor(NewUserId());
+            var name = Unique("Scientist");
+            var uic = NewUic();
+            var languageId = Query<int>(Ris, "select min(id) from language");
+
+            var created = Ok(client.PostAsync("api/ScientistLot", Json(new { Uic = uic, Name = name, NameAlt = name + " EN", IsActive = true })));
+            int lotId = (int)created["LotId"], first = (int)created["Id"];
+            Ok(client.PutAsync($"api/ScientistCommit/ScientistBasic/{first}", Json(new { Id = first, Uic = uic, Name = name, NameAlt = name + " EN", IsActive = true })));
+            Ok(client.PostAsync($"api/ScientistCommit/LanguageSkill/{first}", Json(new { LanguageId = languageId })));
+            Ok(client.PostAsync($"api/ScientistCommit/ScientistOther/{first}", Json(new { KeyWords = "optics" })));
+            Finish(client, lotId);
+
+            var second = (int)Ok(client.PostAsync($"api/ScientistLot/{lotId}/StartModification", null))["Id"];
+            var basic = Ok(client.PostAsync($"api/ScientistCommit/ScientistBasic/{second}/StartModification", null));
+            Ok(client.PutAsync($"api/ScientistCommit/ScientistBasic/{second}", Json(new { Id = (int)basic["EntityId"], Uic = uic, Name = name + " renamed", NameAlt = name + " EN", IsActive = true })));
+            var skillPart = (int)Ok(client.GetAsync($"api/ScientistCommit/LanguageSkill/{second}"))[0]["Id"];
+            Ok(client.PostAsync($"api/ScientistCommit/LanguageSkill/{skillPart}/Erase", null));
+            Finish(client, lotId);
+
+            var history = Ok(client.GetAsync($"api/ScientistCommit/ScientistBasic/{second}/History"));
+            Assert.Equal(new[] { 2, 1 }, history.Select(h => (int)h["commit"]["Number"]));
+            Assert.Equal(name + " renamed", (string)history[0]["part"]["Entity"]["Name"]);
+            Assert.Equal(new[] { 6, 3 }, Ok(client.GetAsync($"api/ScientistCommit/LanguageSkill/{skillPart}/History")).Select(h => (int)h["part"]["State"]));
+            Assert.Equal(new[] { (3, 2), (5, 1) }, Ok(client.GetAsync($"api/ScientistLot/{lotId}/Commits")).Select(c => ((int)c["State"], (int)c["Number"])));
+
+            var number = (int)created["Lot"]["Number"];
+            Assert.Contains(Ok(client.GetAsync("api/Person/Nomenclature/PersonLot")), l => (int)l["Number"] == number && (string)l["Name"] == name + " renamed");
+            Assert.Equal(second, (int)Ok(client.GetAsync($"api/ScientistCommit/GetIdsByNumber/{number}"))["CommitId"]);
+        }
+
+        [Fact]
+        public void ProjectIsRegisteredChangedAndListedWithItsScientists()
+        {
+            var client = Editor(NewUserId());
+            var name = Unique("Project");
+            var organizationLotId = (int)Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name + " institute", NameAlt = name, IsActive = true })))["LotId"];
+            Finish(client, organizationLotId, "OrganizationLot");
+            var scientist = Ok(client.PostAsync("api/ScientistLot", Json(new { Uic = NewUic(), Name = Unique("Scientist"), IsActive = true })));
+            int scientistLotId = (int)scientist["LotId"], scientistCommitId = (int)scientist["Id"];
+            Finish(client, scientistLotId);
+
+            var created = Ok(client.PostAsync("api/ProjectLot", Json(new { Name = name, OrganizationLotId = organizationLotId })));
+            int lotId = (int)created["LotId"], first = (int)created["Id"];
+            Ok(client.PutAsync($"api/ProjectCommit/ProjectBasic/{first}", Json(new { Id = first, Name = name, NameAlt = name + " EN", OrganizationLotId = organizationLotId, IsRND = true, ScientistLotId = scientistLotId })));
+            Ok(client.PostAsync($"api/ProjectCommit/ProjectTeamScientist/{first}", Json(new { IsRND = true, ScientistLotId = scientistLotId })));
+            Ok(client.PostAsync($"api/ProjectCommit/ProjectPartnerScientist/{first}", Json(new { IsRND = true, ScientistLotId = scientistLotId })));
+            Finish(client, lotId, "ProjectLot");
+
+            var second = (int)Ok(client.PostAsync($"api/ProjectLot/{lotId}/StartModification", null))["Id"];
+            var basic = Ok(client.PostAsync($"api/ProjectCommit/ProjectBasic/{second}/StartModification", null));
+            Ok(client.PutAsync($"api/ProjectCommit/ProjectBasic/{second}", Json(new { Id = (int)basic["EntityId"], Name = name + " renamed", OrganizationLotId = organizationLotId, IsRND = true, ScientistLotId = scientistLotId })));
+            var teamPart = (int)Ok(client.GetAsync($"api/ProjectCommit/ProjectTeamScientist/{second}"))[0]["Id"];
+            var team = Ok(client.PostAsync($"api/ProjectCommit/ProjectTeamScientist/{teamPart}/StartModification", null));
+            Ok(client.PutAsync($"api/ProjectCommit/ProjectTeamScientist/{teamPart}", Json(new { Id = (int)team["EntityId"], IsRND = true, ScientistLotId = scientistLotId, Position = "leader" })));
+            Finish(client, lotId, "ProjectLot");
+
+            Assert.Equal(new[] { 2, 1 }, Ok(client.GetAsync($"api/ProjectCommit/ProjectBasic/{second}/History")).Select(h => (int)h["commit"]["Number"]));
+            Assert.Equal(new[] { (3, 2), (5, 1) }, Ok(client.GetAsync($"api/ProjectLot/{lotId}/Commits")).Select(c => ((int)c["State"], (int)c["Number"])));
+            Assert.Equal("leader", (string)Ok(client.GetAsync($"api/ProjectCommit/ProjectTeamScientist/{second}"))[0]["Entity"]["Position"]);
+
+            var number = (int)created["Lot"]["Number"];
+            Assert.Equal(new[] { lotId }, Ok(client.GetAsync($"api/ProjectCommitNomenclature?organizationLotId={organizationLotId}")).Select(c => (int)c["LotId"]));
+            Assert.Equal(second, (int)Ok(client.GetAsync($"api/ProjectCommitNomenclature/{lotId}"))["Id"]);
+            Assert.Contains(Ok(client.GetAsync("api/Project/Nomenclature/ProjectLot")), l => (int)l["Number"] == number && (string)l["Name"] == name + " renamed");
+            Assert.Equal(second, (int)Ok(client.GetAsync($"api/ProjectCommit/GetIdsByNumber/{number}"))["CommitId"]);
+            foreach (var list in new[] { "ScientistProjectTeam", "ScientistProjectPartner", "ScientistSupervisor" })
+                Assert.Equal(new[] { second }, Ok(client.GetAsync($"api/{list}/{scientistCommitId}")).Select(c => (int)c["Id"]));
+            Assert.Empty(Ok(client.GetAsync($"api/ProjectResult/{second}")));
+        }
+
+        [Fact]
+        public void ScientistRulesOnPersonalNumberPublicationsAndTheWholeLot()
+        {
+            StandInsStarted.Value.ToString();
+            var client = Editor(NewUserId());
+            var name = Unique("Scientist");
+            var uic = NewUic();
+            Assert.Equal("Person_UicEmpty", Error(client.PostAsync("api/ScientistLot", Json(new { Uic = " ", Name = name })).Result));
+            var organization = Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name + " institute", NameAlt = name, IsActive = true })));
+            var organizationLotId = (int)organization["LotId"];
+            Finish(client, organizationLotId, "OrganizationLot");
+
+            var created = Ok(client.PostAsync($"api/ScientistLot?organizationLotId={organizationLotId}", Json(new { Uic = uic, Name = name, IsActive = true })));
+            int lotId = (int)created["LotId"], first = (int)created["Id"];
+            var title = Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}"))[0]["Entity"];
+            Assert.Equal((organizationLotId, true, (int)organization["Id"]), ((int)title["OrganizationLotId"], (bool)title["IsCurrent"], (int)title["OrganizationCommit"]["Id"]));
+            var publication = Ok(client.PostAsync($"api/ScientistCommit/Publication/{first}", Json(new { OriginalTitle = "On light", Year = 2020 })));
+            Finish(client, lotId);
+            Assert.Equal("Person_UicExists", Error(client.PostAsync("api/ScientistLot", Json(new { Uic = " " + uic + " ", Name = name })).Result));
+
+            var second = (int)Ok(client.PostAsync($"api/ScientistLot/{lotId}/StartModification", null))["Id"];
+            var partId = (int)Ok(client.GetAsync($"api/ScientistCommit/Publication/{second}"))[0]["Id"];
+            var selected = Query<int>(Dissertations, "insert into assignmentpositionpublication (publicationid) values (@id) returning id", new { id = (int)publication["Id"] });
+            Assert.Equal("Publication_DeleteIsUnavailableRightNow", Error(client.PostAsync($"api/ScientistCommit/Publication/{partId}/Erase", null).Result));
+            Query<int>(Dissertations, "delete from assignmentpositionpublication where id = @selected returning id", new { selected });
+            Assert.Equal(6, (int)Ok(client.PostAsync($"api/ScientistCommit/Publication/{partId}/Erase", null))["State"]);
+            Ok(client.PostAsync($"api/ScientistLot/{lotId}/CancelModification", null));
+
+            var erased = Ok(client.PostAsync("api/ScientistLot/EraseModification", Json(new { LotId = lotId, Reason = "left" })));
+            Assert.Equal((6, name), ((int)erased["State"], (string)erased["ScientistBasicPart"]["Entity"]["Name"]));
+            Assert.Equal(3, (int)Ok(client.PostAsync("api/ScientistLot/RevertEraseModification", Json(new { LotId = lotId, Reason = "back" })))["State"]);
+            Assert.Equal(new[] { 3, 5, 5 }, Ok(client.GetAsync($"api/ScientistLot/{lotId}/Commits")).Select(c => (int)c["State"]));
+
+            var number = (int)Ok(client.GetAsync($"api/ScientistCommit/{first}"))["Lot"]["Number"];
+            var personId = Query<int>(Ras, "insert into person (lotnumber, name) values (@number, @name) returning id", new { number = NewUserId(), name });
+            Assert.Equal(new[] { personId }, Ok(client.GetAsync($"api/ScientistCommitNomenclature?textFilter={name}")).Select(p => (int)p["Id"]));
+            Assert.Equal(name, (string)Ok(client.GetAsync($"api/ScientistCommitNomenclature/{personId}"))["Name"]);
+            Ok(client.GetAsync($"api/ScientistCommit/connectRegisterDissertationsPersonWithScientistLot?lotId={lotId}&personId={personId}"));
+            Assert.Empty(Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}/GetDissertations")));
+            var filtered = Ok(client.PostAsync("api/ScientistCommit/Actual/Filtered", Json(new { Name = name, Offset = 0, Limit = 10 })));
+            Assert.Equal(1, (int)filtered["count"]);
+        }
+
+        [Fact]
+        public void ProjectRulesOnTheOrganisationAndTheWholeLot()
+        {
+            var client = Editor(NewUserId());
+            var name = Unique("Project");
+            Assert.Equal("Organization_CannotCreateLotWithoutOrganization", Error(client.PostAsync("api/ProjectLot", Json(new { Name = name })).Result));
+            var organizationLotId = (int)Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name + " institute", NameAlt = name, IsActive = true })))["LotId"];
+            Finish(client, organizationLotId, "OrganizationLot");
+            var created = Ok(client.PostAsync("api/ProjectLot", Json(new { Name = name, OrganizationLotId = organizationLotId })));
+            int lotId = (int)created["LotId"], first = (int)created["Id"];
+            Assert.Equal("Project_CannotRemoveOrganization", Error(client.PutAsync($"api/ProjectCommit/ProjectBasic/{first}", Json(new { Id = first, Name = name })).Result));
+            var financing = Ok(client.GetAsync($"api/ProjectCommit/ProjectFinancingInformation/{first}"));
+            Ok(client.PutAsync($"api/ProjectCommit/ProjectFinancingInformation/{first}", Json(new { Id = (int)financing["EntityId"], PrimaryFinancingBudget = 1000m })));
+            Ok(client.PostAsync($"api/ProjectCommit/ProjectPartnerOrganization/{first}", Json(new { OrganizationLotId = organizationLotId })));
+            Finish(client, lotId, "ProjectLot");
+
+            var number = (int)created["Lot"]["Number"];
+            var picked = Ok(client.GetAsync($"api/ProjectCommitNomenclature/MultiSelect?textFilter={number}"));
+            Assert.Contains(picked["Result"], c => (int)c["LotId"] == lotId);
+            Assert.Equal(1, (int)Ok(client.PostAsync("api/ProjectCommit/Actual/Filtered", Json(new { Name = name, Offset = 0, Limit = 10 })))["TotalRecords"]);
+
+            var second = (int)Ok(client.PostAsync($"api/ProjectLot/{lotId}/StartModification", null))["Id"];
+            Assert.Equal("Part_CannotBeErased", Error(client.PostAsync($"api/ProjectCommit/ProjectBasic/{second}/Erase", null).Result));
+            Ok(client.PostAsync($"api/ProjectLot/{lotId}/CancelModification", null));
+            var erased = Ok(client.PostAsync("api/ProjectLot/EraseModification", Json(new { LotId = lotId, Reason = "stopped" })));
+            Assert.Equal(6, (int)erased["State"]);
+            Assert.Equal(3, (int)Ok(client.PostAsync("api/ProjectLot/RevertEraseModification", Json(new { LotId = lotId, Reason = "resumed" })))["State"]);
+            Assert.Equal(1000m, (decimal)Ok(client.GetAsync($"api/ProjectCommit/ProjectFinancingInformation/{(int)erased["Id"] + 1}"))["Entity"]["PrimaryFinancingBudget"]);
+
+            var draft = Ok(client.PostAsync("api/ProjectLot", Json(new { Name = name + " draft", OrganizationLotId = organizationLotId })));
+            Assert.Equal(HttpStatusCode.NoContent, client.DeleteAsync($"api/ProjectLot/{(int)draft["LotId"]}").Result.StatusCode);
+            Assert.Equal(0, Query<int>(Ris, "select count(*) from projectcommit where lotid = @lotId", new { lotId = (int)draft["LotId"] }));
+        }
+
+        private static HttpClient Editor(int userId) => TestServer.As("emsUser", userId, "registerRnd#read", "registerRnd#edit");
+
+        private static void Finish(HttpClient client, int lotId, string register = "ScientistLot") =>
+            Ok(client.PostAsync($"api/{register}/FinishModification", Json(new { LotId = lotId })));
+
+        private static HttpContent Json(object value) => TestServer.Json(value);
+
+        private static string Unique(string prefix) => prefix + " " + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        private static string NewUic() => NewUserId().ToString("D10");
+
+        private static int NewUserId()
+        {
+            lock (Random) return Random.Next(1000000, int.MaxValue);
+        }
+
+        private static T Query<T>(string database, string sql, object args = null)
+        {
+            using (var connection = new NpgsqlConnection(database))
+                return connection.QuerySingleOrDefault<T>(sql, args);
+        }
+
+        /// <summary>The answer's body; the status and body are shown when it is no success.</summary>
+        private static JToken Ok(System.Threading.Tasks.Task<HttpResponseMessage> request) => request.Result.Read();
+
+        /// <summary>The name of the domain error a 400 answer carries.</summary>
+        private static string Error(HttpResponseMessage response)
+        {
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.StatusCode == HttpStatusCode.BadRequest, $"{(int)response.StatusCode}: {text}");
+            return (string)JToken.Parse(text)["errorMessages"][0]["name"];
+        }
+    }
+}
