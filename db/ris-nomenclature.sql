@@ -100,7 +100,7 @@ where not exists (select 1 from nationalstatisticalinstitute t where t.code = v.
 
 insert into nsieducationalqualification (nationalstatisticalinstituteid, educationalqualificationid)
 select n.id, q.id from nationalstatisticalinstitute n, educationalqualification q
-where n.code = '061301' and q.alias = 'bachelor'
+where n.code = '061301' and q.alias = 'profBachelor'
   and not exists (select 1 from nsieducationalqualification t where t.nationalstatisticalinstituteid = n.id);
 
 insert into commitmodificationreason (name, namealt, isactive, vieworder)

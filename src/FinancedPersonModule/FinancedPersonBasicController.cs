@@ -66,7 +66,6 @@ namespace LanriZa.FinancedPersonModule
             part.Entity.UpdateEntity(entity, context);
             context.SaveChanges();
             var result = new FinancedPersonBasicPart().GetAggregateRootIncludes(context).Single(e => e.Id == part.Id);
-            GetCustomLogic(part.Entity);
 
             var lot = context.Set<FinancedPersonCommit>().Single(e => e.Id == partId);
             var actionWorkflow = new ActionWorkflows.Models.ActionWorkflow()
@@ -75,6 +74,7 @@ namespace LanriZa.FinancedPersonModule
                 Note = $"FinancedPersonCommit:FinancedPersonBasic:PutEntity: Редактиране на обстоятелство с commitId/partId - {partId}, към партида с lotId - {lot.LotId}"
             };
             actionWorkflowService.Create(actionWorkflow);
+            GetCustomLogic(part.Entity);
 
             return Ok(result);
         }
@@ -115,7 +115,6 @@ namespace LanriZa.FinancedPersonModule
             part.EntityId = previousPart.EntityId;
 
             context.SaveChanges();
-            GetCustomLogic(part.Entity);
 
             var actionWorkflow = new ActionWorkflows.Models.ActionWorkflow()
             {
@@ -123,6 +122,7 @@ namespace LanriZa.FinancedPersonModule
                 Note = $"FinancedPersonCommit:FinancedPersonBasic:CancelModification: Отказана промяна на обстоятелство с commitId/partId - {id}, към партида с lotId - {currentCommit.LotId}"
             };
             actionWorkflowService.Create(actionWorkflow);
+            GetCustomLogic(part.Entity);
 
             return Ok(part);
         }

@@ -107,7 +107,7 @@ namespace LanriZa.FinancingOrganizationModule
                     .Include(e => e.ComplexBasicPart.Entity)
                     .Include(e => e.Lot)
                     .Where(predicate)
-                    .Where(e => e.State == DocumentState.InRegistration || e.State == DocumentState.Modification || e.State == DocumentState.Closed)
+                    .Where(e => e.State == DocumentState.InRegistration || e.State == DocumentState.Modification || e.State == DocumentState.Actual)
                     .OrderBy(e => e.ComplexBasicPart.Entity.Name);
 
             return Ok(result.ToList());

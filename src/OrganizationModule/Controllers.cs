@@ -64,7 +64,7 @@ namespace LanriZa.OrganizationModule
                 .Where(e => e.LotId == id).Include(e => e.OrganizationBasicPart).Include(e => e.CommitModificationReason).Include(e => e.ApplicationCaseLink);
             var list = query.AsNoTracking().OrderByDescending(e => e.Number == null).ThenByDescending(e => e.Number).ToList();
 
-            var ids = list.Select(e => e.ApplicationCaseLinkId).Distinct().ToList();
+            var ids = list.Select(e => e.ApplicationCaseLink?.DocId).Distinct().ToList();
             var docs = emsContext.Docs.Where(e => ids.Contains(e.Id)).ToList();
 
             foreach (var item in list)

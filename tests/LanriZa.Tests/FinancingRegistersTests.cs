@@ -48,6 +48,7 @@ namespace LanriZa.Tests
                 "CompetitionPerson", id => new { Id = id, Name = "Contact", Email = "a@b.bg" }, id => new { Id = id, Name = "Contact 2", Email = "a@b.bg" });
 
             Assert.Contains(Ok(client.GetAsync($"api/CompetitionCommitNomenclature?textFilter={name}")), c => (int)c["LotId"] == ids.lotId);
+            Assert.Equal(name, (string)Ok(client.GetAsync($"api/CompetitionCommitNomenclature/{ids.second}"))["CompetitionBasicPart"]["Entity"]["Name"]);
             var fundCommit = Query<int>("select id from financingorganizationcommit where lotid = @fundLot and state = 3", new { fundLot });
             Assert.Contains(Ok(client.GetAsync($"api/FinancingOrganizationCompetition/{fundCommit}")), c => (int)c["LotId"] == ids.lotId);
             Assert.Contains(Ok(client.GetAsync("api/Competition/Nomenclature/CompetitionLot")), c => (string)c["Name"] == name);
@@ -67,6 +68,7 @@ namespace LanriZa.Tests
                 "ComplexOrganization", id => new { Id = id, FinancingOrganizationLotId = fundLot }, id => new { Id = id, FinancingOrganizationLotId = fundLot });
 
             Assert.Equal(ids.second, (int)Ok(client.GetAsync($"api/ComplexCommitNomenclature/{ids.lotId}"))["Id"]);
+            Assert.Equal(new[] { ids.second }, Ok(client.GetAsync($"api/ComplexCommitNomenclature?textFilter={name}")).Select(c => (int)c["Id"]));
             var found = Ok(client.PostAsync("api/ComplexCommit/Actual/Filtered", Json(new { Limit = 10, LotNumber = ids.number })));
             Assert.Equal(new[] { ids.second }, found["Complexes"].Select(c => (int)c["Id"]));
         }
@@ -81,6 +83,7 @@ namespace LanriZa.Tests
                 "FinancedOrganizationFinancing", id => new { Id = id, Name = "Grant", MainFinancingSize = 1000m }, id => new { Id = id, Name = "Grant", MainFinancingSize = 2000m });
 
             Assert.Contains(Ok(client.GetAsync($"api/FinancedOrganizationCommitNomenclature?textFilter={name}")), c => (int)c["LotId"] == ids.lotId);
+            Assert.Equal(ids.second, (int)Ok(client.GetAsync($"api/FinancedOrganizationCommitNomenclature/{ids.lotId}"))["Id"]);
             var found = Ok(client.PostAsync("api/FinancedOrganizationCommit/Actual/Filtered", Json(new { Limit = 10, LotNumber = ids.number })));
             Assert.Equal(new[] { ids.second }, found["data"].Select(c => (int)c["Id"]));
         }
@@ -96,6 +99,7 @@ namespace LanriZa.Tests
                 "FinancedPersonFinancing", id => new { Id = id, Name = "Grant", MainFinancingSize = 1000m }, id => new { Id = id, Name = "Grant", MainFinancingSize = 2000m });
 
             Assert.Contains(Ok(client.GetAsync($"api/FinancedPersonCommitNomenclature?textFilter={name}")), c => (int)c["LotId"] == ids.lotId);
+            Assert.Equal(ids.second, (int)Ok(client.GetAsync($"api/FinancedPersonCommitNomenclature/{ids.lotId}"))["Id"]);
             Assert.Equal(name, (string)Ok(client.GetAsync($"api/FinancedPersonCommit/{ids.second}"))["FinancedPersonBasicPart"]["Entity"]["Name"]);
             var found = Ok(client.PostAsync("api/FinancedPersonCommit/Actual/Filtered", Json(new { Limit = 10, LotNumber = ids.number })));
             Assert.Equal((ids.second, uic.Substring(0, 6) + new string('*', uic.Length - 6)), ((int)found["commits"][0]["Id"], (string)found["commits"][0]["FinancedPersonBasicPart"]["Entity"]["Uic"]));
@@ -256,6 +260,11 @@ namespace LanriZa.Tests
             var history = Ok(client.GetAsync(basic + "/History"));
             Assert.Equal(new[] { (2, name + " renamed"), (1, name) }, history.Select(h => ((int)h["commit"]["Number"], (string)h["part"]["Entity"]["Name"])));
             Assert.All(history, h => Assert.EndsWith("*", (string)h["part"]["Entity"]["Uic"]));
+
+            var third = (int)Ok(client.PostAsync($"api/FinancedPersonLot/{lotId}/StartModification", null))["Id"];
+            Ok(client.PostAsync($"api/FinancedPersonCommit/FinancedPersonBasic/{third}/StartModification", null));
+            var undone = Ok(client.PostAsync($"api/FinancedPersonCommit/FinancedPersonBasic/{third}/CancelModification", null));
+            Assert.Equal(uic, Query<string>("select uic from financedpersonbasic where id = @id", new { id = (int)undone["EntityId"] }));
         }
 
         public static readonly TheoryData<string, string> Registers = new TheoryData<string, string>
@@ -263,6 +272,8 @@ namespace LanriZa.Tests
             { "FinancingOrganization", "FinancingOrganizationManager" }, { "Competition", "CompetitionPerson" }, { "Complex", "ComplexOrganization" },
             { "FinancedOrganization", "FinancedOrganizationFinancing" }, { "FinancedPerson", "FinancedPersonFinancing" },
         };
+
+        public static readonly TheoryData<string> RegisterNames = new TheoryData<string> { "FinancingOrganization", "Competition", "Complex", "FinancedOrganization", "FinancedPerson" };
 
         [Theory, MemberData(nameof(Registers))]
         public void LotIsErasedRestoredAndDeletedWhileDraft(string register, string collection)
@@ -276,13 +287,14 @@ namespace LanriZa.Tests
 
             var draft = Create(client, register, Unique(register));
             int draftLot = (int)draft["LotId"];
-            Ok(client.PostAsync($"api/{register}Commit/{collection}/{(int)draft["Id"]}", Json(new { Name = "Entry" })));
+            var entry = (int)Ok(client.PostAsync($"api/{register}Commit/{collection}/{(int)draft["Id"]}", Json(new { Name = "Entry" })))["EntityId"];
             Assert.Equal(HttpStatusCode.NoContent, client.DeleteAsync($"api/{register}Lot/{draftLot}").Result.StatusCode);
-            Assert.Equal(0, Query<int>($"select count(*) from {register}lot where id = @draftLot", new { draftLot }));
+            Assert.Equal(0, Query<int>($@"select (select count(*) from {register}lot where id = @draftLot) + (select count(*) from {register}commit where lotid = @draftLot)
+                + (select count(*) from {register}basic where id = @basic) + (select count(*) from {collection} where id = @entry)", new { draftLot, basic = (int)draft["Id"], entry }));
         }
 
-        [Theory, MemberData(nameof(Registers))]
-        public void ErasingUnderAGroupModificationIsNotEnteredAloneAndIsCancelled(string register, string collection)
+        [Theory, MemberData(nameof(RegisterNames))]
+        public void ErasingUnderAGroupModificationIsNotEnteredAloneAndIsCancelled(string register)
         {
             var client = Editor();
             var lotId = (int)Create(client, register, Unique(register))["LotId"];
@@ -295,8 +307,8 @@ namespace LanriZa.Tests
             Assert.Equal(new[] { (3, 1) }, Ok(client.GetAsync($"api/{register}Lot/{lotId}/Commits")).Select(State));
         }
 
-        [Theory, MemberData(nameof(Registers))]
-        public void BasicSectionChangeIsUndoneAndNeverErased(string register, string collection)
+        [Theory, MemberData(nameof(RegisterNames))]
+        public void BasicSectionChangeIsUndoneAndNeverErased(string register)
         {
             var client = Editor();
             var name = Unique(register);

@@ -22,12 +22,7 @@ namespace LanriZa.Tests
         private static readonly SystemConfiguration Config = ConfigurationProvider.Configuration;
         private static readonly Random Random = new Random();
 
-        private static readonly Lazy<bool> StandInsStarted = new Lazy<bool>(() =>
-        {
-            // Another test run may hold the stand-ins' ports; its stand-ins answer the same way.
-            try { Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); return true; }
-            catch (Exception) { return false; }
-        });
+        private static Servers.StandInServers standIns;
 
         [Fact]
         public void ReferenceListIsSearchedAddedEditedAndReordered()
@@ -220,6 +215,28 @@ namespace LanriZa.Tests
         }
 
         [Fact]
+        public void OrganisationListKeepsRepresentativesToTheirOrganisationsAndDepartmentsToTheirLot()
+        {
+            var (userId, _) = EmsUser("rnd.representative");
+            var admin = TestServer.Admin();
+            var area = Query<int>(Config.MainDbConnectionString, "select id from researcharea where code = '4.5'");
+            var tag = Unique("Academy");
+            var own = Organization(admin, area, name: tag + " own");
+            var other = Organization(admin, area, name: tag + " other");
+            Finish(admin, own.LotId);
+            Finish(admin, other.LotId);
+            Ok(admin.PostAsync("api/LotUser/link", Json(new { UserId = userId, LotId = own.LotId, LotType = 1 })));
+
+            Assert.Equal(new[] { other.LotId, own.LotId }, Ids(Ok(admin.GetAsync($"api/Nomenclature/Organization?textFilter={tag.ToUpper()}"))).OrderByDescending(id => id == other.LotId));
+            Assert.Equal(new[] { own.LotId }, Ids(Ok(TestServer.As("rndUser", userId).GetAsync($"api/Nomenclature/Organization?textFilter={tag}"))));
+            Assert.Equal("Permissions_NotEnoughGeneralPermissions", Error(TestServer.As("emsUser", 1).GetAsync($"api/Nomenclature/Organization?textFilter={tag}")));
+
+            var department = (int)Ok(admin.PostAsync("api/OrganizationDepartment", Json(new { Name = tag + " laboratory", OrganizationLotId = own.LotId })))["Id"];
+            Ok(admin.PostAsync("api/OrganizationDepartment", Json(new { Name = tag + " laboratory", OrganizationLotId = other.LotId })));
+            Assert.Equal(new[] { department }, Ids(Ok(admin.GetAsync($"api/Nomenclature/OrganizationDepartment?lotId={own.LotId}&textFilter=LABORATORY"))));
+        }
+
+        [Fact]
         public void NewSpecialityWithoutClassificationIsAnnouncedByEmailWhenItsModificationIsDeclared()
         {
             var admin = TestServer.Admin();
@@ -278,7 +295,7 @@ namespace LanriZa.Tests
         [Fact]
         public void RasPersonListsAnswerFromTheRasRegister()
         {
-            StandInsStarted.Value.GetHashCode();
+            StartStandIns();
             var ranks = QueryAll<string>(Config.RasDbConnectionString, "select name from academicranktype where isactive and (name ilike '%асистент%' or namealt ilike '%assistant%') order by vieworder, name, id");
 
             var listed = Ok(TestServer.Anonymous().GetAsync("api/Nomenclature/Ras/Person/AcademicRank?textFilter=асистент&limit=1&offset=1"));
@@ -312,9 +329,10 @@ namespace LanriZa.Tests
             Assert.Equal("Permissions_NotEnoughGeneralPermissions", Error(TestServer.As("emsUser", 1, "registerRnd#read").GetAsync("api/userAddress/0")));
         }
 
-        private static (int LotId, int CommitId, string Name) Organization(HttpClient client, int areaId, object speciality = null)
+
+        private static (int LotId, int CommitId, string Name) Organization(HttpClient client, int areaId, object speciality = null, string name = null)
         {
-            var name = Unique("Institute");
+            name = name ?? Unique("Institute");
             var created = Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name, NameAlt = name, IsActive = true })));
             int lotId = (int)created["LotId"], commitId = (int)created["Id"];
             Ok(client.PostAsync($"api/OrganizationCommit/OrganizationAccreditedResearchArea/{commitId}", Json(new { ResearchAreaId = areaId, IsAccredited = true, IsActive = true })));
@@ -326,6 +344,20 @@ namespace LanriZa.Tests
                 Ok(client.PostAsync($"api/OrganizationCommit/OrganizationSpeciality/{commitId}", Json(part)));
             }
             return (lotId, commitId, name);
+        }
+
+        /// <summary>
+        /// Starts the stand-in servers unless this run did; another test run (or another class of
+        /// this one) may hold their ports, and its stand-ins answer the same way.
+        /// </summary>
+        private static void StartStandIns()
+        {
+            lock (Random)
+            {
+                if (standIns != null) return;
+                try { standIns = Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); }
+                catch (Exception) { }
+            }
         }
 
         private static void Finish(HttpClient client, int lotId) =>
@@ -363,7 +395,7 @@ namespace LanriZa.Tests
                 return connection.Query<T>(sql, parameters).ToList();
         }
 
-        private static void Execute(string connectionString, string sql, object parameters) 
+        private static void Execute(string connectionString, string sql, object parameters)
         {
             using (var connection = new NpgsqlConnection(connectionString))
                 connection.Execute(sql, parameters);

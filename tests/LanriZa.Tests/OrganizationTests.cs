@@ -23,12 +23,21 @@ namespace LanriZa.Tests
 
         private static readonly Random Random = new Random();
 
-        private static readonly Lazy<bool> StandInsStarted = new Lazy<bool>(() =>
+        private static Servers.StandInServers standIns;
+
+        /// <summary>
+        /// Starts the outside servers' stand-ins unless this run holds them already. Another test
+        /// run may hold their ports; its stand-ins answer the same way.
+        /// </summary>
+        private static void StandIns()
         {
-            // Another test run may hold the stand-ins' ports; its stand-ins answer the same way.
-            try { Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); return true; }
-            catch (Exception) { return false; }
-        });
+            lock (Random)
+            {
+                if (standIns != null) return;
+                try { standIns = Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); }
+                catch (Exception) { }
+            }
+        }
 
         [Fact]
         public void OrganisationIsRegisteredChangedAndComparedAcrossVersions()
@@ -227,7 +236,7 @@ namespace LanriZa.Tests
         [Fact]
         public void ListsAroundTheOrganisationShowItsUnitsAndScientists()
         {
-            StandInsStarted.Value.ToString();
+            StandIns();
             var client = Editor(NewUserId());
             var name = Unique("University");
             var parent = Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name, NameAlt = name, IsActive = true })));
@@ -256,7 +265,7 @@ namespace LanriZa.Tests
         [Fact]
         public void ImportedLotShowsItsEmsDocumentAndDeletingItRemovesItsRowsAndCaseLink()
         {
-            StandInsStarted.Value.ToString();
+            StandIns();
             var client = Editor(EmsUser(out _));
             var number = Unique("RND");
             var docId = Query<int>(Ems, @"insert into doc (doctypeid, registrationnumber, regdate, iscase, isregistered, issigned)

@@ -25,14 +25,23 @@ namespace LanriZa.Tests
 
         private static Servers.StandInServers standIns;
 
-        /// <summary>Starts the stand-in servers unless started; another test run may hold their ports and answer the same way.</summary>
+        /// <summary>
+        /// Starts the stand-in servers unless started here; another test run may hold their ports and
+        /// answer the same way while it runs, so the start is tried again when none answers.
+        /// </summary>
         private static void StandIns()
         {
             lock (Random)
             {
-                if (standIns != null) return;
-                try { standIns = Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); }
-                catch (Exception) { }
+                for (var attempt = 0; standIns == null && attempt < 20; attempt++)
+                {
+                    try { standIns = Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); }
+                    catch (Exception)
+                    {
+                        try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 5082)) return; }
+                        catch (Exception) { System.Threading.Thread.Sleep(250); }
+                    }
+                }
             }
         }
 
@@ -44,14 +53,14 @@ namespace LanriZa.Tests
             var application = JsonConvert.SerializeObject(new
             {
                 ServiceCode = "2",
-                Applicant = new { FirstName = "Ivan", LastName = "Petrov", Uin = uin, CorrespondentContacts = new[] { new { Email = "ivan@example.org" } } },
+                Applicant = new { CorrespondentType = "BulgarianCitizen", FirstName = "Ivan", LastName = "Petrov", Uin = uin, CorrespondentContacts = new[] { new { Email = "ivan@example.org" } } },
                 StructuredData = new { Field = "value" },
                 AttachedFiles = new[] { new { Name = "cv.pdf", MimeType = "application/pdf", Key = Guid.NewGuid().ToString(), Size = 1200 } }
             });
             var code = (string)Ok(TestServer.Anonymous().PostAsync("api/public/Application", Json(application)));
 
             var stored = Query<dynamic>(Ris, "select * from applicationwithcode where code = @code", new { code });
-            Assert.Equal((1, 2, "ivan@example.org", "Petrov"), ((int)stored.state, (int)stored.type, (string)stored.correspondentemail, ((string)stored.applicantname).Split(' ').Last()));
+            Assert.Equal((1, 2, "ivan@example.org", "Ivan Petrov", uin), ((int)stored.state, (int)stored.type, (string)stored.correspondentemail, (string)stored.applicantname, (string)stored.applicantuin));
             Assert.Equal("cv.pdf", Query<string>(Ris, "select name from attachedfile where applicationid = @id", new { id = (int)stored.id }));
             Assert.Contains(code, Query<string>(Ris, @"select e.body from email e join emailaddressee a on a.emailid = e.id
                                                         where a.address = 'ivan@example.org' and e.subject like '%' || @code", new { code }));
@@ -84,8 +93,9 @@ namespace LanriZa.Tests
         }
 
         [Fact]
-        public void PreviewShowsTheActualVersionOfAnOrganisation()
+        public void PreviewsShowTheActualOrganisationAndTheRasScientist()
         {
+            StandIns();
             var client = Editor(NewUserId());
             var name = Unique("Institute");
             var created = Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name, NameAlt = name + " EN", IsActive = true })));
@@ -94,16 +104,9 @@ namespace LanriZa.Tests
 
             var preview = Ok(TestServer.Anonymous().GetAsync($"api/Public/OrganizationPreview/{lotId}"));
             Assert.Equal(name, (string)preview["OrganizationBasicPreview"]["OrganizationBasic"]["Name"]);
-        }
 
-        [Fact]
-        public void PublicScientistComesFromTheRasRegister()
-        {
-            StandIns();
-            var number = NewUserId();
-            var personId = Query<int>(Ras, "insert into person (lotnumber, name) values (@number, 'Maria Ivanova') returning id", new { number });
-            var scientist = Ok(TestServer.Anonymous().GetAsync($"api/Public/PublicScientist/Nomenclature/{personId}"));
-            Assert.Equal("Maria Ivanova", (string)scientist["Name"]);
+            var personId = Query<int>(Ras, "insert into person (lotnumber, name) values (@number, 'Maria Ivanova') returning id", new { number = NewUserId() });
+            Assert.Equal("Maria Ivanova", (string)Ok(TestServer.Anonymous().GetAsync($"api/Public/PublicScientist/Nomenclature/{personId}"))["Name"]);
         }
 
         [Fact]
@@ -118,12 +121,13 @@ namespace LanriZa.Tests
 
             var text = CaptchaImage.GetCachedCaptcha(guid).Text;
             var description = Unique("The search is slow");
-            var feedback = Json(new { Subject = 3, Description = description, Name = "Ivan", Email = "ivan@example.org" });
-            Assert.Equal(HttpStatusCode.BadRequest, portal.PostAsync($"api/Public/Feedback?Guid={guid}&Code=WRONG", feedback).Result.StatusCode);
+            var feedback = new { Subject = 3, Description = description, Name = "Ivan", Email = "ivan@example.org" };
+            Assert.Equal(HttpStatusCode.BadRequest, portal.PostAsync($"api/Public/Feedback?Guid={guid}&Code=WRONG", Json(feedback)).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, portal.PostAsync($"api/Public/Feedback?Guid={guid}&Code={text}", Json(feedback)).Result.StatusCode);
 
             guid = (string)Ok(portal.GetAsync("api/Public/Captcha/Guid?width=140&height=35"));
             text = CaptchaImage.GetCachedCaptcha(guid).Text;
-            Assert.Equal(HttpStatusCode.OK, portal.PostAsync($"api/Public/Feedback?Guid={guid}&Code={text}", Json(new { Subject = 3, Description = description, Name = "Ivan", Email = "ivan@example.org" })).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, portal.PostAsync($"api/Public/Feedback?Guid={guid}&Code={text}", Json(feedback)).Result.StatusCode);
             var folder = Path.Combine(Path.GetTempPath(), "lanriza-stand-ins", "helpdesk");
             var ticket = Directory.GetFiles(folder, "unit-*.json").Select(f => JObject.Parse(File.ReadAllText(f))).Single(t => (string)t["Description"] == description);
             Assert.Equal(("Съобщение за: 'Технически проблем' от Ivan", "ivan@example.org"), ((string)ticket["Name"], (string)ticket["IssuerEmail"]));

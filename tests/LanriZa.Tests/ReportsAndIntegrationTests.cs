@@ -46,6 +46,16 @@ namespace LanriZa.Tests
             Assert.Equal((lotId, 1, "first note", repName), ((int)model["LotId"], (int)model["State"], (string)model["Notes"][0]["Note"], (string)model["UserCreatedName"]));
             Assert.EndsWith(name, (string)model["Name"]);
 
+            var scientistLotId = (int)Ok(admin.PostAsync("api/ScientistLot", Json(new { Name = name, NameAlt = name, Uic = NewId().ToString("D10"), IsActive = true })))["LotId"];
+            Ok(admin.PostAsync("api/ScientistLot/FinishModification", Json(new { LotId = scientistLotId })));
+            var child = Json(new { Id = id, LotId = scientistLotId, LotType = 6, ParentLotId = lotId, ScientistJoinType = 1 });
+            var childCommitId = (int)Ok(admin.PostAsync("api/GroupModification/addNewLot", child))["CommitId"];
+            Assert.Equal(childCommitId, (int)Ok(rep.GetAsync($"api/GroupModification/{id}"))["ChildModifications"].Single()["CommitId"]);
+            Assert.Equal("Lot_CommitAlreadyInThisModification", Error(admin.PostAsync("api/GroupModification/addNewLot", Json(new { Id = id, LotId = scientistLotId, LotType = 6, ParentLotId = lotId, ScientistJoinType = 1 })).Result));
+            Assert.Equal("GroupModification_ContainsUnfinishedChanges", Error(rep.DeleteAsync($"api/GroupModification/{id}").Result));
+            Ok(rep.GetAsync($"api/GroupModification/{id}/cancelAllChanges"));
+            Assert.Empty(Ok(rep.GetAsync($"api/GroupModification/{id}"))["ChildModifications"]);
+
             Ok(rep.GetAsync($"api/GroupModification/declareModification/{id}"));
             Ok(admin.GetAsync($"api/GroupModification/reviewModification/{id}"));
             Ok(admin.PutAsync($"api/GroupModification/declineModification/{id}", Json(new { Note = "missing data " + name })));
@@ -105,7 +115,9 @@ namespace LanriZa.Tests
             var address = repName + "@localhost";
             Assert.Equal(1, Query<int>(Ris, "select count(*) from emailaddressee where address = @address and emailstatus = 1", new { address }));
 
-            jobs["EmailsJob"].Action();
+            // A run sends a batch of pending mail; others' mail may come first.
+            for (var run = 0; run < 10 && Query<int>(Ris, "select count(*) from emailaddressee where address = @address and emailstatus = 1", new { address }) > 0; run++)
+                jobs["EmailsJob"].Action();
             Assert.NotNull(Query<DateTime?>(Ris, "select sentdate from emailaddressee where address = @address and emailstatus = 2", new { address }));
             var folder = servers?.MailFolder ?? Path.Combine(Path.GetTempPath(), "lanriza-stand-ins", "mail");
             Assert.Contains(Directory.GetFiles(folder), f => File.ReadAllText(f).Contains(address));
@@ -167,7 +179,7 @@ namespace LanriZa.Tests
         [Fact]
         public void EmsApplicationIsImportedAsANewOrganisationWithItsRepresentative()
         {
-            Assert.NotNull(StandIns.Value ?? (object)"held by another run");
+            var servers = StandIns.Value; // the EMS stand-in answers the document routes
             var name = Unique("Imported");
             var email = Unique("rep").Replace(" ", ".") + "@localhost";
             var docTypeId = Query<int>(Ems, "select min(id) from doctype");
@@ -196,36 +208,11 @@ namespace LanriZa.Tests
             var shown = Ok(admin.GetAsync($"api/ApplicationDetails/{caseId}"));
             Assert.Equal((name, docId), ((string)shown["LotInformation"]["BasicPartName"], (int)shown["EmsDoc"]["DocId"]));
             Assert.Equal(1, Query<int>(Ris, "select count(*) from actionworkflow where note = @note", new { note = $"ApplicationDetails:Get: Преглед на заявление с ел. подпис с id: {caseId}" }));
-        }
 
-        [Fact]
-        public void ProbeRoutes()
-        {
-            var admin = TestServer.Admin();
-            var log = new System.Text.StringBuilder();
-            foreach (var route in new[] { "Scientist", "ScientistFaculty", "Publication", "ScientistPublicationResearchArea", "ScientistExperience", "ScientistPreviewFaculty", "ScientistPreviewFacultyResearchArea", "ScientistAcademicTitle", "ScientistAcademicTitleResearchArea", "ScientistExport", "PublicationExport", "ScientistPublicationResearchAreaExport", "ScientistFacultyExport", "ScientistPreviewFacultyExport", "ScientistPreviewFacultyResearchAreaExport", "ScientistPreviewFacultyResearchArea2SheetsExport", "ScientistAcademicTitleExport", "ScientistAcademicTitleResearchAreaExport" })
-            {
-                try { var r = admin.PostAsync("api/Report/" + route, Json(new { Limit = 5 })).Result;
-                log.AppendLine("POST " + route + " " + (int)r.StatusCode + " " + Cut(r)); } catch (Exception e) { log.AppendLine("POST " + route + " " + e.InnerException?.Message); }
-            }
-            foreach (var route in new[] { "api/Report/ScientistFacultyDomains", "api/Report/ScientistPublication", "api/Report/ScientistPublicationResearchArea", "api/Report/FacultyDetail/ExportAll", "api/Report/Preview/Export", "api/Report/Export/Scientist/ByFaculty", "api/Report/ExportScientistPreviewFacultyToExcel", "api/Report/ExportScientistPreviewFacultyResearchAreaToExcel", "api/Report/getExcelFileForScientistPreviewFacultyResearchAreaReport", "api/RegisterDissertations", "api/RegisterDissertations/getFullInfo?lotId=1" })
-            {
-                try { var r = admin.GetAsync(route).Result;
-                log.AppendLine("GET " + route + " " + (int)r.StatusCode + " " + Cut(r)); } catch (Exception e) { log.AppendLine("GET " + route + " " + e.InnerException?.Message); }
-            }
-            foreach (var route in new[] { "api/ReportAdmin/OpenData", "api/ReportAdmin/OpenDataExport", "api/evaluationReport/Export" })
-            {
-                try { var r = admin.PostAsync(route, Json(new { Limit = 5 })).Result;
-                log.AppendLine("POST " + route + " " + (int)r.StatusCode + " " + Cut(r)); } catch (Exception e) { log.AppendLine("POST " + route + " " + e.InnerException?.Message); }
-            }
-            File.WriteAllText("/tmp/rep-probe.txt", log.ToString());
-        }
-
-        private static string Cut(HttpResponseMessage r)
-        {
-            var t = r.Content.ReadAsStringAsync().Result;
-            var i = t.IndexOf("ExceptionMessage");
-            return (i >= 0 ? t.Substring(i, Math.Min(400, t.Length - i)) : t.Substring(0, Math.Min(200, t.Length))).Replace("\n", " ");
+            Ok(admin.PutAsync($"api/ApplicationDetails/{caseId}/UnlinkDoc", null));
+            Assert.Equal((0, 0, 0), (Query<int>(Ris, "select count(*) from organizationlot where id = @lotId", new { lotId }),
+                Query<int>(Ris, "select count(*) from applicationcaselink where id = @caseId", new { caseId }),
+                Query<int>(Ems, "select count(*) from doccaselink where caseid = @docId", new { docId })));
         }
 
         [Fact]
@@ -244,6 +231,12 @@ namespace LanriZa.Tests
             Assert.Empty(Ok(admin.PostAsync($"api/Application/OrganizationImport?groupModificationId={groupId}", upload)));
             Assert.Equal(name + " imported", Query<string>(Ris, @"select b.name from organizationcommit c join organizationbasicpart p on p.id = c.id
                 join organizationbasic b on b.id = p.entityid where c.groupmodificationid = @groupId", new { groupId }));
+
+            Ok(admin.GetAsync($"api/GroupModification/reviewModification/{groupId}"));
+            Ok(admin.PostAsync("api/GroupModification/finishModification", Json(new { Id = groupId, Reason = "imported", CommitDate = DateTime.Today })));
+            Assert.Equal(5, Query<int>(Ris, "select state from groupmodification where id = @groupId", new { groupId }));
+            Assert.Equal(name + " imported", Query<string>(Ris, @"select b.name from organizationcommit c join organizationbasicpart p on p.id = c.id
+                join organizationbasic b on b.id = p.entityid where c.lotid = @lotId and c.state = 3", new { lotId }));
 
             var other = CreateOrganization(Unique("Other"));
             exported["OrganizationLotNumber"] = Query<int>(Ris, "select number from organizationlot where id = @other", new { other });
@@ -295,7 +288,7 @@ namespace LanriZa.Tests
             Assert.Empty(Ok(admin.GetAsync($"api/RegisterDissertations?searchPattern={first}%20{last}%20x%20y")));
 
             var scientistLotId = (int)Ok(admin.PostAsync("api/ScientistLot", Json(new { Name = first + " " + last, NameAlt = first, Uic = NewId().ToString("D10"), IsActive = true })))["LotId"];
-            Assert.Null(Ok(admin.GetAsync($"api/RegisterDissertations/getFullInfo?lotId={scientistLotId}")));
+            Assert.Equal(JTokenType.Null, Ok(admin.GetAsync($"api/RegisterDissertations/getFullInfo?lotId={scientistLotId}")).Type);
             Ok(admin.GetAsync($"api/ScientistCommit/connectRegisterDissertationsPersonWithScientistLot?lotId={scientistLotId}&personId={rasLotId}"));
             Assert.Equal($"{first} M {last}", (string)Ok(admin.GetAsync($"api/RegisterDissertations/getFullInfo?lotId={scientistLotId}"))["PersonName"]);
         }

@@ -23,12 +23,18 @@ namespace LanriZa.Tests
 
         private static readonly Random Random = new Random();
 
-        private static readonly Lazy<bool> StandInsStarted = new Lazy<bool>(() =>
+        private static bool standInsStarted;
+
+        /// <summary>Starts the stand-in servers once; while another test run holds their ports, its stand-ins answer the same way.</summary>
+        private static void StandIns()
         {
-            // Another test run may hold the stand-ins' ports; its stand-ins answer the same way.
-            try { Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); return true; }
-            catch (Exception) { return false; }
-        });
+            lock (Random)
+            {
+                if (standInsStarted) return;
+                try { Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); standInsStarted = true; }
+                catch (Exception) { }
+            }
+        }
 
         [Fact]
         public void ScientistIsRegisteredChangedAndListed()
@@ -40,7 +46,7 @@ namespace LanriZa.Tests
 
             var created = Ok(client.PostAsync("api/ScientistLot", Json(new { Uic = uic, Name = name, NameAlt = name + " EN", IsActive = true })));
             int lotId = (int)created["LotId"], first = (int)created["Id"];
-            Ok(client.PutAsync($"api/ScientistCommit/ScientistBasic/{first}", Json(new { Id = first, Uic = uic, Name = name, NameAlt = name + " EN", IsActive = true })));
+            Ok(client.PutAsync($"api/ScientistCommit/ScientistBasic/{first}", Json(new { Id = (int)created["ScientistBasicPart"]["EntityId"], Uic = uic, Name = name, NameAlt = name + " EN", IsActive = true })));
             Ok(client.PostAsync($"api/ScientistCommit/LanguageSkill/{first}", Json(new { LanguageId = languageId })));
             Ok(client.PostAsync($"api/ScientistCommit/ScientistOther/{first}", Json(new { KeyWords = "optics" })));
             Finish(client, lotId);
@@ -76,7 +82,7 @@ namespace LanriZa.Tests
 
             var created = Ok(client.PostAsync("api/ProjectLot", Json(new { Name = name, OrganizationLotId = organizationLotId })));
             int lotId = (int)created["LotId"], first = (int)created["Id"];
-            Ok(client.PutAsync($"api/ProjectCommit/ProjectBasic/{first}", Json(new { Id = first, Name = name, NameAlt = name + " EN", OrganizationLotId = organizationLotId, IsRND = true, ScientistLotId = scientistLotId })));
+            Ok(client.PutAsync($"api/ProjectCommit/ProjectBasic/{first}", Json(new { Id = (int)created["ProjectBasicPart"]["EntityId"], Name = name, NameAlt = name + " EN", OrganizationLotId = organizationLotId, IsRND = true, ScientistLotId = scientistLotId })));
             Ok(client.PostAsync($"api/ProjectCommit/ProjectTeamScientist/{first}", Json(new { IsRND = true, ScientistLotId = scientistLotId })));
             Ok(client.PostAsync($"api/ProjectCommit/ProjectPartnerScientist/{first}", Json(new { IsRND = true, ScientistLotId = scientistLotId })));
             Finish(client, lotId, "ProjectLot");
@@ -100,13 +106,14 @@ namespace LanriZa.Tests
             Assert.Equal(second, (int)Ok(client.GetAsync($"api/ProjectCommit/GetIdsByNumber/{number}"))["CommitId"]);
             foreach (var list in new[] { "ScientistProjectTeam", "ScientistProjectPartner", "ScientistSupervisor" })
                 Assert.Equal(new[] { second }, Ok(client.GetAsync($"api/{list}/{scientistCommitId}")).Select(c => (int)c["Id"]));
-            Assert.Empty(Ok(client.GetAsync($"api/ProjectResult/{second}")));
+            var resultLotId = (int)Ok(client.PostAsync("api/ResultLot", Json(new { Name = name + " result", OrganizationLotId = organizationLotId, ProjectLotId = lotId })))["LotId"];
+            Finish(client, resultLotId, "ResultLot");
+            Assert.Equal(new[] { resultLotId }, Ok(client.GetAsync($"api/ProjectResult/{first}")).Select(r => (int)r["LotId"]));
         }
 
         [Fact]
         public void ScientistRulesOnPersonalNumberPublicationsAndTheWholeLot()
         {
-            StandInsStarted.Value.ToString();
             var client = Editor(NewUserId());
             var name = Unique("Scientist");
             var uic = NewUic();
@@ -115,12 +122,18 @@ namespace LanriZa.Tests
             var organizationLotId = (int)organization["LotId"];
             Finish(client, organizationLotId, "OrganizationLot");
 
-            var created = Ok(client.PostAsync($"api/ScientistLot?organizationLotId={organizationLotId}", Json(new { Uic = uic, Name = name, IsActive = true })));
+            var created = Ok(client.PostAsync($"api/ScientistLot?organizationLotId={organizationLotId}&scientistJoinType=CurrentAcademicRank", Json(new { Uic = uic, Name = name, IsActive = true })));
             int lotId = (int)created["LotId"], first = (int)created["Id"];
             var title = Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}"))[0]["Entity"];
             Assert.Equal((organizationLotId, true, (int)organization["Id"]), ((int)title["OrganizationLotId"], (bool)title["IsCurrent"], (int)title["OrganizationCommit"]["Id"]));
             var publication = Ok(client.PostAsync($"api/ScientistCommit/Publication/{first}", Json(new { OriginalTitle = "On light", Year = 2020 })));
+            var otherLotId = (int)Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name + " other", NameAlt = name, IsActive = true })))["LotId"];
+            Ok(client.PostAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}", Json(new { OrganizationLotId = otherLotId, IsCurrent = false })));
             Finish(client, lotId);
+
+            var groupModificationId = (int)Ok(client.PostAsync("api/GroupModification", Json(new { LotId = organizationLotId, Type = "ScientificOrganization" })))["Id"];
+            Assert.Equal("GroupModification_ScientistHasAnotherOrganization", Error(client.PostAsync($"api/ScientistLot/{lotId}/StartModificationErase/{groupModificationId}", null).Result));
+            Assert.Single(Ok(client.GetAsync($"api/ScientistLot/{lotId}/Commits")));
             Assert.Equal("Person_UicExists", Error(client.PostAsync("api/ScientistLot", Json(new { Uic = " " + uic + " ", Name = name })).Result));
 
             var second = (int)Ok(client.PostAsync($"api/ScientistLot/{lotId}/StartModification", null))["Id"];
@@ -137,13 +150,36 @@ namespace LanriZa.Tests
             Assert.Equal(new[] { 3, 5, 5 }, Ok(client.GetAsync($"api/ScientistLot/{lotId}/Commits")).Select(c => (int)c["State"]));
 
             var number = (int)Ok(client.GetAsync($"api/ScientistCommit/{first}"))["Lot"]["Number"];
+            StandIns();
             var personId = Query<int>(Ras, "insert into person (lotnumber, name) values (@number, @name) returning id", new { number = NewUserId(), name });
             Assert.Equal(new[] { personId }, Ok(client.GetAsync($"api/ScientistCommitNomenclature?textFilter={name}")).Select(p => (int)p["Id"]));
             Assert.Equal(name, (string)Ok(client.GetAsync($"api/ScientistCommitNomenclature/{personId}"))["Name"]);
             Ok(client.GetAsync($"api/ScientistCommit/connectRegisterDissertationsPersonWithScientistLot?lotId={lotId}&personId={personId}"));
-            Assert.Empty(Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}/GetDissertations")));
-            var filtered = Ok(client.PostAsync("api/ScientistCommit/Actual/Filtered", Json(new { Name = name, Offset = 0, Limit = 10 })));
+            Query<int>(Dissertations, @"with t as (insert into academicranktype (name) values ('Професор') returning id),
+                r as (insert into academicrank (academicranktypeid, numberofcontract) select id, '17/2019' from t returning id),
+                c as (insert into rascommit (lotid, state) values (@personId, 3) returning id)
+                insert into academicrankpart (commitid, entityid, state) select c.id, r.id, 3 from c, r returning id", new { personId });
+            var titles = Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}/GetDissertations"));
+            Assert.Equal(new[] { ("Професор", "17/2019") }, titles.Select(t => ((string)t["HonorisName"], (string)t["DiplomNumber"])));
+            var filtered = Ok(client.PostAsync("api/ScientistCommit/Actual/Filtered", Json(new { ScientistName = name, Offset = 0, Limit = 10 })));
             Assert.Equal(1, (int)filtered["count"]);
+        }
+
+        [Fact]
+        public void PersonalNumberIsHiddenFromRepresentativesAndKeptWhenSentMasked()
+        {
+            var client = Editor(NewUserId());
+            var uic = NewUic();
+            var created = Ok(client.PostAsync("api/ScientistLot", Json(new { Uic = uic, Name = Unique("Scientist"), IsActive = true })));
+            int lotId = (int)created["LotId"], first = (int)created["Id"];
+            var userId = NewUserId();
+            Ok(client.PostAsync("api/LotUser/link", Json(new { UserId = userId, LotId = lotId, LotType = "Scientist" })));
+
+            var representative = TestServer.As("rasUser", userId, "registerRnd#read");
+            var masked = (string)Ok(representative.GetAsync($"api/ScientistCommit/ScientistBasic/{first}"))["Entity"]["Uic"];
+            Assert.Equal(uic.Substring(0, 6) + "****", masked);
+            Ok(client.PutAsync($"api/ScientistCommit/ScientistBasic/{first}", Json(new { Id = (int)created["ScientistBasicPart"]["EntityId"], Uic = masked, Name = "Renamed", IsActive = true })));
+            Assert.Equal(uic, Query<string>(Ris, "select uic from scientistbasic where id = @id", new { id = (int)created["ScientistBasicPart"]["EntityId"] }));
         }
 
         [Fact]
@@ -156,7 +192,7 @@ namespace LanriZa.Tests
             Finish(client, organizationLotId, "OrganizationLot");
             var created = Ok(client.PostAsync("api/ProjectLot", Json(new { Name = name, OrganizationLotId = organizationLotId })));
             int lotId = (int)created["LotId"], first = (int)created["Id"];
-            Assert.Equal("Project_CannotRemoveOrganization", Error(client.PutAsync($"api/ProjectCommit/ProjectBasic/{first}", Json(new { Id = first, Name = name })).Result));
+            Assert.Equal("Project_CannotRemoveOrganization", Error(client.PutAsync($"api/ProjectCommit/ProjectBasic/{first}", Json(new { Id = (int)created["ProjectBasicPart"]["EntityId"], Name = name })).Result));
             var financing = Ok(client.GetAsync($"api/ProjectCommit/ProjectFinancingInformation/{first}"));
             Ok(client.PutAsync($"api/ProjectCommit/ProjectFinancingInformation/{first}", Json(new { Id = (int)financing["EntityId"], PrimaryFinancingBudget = 1000m })));
             Ok(client.PostAsync($"api/ProjectCommit/ProjectPartnerOrganization/{first}", Json(new { OrganizationLotId = organizationLotId })));
@@ -165,10 +201,15 @@ namespace LanriZa.Tests
             var number = (int)created["Lot"]["Number"];
             var picked = Ok(client.GetAsync($"api/ProjectCommitNomenclature/MultiSelect?textFilter={number}"));
             Assert.Contains(picked["Result"], c => (int)c["LotId"] == lotId);
-            Assert.Equal(1, (int)Ok(client.PostAsync("api/ProjectCommit/Actual/Filtered", Json(new { Name = name, Offset = 0, Limit = 10 })))["TotalRecords"]);
+            Assert.Equal(1, (int)Ok(client.PostAsync("api/ProjectCommit/Actual/Filtered", Json(new { ProjectName = name, Offset = 0, Limit = 10 })))["TotalRecords"]);
 
             var second = (int)Ok(client.PostAsync($"api/ProjectLot/{lotId}/StartModification", null))["Id"];
             Assert.Equal("Part_CannotBeErased", Error(client.PostAsync($"api/ProjectCommit/ProjectBasic/{second}/Erase", null).Result));
+            var basic = Ok(client.PostAsync($"api/ProjectCommit/ProjectBasic/{second}/StartModification", null));
+            Ok(client.PutAsync($"api/ProjectCommit/ProjectBasic/{second}", Json(new { Id = (int)basic["EntityId"], Name = "Other", OrganizationLotId = organizationLotId })));
+            var undone = Ok(client.PostAsync($"api/ProjectCommit/ProjectBasic/{second}/CancelModification", null));
+            Assert.Equal((4, (int)created["ProjectBasicPart"]["EntityId"], name), ((int)undone["State"], (int)undone["EntityId"], (string)undone["Entity"]["Name"]));
+            Assert.Equal(0, Query<int>(Ris, "select count(*) from projectbasic where id = @id", new { id = (int)basic["EntityId"] }));
             Ok(client.PostAsync($"api/ProjectLot/{lotId}/CancelModification", null));
             var erased = Ok(client.PostAsync("api/ProjectLot/EraseModification", Json(new { LotId = lotId, Reason = "stopped" })));
             Assert.Equal(6, (int)erased["State"]);
