@@ -79,7 +79,7 @@ namespace LanriZa.Tests
             var commits = Ok(client.GetAsync($"api/OrganizationLot/{lotId}/Commits"));
             Assert.Equal(new[] { (3, 2, userName), (5, 1, userName) }, commits.Select(c => ((int)c["State"], (int)c["Number"], (string)c["User"]["Username"])));
 
-            var notes = Query<string>(Ris, "select note from actionworkflow where organizationlotid = @lotId", new { lotId }, all: true);
+            var notes = QueryAll<string>(Ris, "select note from actionworkflow where organizationlotid = @lotId", new { lotId });
             Assert.Contains(notes, n => n.StartsWith("OrganizationCommit:OrganizationBasic:PutEntity"));
             Assert.Contains(notes, n => n.StartsWith("OrganizationCommit:OrganizationAccreditedResearchArea:StartModification"));
 
@@ -162,6 +162,7 @@ namespace LanriZa.Tests
             var erasing = Ok(client.PostAsync($"api/OrganizationLot/{lotId}/StartModificationErase/{groupModificationId}", null));
             Assert.Equal((7, groupModificationId), ((int)erasing["State"], (int)erasing["GroupModificationId"]));
             Assert.Equal("Lot_CommitIsUnderGroupModification", Error(client.PostAsync("api/OrganizationLot/FinishModification", Json(new { LotId = lotId })).Result));
+            Assert.Equal("Lot_CommitAlreadyHasModification", Error(client.PostAsync($"api/OrganizationLot/{lotId}/StartModification", null).Result));
             Ok(client.PostAsync($"api/OrganizationLot/{lotId}/CancelModification", null));
 
             var commits = Ok(client.GetAsync($"api/OrganizationLot/{lotId}/Commits"));
@@ -313,7 +314,7 @@ namespace LanriZa.Tests
                 return connection.QuerySingleOrDefault<T>(sql, args);
         }
 
-        private static T[] Query<T>(string database, string sql, object args, bool all)
+        private static T[] QueryAll<T>(string database, string sql, object args)
         {
             using (var connection = new NpgsqlConnection(database))
                 return connection.Query<T>(sql, args).ToArray();

@@ -122,7 +122,7 @@ namespace LanriZa.Tests
             var organizationLotId = (int)organization["LotId"];
             Finish(client, organizationLotId, "OrganizationLot");
 
-            var created = Ok(client.PostAsync($"api/ScientistLot?organizationLotId={organizationLotId}&scientistJoinType=CurrentAcademicRank", Json(new { Uic = uic, Name = name, IsActive = true })));
+            var created = Ok(client.PostAsync($"api/ScientistLot?organizationLotId={organizationLotId}&scientistJoinType=CurrentAcademicRank", Json(new { Uic = uic, Name = name, IsActive = true, BirthDate = "1985-05-01" })));
             int lotId = (int)created["LotId"], first = (int)created["Id"];
             var title = Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}"))[0]["Entity"];
             Assert.Equal((organizationLotId, true, (int)organization["Id"]), ((int)title["OrganizationLotId"], (bool)title["IsCurrent"], (int)title["OrganizationCommit"]["Id"]));
@@ -146,6 +146,9 @@ namespace LanriZa.Tests
 
             var erased = Ok(client.PostAsync("api/ScientistLot/EraseModification", Json(new { LotId = lotId, Reason = "left" })));
             Assert.Equal((6, name), ((int)erased["State"], (string)erased["ScientistBasicPart"]["Entity"]["Name"]));
+            var reverting = Ok(client.PostAsync($"api/ScientistLot/{lotId}/StartModificationRevertErase?groupModificationId={groupModificationId}", null));
+            Assert.Equal((8, groupModificationId), ((int)reverting["State"], (int)reverting["GroupModificationId"]));
+            Ok(client.PostAsync($"api/ScientistLot/{lotId}/CancelModification", null));
             Assert.Equal(3, (int)Ok(client.PostAsync("api/ScientistLot/RevertEraseModification", Json(new { LotId = lotId, Reason = "back" })))["State"]);
             Assert.Equal(new[] { 3, 5, 5 }, Ok(client.GetAsync($"api/ScientistLot/{lotId}/Commits")).Select(c => (int)c["State"]));
 
@@ -161,8 +164,9 @@ namespace LanriZa.Tests
                 insert into academicrankpart (commitid, entityid, state) select c.id, r.id, 3 from c, r returning id", new { personId });
             var titles = Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}/GetDissertations"));
             Assert.Equal(new[] { ("Професор", "17/2019") }, titles.Select(t => ((string)t["HonorisName"], (string)t["DiplomNumber"])));
-            var filtered = Ok(client.PostAsync("api/ScientistCommit/Actual/Filtered", Json(new { ScientistName = name, Offset = 0, Limit = 10 })));
+            var filtered = Ok(client.PostAsync("api/ScientistCommit/Actual/Filtered", Json(new { ScientistName = name, OrganizationLotId = organizationLotId, AgeFrom = 30, AgeTo = 50, Offset = 0, Limit = 10 })));
             Assert.Equal(1, (int)filtered["count"]);
+            Assert.Equal(0, (int)Ok(client.PostAsync("api/ScientistCommit/Actual/Filtered", Json(new { ScientistName = name, AgeFrom = 20, AgeTo = 35, Offset = 0, Limit = 10 })))["count"]);
         }
 
         [Fact]
@@ -180,6 +184,32 @@ namespace LanriZa.Tests
             Assert.Equal(uic.Substring(0, 6) + "****", masked);
             Ok(client.PutAsync($"api/ScientistCommit/ScientistBasic/{first}", Json(new { Id = (int)created["ScientistBasicPart"]["EntityId"], Uic = masked, Name = "Renamed", IsActive = true })));
             Assert.Equal(uic, Query<string>(Ris, "select uic from scientistbasic where id = @id", new { id = (int)created["ScientistBasicPart"]["EntityId"] }));
+        }
+
+        [Fact]
+        public void RepresentativesAddScientistsAndProjectsOnlyForTheirOrganisationInAGroupModification()
+        {
+            var admin = Editor(NewUserId());
+            var name = Unique("Institute");
+            var organizationLotId = (int)Ok(admin.PostAsync("api/OrganizationLot", Json(new { Name = name, NameAlt = name, IsActive = true })))["LotId"];
+            var otherLotId = (int)Ok(admin.PostAsync("api/OrganizationLot", Json(new { Name = name + " other", NameAlt = name, IsActive = true })))["LotId"];
+            Finish(admin, organizationLotId, "OrganizationLot");
+            var userId = NewUserId();
+            Ok(admin.PostAsync("api/LotUser/link", Json(new { UserId = userId, LotId = organizationLotId, LotType = "ScientificOrganization" })));
+
+            var representative = TestServer.As("rasUser", userId, "registerRnd#read", "registerRnd#edit");
+            var scientist = new { Uic = NewUic(), Name = Unique("Scientist"), IsActive = true };
+            Assert.Equal("Permissions_NotEnoughIndividualPermissions", Error(representative.PostAsync("api/ScientistLot", Json(scientist)).Result));
+            Assert.Equal("Permissions_NotEnoughIndividualPermissions", Error(representative.PostAsync($"api/ScientistLot?organizationLotId={otherLotId}", Json(scientist)).Result));
+            Assert.Equal("GroupModification_Required", Error(representative.PostAsync($"api/ScientistLot?organizationLotId={organizationLotId}", Json(scientist)).Result));
+            Assert.Equal("GroupModification_Required", Error(representative.PostAsync("api/ProjectLot", Json(new { Name = name, OrganizationLotId = organizationLotId })).Result));
+
+            var groupModificationId = (int)Ok(representative.PostAsync("api/GroupModification", Json(new { LotId = organizationLotId, Type = "ScientificOrganization" })))["Id"];
+            var created = Ok(representative.PostAsync($"api/ScientistLot?organizationLotId={organizationLotId}&groupModificationId={groupModificationId}&scientistJoinType=ScientificDegree", Json(scientist)));
+            Assert.Equal(groupModificationId, (int)created["GroupModificationId"]);
+            var degree = Ok(representative.GetAsync($"api/ScientistCommit/ScientistAcademicRank/{(int)created["Id"]}"));
+            Assert.Equal(new[] { organizationLotId }, degree.Select(d => (int)d["Entity"]["OrganizationLotId"]));
+            Assert.Equal("Lot_CommitIsUnderGroupModification", Error(admin.PostAsync("api/ScientistLot/FinishModification", Json(new { LotId = (int)created["LotId"] })).Result));
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace SqlClient
     {
         private static readonly Regex Top = new Regex(@"^top\s*\(\s*(\d+)\s*\)", RegexOptions.IgnoreCase);
 
-        private static readonly Regex Delete = new Regex(@"^(\s*delete\s+)(?!from\b)", RegexOptions.IgnoreCase);
+        private static readonly Regex Delete = new Regex(@"^(\s*delete\s+)(?=\S)(?!from\b)", RegexOptions.IgnoreCase);
 
         public static string Translate(string sql)
         {
