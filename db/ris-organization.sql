@@ -14,10 +14,10 @@ from (values ('Държавна', 'State', 1),
              ('Частна', 'Private', 2)) as v(name, namealt, vieworder)
 where not exists (select 1 from ownershiptype t where t.name = v.name);
 
-insert into researcharea (code, name, namealt, isactive, vieworder)
-select v.code, v.name, v.namealt, true, v.vieworder
-from (values ('4.1', 'Физически науки', 'Physical sciences', 1),
-             ('4.2', 'Химически науки', 'Chemical sciences', 2)) as v(code, name, namealt, vieworder)
+insert into researcharea (code, codenumber, name, namealt, parentid, isactive, vieworder)
+select v.code, v.codenumber, v.name, v.namealt, (select min(id) from researcharea p where p.code = '4'), true, v.vieworder
+from (values ('4.1', '0401', 'Физически науки', 'Physical sciences', 1),
+             ('4.2', '0402', 'Химически науки', 'Chemical sciences', 2)) as v(code, codenumber, name, namealt, vieworder)
 where not exists (select 1 from researcharea t where t.code = v.code);
 
 insert into educationalform (name, isactive, vieworder)

@@ -200,10 +200,11 @@ namespace LanriZa.Tests
             var second = (int)Ok(client.PostAsync($"api/OrganizationLot/{lotId}/StartModification", null))["Id"];
             var partId = (int)Ok(client.GetAsync($"api/OrganizationCommit/OrganizationSpeciality/{second}"))[0]["Id"];
             var copy = Ok(client.PostAsync($"api/OrganizationCommit/OrganizationSpeciality/{partId}/StartModification", null));
-            Ok(client.PutAsync($"api/OrganizationCommit/OrganizationSpeciality/{partId}", Json(new { Id = (int)copy["EntityId"], programme.Name, programme.ResearchAreaId, programme.EducationalQualificationId,
+            Ok(client.PutAsync($"api/OrganizationCommit/OrganizationSpeciality/{partId}", Json(new { Id = (int)copy["EntityId"], Name = programme.Name + " renamed", programme.ResearchAreaId, programme.EducationalQualificationId,
                 Duration = 3m, programme.IsActive, OrganizationSpecialityLanguages = new[] { new { LanguageId = languageId } } })));
             var differences = Ok(client.GetAsync($"api/ComparePart/OrganizationSpeciality/{partId}?edQualification=master"));
             Assert.Contains(differences, d => (string)d["Key"] == "Duration" && (decimal)d["Value"]["m_Item1"] == 3m && (decimal)d["Value"]["m_Item2"] == 2.5m);
+            Assert.Contains(differences, d => (string)d["Key"] == "Name" && (string)d["Value"]["m_Item1"] == programme.Name + " renamed");
             Ok(client.PostAsync($"api/OrganizationCommit/OrganizationSpeciality/{partId}/CancelModification", null));
             var position = Query<int>(Dissertations, "insert into assignmentpositionspeciality (specialityid) values (@specialityId) returning id", new { specialityId });
             Assert.Equal("Speciality_IsSelectedInRas", Error(client.PostAsync($"api/OrganizationCommit/OrganizationSpeciality/{partId}/Erase", null).Result));

@@ -100,7 +100,7 @@ namespace LanriZa.Tests
             Assert.Equal("leader", (string)Ok(client.GetAsync($"api/ProjectCommit/ProjectTeamScientist/{second}"))[0]["Entity"]["Position"]);
 
             var number = (int)created["Lot"]["Number"];
-            Assert.Equal(new[] { lotId }, Ok(client.GetAsync($"api/ProjectCommitNomenclature?organizationLotId={organizationLotId}")).Select(c => (int)c["LotId"]));
+            Assert.Equal(new[] { lotId }, Ok(client.GetAsync($"api/ProjectCommitNomenclature?organizationLotId={organizationLotId}&textFilter={name.ToUpper()}")).Select(c => (int)c["LotId"]));
             Assert.Equal(second, (int)Ok(client.GetAsync($"api/ProjectCommitNomenclature/{lotId}"))["Id"]);
             Assert.Contains(Ok(client.GetAsync("api/Project/Nomenclature/ProjectLot")), l => (int)l["Number"] == number && (string)l["Name"] == name + " renamed");
             Assert.Equal(second, (int)Ok(client.GetAsync($"api/ProjectCommit/GetIdsByNumber/{number}"))["CommitId"]);
@@ -243,12 +243,35 @@ namespace LanriZa.Tests
             Ok(client.PostAsync($"api/ProjectLot/{lotId}/CancelModification", null));
             var erased = Ok(client.PostAsync("api/ProjectLot/EraseModification", Json(new { LotId = lotId, Reason = "stopped" })));
             Assert.Equal(6, (int)erased["State"]);
-            Assert.Equal(3, (int)Ok(client.PostAsync("api/ProjectLot/RevertEraseModification", Json(new { LotId = lotId, Reason = "resumed" })))["State"]);
-            Assert.Equal(1000m, (decimal)Ok(client.GetAsync($"api/ProjectCommit/ProjectFinancingInformation/{(int)erased["Id"] + 1}"))["Entity"]["PrimaryFinancingBudget"]);
+            var restored = Ok(client.PostAsync("api/ProjectLot/RevertEraseModification", Json(new { LotId = lotId, Reason = "resumed" })));
+            Assert.Equal(3, (int)restored["State"]);
+            Assert.Equal(1000m, (decimal)Ok(client.GetAsync($"api/ProjectCommit/ProjectFinancingInformation/{(int)restored["Id"]}"))["Entity"]["PrimaryFinancingBudget"]);
 
+            // The lot's versions have left commit and financing numbers apart: a new lot still gets its own, empty financing row.
             var draft = Ok(client.PostAsync("api/ProjectLot", Json(new { Name = name + " draft", OrganizationLotId = organizationLotId })));
+            Assert.Null((decimal?)Ok(client.GetAsync($"api/ProjectCommit/ProjectFinancingInformation/{(int)draft["Id"]}"))["Entity"]["PrimaryFinancingBudget"]);
             Assert.Equal(HttpStatusCode.NoContent, client.DeleteAsync($"api/ProjectLot/{(int)draft["LotId"]}").Result.StatusCode);
             Assert.Equal(0, Query<int>(Ris, "select count(*) from projectcommit where lotid = @lotId", new { lotId = (int)draft["LotId"] }));
+        }
+
+        [Fact]
+        public void LeavingAnOrganisationErasesTheTitleInTheActualVersionAndKeepsAPastCopy()
+        {
+            var client = Editor(NewUserId());
+            var name = Unique("Scientist");
+            var organizationLotId = (int)Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name + " institute", NameAlt = name, IsActive = true })))["LotId"];
+            Finish(client, organizationLotId, "OrganizationLot");
+            var created = Ok(client.PostAsync($"api/ScientistLot?organizationLotId={organizationLotId}&scientistJoinType=CurrentAcademicRank", Json(new { Uic = NewUic(), Name = name, IsActive = true })));
+            int lotId = (int)created["LotId"], first = (int)created["Id"];
+            Finish(client, lotId);
+            var second = (int)Ok(client.PostAsync($"api/ScientistLot/{lotId}/StartModification", null))["Id"];
+            Finish(client, lotId);
+
+            var erased = Ok(client.PostAsync($"api/ScientistCommit/ScientistAcademicTitle/{second}/EraseWithCopy/{organizationLotId}", null));
+            var firstEntity = (int)Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}"))[0]["EntityId"];
+            Assert.NotEqual(firstEntity, (int)erased["EntityId"]);
+            var parts = Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{second}"));
+            Assert.Equal(new[] { (6, true), (3, false) }, parts.OrderBy(p => (int)p["Id"]).Select(p => ((int)p["State"], (bool)p["Entity"]["IsCurrent"])));
         }
 
         private static HttpClient Editor(int userId) => TestServer.As("emsUser", userId, "registerRnd#read", "registerRnd#edit");

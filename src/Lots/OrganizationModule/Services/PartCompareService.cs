@@ -52,11 +52,10 @@ namespace LanriZa.Lots.OrganizationModule.Services
             {
                 var firstObj = fi.GetValue(first, null);
                 var secondObj = fi.GetValue(second, null);
-                // Strings are reported only when one side is null or empty and the other is not;
-                // "a" versus "b" is not reported.
+                // Null and empty strings count as equal; any other change of text is reported.
                 if (fi.PropertyType == typeof(string))
                 {
-                    if (string.IsNullOrEmpty(firstObj as string) != string.IsNullOrEmpty(secondObj as string))
+                    if (!string.IsNullOrEmpty(firstObj as string) || !string.IsNullOrEmpty(secondObj as string))
                     {
                         CompareObject(firstObj, secondObj, fi);
                     }
