@@ -22,8 +22,6 @@ namespace LanriZa.Tests
         private static readonly SystemConfiguration Config = ConfigurationProvider.Configuration;
         private static readonly Random Random = new Random();
 
-        private static Servers.StandInServers standIns;
-
         [Fact]
         public void ReferenceListIsSearchedAddedEditedAndReordered()
         {
@@ -295,7 +293,7 @@ namespace LanriZa.Tests
         [Fact]
         public void RasPersonListsAnswerFromTheRasRegister()
         {
-            StartStandIns();
+            TestServer.StandIns();
             var ranks = QueryAll<string>(Config.RasDbConnectionString, "select name from academicranktype where isactive and (name ilike '%асистент%' or namealt ilike '%assistant%') order by vieworder, name, id");
 
             var listed = Ok(TestServer.Anonymous().GetAsync("api/Nomenclature/Ras/Person/AcademicRank?textFilter=асистент&limit=1&offset=1"));
@@ -344,20 +342,6 @@ namespace LanriZa.Tests
                 Ok(client.PostAsync($"api/OrganizationCommit/OrganizationSpeciality/{commitId}", Json(part)));
             }
             return (lotId, commitId, name);
-        }
-
-        /// <summary>
-        /// Starts the stand-in servers unless this run did; another test run (or another class of
-        /// this one) may hold their ports, and its stand-ins answer the same way.
-        /// </summary>
-        private static void StartStandIns()
-        {
-            lock (Random)
-            {
-                if (standIns != null) return;
-                try { standIns = Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); }
-                catch (Exception) { }
-            }
         }
 
         private static void Finish(HttpClient client, int lotId) =>

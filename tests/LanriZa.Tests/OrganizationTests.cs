@@ -23,22 +23,6 @@ namespace LanriZa.Tests
 
         private static readonly Random Random = new Random();
 
-        private static Servers.StandInServers standIns;
-
-        /// <summary>
-        /// Starts the outside servers' stand-ins unless this run holds them already. Another test
-        /// run may hold their ports; its stand-ins answer the same way.
-        /// </summary>
-        private static void StandIns()
-        {
-            lock (Random)
-            {
-                if (standIns != null) return;
-                try { standIns = Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); }
-                catch (Exception) { }
-            }
-        }
-
         [Fact]
         public void OrganisationIsRegisteredChangedAndComparedAcrossVersions()
         {
@@ -238,7 +222,7 @@ namespace LanriZa.Tests
         [Fact]
         public void ListsAroundTheOrganisationShowItsUnitsAndScientists()
         {
-            StandIns();
+            TestServer.StandIns();
             var client = Editor(NewUserId());
             var name = Unique("University");
             var parent = Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name, NameAlt = name, IsActive = true })));
@@ -267,7 +251,7 @@ namespace LanriZa.Tests
         [Fact]
         public void ImportedLotShowsItsEmsDocumentAndDeletingItRemovesItsRowsAndCaseLink()
         {
-            StandIns();
+            TestServer.StandIns();
             var client = Editor(EmsUser(out _));
             var number = Unique("RND");
             var docId = Query<int>(Ems, @"insert into doc (doctypeid, registrationnumber, regdate, iscase, isregistered, issigned)

@@ -23,32 +23,10 @@ namespace LanriZa.Tests
 
         private static readonly Random Random = new Random();
 
-        private static Servers.StandInServers standIns;
-
-        /// <summary>
-        /// Starts the stand-in servers unless started here; another test run may hold their ports and
-        /// answer the same way while it runs, so the start is tried again when none answers.
-        /// </summary>
-        private static void StandIns()
-        {
-            lock (Random)
-            {
-                for (var attempt = 0; standIns == null && attempt < 20; attempt++)
-                {
-                    try { standIns = Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); }
-                    catch (Exception)
-                    {
-                        try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 5082)) return; }
-                        catch (Exception) { System.Threading.Thread.Sleep(250); }
-                    }
-                }
-            }
-        }
-
         [Fact]
         public void ApplicationIsStoredUnderACodeAndShownByIt()
         {
-            StandIns();
+            TestServer.StandIns();
             var uin = Random.Next(100000000, 999999999).ToString();
             var application = JsonConvert.SerializeObject(new
             {
@@ -95,7 +73,7 @@ namespace LanriZa.Tests
         [Fact]
         public void PreviewsShowTheActualOrganisationAndTheRasScientist()
         {
-            StandIns();
+            TestServer.StandIns();
             var client = Editor(NewUserId());
             var name = Unique("Institute");
             var created = Ok(client.PostAsync("api/OrganizationLot", Json(new { Name = name, NameAlt = name + " EN", IsActive = true })));
@@ -112,7 +90,7 @@ namespace LanriZa.Tests
         [Fact]
         public void CaptchaIsDrawnAndAnsweredOnceForFeedback()
         {
-            StandIns();
+            TestServer.StandIns();
             var portal = TestServer.Anonymous();
             var guid = (string)Ok(portal.GetAsync("api/Public/Captcha/Guid?width=140&height=35"));
             var image = portal.GetAsync($"api/Public/Captcha/Image?guid={guid}").Result;

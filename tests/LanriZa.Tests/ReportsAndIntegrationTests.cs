@@ -23,13 +23,6 @@ namespace LanriZa.Tests
         private const string Dissertations = "Host=127.0.0.1;Port=5433;Database=dissertations;Username=postgres";
         private static readonly Random Random = new Random();
 
-        private static readonly Lazy<Servers.StandInServers> StandIns = new Lazy<Servers.StandInServers>(() =>
-        {
-            // Another test run may hold the stand-ins' ports; its stand-ins answer the same way.
-            try { return Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); }
-            catch (Exception) { return null; }
-        });
-
         [Fact]
         public void GroupModificationIsDeclaredReviewedDeclinedWithAnEmailAndDeleted()
         {
@@ -103,7 +96,7 @@ namespace LanriZa.Tests
         [Fact]
         public void EmailJobsQueueRemindersAndSendPendingMailThroughSmtp()
         {
-            var servers = StandIns.Value;
+            var servers = TestServer.StandIns();
             var lotId = CreateOrganization(Unique("Reminded"));
             var repId = EmsUser("rndUser", out var repName);
             Ok(TestServer.Admin().PostAsync("api/LotUser/link", Json(new { UserId = repId, LotId = lotId, LotType = 1 })));
@@ -179,7 +172,7 @@ namespace LanriZa.Tests
         [Fact]
         public void EmsApplicationIsImportedAsANewOrganisationWithItsRepresentative()
         {
-            var servers = StandIns.Value; // the EMS stand-in answers the document routes
+            var servers = TestServer.StandIns(); // the EMS stand-in answers the document routes
             var name = Unique("Imported");
             var email = Unique("rep").Replace(" ", ".") + "@localhost";
             var docTypeId = Query<int>(Ems, "select min(id) from doctype");

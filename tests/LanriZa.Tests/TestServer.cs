@@ -18,6 +18,19 @@ namespace LanriZa.Tests
         private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(
             () => new HttpServer(Program.CreateHttpConfiguration(Program.BuildContainer())));
 
+        private static Servers.StandInServers standIns;
+
+        /// <summary>Starts the outside servers' stand-ins once for the test run.</summary>
+        public static Servers.StandInServers StandIns()
+        {
+            lock (Server)
+            {
+                if (standIns == null)
+                    standIns = Servers.StandInServers.Start(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json"));
+                return standIns;
+            }
+        }
+
         public static HttpClient Anonymous() =>
             new HttpClient(new LocalRequests { InnerHandler = Server.Value }, false) { BaseAddress = new Uri("http://localhost/") };
 
