@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -22,19 +21,6 @@ namespace LanriZa.Tests
         private const string Dissertations = "Host=127.0.0.1;Port=5433;Database=dissertations;Username=postgres";
 
         private static readonly Random Random = new Random();
-
-        private static bool standInsStarted;
-
-        /// <summary>Starts the stand-in servers once; while another test run holds their ports, its stand-ins answer the same way.</summary>
-        private static void StandIns()
-        {
-            lock (Random)
-            {
-                if (standInsStarted) return;
-                try { Servers.StandInServers.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuration.json")); standInsStarted = true; }
-                catch (Exception) { }
-            }
-        }
 
         [Fact]
         public void ScientistIsRegisteredChangedAndListed()
@@ -152,8 +138,8 @@ namespace LanriZa.Tests
             Assert.Equal(3, (int)Ok(client.PostAsync("api/ScientistLot/RevertEraseModification", Json(new { LotId = lotId, Reason = "back" })))["State"]);
             Assert.Equal(new[] { 3, 5, 5 }, Ok(client.GetAsync($"api/ScientistLot/{lotId}/Commits")).Select(c => (int)c["State"]));
 
-            var number = (int)Ok(client.GetAsync($"api/ScientistCommit/{first}"))["Lot"]["Number"];
-            StandIns();
+            Assert.Equal(lotId, (int)Ok(client.GetAsync($"api/ScientistCommit/{first}"))["Lot"]["Id"]);
+            TestServer.StandIns();
             var personId = Query<int>(Ras, "insert into person (lotnumber, name) values (@number, @name) returning id", new { number = NewUserId(), name });
             Assert.Equal(new[] { personId }, Ok(client.GetAsync($"api/ScientistCommitNomenclature?textFilter={name}")).Select(p => (int)p["Id"]));
             Assert.Equal(name, (string)Ok(client.GetAsync($"api/ScientistCommitNomenclature/{personId}"))["Name"]);
