@@ -80,6 +80,14 @@ from (values ('profBachelor', 'Професионален бакалавър', 4
              ('masterHigh', 'Магистър след висше образование', 6)) as v(alias, name, vieworder)
 where not exists (select 1 from educationalqualification t where t.alias = v.alias);
 
+-- Two verified specialities.
+insert into speciality (code, name, researchareaid, educationalqualificationid, isverified, isactive, vieworder)
+select v.code, v.name, (select id from researcharea r where r.code = v.area),
+       (select id from educationalqualification q where q.alias = v.qualification), true, true, v.vieworder
+from (values ('0406001M', 'Софтуерни технологии', '4.6', 'masterHigh', 1),
+             ('0405001M', 'Приложна математика', '4.5', 'masterHigh', 2)) as v(code, name, area, qualification, vieworder)
+where not exists (select 1 from speciality t where t.code = v.code);
+
 -- Statistical classification: a field (level 1), a narrow field (level 2) and a programme (level 3).
 insert into nationalstatisticalinstitute (code, name, namealt, level, isactive, vieworder)
 select v.code, v.name, v.namealt, 1, true, v.vieworder

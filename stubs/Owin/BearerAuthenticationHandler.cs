@@ -38,18 +38,19 @@ namespace Microsoft.Owin.Security.OAuth
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var ticket = await AuthenticateAsync(request);
+            // Every request gets its own principal, anonymous without a ticket, so none is left over
+            // from an earlier request on the same thread.
+            var principal = new ClaimsPrincipal(ticket != null ? ticket.Identity : new ClaimsIdentity());
+            var requestContext = request.GetRequestContext();
+            if (requestContext == null)
+            {
+                requestContext = new HttpRequestContext();
+                request.SetRequestContext(requestContext);
+            }
+            requestContext.Principal = principal;
+            Thread.CurrentPrincipal = principal;
             if (ticket != null)
             {
-                var principal = new ClaimsPrincipal(ticket.Identity);
-                var requestContext = request.GetRequestContext();
-                if (requestContext == null)
-                {
-                    requestContext = new HttpRequestContext();
-                    request.SetRequestContext(requestContext);
-                }
-                requestContext.Principal = principal;
-                Thread.CurrentPrincipal = principal;
-
                 var environment = request.GetOwinEnvironment();
                 environment[UserKey] = principal;
                 environment[PropertiesKey] = ticket.Properties;

@@ -8,6 +8,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SignIn;
 
+// The tests share one database, one set of stand-in servers and libgdiplus: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LanriZa.Tests
 {
     /// <summary>
