@@ -38,6 +38,8 @@ namespace LanriZa.Tests
             var model = Ok(rep.GetAsync($"api/GroupModification/{id}"));
             Assert.Equal((lotId, 1, "first note", repName), ((int)model["LotId"], (int)model["State"], (string)model["Notes"][0]["Note"], (string)model["UserCreatedName"]));
             Assert.EndsWith(name, (string)model["Name"]);
+            var mine = Ok(rep.PostAsync("api/GroupModification/Filtered", Json(new { Offset = 0, Limit = 10, LotType = 1 })));
+            Assert.Equal((id, lotId, 1), ((int)mine["List"].Single()["Id"], (int)mine["List"].Single()["LotId"], (int)mine["Count"]));
 
             var scientistLotId = (int)Ok(admin.PostAsync("api/ScientistLot", Json(new { Name = name, NameAlt = name, Uic = NewId().ToString("D10"), IsActive = true })))["LotId"];
             Ok(admin.PostAsync("api/ScientistLot/FinishModification", Json(new { LotId = scientistLotId })));

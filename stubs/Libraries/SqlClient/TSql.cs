@@ -3,7 +3,9 @@
 // rewritten: bracket-quoted names ([Name]) lose their brackets, since the schema's names are
 // unquoted, and "select top(N) ..." becomes "select ... limit N", the limit closing the same
 // select (before the parenthesis that encloses it, or at the end of the text); "delete X where"
-// takes the "from" PostgreSQL needs. Text inside string literals is left as it is.
+// takes the "from" PostgreSQL needs; "convert(nvarchar(max), x)" becomes a cast to text, and a select-list
+// column written "Alias = case ... end" becomes "case ... end as Alias". Text inside string literals is
+// left as it is.
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -15,7 +17,17 @@ namespace SqlClient
 
         private static readonly Regex Delete = new Regex(@"^(\s*delete\s+)(?=\S)(?!from\b)", RegexOptions.IgnoreCase);
 
+        private static readonly Regex Convert = new Regex(@"\bconvert\s*\(\s*nvarchar\s*\(\s*max\s*\)\s*,\s*([\w.]+)\s*\)", RegexOptions.IgnoreCase);
+
+        private static readonly Regex CaseAlias = new Regex(@"(,\s*)(\w+)\s*=\s*(case\b(?:(?!\bcase\b).)*?\bend)\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+
         public static string Translate(string sql)
+        {
+            sql = NamesAndTop(sql);
+            return sql == null ? null : CaseAlias.Replace(Convert.Replace(sql, "cast($1 as text)"), "$1$3 as $2");
+        }
+
+        private static string NamesAndTop(string sql)
         {
             if (sql != null) sql = Delete.Replace(sql, "$1from ");
             if (sql == null || (sql.IndexOf('[') < 0 && sql.IndexOf("top", System.StringComparison.OrdinalIgnoreCase) < 0))
