@@ -135,7 +135,7 @@ namespace LanriZa.Tests
             var report = Ok(rep.GetAsync($"api/evaluationReport/{id}"));
             Assert.Equal((name, Query<int>(Ris, "select count(*) from evaluationindextype")), ((string)report["Basic"]["Organization"]["Name"], report["Indexes"].Count()));
             var index = report["Indexes"][0];
-            Ok(rep.PutAsync("api/evaluationReport/indexes", Json(new[] { new { Id = (int)index["Id"], EvaluationReportId = id, TypeId = (int)index["TypeId"], Value = 12.5 } })));
+            Ok(rep.PutAsync("api/evaluationReport/indexes", Json(report["Indexes"].Select((x, i) => new { Id = (int)x["Id"], EvaluationReportId = id, TypeId = (int)x["TypeId"], Value = 12.5 + i }))));
             Assert.Equal(12.5, Query<double>(Ris, "select value from evaluationindex where id = @id", new { id = (int)index["Id"] }));
 
             Assert.Equal(2, (int)Ok(rep.PutAsync($"api/evaluationReport/setNextStatus/{id}", null))["State"]);
@@ -144,6 +144,12 @@ namespace LanriZa.Tests
             Assert.Equal(5, (int)Ok(admin.PutAsync($"api/evaluationReport/setNextStatus/{id}", null))["State"]);
             var found = Ok(admin.PostAsync("api/evaluationReport/filtered", Json(new { OrganizationName = name, Limit = 10 })));
             Assert.Equal(id, (int)found["Items"].Single()["Id"]);
+            double ValueOf(string code) => 12.5 + report["Indexes"].ToList().FindIndex(x => (string)x["Type"]["Code"] == code);
+            var export = admin.PostAsync("api/evaluationReport/Export", Json(new { OrganizationName = name })).Result;
+            var areaName = Query<string>(Ris, "select name from researcharea where id = @areaId", new { areaId });
+            var sheet = new OfficeOpenXml.ExcelPackage(export.Content.ReadAsStreamAsync().Result).Workbook.Worksheets.Single(w => w.Cells[2, 1].Text.EndsWith(areaName));
+            Assert.Equal(("Dept " + name, ValueOf("a"), ValueOf("b"), 14.5, 14.5 / ValueOf("a")),
+                (sheet.Cells[8, 2].Text, (double)sheet.Cells[8, 4].Value, (double)sheet.Cells[8, 5].Value, (double)sheet.Cells[8, 6].Value, (double)sheet.Cells[8, 7].Value));
             Assert.Equal("EvaluationReport_CannotUpdateDepartmentInPublishedReport",
                 Error(rep.PutAsync("api/OrganizationDepartment", Json(new { Id = departmentId, Name = "renamed", OrganizationLotId = lotId })).Result));
         }
