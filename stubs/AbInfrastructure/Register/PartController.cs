@@ -28,7 +28,7 @@ namespace AbInfrastructure.Register
         /// <summary>
         /// The commit's entries with their entities, erased ones included.
         /// </summary>
-        [HttpGet, PartRoute("{commitId:int}")]
+        [HttpGet, Route("{commitId:int}")]
         public virtual IHttpActionResult Get(int commitId)
         {
             var parts = new TPart().GetAggregateRootIncludes(context)
@@ -44,7 +44,7 @@ namespace AbInfrastructure.Register
         /// Adds a new entry holding the given entity to the commit. The entry is its own first
         /// version (InitialPartId is its Id).
         /// </summary>
-        [HttpPost, PartRoute("{commitId:int}")]
+        [HttpPost, Route("{commitId:int}")]
         public virtual IHttpActionResult Post(int commitId, TEntity entity)
         {
             context.Set<TCommit>().Single(c => c.Id == commitId);
@@ -71,7 +71,7 @@ namespace AbInfrastructure.Register
         /// Writes the given values onto the entry's entity. Only an entry being modified can be
         /// changed; an unchanged entry shares its entity with the previous version.
         /// </summary>
-        [HttpPut, PartRoute("{partId:int}")]
+        [HttpPut, Route("{partId:int}")]
         public virtual IHttpActionResult PutEntity(int partId, TEntity entity)
         {
             var part = new TPart().GetAggregateRootIncludes(context).Single(p => p.Id == partId);
@@ -90,7 +90,7 @@ namespace AbInfrastructure.Register
         /// Starts changing an unchanged entry: it gets its own copy of the entity and becomes
         /// Modified.
         /// </summary>
-        [HttpPost, PartRoute("{id:int}/StartModification")]
+        [HttpPost, Route("{id:int}/StartModification")]
         public virtual IHttpActionResult StartModification(int id)
         {
             var part = new TPart().GetAggregateRootIncludes(context).Single(p => p.Id == id);
@@ -114,7 +114,7 @@ namespace AbInfrastructure.Register
         /// entry goes back to its version in the commit the modification was opened from, and an
         /// entry added in this commit is removed.
         /// </summary>
-        [HttpPost, PartRoute("{id:int}/CancelModification")]
+        [HttpPost, Route("{id:int}/CancelModification")]
         public virtual IHttpActionResult CancelModification(int id)
         {
             var part = new TPart().GetAggregateRootIncludes(context).Single(p => p.Id == id);
@@ -166,7 +166,7 @@ namespace AbInfrastructure.Register
         /// <summary>
         /// Marks an unchanged entry erased in its commit; entering the commit removes the entry.
         /// </summary>
-        [HttpPost, PartRoute("{id:int}/Erase")]
+        [HttpPost, Route("{id:int}/Erase")]
         public virtual IHttpActionResult Erase(int id)
         {
             var part = new TPart().GetAggregateRootIncludes(context).Single(p => p.Id == id);
@@ -184,7 +184,7 @@ namespace AbInfrastructure.Register
         /// The versions of the entry across its lot in which it was changed or erased, newest
         /// first, each with its commit.
         /// </summary>
-        [HttpGet, PartRoute("{id:int}/History")]
+        [HttpGet, Route("{id:int}/History")]
         public virtual IHttpActionResult GetHistory(int id)
         {
             var part = context.Set<TPart>().Single(p => p.Id == id);

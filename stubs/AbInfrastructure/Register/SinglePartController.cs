@@ -28,7 +28,7 @@ namespace AbInfrastructure.Register
         /// <summary>
         /// The commit's part with its entity, or null when the commit has none.
         /// </summary>
-        [HttpGet, PartRoute("{id:int}")]
+        [HttpGet, Route("{id:int}")]
         public virtual IHttpActionResult Get(int id)
         {
             var part = Load(id);
@@ -40,7 +40,7 @@ namespace AbInfrastructure.Register
         /// <summary>
         /// Adds the part, holding the given entity, to a commit that has none.
         /// </summary>
-        [HttpPost, PartRoute("{id:int}")]
+        [HttpPost, Route("{id:int}")]
         public virtual IHttpActionResult Post(int id, TEntity entity)
         {
             context.Set<TCommit>().Single(c => c.Id == id);
@@ -66,7 +66,7 @@ namespace AbInfrastructure.Register
         /// Writes the given values onto the part's entity. Only a part being modified can be
         /// changed; an unchanged part shares its entity with the previous version.
         /// </summary>
-        [HttpPut, PartRoute("{partId:int}")]
+        [HttpPut, Route("{partId:int}")]
         public virtual IHttpActionResult PutEntity(int partId, TEntity entity)
         {
             var part = new TPart().GetAggregateRootIncludes(context).Single(p => p.Id == partId);
@@ -85,7 +85,7 @@ namespace AbInfrastructure.Register
         /// Starts changing an unchanged part: it gets its own copy of the entity and becomes
         /// Modified.
         /// </summary>
-        [HttpPost, PartRoute("{id:int}/StartModification")]
+        [HttpPost, Route("{id:int}/StartModification")]
         public virtual IHttpActionResult StartModification(int id)
         {
             var part = new TPart().GetAggregateRootIncludes(context).Single(p => p.Id == id);
@@ -109,7 +109,7 @@ namespace AbInfrastructure.Register
         /// part goes back to the entity of the commit the modification was opened from, and a
         /// part that commit did not have is removed.
         /// </summary>
-        [HttpPost, PartRoute("{id:int}/CancelModification")]
+        [HttpPost, Route("{id:int}/CancelModification")]
         public virtual IHttpActionResult CancelModification(int id)
         {
             var part = new TPart().GetAggregateRootIncludes(context).Single(p => p.Id == id);
@@ -159,7 +159,7 @@ namespace AbInfrastructure.Register
         /// <summary>
         /// Marks an unchanged part erased in its commit; entering the commit removes the section.
         /// </summary>
-        [HttpPost, PartRoute("{id:int}/Erase")]
+        [HttpPost, Route("{id:int}/Erase")]
         public virtual IHttpActionResult Erase(int id)
         {
             var part = new TPart().GetAggregateRootIncludes(context).Single(p => p.Id == id);
@@ -177,7 +177,7 @@ namespace AbInfrastructure.Register
         /// The versions of the part across the lot of commit id in which it was changed or erased,
         /// newest first, each with its commit.
         /// </summary>
-        [HttpGet, PartRoute("{id:int}/History")]
+        [HttpGet, Route("{id:int}/History")]
         public virtual IHttpActionResult GetHistory(int id)
         {
             var lotId = context.Set<TCommit>().Single(c => c.Id == id).LotId;
