@@ -16,9 +16,10 @@ namespace EntityFramework6.Npgsql
             {
                 // strings
                 case "Concat": return "(" + a[0] + " || " + a[1] + ")";
-                case "Contains": return "(strpos(" + a[0] + ", " + a[1] + ") > 0)";
-                case "StartsWith": return "starts_with(" + a[0] + ", " + a[1] + ")";
-                case "EndsWith": return "(right(" + a[0] + ", char_length(" + a[1] + ")) = " + a[1] + ")";
+                // Text search ignores case, as SQL Server's default collation does.
+                case "Contains": return "(strpos(lower(" + a[0] + "), lower(" + a[1] + ")) > 0)";
+                case "StartsWith": return "starts_with(lower(" + a[0] + "), lower(" + a[1] + "))";
+                case "EndsWith": return "(lower(right(" + a[0] + ", char_length(" + a[1] + "))) = lower(" + a[1] + "))";
                 case "IndexOf": return "strpos(" + a[1] + ", " + a[0] + ")";
                 case "Left": return "left(" + a[0] + ", " + a[1] + ")";
                 case "Right": return "right(" + a[0] + ", " + a[1] + ")";

@@ -961,7 +961,8 @@ namespace EntityFramework6.Npgsql
         public override Shape Visit(DbLikeExpression expression)
         {
             var escape = expression.Escape is DbNullExpression ? "''" : Sql(expression.Escape);
-            return new Leaf("(" + Sql(expression.Argument) + " LIKE " + Sql(expression.Pattern) + " ESCAPE " + escape + ")");
+            // ILIKE: pattern matching ignores case, as under SQL Server's default collation.
+            return new Leaf("(" + Sql(expression.Argument) + " ILIKE " + Sql(expression.Pattern) + " ESCAPE " + escape + ")");
         }
 
         public override Shape Visit(DbInExpression expression)

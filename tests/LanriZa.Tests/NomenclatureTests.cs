@@ -155,7 +155,7 @@ namespace LanriZa.Tests
             Assert.Equal(($"0406{counter:0000}2", true, userId), ((string)speciality["Code"], (bool)speciality["IsVerified"], (int)speciality["CreatedByUserId"]));
             Assert.Equal("Speciality_Exists", Error(admin.PostAsync("api/Nomenclature/Speciality", Json(new { Name = " " + name.ToUpper(), body.ResearchAreaId, body.EducationalQualificationId }))));
 
-            var filtered = Ok(admin.PostAsync("api/Nomenclature/Speciality/Filtered", Json(new { Name = name, Offset = 0, Limit = 10 })));
+            var filtered = Ok(admin.PostAsync("api/Nomenclature/Speciality/Filtered", Json(new { Name = name.ToLower(), Offset = 0, Limit = 10 })));
             Assert.Equal((1, fullname), ((int)filtered["total"], (string)filtered["items"][0]["CreatedByUsername"]));
 
             var lot = Organization(admin, area, new { Name = name, ResearchAreaId = area, EducationalQualificationId = bachelor, SpecialityId = id, CodeMON = (string)speciality["Code"] });
