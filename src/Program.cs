@@ -60,6 +60,7 @@ namespace LanriZa
             var resolver = new AutofacDependencyResolver(container);
             config.DependencyResolver = resolver;
             config.MessageHandlers.Add(new RequestScopeHandler(resolver));
+            config.Filters.Add(new RequestHttpContextFilter());
             config.MessageHandlers.Add(new BearerAuthenticationHandler(
                 container.Resolve<IOAuthBearerAuthenticationProvider>(), ConfigurationProvider.Configuration.AuthenticationKey));
             config.EnsureInitialized();

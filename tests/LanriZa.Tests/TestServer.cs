@@ -23,6 +23,9 @@ namespace LanriZa.Tests
 
         private static Servers.StandInServers standIns;
 
+        /// <summary>The program's Web API server, for a listener of the test's own.</summary>
+        public static HttpServer Handler => Server.Value;
+
         /// <summary>Starts the outside servers' stand-ins once for the test run.</summary>
         public static Servers.StandInServers StandIns()
         {

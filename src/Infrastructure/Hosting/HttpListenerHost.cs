@@ -12,6 +12,9 @@ namespace LanriZa.Infrastructure.Hosting
     /// </summary>
     public class HttpListenerHost : IDisposable
     {
+        /// <summary>The request property that holds the client's address.</summary>
+        public const string RemoteAddressKey = "LanriZa.RemoteAddress";
+
         private readonly HttpListener listener = new HttpListener();
         private readonly HttpMessageInvoker invoker;
 
@@ -44,6 +47,15 @@ namespace LanriZa.Infrastructure.Hosting
 
         private async Task Process(HttpListenerContext context)
         {
+            // A POST or PUT with neither Content-Length nor chunked transfer is answered 411 by the
+            // listener itself, which still hands the request on; like IIS, the program never sees it.
+            var source = context.Request;
+            var method = source.HttpMethod.ToUpperInvariant();
+            if ((method == "POST" || method == "PUT") && source.Headers["Content-Length"] == null
+                && !string.Equals(source.Headers["Transfer-Encoding"], "chunked", StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
             var response = context.Response;
             try
             {
@@ -90,6 +102,7 @@ namespace LanriZa.Infrastructure.Hosting
                     request.Content.Headers.TryAddWithoutValidation(name, value);
             }
             request.Properties["MS_IsLocal"] = new Lazy<bool>(() => source.IsLocal);
+            request.Properties[RemoteAddressKey] = source.RemoteEndPoint?.Address.ToString();
             return request;
         }
 
