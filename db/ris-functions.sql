@@ -8,7 +8,7 @@ create or replace function text_plus(text, text) returns text
     language sql immutable as 'select $1 || $2';
 create operator + (leftarg = text, rightarg = text, function = text_plus);
 
--- LIKE between a number and text compares the number's text.
+-- LIKE between a number and text compares the number's text (the SqlClient stand-in sends LIKE as ILIKE).
 create or replace function int_like(integer, text) returns boolean
-    language sql immutable as 'select $1::text like $2';
-create operator ~~ (leftarg = integer, rightarg = text, function = int_like);
+    language sql immutable as 'select $1::text ilike $2';
+create operator ~~* (leftarg = integer, rightarg = text, function = int_like);

@@ -262,6 +262,8 @@ namespace LanriZa.EvaluationModule
             filter.Offset = 0;
 
             var resultItems = service.GetFiltered(filter).Include(e => e.Indexes).Include(e => e.Indexes.Select(t => t.Type)).Take(filter.Limit).Skip(filter.Offset).ToList();
+            // The export reads each report's indexes by position: in key order, as they were created.
+            resultItems.ForEach(e => e.Indexes.Sort((a, b) => a.Id.CompareTo(b.Id)));
 
             if (userContext.IsPublicUser)
             {

@@ -71,6 +71,15 @@ namespace LanriZa.Tests
             Assert.Equal(new[] { ids.second }, Ok(client.GetAsync($"api/ComplexCommitNomenclature?textFilter={name}")).Select(c => (int)c["Id"]));
             var found = Ok(client.PostAsync("api/ComplexCommit/Actual/Filtered", Json(new { Limit = 10, LotNumber = ids.number })));
             Assert.Equal(new[] { ids.second }, found["Complexes"].Select(c => (int)c["Id"]));
+
+            // The public search lists the actual commit, also while a modification is open, and
+            // no erased complex.
+            Ok(client.PostAsync($"api/ComplexLot/{ids.lotId}/StartModification", null));
+            var erased = Create(client, "Complex", Unique("Complex"));
+            Finish(client, "Complex", (int)erased["LotId"]);
+            Ok(client.PostAsync("api/ComplexLot/EraseModification", Json(new { LotId = (int)erased["LotId"], Reason = "closed" })));
+            foreach (var (number, listed) in new[] { (ids.number, new[] { ids.second }), ((int)erased["Lot"]["Number"], new int[0]) })
+                Assert.Equal(listed, Ok(TestServer.Anonymous().PostAsync("api/Public/Search/Complex", Json(new { LotNumber = number, Limit = 10 })))["Result"].Select(c => (int)c["Id"]));
         }
 
         [Fact]

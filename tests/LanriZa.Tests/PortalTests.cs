@@ -60,7 +60,7 @@ namespace LanriZa.Tests
             Finish(client, lotId);
 
             var portal = TestServer.Anonymous();
-            var found = Ok(portal.PostAsync("api/Public/Search/Organization", Json(new { OrganizationName = name, Offset = 0, Limit = 10 })));
+            var found = Ok(portal.PostAsync("api/Public/Search/Organization", Json(new { OrganizationName = name.ToLowerInvariant(), Offset = 0, Limit = 10 })));
             Assert.Equal((1, lotId), ((int)found["TotalCount"], (int)found["Result"].Single()["LotId"]));
 
             var page = Ok(portal.GetAsync($"api/Public/OrganizationNomenclature/MultiSelect?textFilter={name}"));
@@ -68,6 +68,7 @@ namespace LanriZa.Tests
             Assert.Equal(lotId, (int)Ok(portal.GetAsync($"api/Public/OrganizationNomenclature/{lotId}"))["LotId"]);
             Assert.Equal(new[] { (lotId, name) }, Ok(portal.GetAsync($"api/Public/OrganizationNomenclature/LotNumber?textFilter={name}")).Select(l => ((int)l["LotId"], (string)l["Name"])));
             Assert.Contains(Ok(portal.GetAsync($"api/Public/OrganizationNomenclature?textFilter={number}")), c => (int)c["LotId"] == lotId);
+            Assert.Contains(Ok(portal.GetAsync($"api/Public/OrganizationNomenclature?textFilter={name.ToUpperInvariant()}")), c => (int)c["LotId"] == lotId);
         }
 
         [Fact]

@@ -86,7 +86,9 @@ namespace LanriZa.Tests
             var lots = Ok(admin.GetAsync($"api/LotUser/User/{repId}"));
             Assert.Equal((lotId, name + " "), ((int)lots["Organization"].Single()["LotId"], (string)lots["Organization"].Single()["Name"]));
             Assert.Equal(repId, (int)Ok(admin.GetAsync($"api/LotUser/Lot/{lotId}?lotType=1")).Single()["UserId"]);
-            Assert.Equal(lotId, (int)Ok(admin.GetAsync("api/LotUser/NomenclatureSelect/Lot?lotType=1&textFilter=" + Uri.EscapeDataString(name))).Single()["lotid"]);
+            var selected = (JObject)Ok(admin.GetAsync("api/LotUser/NomenclatureSelect/Lot?lotType=1&textFilter=" + Uri.EscapeDataString(name.ToUpperInvariant()))).Single();
+            Assert.Equal(new[] { "LotId", "CommitId", "Name" }, selected.Properties().Select(p => p.Name));
+            Assert.Equal(lotId, (int)selected["LotId"]);
             var access = Ok(rep.GetAsync("api/RepresentativeLotsAccess"));
             Assert.Equal((true, false), ((bool)access["OrganizationLots"], (bool)access["ScientistLots"]));
             Assert.Contains(Ok(rep.GetAsync("api/User/LotsPreview")), l => (int)l["LotId"] == lotId);
@@ -145,11 +147,23 @@ namespace LanriZa.Tests
             var found = Ok(admin.PostAsync("api/evaluationReport/filtered", Json(new { OrganizationName = name, Limit = 10 })));
             Assert.Equal(id, (int)found["Items"].Single()["Id"]);
             double ValueOf(string code) => 12.5 + report["Indexes"].ToList().FindIndex(x => (string)x["Type"]["Code"] == code);
+
+            // A second report of the same area, with values of its own: each row's values stand
+            // under their own headings, the indexes in the order they were created.
+            var secondDepartment = (int)Ok(rep.PostAsync("api/OrganizationDepartment", Json(new { Name = "Second " + name, OrganizationLotId = lotId })))["Id"];
+            var second = (int)Ok(rep.PostAsync("api/evaluationReport", Json(new { OrganizationLotId = lotId, DepartmentId = secondDepartment, ScienceAreaId = areaId, Year = 2025 })))["Id"];
+            Ok(rep.PutAsync("api/evaluationReport/indexes", Json(Ok(rep.GetAsync($"api/evaluationReport/{second}"))["Indexes"]
+                .Select((x, i) => new { Id = (int)x["Id"], EvaluationReportId = second, TypeId = (int)x["TypeId"], Value = 500.0 - i }))));
             var export = admin.PostAsync("api/evaluationReport/Export", Json(new { OrganizationName = name })).Result;
             var areaName = Query<string>(Ris, "select name from researcharea where id = @areaId", new { areaId });
             var sheet = new OfficeOpenXml.ExcelPackage(export.Content.ReadAsStreamAsync().Result).Workbook.Worksheets.Single(w => w.Cells[2, 1].Text.EndsWith(areaName));
+            var first = sheet.Cells[8, 2].Text == "Dept " + name ? 8 : 9;
             Assert.Equal(("Dept " + name, ValueOf("a"), ValueOf("b"), 14.5, 14.5 / ValueOf("a")),
-                (sheet.Cells[8, 2].Text, (double)sheet.Cells[8, 4].Value, (double)sheet.Cells[8, 5].Value, (double)sheet.Cells[8, 6].Value, (double)sheet.Cells[8, 7].Value));
+                (sheet.Cells[first, 2].Text, (double)sheet.Cells[first, 4].Value, (double)sheet.Cells[first, 5].Value, (double)sheet.Cells[first, 6].Value, (double)sheet.Cells[first, 7].Value));
+            var formulas = new[] { 7, 9, 11, 13, 16, 18, 22, 23, 25, 27, 29, 31, 33, 35, 37, 38, 40, 42, 44, 45, 46 };
+            foreach (var (row, reportId) in new[] { (first, id), (17 - first, second) })
+                Assert.Equal(QueryAll<double>(Ris, "select value from evaluationindex where evaluationreportid = @reportId order by id offset 2 limit 20", new { reportId }),
+                    Enumerable.Range(6, 41).Except(formulas).Select(column => (double)sheet.Cells[row, column].Value));
             Assert.Equal("EvaluationReport_CannotUpdateDepartmentInPublishedReport",
                 Error(rep.PutAsync("api/OrganizationDepartment", Json(new { Id = departmentId, Name = "renamed", OrganizationLotId = lotId })).Result));
         }
@@ -349,6 +363,12 @@ namespace LanriZa.Tests
         {
             using (var connection = new NpgsqlConnection(database))
                 return connection.QuerySingleOrDefault<T>(sql, args);
+        }
+
+        private static System.Collections.Generic.List<T> QueryAll<T>(string database, string sql, object args = null)
+        {
+            using (var connection = new NpgsqlConnection(database))
+                return connection.Query<T>(sql, args).ToList();
         }
 
         /// <summary>The answer's body; the status and body are shown when it is no success.</summary>

@@ -187,7 +187,7 @@ namespace SqlClient
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            return inner.ExecuteReader(behavior);
+            return new SqlDataReader(inner.ExecuteReader(behavior), TSql.Aliases(inner.CommandText));
         }
 
         protected override void Dispose(bool disposing)

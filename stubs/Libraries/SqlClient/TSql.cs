@@ -4,8 +4,11 @@
 // unquoted, and "select top(N) ..." becomes "select ... limit N", the limit closing the same
 // select (before the parenthesis that encloses it, or at the end of the text); "delete X where"
 // takes the "from" PostgreSQL needs; "convert(nvarchar(max), x)" becomes a cast to text, and a select-list
-// column written "Alias = case ... end" becomes "case ... end as Alias". Text inside string literals is
-// left as it is.
+// column written "Alias = case ... end" becomes "case ... end as Alias", and LIKE becomes ILIKE, since
+// SQL Server's default collation ignores case. Text inside string literals is left as it is.
+// Aliases() gives the names the text writes after "as" or after a table's "x.", as written, since
+// SQL Server answers each column under the name its SQL gives it and PostgreSQL in lower case.
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -21,10 +24,33 @@ namespace SqlClient
 
         private static readonly Regex CaseAlias = new Regex(@"(,\s*)(\w+)\s*=\s*(case\b(?:(?!\bcase\b).)*?\bend)\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
+        private static readonly Regex Like = new Regex(@"'(?:[^']|'')*'|\blike\b", RegexOptions.IgnoreCase);
+
+        private static readonly Regex Names = new Regex(@"'(?:[^']|'')*'|\bas\s+(\w+)\b(?!\s*\()|\.(\w+)\b", RegexOptions.IgnoreCase);
+
         public static string Translate(string sql)
         {
             sql = NamesAndTop(sql);
-            return sql == null ? null : CaseAlias.Replace(Convert.Replace(sql, "cast($1 as text)"), "$1$3 as $2");
+            return sql == null ? null : Like.Replace(CaseAlias.Replace(Convert.Replace(sql, "cast($1 as text)"), "$1$3 as $2"),
+                m => m.Value[0] == '\'' ? m.Value : "ilike");
+        }
+
+        /// <summary>
+        /// Each name written after "as" (first) or after "x.", by its lower-case form.
+        /// </summary>
+        public static System.Collections.Generic.Dictionary<string, string> Aliases(string sql)
+        {
+            var aliases = new System.Collections.Generic.Dictionary<string, string>();
+            if (sql == null) return aliases;
+            var matches = Names.Matches(sql).Cast<Match>().ToList();
+            foreach (var group in new[] { 1, 2 })
+            {
+                foreach (var name in matches.Where(m => m.Groups[group].Success).Select(m => m.Groups[group].Value))
+                {
+                    if (!aliases.ContainsKey(name.ToLowerInvariant())) aliases.Add(name.ToLowerInvariant(), name);
+                }
+            }
+            return aliases;
         }
 
         private static string NamesAndTop(string sql)

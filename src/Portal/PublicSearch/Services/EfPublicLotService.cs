@@ -103,12 +103,11 @@ namespace LanriZa.Portal.PublicSearch.Services
                     complexOrganizationCommits[co.Entity.OrganizationLotId.Value].Add(co.Entity);
                 });
 
-            // Deleted commits are kept alongside actual ones so a complex still shows an
-            // organization that was removed later.
+            // The actual commit, also while a modification of it is open.
             context.OrganizationCommits
                 .Include(t => t.Lot)
                 .Include(e => e.OrganizationBasicPart.Entity)
-                .Where(c => c.State == CommitState.Actual || c.State == CommitState.Deleted)
+                .Where(c => c.State == CommitState.Actual || c.State == CommitState.ActualWithModification)
                 .Where(c => complexOrganizationCommits.Keys.Contains(c.LotId))
                 .ToList()
                 .ForEach(c =>
@@ -140,7 +139,7 @@ namespace LanriZa.Portal.PublicSearch.Services
             context.FinancingOrganizationCommits
                 .Include(t => t.Lot)
                 .Include(t => t.FinancingOrganizationBasicPart.Entity)
-                .Where(c => c.State == CommitState.Actual || c.State == CommitState.Deleted)
+                .Where(c => c.State == CommitState.Actual || c.State == CommitState.ActualWithModification)
                 .Where(c => complexFinancingOrganizationCommits.Keys.Contains(c.LotId))
                 .ToList()
                 .ForEach(c =>
@@ -207,7 +206,7 @@ namespace LanriZa.Portal.PublicSearch.Services
         }
 
         /// <summary>
-        /// Shared query for actual and deleted commits matching the filter; on the count path the
+        /// Shared query for actual commits (also under modification) matching the filter; on the count path the
         /// unordered, unpaged query is returned so the caller's Count runs in the database.
         /// </summary>
         private IEnumerable<TCommit> GetCommits<TCommit>(
@@ -219,7 +218,7 @@ namespace LanriZa.Portal.PublicSearch.Services
 
             // The entity's own include list is used so each commit type brings its related parts.
             var query = new TCommit().GetAggregateRootIncludes(context)
-                .Where(c => c.State == CommitState.Actual || c.State == CommitState.Deleted)
+                .Where(c => c.State == CommitState.Actual || c.State == CommitState.ActualWithModification)
                 .Where(predicate)
                 .AsNoTracking();
 
