@@ -15,7 +15,7 @@ if ! as_pg "$bin/pg_ctl" -D "$data" status >/dev/null 2>&1; then
   as_pg "$bin/pg_ctl" -D "$data" -o "-p $port -k /tmp -c listen_addresses=127.0.0.1 -c jit=off" -l "$data/log" -w start >/dev/null
 fi
 psql="psql -h 127.0.0.1 -p $port -U postgres -v ON_ERROR_STOP=1 -q"
-for db in ris ems dissertations ras; do
+for db in ris ems ras; do
   [ "${1:-}" = --reset ] && $psql -d postgres -c "drop database if exists $db"
   if [ -z "$($psql -d postgres -tAc "select 1 from pg_database where datname = '$db'")" ]; then
     $psql -d postgres -c "create database $db"

@@ -1,5 +1,7 @@
--- The RAS register (register of academic staff) database, kept by the RAS stand-in server and
--- written by the back end's own SQL (SpecialityController updates speciality.name by id).
+-- The RAS register (register of academic staff, also read as the dissertations register): one database
+-- that the program writes institutions and their study programmes to and reads persons, ranks, degrees
+-- and publications from (RegisterDissertationsConnectionString and RasDbConnectionString name it both),
+-- and that the RAS stand-in servers answer from.
 -- Reference lists share one shape: id, name, namealt, code, alias, isactive, vieworder, version.
 
 create table gender (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0);
@@ -13,17 +15,38 @@ create table publicationtype (id serial primary key, name text not null, namealt
 create table honorabletitle (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0);
 create table academicranktype (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0);
 create table academicdegreetype (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0);
-create table researcharea (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0, parentid int references researcharea (id));
+-- Research areas have ids of their own; the program matches them by code and copies missing ones.
+create table researcharea (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0, parentid int);
 
--- Institutions carry the lot id of the organisation in the main register as their id.
+-- Reference rows that study programmes point at, copied from the main database with the same ids;
+-- the statistical classification takes each new entry of the main database too.
+create table educationalform (id int primary key, name text not null, isactive boolean not null default true, version int not null default 0, vieworder int not null default 0);
+create table educationalqualification (id int primary key, name text not null, isactive boolean not null default true, version int not null default 0, vieworder int not null default 0);
+create table nationalstatisticalinstitute (
+    id int primary key,
+    name text not null,
+    isactive boolean not null default true,
+    version int not null default 0,
+    vieworder int not null default 0,
+    code text,
+    namealt text,
+    oldcode text,
+    parentid int,
+    rootid int,
+    level int,
+    fordoctors boolean
+);
+
+-- Institutions: the organisation lot id is the id (a faculty's parent is its organisation), written
+-- when a modification of the organisation is entered (OrganizationLotRasService).
 create table institution (
     id int primary key,
     uic text,
-    name text not null,
+    name text,
     namealt text,
     institutiontype int,
     institutiontypename text,
-    parentid int references institution (id),
+    parentid int,
     isactive boolean not null default true,
     version int not null default 0,
     lotnumber int,
@@ -35,38 +58,62 @@ create table institution (
     ownershiptypename text
 );
 
+-- Study programmes (id = the speciality part's InitialPartId) with their accreditation periods.
 create table speciality (
     id int primary key,
-    name text not null,
+    name text,
     isactive boolean not null default true,
     createdate timestamp,
     institutionid int references institution (id),
     duration numeric,
-    educationalformid int,
-    educationalqualificationid int,
-    isaccredited boolean,
-    isforcadets boolean,
-    isregulated boolean,
-    nationalstatisticalinstituteid int,
-    nsiregionid int,
+    educationalformid int references educationalform (id),
+    educationalqualificationid int references educationalqualification (id),
+    isaccredited boolean not null default false,
+    isforcadets boolean not null default false,
     _acadspecialityid bigint,
+    isregulated boolean not null default false,
+    nationalstatisticalinstituteid int references nationalstatisticalinstitute (id),
+    nsiregionid int references nationalstatisticalinstitute (id),
     researchareaid int references researcharea (id),
     version int not null default 0
 );
 
--- A person of the register; id is the person's lot id, lotnumber the public register number.
+create table specialityaccrediteddate (
+    id serial primary key,
+    version int not null default 0,
+    specialityid int not null references speciality (id),
+    fromdate timestamp,
+    todate timestamp
+);
+
+-- Persons: a commit of a person's lot (rascommit; commit states 3 and 4 are current) holds a person
+-- part (personpart.id = the commit's id) and academic rank (positions held at an institution),
+-- academic degree and publication parts (part states 3 and 4 are current). lotnumber is the public
+-- register number (the lot id where none is given).
+create table rascommit (
+    id serial primary key,
+    lotid int not null,
+    state int not null
+);
+
 create table person (
     id serial primary key,
-    lotnumber int not null unique,
-    commitid int,
-    state int not null default 3,
-    name text not null,
+    lotnumber int,
+    name text,
     namealt text,
+    firstname text,
+    middlename text,
+    lastname text,
+    firstnamealt text,
+    middlenamealt text,
+    lastnamealt text,
     uin text,
+    isras boolean not null default false,
+    isrnd boolean not null default false,
+    isactive boolean not null default true,
     genderid int references gender (id),
     birthdate date,
     citizenshipid int references country (id),
-    isactive boolean not null default true,
     countryid int references country (id),
     districtid int references district (id),
     municipalityid int references municipality (id),
@@ -82,38 +129,121 @@ create table person (
     version int not null default 0
 );
 
+create table personpart (
+    id int primary key,
+    commitid int,
+    entityid int not null references person (id),
+    state int not null
+);
+
 -- Scientific degrees with their diplomas; institutionregistertype: 1 register, 2 VAC, 3 outside.
-create table personacademicdegree (
+create table academicdegree (
     id serial primary key,
-    personid int not null references person (id) on delete cascade,
     academicdegreetypeid int references academicdegreetype (id),
-    institutionid int references institution (id),
-    institutionregistertype int not null default 1,
+    diplomanumber text,
+    diplomadate timestamp,
+    protocolnumber text,
+    protocoldate timestamp,
+    researchareaid int,
+    institutionid int,
+    institutionbyparentid int,
+    institutionregistertype int,
     organizationname text,
     organizationnamealt text,
     countryid int references country (id),
-    diplomanum text,
-    diplomadate date,
     sciencespecialty text,
-    sciencespecialtyalt text
+    sciencespecialtyalt text,
+    isras boolean not null default false,
+    isrnd boolean not null default false
 );
 
--- Academic positions held at an institution (a faculty's parent is its organisation).
-create table personacademicrank (
+create table academicdegreepart (
     id serial primary key,
-    personid int not null references person (id) on delete cascade,
+    commitid int not null,
+    entityid int not null references academicdegree (id),
+    state int not null
+);
+
+create table academicrank (
+    id serial primary key,
     academicranktypeid int references academicranktype (id),
-    institutionid int references institution (id),
-    researchareaid int references researcharea (id),
-    contractdate date,
-    contractnum text,
+    numberofcontract text,
+    dateofcontract timestamp,
+    protocolnumber text,
+    protocoldate timestamp,
+    researchareaid int,
+    institutionid int,
+    institutionbyparentid int,
+    institutionregistertype int,
+    iscurrent boolean not null default false,
+    dismissactdate timestamp,
     email text,
     phone text,
     fax text,
     additionalinformation text,
-    iscurrent boolean not null default true
+    isras boolean not null default false,
+    isrnd boolean not null default false
 );
 
+create table academicrankpart (
+    id serial primary key,
+    commitid int not null,
+    entityid int not null references academicrank (id),
+    state int not null
+);
+
+create table dissertation (
+    id int primary key,
+    title text
+);
+
+create table publication (
+    id serial primary key,
+    typeid int references publicationtype (id),
+    code text,
+    originaltitle text,
+    title text,
+    titlealt text,
+    coauthors text,
+    coauthorsalt text,
+    edition text,
+    publicationindex text,
+    year int,
+    languageid int references language (id),
+    isras boolean not null default false,
+    isrnd boolean not null default false
+);
+
+create table publicationpart (
+    id serial primary key,
+    commitid int not null,
+    entityid int not null references publication (id),
+    state int not null
+);
+
+-- A study programme or a publication (known by the part's InitialPartId) chosen for an assignment
+-- position; neither can then be erased in the main register.
+create table assignmentpositionspeciality (
+    id serial primary key,
+    assignmentpositionid int,
+    specialityid int not null
+);
+
+create table assignmentpositionpublication (
+    id serial primary key,
+    assignmentpositionid int,
+    publicationid int not null
+);
+
+-- The register's persons by lot id and personal number (DiagnosticsController.LinkScientists).
+create view peoples as
+select rc.lotid as id, p.uin as egn
+from rascommit rc
+join personpart pp on pp.id = rc.id and pp.state in (3, 4)
+join person p on p.id = pp.entityid
+where rc.state in (3, 4);
+
+-- Parts of a person that only the RAS stand-in shows, by the person row.
 create table personhonorabletitle (
     id serial primary key,
     personid int not null references person (id) on delete cascade,
@@ -131,32 +261,17 @@ create table personlanguage (
     speakingid int references languageskilllevel (id)
 );
 
-create table personpublication (
-    id serial primary key,
-    personid int not null references person (id) on delete cascade,
-    publicationtypeid int references publicationtype (id),
-    code text,
-    originaltitle text,
-    title text,
-    titlealt text,
-    coauthors text,
-    coauthorsalt text,
-    edition text,
-    publicationindex text,
-    year int,
-    languageid int references language (id)
-);
-
 create table personresearcharea (
     id serial primary key,
     personid int not null references person (id) on delete cascade,
     researchareaid int not null references researcharea (id)
 );
 
--- Representatives imported from the main register's applications; erasing keeps the row.
+-- Representatives imported from the main register's applications, by the person's lot id; erasing
+-- keeps the row.
 create table authorizedrepresentative (
     id serial primary key,
-    personid int not null references person (id),
+    personid int not null,
     email text not null,
     fullname text,
     phone text,
@@ -211,11 +326,13 @@ insert into honorabletitle (name, namealt, code, vieworder) values
     ('Почетен професор', 'Professor Emeritus', 'PE', 1),
     ('Доктор хонорис кауза', 'Doctor Honoris Causa', 'DHC', 2);
 
+-- Rank types are counted by alias and degree types by id (1 doctor, 2 doctor of science) in the reports.
 insert into academicranktype (name, namealt, code, alias, vieworder) values
     ('Професор', 'Professor', '1', 'professor', 1),
-    ('Доцент', 'Associate Professor', '2', 'associateProfessor', 2),
-    ('Главен асистент', 'Chief Assistant Professor', '3', 'chiefAssistant', 3),
-    ('Асистент', 'Assistant Professor', '4', 'assistant', 4);
+    ('Доцент', 'Associate Professor', '2', 'docent', 2),
+    ('Главен асистент', 'Chief Assistant Professor', '3', 'chiefassistantprofessor', 3),
+    ('Асистент', 'Assistant Professor', '4', 'assistant', 4),
+    ('Трудов договор', 'Employment contract', '5', 'employmentcontract', 5);
 
 insert into academicdegreetype (name, namealt, code, alias, vieworder) values
     ('Доктор', 'Doctor', '1', 'doctor', 1),

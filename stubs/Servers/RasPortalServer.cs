@@ -106,29 +106,29 @@ namespace Servers
             }
             if (filter.OrganizationLotId.HasValue)
             {
-                positionConditions.Add("(r.institutionid = @organizationLotId or i.parentid = @organizationLotId)");
+                positionConditions.Add("(r.institutionid = @organizationLotId or coalesce(r.institutionbyparentid, i.parentid) = @organizationLotId)");
             }
             var organizationLotIds = (filter.OrganizationLotIds ?? new List<int?>()).Where(o => o.HasValue).Select(o => o.Value).ToArray();
             if (organizationLotIds.Length > 0)
             {
-                positionConditions.Add("(r.institutionid = any(@organizationLotIds) or i.parentid = any(@organizationLotIds))");
+                positionConditions.Add("(r.institutionid = any(@organizationLotIds) or coalesce(r.institutionbyparentid, i.parentid) = any(@organizationLotIds))");
             }
             if (positionConditions.Count > 0)
             {
                 if (!filter.SearchInOccupiedAcademicTitle) positionConditions.Add("r.iscurrent");
-                query.Add("exists (select 1 from personacademicrank r left join institution i on i.id = r.institutionid where r.personid = p.id and "
+                query.Add("exists (select 1 from " + RasStore.Parts("academicrank", "r") + " left join institution i on i.id = r.institutionid where rp.commitid = p.commitid and "
                     + string.Join(" and ", positionConditions) + ")",
                     new { positionTypes, organizationLotId = filter.OrganizationLotId, organizationLotIds });
             }
             if (filter.ResearchAreaId.HasValue)
             {
-                query.Add("exists (select 1 from personacademicrank r where r.personid = p.id and r.researchareaid = @researchAreaId)",
+                query.Add("exists (select 1 from " + RasStore.Parts("academicrank", "r") + " where rp.commitid = p.commitid and r.researchareaid = @researchAreaId)",
                     new { researchAreaId = filter.ResearchAreaId.Value });
             }
             var degreeTypes = new[] { filter.AcademicRankId, filter.AcademicDegreeTypeId }.Where(t => t.HasValue).Select(t => t.Value).Distinct().ToArray();
             if (degreeTypes.Length > 0)
             {
-                query.Add("exists (select 1 from personacademicdegree d where d.personid = p.id and d.academicdegreetypeid = all(@degreeTypes))",
+                query.Add("exists (select 1 from " + RasStore.Parts("academicdegree", "d") + " where dp.commitid = p.commitid and d.academicdegreetypeid = all(@degreeTypes))",
                     new { degreeTypes });
             }
             query.Add("p.isactive = @isActive", new { isActive = !filter.ShowInactive });

@@ -95,9 +95,9 @@ namespace Servers
             }
             if (organizationLotId.HasValue)
             {
-                query.Add(@"p.isactive and exists (select 1 from personacademicrank r left join institution i on i.id = r.institutionid
-                            where r.personid = p.id and r.iscurrent
-                              and (r.institutionid = @organizationLotId or (@withSubUnits and i.parentid = @organizationLotId)))",
+                query.Add(@"p.isactive and exists (select 1 from " + RasStore.Parts("academicrank", "r") + @" left join institution i on i.id = r.institutionid
+                            where rp.commitid = p.commitid and r.iscurrent
+                              and (r.institutionid = @organizationLotId or (@withSubUnits and coalesce(r.institutionbyparentid, i.parentid) = @organizationLotId)))",
                     new { organizationLotId, withSubUnits });
             }
 
@@ -223,7 +223,7 @@ namespace Servers
             using (var connection = store.Open())
             {
                 var uin = (call.Values["uin"] ?? "").Trim();
-                var exists = uin.Length > 0 && connection.ExecuteScalar<bool>("select exists (select 1 from person where uin = @uin)", new { uin });
+                var exists = uin.Length > 0 && connection.ExecuteScalar<bool>("select exists (select 1 from " + RasStore.Persons + " where p.uin = @uin)", new { uin });
                 return Reply.Json(new { Exists = exists });
             }
         }
@@ -266,7 +266,7 @@ namespace Servers
                     if (string.IsNullOrWhiteSpace(item.Email)) return Reply.Error(400, "Every representative needs an e-mail.");
 
                     var personId = connection.QuerySingleOrDefault<int?>(
-                        "select id from person where lotnumber = @number", new { number = item.RelatedEntityId }, transaction);
+                        "select p.id from " + RasStore.Persons + " where p.lotnumber = @number", new { number = item.RelatedEntityId }, transaction);
                     if (personId == null) return Reply.Error(400, "No person with number " + item.RelatedEntityId + ".");
 
                     var parameters = new

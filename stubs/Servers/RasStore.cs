@@ -1,6 +1,8 @@
 // Stands in for the data layer of the RAS register (the register of academic staff, an outside
-// system): reads and writes its database (tables from db/ras.sql) for the RAS and RAS portal
-// stand-ins, and shapes persons the way the back end's RAS clients deserialize them.
+// system): reads and writes its database (tables from db/ras.sql, the same that the back end's own
+// SQL reads and writes) for the RAS and RAS portal stand-ins, and shapes persons the way the back
+// end's RAS clients deserialize them. A person is the person part of its lot's current commit, with
+// the current academic rank (position), degree and publication parts of that commit.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -59,9 +61,12 @@ namespace Servers
 
         internal class PersonRow
         {
+            /// <summary>The person's lot id.</summary>
             public int Id { get; set; }
             public int LotNumber { get; set; }
-            public int? CommitId { get; set; }
+            public int CommitId { get; set; }
+            /// <summary>The person row of the current commit.</summary>
+            public int PersonId { get; set; }
             public int State { get; set; }
             public string Name { get; set; }
             public string NameAlt { get; set; }
@@ -87,7 +92,7 @@ namespace Servers
         internal class DegreeRow
         {
             public int Id { get; set; }
-            public int PersonId { get; set; }
+            public int CommitId { get; set; }
             public int? AcademicDegreeTypeId { get; set; }
             public int? InstitutionId { get; set; }
             public int InstitutionRegisterType { get; set; }
@@ -103,9 +108,10 @@ namespace Servers
         internal class RankRow
         {
             public int Id { get; set; }
-            public int PersonId { get; set; }
+            public int CommitId { get; set; }
             public int? AcademicRankTypeId { get; set; }
             public int? InstitutionId { get; set; }
+            public int? InstitutionByParentId { get; set; }
             public int? ResearchAreaId { get; set; }
             public DateTime? ContractDate { get; set; }
             public string ContractNum { get; set; }
@@ -138,7 +144,7 @@ namespace Servers
         internal class PublicationRow
         {
             public int Id { get; set; }
-            public int PersonId { get; set; }
+            public int CommitId { get; set; }
             public int? PublicationTypeId { get; set; }
             public string Code { get; set; }
             public string OriginalTitle { get; set; }
@@ -240,12 +246,32 @@ namespace Servers
         }
 
         /// <summary>
+        /// The current person of each lot, as "p": the lot's commit in state 3 or 4 and its person part;
+        /// the lot number is the lot id where none is given.
+        /// </summary>
+        internal const string Persons = @"(select rc.lotid as id, coalesce(e.lotnumber, rc.lotid) as lotnumber, rc.id as commitid, rc.state, e.id as personid,
+                coalesce(e.name, nullif(concat_ws(' ', e.firstname, e.middlename, e.lastname), '')) as name,
+                coalesce(e.namealt, nullif(concat_ws(' ', e.firstnamealt, e.middlenamealt, e.lastnamealt), '')) as namealt,
+                e.uin, e.genderid, e.birthdate, e.citizenshipid, e.isactive, e.countryid, e.districtid, e.municipalityid, e.settlementid,
+                e.postcode, e.phone, e.fax, e.email, e.professionalexperience, e.professionalexperiencealt, e.keywords, e.keywordsalt
+            from rascommit rc
+            join personpart pp on pp.id = rc.id and pp.state in (3, 4)
+            join person e on e.id = pp.entityid
+            where rc.state in (3, 4)) p";
+
+        /// <summary>
+        /// The current entries of one part of the person's commits, as "alias" with its part as "aliasp".
+        /// </summary>
+        internal static string Parts(string entity, string alias) =>
+            $"{entity}part {alias}p join {entity} {alias} on {alias}.id = {alias}p.entityid and {alias}p.state in (3, 4)";
+
+        /// <summary>
         /// Persons matching the query, ordered by name, with the number of all matches.
         /// </summary>
         public List<PersonRow> FindPersons(IDbConnection connection, PersonQuery query, int offset, int? limit, out int totalCount)
         {
-            totalCount = connection.ExecuteScalar<int>("select count(*) from person p" + query.Where, query.Parameters);
-            var sql = new StringBuilder("select p.* from person p").Append(query.Where).Append(" order by p.name, p.id");
+            totalCount = connection.ExecuteScalar<int>("select count(*) from " + Persons + query.Where, query.Parameters);
+            var sql = new StringBuilder("select p.* from " + Persons).Append(query.Where).Append(" order by p.name, p.id");
             if (limit.HasValue) sql.Append(" limit ").Append(Math.Max(limit.Value, 0));
             if (offset > 0) sql.Append(" offset ").Append(offset);
             return connection.Query<PersonRow>(sql.ToString(), query.Parameters).ToList();
@@ -253,14 +279,32 @@ namespace Servers
 
         public PersonRow GetPerson(IDbConnection connection, string column, int value)
         {
-            return connection.QuerySingleOrDefault<PersonRow>("select * from person where " + column + " = @value", new { value });
+            return connection.QuerySingleOrDefault<PersonRow>("select * from " + Persons + " where p." + column + " = @value", new { value });
         }
 
+        /// <summary>Rows of a table of the stand-in's own that names the person row.</summary>
         private static ILookup<int, T> ByPerson<T>(IDbConnection connection, string table, IEnumerable<PersonRow> persons, Func<T, int> personId)
         {
-            var ids = persons.Select(p => p.Id).ToArray();
+            var ids = persons.Select(p => p.PersonId).ToArray();
             return connection.Query<T>("select * from " + table + " where personid = any(@ids) order by id", new { ids })
                 .ToLookup(personId);
+        }
+
+        private const string RankColumns = @"select x.id, xp.commitid, x.academicranktypeid, x.institutionid, x.institutionbyparentid, x.researchareaid,
+            x.dateofcontract as contractdate, x.numberofcontract as contractnum, x.email, x.phone, x.fax, x.additionalinformation, x.iscurrent from ";
+
+        private const string DegreeColumns = @"select x.id, xp.commitid, x.academicdegreetypeid, x.institutionid, coalesce(x.institutionregistertype, 1) as institutionregistertype,
+            x.organizationname, x.organizationnamealt, x.countryid, x.diplomanumber as diplomanum, x.diplomadate, x.sciencespecialty, x.sciencespecialtyalt from ";
+
+        private const string PublicationColumns = @"select x.id, xp.commitid, x.typeid as publicationtypeid, x.code, x.originaltitle, x.title, x.titlealt,
+            x.coauthors, x.coauthorsalt, x.edition, x.publicationindex, x.year, x.languageid from ";
+
+        /// <summary>The current entries of one part of the persons' commits, by commit.</summary>
+        private static ILookup<int, T> ByCommit<T>(IDbConnection connection, string columns, string entity, IEnumerable<PersonRow> persons, Func<T, int> commitId)
+        {
+            var ids = persons.Select(p => p.CommitId).ToArray();
+            return connection.Query<T>(columns + Parts(entity, "x") + " where xp.commitid = any(@ids) order by x.id", new { ids })
+                .ToLookup(commitId);
         }
 
         /// <summary>
@@ -271,8 +315,8 @@ namespace Servers
         public List<object> NomenclatureItems(IDbConnection connection, List<PersonRow> persons, bool withParts, bool withInstitutions)
         {
             var lookups = new Lookups(connection);
-            var ranks = withParts ? ByPerson<RankRow>(connection, "personacademicrank", persons, r => r.PersonId) : null;
-            var degrees = withParts ? ByPerson<DegreeRow>(connection, "personacademicdegree", persons, r => r.PersonId) : null;
+            var ranks = withParts ? ByCommit<RankRow>(connection, RankColumns, "academicrank", persons, r => r.CommitId) : null;
+            var degrees = withParts ? ByCommit<DegreeRow>(connection, DegreeColumns, "academicdegree", persons, r => r.CommitId) : null;
 
             return persons.Select(p => (object)new
             {
@@ -281,17 +325,17 @@ namespace Servers
                 State = p.State,
                 Name = p.Name,
                 Uin = p.Uin,
-                CommitId = p.CommitId ?? p.Id,
+                CommitId = p.CommitId,
                 Number = p.LotNumber,
                 AcademicRanks = withParts
-                    ? ranks[p.Id].Select(r =>
+                    ? ranks[p.CommitId].Select(r =>
                     {
                         var institution = lookups.Institution(r.InstitutionId);
-                        var parent = lookups.Institution(institution?.ParentId);
+                        var parent = lookups.Institution(r.InstitutionByParentId ?? institution?.ParentId);
                         return new
                         {
                             InstitutionId = r.InstitutionId,
-                            InstitutionByParentId = institution?.ParentId,
+                            InstitutionByParentId = r.InstitutionByParentId ?? institution?.ParentId,
                             AcademicRankType = lookups.Item("academicranktype", r.AcademicRankTypeId),
                             IsCurrent = r.IsCurrent,
                             Institution = withInstitutions ? Basic(institution) : null,
@@ -300,7 +344,7 @@ namespace Servers
                     }).ToList<object>()
                     : new List<object>(),
                 AcademicDegrees = withParts
-                    ? degrees[p.Id].Select(d => (object)new
+                    ? degrees[p.CommitId].Select(d => (object)new
                     {
                         Id = d.Id,
                         InstitutionId = d.InstitutionId,
@@ -337,11 +381,11 @@ namespace Servers
         public List<object> PortalItems(IDbConnection connection, List<PersonRow> persons)
         {
             var lookups = new Lookups(connection);
-            var degrees = ByPerson<DegreeRow>(connection, "personacademicdegree", persons, r => r.PersonId);
-            var ranks = ByPerson<RankRow>(connection, "personacademicrank", persons, r => r.PersonId);
+            var degrees = ByCommit<DegreeRow>(connection, DegreeColumns, "academicdegree", persons, r => r.CommitId);
+            var ranks = ByCommit<RankRow>(connection, RankColumns, "academicrank", persons, r => r.CommitId);
             var honorableTitles = ByPerson<HonorableTitleRow>(connection, "personhonorabletitle", persons, r => r.PersonId);
             var languages = ByPerson<LanguageRow>(connection, "personlanguage", persons, r => r.PersonId);
-            var publications = ByPerson<PublicationRow>(connection, "personpublication", persons, r => r.PersonId);
+            var publications = ByCommit<PublicationRow>(connection, PublicationColumns, "publication", persons, r => r.CommitId);
             var researchAreas = ByPerson<PersonResearchAreaRow>(connection, "personresearcharea", persons, r => r.PersonId);
 
             return persons.Select(p => (object)new
@@ -366,7 +410,7 @@ namespace Servers
                     Fax = p.Fax,
                     Email = p.Email
                 },
-                AcademicRanks = degrees[p.Id].Select(d =>
+                AcademicRanks = degrees[p.CommitId].Select(d =>
                 {
                     var institution = lookups.Institution(d.InstitutionId);
                     var type = lookups.Row("academicdegreetype", d.AcademicDegreeTypeId);
@@ -384,11 +428,11 @@ namespace Servers
                         InstitutionRegisterType = d.InstitutionRegisterType
                     };
                 }).ToList(),
-                AcademicTitles = ranks[p.Id].Select(r =>
+                AcademicTitles = ranks[p.CommitId].Select(r =>
                 {
                     // A position at a faculty belongs to the faculty's parent organisation.
                     var institution = lookups.Institution(r.InstitutionId);
-                    var parent = lookups.Institution(institution?.ParentId);
+                    var parent = lookups.Institution(r.InstitutionByParentId ?? institution?.ParentId);
                     var type = lookups.Row("academicranktype", r.AcademicRankTypeId);
                     return new
                     {
@@ -407,13 +451,13 @@ namespace Servers
                         IsCurrent = r.IsCurrent
                     };
                 }).ToList(),
-                HonorableTitles = honorableTitles[p.Id].Select(h => new
+                HonorableTitles = honorableTitles[p.PersonId].Select(h => new
                 {
                     OrganizationName = h.OrganizationName,
                     ContractDate = h.ContractDate,
                     Title = lookups.Item("honorabletitle", h.HonorableTitleId)
                 }).ToList(),
-                Languages = languages[p.Id].Select(l => new
+                Languages = languages[p.PersonId].Select(l => new
                 {
                     Id = l.Id,
                     LanguageId = l.LanguageId,
@@ -431,14 +475,14 @@ namespace Servers
                     ProfessionalExperienceAlt = p.ProfessionalExperienceAlt,
                     KeyWords = p.KeyWords,
                     KeyWordsAlt = p.KeyWordsAlt,
-                    ScientistOtherResearchAreas = researchAreas[p.Id].Select(a => new
+                    ScientistOtherResearchAreas = researchAreas[p.PersonId].Select(a => new
                     {
                         Id = a.Id,
                         ResearchAreaId = a.ResearchAreaId,
                         ResearchArea = lookups.Item("researcharea", a.ResearchAreaId)
                     }).ToList()
                 },
-                Publications = publications[p.Id].Select(u => new
+                Publications = publications[p.CommitId].Select(u => new
                 {
                     Id = u.Id,
                     TypeId = u.PublicationTypeId,

@@ -161,7 +161,7 @@ namespace LanriZa.Tests
             var lot = Organization(admin, area, new { Name = name, ResearchAreaId = area, EducationalQualificationId = bachelor, SpecialityId = id, CodeMON = (string)speciality["Code"] });
             Finish(admin, lot.LotId);
             var initialPartId = Query<int>(Config.MainDbConnectionString, "select p.id from organizationspecialitypart p join organizationspeciality s on s.id = p.entityid where s.specialityid = @id", new { id });
-            Execute(Config.RasDbConnectionString, "insert into speciality (id, name) values (@initialPartId, @name)", new { initialPartId, name });
+            Assert.Equal(name, Query<string>(Config.RasDbConnectionString, "select name from speciality where id = @initialPartId", new { initialPartId }));
 
             Assert.Equal("Speciality_Exists", Error(admin.PutAsync("api/Nomenclature/Speciality", Json(new { Id = id, Name = name, IsVerified = true }))));
             Assert.Equal("Speciality_DoesNotExist", Error(admin.PutAsync("api/Nomenclature/Speciality", Json(new { Id = 0, Name = name, IsVerified = true }))));
@@ -377,12 +377,6 @@ namespace LanriZa.Tests
         {
             using (var connection = new NpgsqlConnection(connectionString))
                 return connection.Query<T>(sql, parameters).ToList();
-        }
-
-        private static void Execute(string connectionString, string sql, object parameters)
-        {
-            using (var connection = new NpgsqlConnection(connectionString))
-                connection.Execute(sql, parameters);
         }
     }
 }

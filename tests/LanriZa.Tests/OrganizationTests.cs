@@ -19,7 +19,6 @@ namespace LanriZa.Tests
         private const string Ris = "Host=127.0.0.1;Port=5433;Database=ris;Username=postgres";
         private const string Ems = "Host=127.0.0.1;Port=5433;Database=ems;Username=postgres";
         private const string Ras = "Host=127.0.0.1;Port=5433;Database=ras;Username=postgres";
-        private const string Dissertations = "Host=127.0.0.1;Port=5433;Database=dissertations;Username=postgres";
 
         private static readonly Random Random = new Random();
 
@@ -40,7 +39,7 @@ namespace LanriZa.Tests
             Ok(client.PostAsync($"api/OrganizationCommit/OrganizationAccreditedResearchArea/{first}", Json(new { ResearchAreaId = areaId, IsAccredited = true, IsActive = true })));
             Finish(client, lotId);
 
-            var institution = Query<dynamic>(Dissertations, "select * from institution where id = @lotId", new { lotId });
+            var institution = Query<dynamic>(Ras, "select * from institution where id = @lotId", new { lotId });
             Assert.Equal((name, "Научна организация", "Държавна"), ((string)institution.name, (string)institution.institutiontypename, (string)institution.ownershiptypename));
 
             var second = (int)Ok(client.PostAsync($"api/OrganizationLot/{lotId}/StartModification", null))["Id"];
@@ -56,7 +55,7 @@ namespace LanriZa.Tests
             Finish(client, lotId);
             var history = Ok(client.GetAsync($"api/OrganizationCommit/OrganizationBasic/{second}/History"));
             Assert.Equal(new[] { (2, name + " renamed"), (1, name) }, history.Select(h => ((int)h["commit"]["Number"], (string)h["part"]["Entity"]["Name"])));
-            Assert.Equal(name + " renamed", Query<string>(Dissertations, "select name from institution where id = @lotId", new { lotId }));
+            Assert.Equal(name + " renamed", Query<string>(Ras, "select name from institution where id = @lotId", new { lotId }));
 
             Ok(client.PostAsync($"api/OrganizationLot/{lotId}/StartModification", null));
             Ok(client.PostAsync($"api/OrganizationLot/{lotId}/CancelModification", null));
@@ -175,7 +174,7 @@ namespace LanriZa.Tests
             Finish(client, lotId);
 
             var specialityId = (int)speciality["Id"];
-            var stored = Query<dynamic>(Dissertations, @"select s.name, s.institutionid, s.duration, s._acadspecialityid, r.code, q.name as qualification, d.todate
+            var stored = Query<dynamic>(Ras, @"select s.name, s.institutionid, s.duration, s._acadspecialityid, r.code, q.name as qualification, d.todate
                 from speciality s join researcharea r on r.id = s.researchareaid join educationalqualification q on q.id = s.educationalqualificationid
                 join specialityaccrediteddate d on d.specialityid = s.id where s.id = @specialityId", new { specialityId });
             Assert.Equal(("Chemistry", lotId, 2.5m, 4021L, "4.2", "Магистър", new DateTime(2026, 9, 1)),
@@ -190,12 +189,12 @@ namespace LanriZa.Tests
             Assert.Contains(differences, d => (string)d["Key"] == "Duration" && (decimal)d["Value"]["m_Item1"] == 3m && (decimal)d["Value"]["m_Item2"] == 2.5m);
             Assert.Contains(differences, d => (string)d["Key"] == "Name" && (string)d["Value"]["m_Item1"] == programme.Name + " renamed");
             Ok(client.PostAsync($"api/OrganizationCommit/OrganizationSpeciality/{partId}/CancelModification", null));
-            var position = Query<int>(Dissertations, "insert into assignmentpositionspeciality (specialityid) values (@specialityId) returning id", new { specialityId });
+            var position = Query<int>(Ras, "insert into assignmentpositionspeciality (specialityid) values (@specialityId) returning id", new { specialityId });
             Assert.Equal("Speciality_IsSelectedInRas", Error(client.PostAsync($"api/OrganizationCommit/OrganizationSpeciality/{partId}/Erase", null).Result));
-            Query<int>(Dissertations, "delete from assignmentpositionspeciality where id = @position returning id", new { position });
+            Query<int>(Ras, "delete from assignmentpositionspeciality where id = @position returning id", new { position });
             Ok(client.PostAsync($"api/OrganizationCommit/OrganizationSpeciality/{partId}/Erase", null));
             Finish(client, lotId);
-            Assert.Null(Query<int?>(Dissertations, "select id from speciality where id = @specialityId", new { specialityId }));
+            Assert.Null(Query<int?>(Ras, "select id from speciality where id = @specialityId", new { specialityId }));
         }
 
         [Fact]
@@ -233,7 +232,7 @@ namespace LanriZa.Tests
 
             Assert.Equal(new[] { facultyLot }, Ok(client.GetAsync($"api/OrganizationSubordinate/{parentCommit}")).Select(c => (int)c["LotId"]));
             Assert.Equal(new[] { facultyLot }, Ok(client.GetAsync($"api/OrganizationCommitNomenclature?isGetAllOrganizations=false&parentLotId={parentLot}")).Select(c => (int)c["LotId"]));
-            Assert.Equal(parentLot, Query<int?>(Dissertations, "select parentid from institution where id = @facultyLot", new { facultyLot }));
+            Assert.Equal(parentLot, Query<int?>(Ras, "select parentid from institution where id = @facultyLot", new { facultyLot }));
             var number = (int)parent["Lot"]["Number"];
             Assert.Contains(Ok(client.GetAsync("api/Organization/Nomenclature/OrganizationLot")), l => (int)l["number"] == number && (string)l["name"] == name);
             Assert.Equal(parentCommit, (int)Ok(client.GetAsync($"api/OrganizationCommit/GetIdsByNumber/{number}"))["CommitId"]);
@@ -242,10 +241,16 @@ namespace LanriZa.Tests
             foreach (var list in new[] { "OrganizationProject", "OrganizationProjectPartner", "OrganizationPurpose", "OrganizationComplex/{0}/OrganizationConsoritumMembers" })
                 Assert.Empty(Ok(client.GetAsync("api/" + string.Format(list.Contains("{0}") ? list : list + "/{0}", parentCommit))));
 
-            Query<int>(Ras, "insert into institution (id, name, lotnumber) values (@parentLot, @name, @number) returning id", new { parentLot, name, number });
-            var personId = Query<int>(Ras, "insert into person (lotnumber, name) values (@lotNumber, 'Ivan Petrov') returning id", new { lotNumber = NewUserId() });
-            Query<int>(Ras, "insert into personacademicrank (personid, institutionid) values (@personId, @parentLot) returning id", new { personId, parentLot });
-            Assert.Equal(new[] { "Ivan Petrov" }, Ok(client.GetAsync($"api/OrganizationScientist/{parentCommit}")).Select(p => (string)p["Name"]));
+            // Two persons of the RAS register's tables holding positions at the entered organisation:
+            // the RAS stand-in lists them, the program's report counts them.
+            string first = Unique("Ivan"), second = Unique("Maria");
+            var lots = new[] { RasRegister.Person(first, "Petrov", institutionId: parentLot), RasRegister.Person(second, "Ivanova", institutionId: parentLot, rank: "docent") };
+            Assert.Equal(new[] { first + " Petrov", second + " Ivanova" }.OrderBy(n => n), Ok(client.GetAsync($"api/OrganizationScientist/{parentCommit}")).Select(p => (string)p["Name"]).OrderBy(n => n));
+            Assert.Equal(new[] { lots[0] }, Ok(client.GetAsync($"api/ScientistCommitNomenclature?textFilter={first}")).Select(p => (int)p["Id"]));
+            var found = Ok(TestServer.Anonymous().PostAsync("api/Public/Search/Scientist", Json(new { OrganizationLotId = parentLot, Limit = 10 })));
+            Assert.Equal(lots.OrderBy(l => l), found["Result"].Select(p => (int)p["LotId"]).OrderBy(l => l));
+            var row = Ok(client.PostAsync("api/Report/Scientist", Json(new { ScientistReportOrderEnum = 1, OrganizationLotIds = new[] { parentLot } }))).Single(r => (int)r["OrganizationLotId"] == parentLot);
+            Assert.Equal((2, 1, 1), ((int)row["ScientistCount"], (int)row["ScientistProfessorCount"], (int)row["ScientistDocentCount"]));
         }
 
         [Fact]

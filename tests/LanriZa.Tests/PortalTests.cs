@@ -19,7 +19,6 @@ namespace LanriZa.Tests
     public class PortalTests
     {
         private const string Ris = "Host=127.0.0.1;Port=5433;Database=ris;Username=postgres";
-        private const string Ras = "Host=127.0.0.1;Port=5433;Database=ras;Username=postgres";
 
         private static readonly Random Random = new Random();
 
@@ -45,7 +44,7 @@ namespace LanriZa.Tests
             Assert.Equal("{\"Field\":\"value\"}", (string)Ok(Editor(NewUserId()).GetAsync($"api/public/ApplicationPreview/{code}")));
             Assert.Equal(HttpStatusCode.Unauthorized, TestServer.Anonymous().GetAsync($"api/public/ApplicationPreview/{code}").Result.StatusCode);
 
-            Query<int>(Ras, "insert into person (lotnumber, name, uin) values (@number, 'Ivan Petrov', @uin) returning id", new { number = NewUserId(), uin });
+            RasRegister.Person("Ivan", "Petrov", uin);
             Assert.True((bool)Ok(TestServer.Anonymous().GetAsync($"api/public/CheckUin/{uin}"))["Exists"]);
             Assert.False((bool)Ok(TestServer.Anonymous().GetAsync($"api/public/CheckUin/{uin}0"))["Exists"]);
         }
@@ -84,7 +83,7 @@ namespace LanriZa.Tests
             var preview = Ok(TestServer.Anonymous().GetAsync($"api/Public/OrganizationPreview/{lotId}"));
             Assert.Equal(name, (string)preview["OrganizationBasicPreview"]["OrganizationBasic"]["Name"]);
 
-            var personId = Query<int>(Ras, "insert into person (lotnumber, name) values (@number, 'Maria Ivanova') returning id", new { number = NewUserId() });
+            var personId = RasRegister.Person("Maria", "Ivanova");
             Assert.Equal("Maria Ivanova", (string)Ok(TestServer.Anonymous().GetAsync($"api/Public/PublicScientist/Nomenclature/{personId}"))["Name"]);
         }
 

@@ -20,7 +20,7 @@ namespace LanriZa.Tests
     {
         private const string Ris = "Host=127.0.0.1;Port=5433;Database=ris;Username=postgres";
         private const string Ems = "Host=127.0.0.1;Port=5433;Database=ems;Username=postgres";
-        private const string Dissertations = "Host=127.0.0.1;Port=5433;Database=dissertations;Username=postgres";
+        private const string Ras = "Host=127.0.0.1;Port=5433;Database=ras;Username=postgres";
         private static readonly Random Random = new Random();
 
         [Fact]
@@ -279,7 +279,7 @@ namespace LanriZa.Tests
         {
             var name = Unique("Reported");
             var lotId = CreateOrganization(name);
-            Scholar(lotId, Unique("First"), Unique("Last"));
+            RasRegister.Person(Unique("First"), Unique("Last"), institutionId: lotId, doctor: true, publication: "On paper");
             var admin = TestServer.Admin();
             var filter = Json(new { ScientistReportOrderEnum = 1, OrganizationLotIds = new[] { lotId } });
 
@@ -295,7 +295,7 @@ namespace LanriZa.Tests
         {
             var orgLotId = CreateOrganization(Unique("Dissertations"));
             string first = Unique("First").Replace(" ", ""), last = Unique("Last").Replace(" ", "");
-            var rasLotId = Scholar(orgLotId, first, last);
+            var rasLotId = RasRegister.Person(first, last, institutionId: orgLotId, doctor: true, publication: "On " + last);
             var admin = TestServer.Admin();
 
             var found = Ok(admin.GetAsync($"api/RegisterDissertations?searchPattern={first}%20{last}")).Single();
@@ -306,30 +306,6 @@ namespace LanriZa.Tests
             Assert.Equal(JTokenType.Null, Ok(admin.GetAsync($"api/RegisterDissertations/getFullInfo?lotId={scientistLotId}")).Type);
             Ok(admin.GetAsync($"api/ScientistCommit/connectRegisterDissertationsPersonWithScientistLot?lotId={scientistLotId}&personId={rasLotId}"));
             Assert.Equal($"{first} M {last}", (string)Ok(admin.GetAsync($"api/RegisterDissertations/getFullInfo?lotId={scientistLotId}"))["PersonName"]);
-        }
-
-        /// <summary>
-        /// A current professor with a doctor's degree and one publication at the organisation, kept in
-        /// the dissertations register (an outside system); gives the person's lot id there.
-        /// </summary>
-        private static int Scholar(int organizationLotId, string first, string last)
-        {
-            using (var connection = new NpgsqlConnection(Dissertations))
-            {
-                var lotId = NewId();
-                var commitId = connection.QuerySingle<int>("insert into rascommit (lotid, state) values (@lotId, 3) returning id", new { lotId });
-                var personId = connection.QuerySingle<int>(@"insert into person (name, firstname, middlename, lastname, isras, isrnd)
-                    values (@first || ' ' || @last, @first, 'M', @last, true, true) returning id", new { first, last });
-                connection.Execute("insert into personpart (id, commitid, entityid, state) values (@commitId, @commitId, @personId, 3)", new { commitId, personId });
-                var rankId = connection.QuerySingle<int>(@"insert into academicrank (academicranktypeid, institutionid, iscurrent, isras, isrnd)
-                    select id, @organizationLotId, true, true, true from academicranktype where alias = 'professor' returning id", new { organizationLotId });
-                connection.Execute("insert into academicrankpart (commitid, entityid, state) values (@commitId, @rankId, 3)", new { commitId, rankId });
-                var degreeId = connection.QuerySingle<int>("insert into academicdegree (academicdegreetypeid, institutionid, isras, isrnd) values (1, @organizationLotId, true, true) returning id", new { organizationLotId });
-                connection.Execute("insert into academicdegreepart (commitid, entityid, state) values (@commitId, @degreeId, 3)", new { commitId, degreeId });
-                var publicationId = connection.QuerySingle<int>("insert into publication (typeid, originaltitle, year, isras, isrnd) values (1, 'On ' || @last, 2024, true, true) returning id", new { last });
-                connection.Execute("insert into publicationpart (commitid, entityid, state) values (@commitId, @publicationId, 3)", new { commitId, publicationId });
-                return lotId;
-            }
         }
 
         private static int CreateOrganization(string name)

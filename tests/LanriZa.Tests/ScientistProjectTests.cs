@@ -18,7 +18,6 @@ namespace LanriZa.Tests
         private const string Ris = "Host=127.0.0.1;Port=5433;Database=ris;Username=postgres";
 
         private const string Ras = "Host=127.0.0.1;Port=5433;Database=ras;Username=postgres";
-        private const string Dissertations = "Host=127.0.0.1;Port=5433;Database=dissertations;Username=postgres";
 
         private static readonly Random Random = new Random();
 
@@ -124,9 +123,9 @@ namespace LanriZa.Tests
 
             var second = (int)Ok(client.PostAsync($"api/ScientistLot/{lotId}/StartModification", null))["Id"];
             var partId = (int)Ok(client.GetAsync($"api/ScientistCommit/Publication/{second}"))[0]["Id"];
-            var selected = Query<int>(Dissertations, "insert into assignmentpositionpublication (publicationid) values (@id) returning id", new { id = (int)publication["Id"] });
+            var selected = Query<int>(Ras, "insert into assignmentpositionpublication (publicationid) values (@id) returning id", new { id = (int)publication["Id"] });
             Assert.Equal("Publication_DeleteIsUnavailableRightNow", Error(client.PostAsync($"api/ScientistCommit/Publication/{partId}/Erase", null).Result));
-            Query<int>(Dissertations, "delete from assignmentpositionpublication where id = @selected returning id", new { selected });
+            Query<int>(Ras, "delete from assignmentpositionpublication where id = @selected returning id", new { selected });
             Assert.Equal(6, (int)Ok(client.PostAsync($"api/ScientistCommit/Publication/{partId}/Erase", null))["State"]);
             Ok(client.PostAsync($"api/ScientistLot/{lotId}/CancelModification", null));
 
@@ -140,14 +139,13 @@ namespace LanriZa.Tests
 
             Assert.Equal(lotId, (int)Ok(client.GetAsync($"api/ScientistCommit/{first}"))["Lot"]["Id"]);
             TestServer.StandIns();
-            var personId = Query<int>(Ras, "insert into person (lotnumber, name) values (@number, @name) returning id", new { number = NewUserId(), name });
+            var personId = RasRegister.Person(name, "");
             Assert.Equal(new[] { personId }, Ok(client.GetAsync($"api/ScientistCommitNomenclature?textFilter={name}")).Select(p => (int)p["Id"]));
             Assert.Equal(name, (string)Ok(client.GetAsync($"api/ScientistCommitNomenclature/{personId}"))["Name"]);
             Ok(client.GetAsync($"api/ScientistCommit/connectRegisterDissertationsPersonWithScientistLot?lotId={lotId}&personId={personId}"));
-            Query<int>(Dissertations, @"with t as (insert into academicranktype (name) values ('Професор') returning id),
-                r as (insert into academicrank (academicranktypeid, numberofcontract) select id, '17/2019' from t returning id),
-                c as (insert into rascommit (lotid, state) values (@personId, 3) returning id)
-                insert into academicrankpart (commitid, entityid, state) select c.id, r.id, 3 from c, r returning id", new { personId });
+            Query<int>(Ras, @"with t as (insert into academicranktype (name) values ('Професор') returning id),
+                r as (insert into academicrank (academicranktypeid, numberofcontract) select id, '17/2019' from t returning id)
+                insert into academicrankpart (commitid, entityid, state) select c.id, r.id, 3 from rascommit c, r where c.lotid = @personId returning id", new { personId });
             var titles = Ok(client.GetAsync($"api/ScientistCommit/ScientistAcademicTitle/{first}/GetDissertations"));
             Assert.Equal(new[] { ("Професор", "17/2019") }, titles.Select(t => ((string)t["HonorisName"], (string)t["DiplomNumber"])));
             var filtered = Ok(client.PostAsync("api/ScientistCommit/Actual/Filtered", Json(new { ScientistName = name, OrganizationLotId = organizationLotId, AgeFrom = 30, AgeTo = 50, Offset = 0, Limit = 10 })));

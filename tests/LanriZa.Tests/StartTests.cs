@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -21,6 +22,23 @@ namespace LanriZa.Tests
         {
             var response = TestServer.Anonymous().GetAsync("api/Diagnostics/Test").Result;
             Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        }
+
+        /// <summary>
+        /// LinkScientists links each scientist lot to the RAS register's person with the same personal
+        /// number, and leaves a lot without a match unlinked.
+        /// </summary>
+        [Fact]
+        public void DiagnosticsLinksScientistsToRasPersonsByPersonalNumber()
+        {
+            var admin = TestServer.Admin();
+            var uics = new[] { 1, 2 }.Select(_ => new Random().Next(100000000, int.MaxValue).ToString("D10")).ToArray();
+            var lots = uics.Select(uic => (int)admin.PostAsync("api/ScientistLot", TestServer.Json(new { Uic = uic, Name = "Linked " + uic, IsActive = true })).Result.Read()["LotId"]).ToArray();
+            var person = RasRegister.Person("Linked", uics[0], uics[0]);
+
+            Assert.Equal(HttpStatusCode.NoContent, TestServer.Anonymous().GetAsync("api/Diagnostics/LinkScientists").Result.StatusCode);
+            using (var connection = new NpgsqlConnection(Ris))
+                Assert.Equal(new int?[] { person, null }, lots.Select(id => connection.ExecuteScalar<int?>("select registerdissertationspersonid from scientistlot where id = @id", new { id })));
         }
 
         /// <summary>
