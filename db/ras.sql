@@ -16,7 +16,10 @@ create table honorabletitle (id serial primary key, name text not null, namealt 
 create table academicranktype (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0);
 create table academicdegreetype (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0);
 -- Research areas have ids of their own; the program matches them by code and copies missing ones.
-create table researcharea (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0, parentid int);
+-- A professional direction's field in the classification of 2011 used by WoS and Scopus
+-- (scientificsubarea: 1 natural sciences ... 6 humanities) and its RNF entry, as the reports show them.
+create table researcharea (id serial primary key, name text not null, namealt text, code text, alias text, isactive boolean not null default true, vieworder int not null default 0, version int not null default 0, parentid int,
+    scientificsubarea int, rnf text);
 
 -- Reference rows that study programmes point at, copied from the main database with the same ids;
 -- the statistical classification takes each new entry of the main database too.
@@ -126,6 +129,11 @@ create table person (
     professionalexperiencealt text,
     keywords text,
     keywordsalt text,
+    -- The person's h-index in Scopus and in Web of Science, and whether the person has given a
+    -- character evaluation in Cybele.
+    hindexscopus int,
+    hindexwos int,
+    hascharacterevaluationincybele boolean not null default false,
     version int not null default 0
 );
 
@@ -210,6 +218,13 @@ create table publication (
     publicationindex text,
     year int,
     languageid int references language (id),
+    -- Indexed in Scopus (with the journal's SJR and SNIP quartile: Median, Q1, Q2, Q3 or Q4) and in
+    -- Web of Science (with its index: AIS, AIH, ESCI, CCR, SCIE, SSCI or AHCI).
+    isscopus boolean not null default false,
+    scopussjr text,
+    scopussnip text,
+    iswos boolean not null default false,
+    wosindex text,
     isras boolean not null default false,
     isrnd boolean not null default false
 );
@@ -318,9 +333,17 @@ insert into languageskilllevel (name, namealt, code, vieworder) values
     ('Добро', 'Good', 'B', 2),
     ('Отлично', 'Excellent', 'C', 3);
 
-insert into publicationtype (name, namealt, code, vieworder) values
-    ('Статия', 'Article', 'ART', 1),
-    ('Монография', 'Monograph', 'MON', 2);
+-- The kinds of publication the research-area report counts go by alias.
+insert into publicationtype (name, namealt, code, alias, vieworder) values
+    ('Статия', 'Article', 'ART', null, 1),
+    ('Монография', 'Monograph', 'MON', null, 2),
+    ('Статия в нереферирано списание', 'Article in a journal without citation index', 'NCJ', 'noCitationsJournal', 3),
+    ('Статия в реферирано списание', 'Article in a peer-reviewed indexed journal', 'FRJ', 'fullReportedPeerJournal', 4),
+    ('Студия, монография или преподавателски учебник', 'Study, monograph or teaching textbook', 'MIT', 'monographicInterBookOllowTeach', 5),
+    ('Издадена монография или учебник', 'Published monograph or textbook', 'MIP', 'monographicInterBookPublished', 6),
+    ('Каталог', 'Catalogue', 'CAT', 'catalog', 7),
+    ('Ръкопис', 'Manuscript', 'MAN', 'manuscript', 8),
+    ('Авторски продукт', 'Work of art', 'ARTW', 'art', 9);
 
 insert into honorabletitle (name, namealt, code, vieworder) values
     ('Почетен професор', 'Professor Emeritus', 'PE', 1),

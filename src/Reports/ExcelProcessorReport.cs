@@ -3,6 +3,7 @@ using OfficeOpenXml.Style;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Linq.Expressions;
 
@@ -17,6 +18,8 @@ namespace LanriZa.Reports
 		public MemoryStream ExportScientist<T, TResult>(IEnumerable<T> list,
 			params Expression<Func<T, TResult>>[] expr)
 		{
+			// Cells computed from the row are evaluated per row.
+			if (expr.Any(IsComputed)) return ExportScientistPreview(list, expr.Cast<Expression<Func<T, Dtos.ExcelTableTupleReportDto>>>().ToArray());
 			using (var package = new ExcelPackage())
 			{
 				//Определение заголовков и полей колонок

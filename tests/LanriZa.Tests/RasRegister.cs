@@ -16,7 +16,7 @@ namespace LanriZa.Tests
 
         /// <summary>Enters the person and gives the person's lot id.</summary>
         public static int Person(string first, string last, string uin = null, int? institutionId = null, string rank = "professor",
-            bool doctor = false, string publication = null)
+            bool doctor = false, string publication = null, int? facultyId = null, string areaCode = null)
         {
             using (var connection = new NpgsqlConnection(Database))
             {
@@ -28,8 +28,9 @@ namespace LanriZa.Tests
                 connection.Execute("insert into personpart (id, commitid, entityid, state) values (@commitId, @commitId, @personId, 3)", new { commitId, personId });
                 if (institutionId.HasValue)
                 {
-                    var rankId = connection.QuerySingle<int>(@"insert into academicrank (academicranktypeid, institutionid, iscurrent, isras, isrnd)
-                        select id, @institutionId, true, true, true from academicranktype where alias = @rank returning id", new { institutionId, rank });
+                    var rankId = connection.QuerySingle<int>(@"insert into academicrank (academicranktypeid, institutionid, institutionbyparentid, researchareaid, institutionregistertype, iscurrent, isras, isrnd)
+                        select id, @institutionId, @facultyId, (select id from researcharea where code = @areaCode), 1, true, true, true from academicranktype where alias = @rank returning id",
+                        new { institutionId, rank, facultyId, areaCode });
                     connection.Execute("insert into academicrankpart (commitid, entityid, state) values (@commitId, @rankId, 3)", new { commitId, rankId });
                 }
                 if (doctor)

@@ -1,6 +1,3 @@
-using Common.AspNet2.Controllers;
-using Common.Core;
-using Data.Domain.AppData;
 using LanriZa.Reports.Dtos;
 using LanriZa.Reports.Viewmodels;
 using Newtonsoft.Json;
@@ -17,7 +14,6 @@ using System.Web.Http;
 
 namespace LanriZa.Reports.Controllers
 {
-    [RoutePrefix("api/Report")]
     public partial class ReportController : ApiController
     {
         [HttpPost]

@@ -7,13 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RazorEngine;
 using RazorEngine.Templating;
-using Register;
-using Register.Abstractions;
-using Register.Entities;
-using Register.Entities.Olap;
-using Register.Entities.UserManagement;
-using Register.Enums;
-using Register.Utils;
 using System;
 using System.Dynamic;
 using System.Linq.Expressions;
@@ -22,7 +15,6 @@ using System.Web.Http;
 
 namespace LanriZa.Reports.Controllers
 {
-    [RoutePrefix("api/Report")]
     public partial class ReportController : ApiController
     {
         

@@ -5,13 +5,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web.Http;
-using LanriZa.Common.Dtos;
-using LanriZa.Common.ExcelProcessor;
 using LanriZa.Common.Extensions;
-using LanriZa.Exceptions;
-using LanriZa.Entity;
 using LanriZa.Reports.Dtos;
-using LanriZa.Reports.Services.Contracts;
 using LanriZa.Reports.Services.Implementations;
 
 namespace LanriZa.Reports.Controllers

@@ -268,6 +268,23 @@ namespace LanriZa.Reports.Dtos
 
         public string ScientistNameAlt { get; set; }
 
+        /// <summary>
+        /// The scientist's position for the preview export: organisation, academic rank, the
+        /// research area and professional direction of the position, the science specialty of the
+        /// degree and the scientist's lot id in the RAS register.
+        /// </summary>
+        public string Organization { get; set; }
+
+        public string Title { get; set; }
+
+        public string Scientific_Area { get; set; }
+
+        public string Scientific_Direction { get; set; }
+
+        public string Specialty { get; set; }
+
+        public int? ScientistId { get; set; }
+
         public ScientistPreviewFacultyExportDto() { }
     }
 
@@ -583,6 +600,11 @@ namespace LanriZa.Reports.Dtos
 
         public int? ResearchAreaId { get; set; }
 
+        /// <summary>
+        /// The fund whose applications a research area must have to be exported; NotDefined takes all.
+        /// </summary>
+        public AppType AppType { get; set; }
+
         public IList<int> OrganizationLotIds { get; set; }
 
         /// <summary>
@@ -751,6 +773,69 @@ namespace LanriZa.Reports.Dtos
         public ICollection<FacultyPreviewResearchAreaReportDto> Faculties { get; set; }
 
         public ICollection<ScientistPreviewResearchAreaReportDto> Scientists { get; set; }
+
+        /// <summary>
+        /// A professional direction's figures for the research-area export: its area, field and
+        /// RNF entry, what its scientists published (by kind), its patents, their h-indices and
+        /// Cybele evaluations, and the applications of its organisations by fund and outcome.
+        /// </summary>
+        public string ScientificArea { get; set; }
+
+        public KwaGroupKey? KwaGroupKey { get; set; }
+
+        public ScientificSubArea? ScientificSubArea { get; set; }
+
+        public string Rnf { get; set; }
+
+        public string ResearchArea { get; set; }
+
+        public int? CnNoCitationsJournal { get; set; }
+
+        public int? CnFullReportedPeerJournal { get; set; }
+
+        public int? CnMonographicInterBookOllowTeach { get; set; }
+
+        public int? CnMonographicInterBookPublished { get; set; }
+
+        public int? CnCatalog { get; set; }
+
+        public int? CnManuscript { get; set; }
+
+        public int? CnArt { get; set; }
+
+        public int? Participants { get; set; }
+
+        public int? CnPatent { get; set; }
+
+        public int? CnHIndexScopusCount { get; set; }
+
+        public int? CnHIndexWosCount { get; set; }
+
+        public int? InProgressCommonAppByYear { get; set; }
+
+        public int? RejectedCommonAppByYear { get; set; }
+
+        public int? FinishedCommonAppByYear { get; set; }
+
+        public int? InProgressSnfAppByYear { get; set; }
+
+        public int? RejectedSnfAppByYear { get; set; }
+
+        public int? FinishedSnfAppByYear { get; set; }
+
+        public int? InProgressRgAppByYear { get; set; }
+
+        public int? RejectedRgAppByYear { get; set; }
+
+        public int? FinishedRgAppByYear { get; set; }
+
+        public int? InProgressInfrastructureAppByYear { get; set; }
+
+        public int? RejectedInfrastructureAppByYear { get; set; }
+
+        public int? FinishedInfrastructureAppByYear { get; set; }
+
+        public bool? HasCharacterEvaluationInCybele { get; set; }
 
         public ScientistPreviewFacultyResearchAreaReportDto()
         {

@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace LanriZa.Reports.Services
 {
-    public class PublicationReportService
+    public partial class PublicationReportService
     {
         public ICollection<PublicationReportDto> GetPublicationByOrganizationReport(RisDbContext context, PublicationReportFilterDto filter)
         {
