@@ -26,32 +26,14 @@ namespace LanriZa.Reports.Providers
             var number = 0;
             foreach (var organization in scientistAcademicTitleReportService.GetScientistAcademicTitleReport(context, new ScientistAcademicTitleReportFilterDto()))
             {
-                var row = Row(organization);
+                var row = ScientistFacultyReportService.Row(organization);
                 row.OrderNumber = ++number;
                 row.BoldExcelField = true;
                 rows.Add(row);
-                rows.AddRange(organization.Faculties.ConvertAll<ScientistFacultyReportDto>(Row));
+                rows.AddRange(organization.Faculties.ConvertAll<ScientistFacultyReportDto>(ScientistFacultyReportService.Row));
             }
 
             return rows;
         }
-
-        private static ScientistFacultyReportDto Row(ScientistReportDto source) => new ScientistFacultyReportDto
-        {
-            OrganizationLotId = source.OrganizationLotId,
-            ParentLotId = source.ParentLotId,
-            OrganizationName = source.OrganizationName,
-            ScientistCount = source.ScientistCount,
-            ScientistWithContract = source.ScientistWithContract,
-            ScientistWithoutContract = source.ScientistWithoutContract,
-            ScientistWithoutTitleCount = source.ScientistWithoutTitleCount,
-            ScientistProfessorCount = source.ScientistProfessorCount,
-            ScientistDocentCount = source.ScientistDocentCount,
-            ScientistAssistantCount = source.ScientistAssistantCount,
-            ScientistChiefAssistantCount = source.ScientistChiefAssistantCount,
-            PublicationCount = source.PublicationCount,
-            DoctorCount = source.DoctorCount,
-            DoctorOfScienceCount = source.DoctorOfScienceCount
-        };
     }
 }

@@ -25,23 +25,7 @@ namespace LanriZa.Reports.Services
         public ICollection<ScientistFacultyReportDto> GetScientistFacultyReport(RisDbContext context, ScientistReportFilterDto filter)
         {
             var rows = scientistReportService.GetScientistReport(context, filter)
-                                             .Select(t => new ScientistFacultyReportDto
-                                             {
-                                                 OrganizationLotId = t.OrganizationLotId,
-                                                 ParentLotId = t.ParentLotId,
-                                                 OrganizationName = t.OrganizationName,
-                                                 ScientistCount = t.ScientistCount,
-                                                 ScientistWithContract = t.ScientistWithContract,
-                                                 ScientistWithoutContract = t.ScientistWithoutContract,
-                                                 ScientistWithoutTitleCount = t.ScientistWithoutTitleCount,
-                                                 ScientistProfessorCount = t.ScientistProfessorCount,
-                                                 ScientistDocentCount = t.ScientistDocentCount,
-                                                 ScientistAssistantCount = t.ScientistAssistantCount,
-                                                 ScientistChiefAssistantCount = t.ScientistChiefAssistantCount,
-                                                 PublicationCount = t.PublicationCount,
-                                                 DoctorCount = t.DoctorCount,
-                                                 DoctorOfScienceCount = t.DoctorOfScienceCount
-                                             })
+                                             .Select(Row)
                                              .ToList();
 
             var lotIds = new HashSet<int>(rows.Select(t => t.OrganizationLotId));
@@ -54,6 +38,27 @@ namespace LanriZa.Reports.Services
 
             return topLevel;
         }
+
+        /// <summary>
+        /// The figures of a scientist report row as a row of this report.
+        /// </summary>
+        public static ScientistFacultyReportDto Row(ScientistReportDto source) => new ScientistFacultyReportDto
+        {
+            OrganizationLotId = source.OrganizationLotId,
+            ParentLotId = source.ParentLotId,
+            OrganizationName = source.OrganizationName,
+            ScientistCount = source.ScientistCount,
+            ScientistWithContract = source.ScientistWithContract,
+            ScientistWithoutContract = source.ScientistWithoutContract,
+            ScientistWithoutTitleCount = source.ScientistWithoutTitleCount,
+            ScientistProfessorCount = source.ScientistProfessorCount,
+            ScientistDocentCount = source.ScientistDocentCount,
+            ScientistAssistantCount = source.ScientistAssistantCount,
+            ScientistChiefAssistantCount = source.ScientistChiefAssistantCount,
+            PublicationCount = source.PublicationCount,
+            DoctorCount = source.DoctorCount,
+            DoctorOfScienceCount = source.DoctorOfScienceCount
+        };
 
         /// <summary>
         /// Nests the units of the organisation under it and adds their totals to its own.
