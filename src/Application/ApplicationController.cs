@@ -276,6 +276,7 @@ namespace LanriZa.Application
                                     });
                                     continue;
                                 }
+                                throw;
                             }
 
                             // Links the project modification to the same working group as the
