@@ -349,8 +349,8 @@ namespace LanriZa.Application.Services
                 !IsCommitAttribute.IsDeclared(item) &&
                 !NomenclatureIdAttribute.IsDeclared(item))
             {
-                // An identifier containing "*" skips the uniqueness check entirely.
-                if (dto.GetType() == typeof(ScientistBasicDto) && item.Name == "Uic" && item.GetValue(dto, null).ToString().Contains("*"))
+                // An identifier that is missing or contains "*" skips the uniqueness check entirely.
+                if (dto.GetType() == typeof(ScientistBasicDto) && item.Name == "Uic" && (item.GetValue(dto, null) == null || item.GetValue(dto, null).ToString().Contains("*")))
                 {
                     //nothing
                 }
