@@ -6,6 +6,7 @@ using LanriZa.Nomenclatures;
 using LanriZa.Nomenclatures.Dtos;
 using LanriZa.OrganizationModule;
 using LanriZa.Portal.Models;
+using LanriZa.ScientistModule;
 using System;
 using System.Linq;
 using System.Web.Http;
@@ -76,7 +77,7 @@ namespace LanriZa.AuthorizedRepresentative.GroupModificationModule
                         ids = lotUserService.GetAuthorizedLotIds(typeof(OrganizationLot)).ToList();
                         break;
                     case LotType.Scientist:
-                        ids = lotUserService.GetAuthorizedLotIds(typeof(OrganizationLot)).ToList();
+                        ids = lotUserService.GetAuthorizedLotIds(typeof(ScientistLot)).ToList();
                         break;
                 }
                 predicate = predicate.And(e => ids.Contains(e.LotId));
