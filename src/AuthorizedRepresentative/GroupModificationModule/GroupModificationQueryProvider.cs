@@ -246,20 +246,22 @@ namespace LanriZa.AuthorizedRepresentative.GroupModificationModule
 			}
 			if (filter.SubmissionDateFrom != null)
 			{
-				// Only the date part is used, so "to" means up to midnight at the start of that
-				// day and later times on that day are left out.
+				// Only the date part is used, so "to" covers the whole of that day.
 				predicate += " AND gm.InitialDate >= CAST('" + filter.SubmissionDateFrom.Value.ToString("yyyy-MM-dd") + "' AS DATETIME2)";
 			}
 
 			if (filter.SubmissionDateTo != null)
 			{
-				predicate += " AND gm.InitialDate <= CAST('" + filter.SubmissionDateTo.Value.ToString("yyyy-MM-dd") + "' AS DATETIME2)";
+				predicate += " AND gm.InitialDate < CAST('" + filter.SubmissionDateTo.Value.AddDays(1).ToString("yyyy-MM-dd") + "' AS DATETIME2)";
 			}
 
 			if (filter.HasOnlyInActiveAuthorizedRepresentatives)
 			{
-				// With an empty id list this yields "in ()", which SQL Server rejects.
-				predicate += " AND gm.UserId in (" + string.Join(", ", filter.InActiveAuthorizedRepresentativeUserIds) + ")";
+				// With an empty id list no record can match.
+				if (filter.InActiveAuthorizedRepresentativeUserIds.Any())
+					predicate += " AND gm.UserId in (" + string.Join(", ", filter.InActiveAuthorizedRepresentativeUserIds) + ")";
+				else
+					predicate += " AND 1=0";
             }
 
 			return predicate;
