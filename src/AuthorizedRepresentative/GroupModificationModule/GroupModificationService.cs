@@ -383,9 +383,10 @@ namespace LanriZa.AuthorizedRepresentative.GroupModificationModule
             // SingleOrDefault throws if the group holds more than one pending root organization
             // commit, so at most one may be in a scheduled state.
             var orgComit = context.OrganizationCommits.SingleOrDefault(e => e.GroupModificationId == gm.Id && (e.State == CommitState.ScheduledForModification || e.State == CommitState.ScheduledModificationLegalEntityGroup || e.State == CommitState.ScheduledForModificationLimited));
+            var orgComitId = orgComit != null ? orgComit.Id : 0;
             // Child organization commits do not include plain ScheduledForModification. That state
             // is taken to be the root commit picked up by the query above.
-            var orgChildRegModCommits = context.OrganizationCommits.Where(e => e.GroupModificationId == gm.Id && (e.GroupModificationNotForCommit ?? false) == false && (e.State == CommitState.Initial || e.State == CommitState.ScheduledModificationLegalEntityGroup || e.State == CommitState.ScheduledForModificationLimited)).ToList();
+            var orgChildRegModCommits = context.OrganizationCommits.Where(e => e.GroupModificationId == gm.Id && e.Id != orgComitId && (e.GroupModificationNotForCommit ?? false) == false && (e.State == CommitState.Initial || e.State == CommitState.ScheduledModificationLegalEntityGroup || e.State == CommitState.ScheduledForModificationLimited)).ToList();
             var sciCommits = context.ScientistCommits.Where(e => e.GroupModificationId == gm.Id && (e.GroupModificationNotForCommit ?? false) == false && (e.State == CommitState.ScheduledForModification || e.State == CommitState.ScheduledModificationLegalEntityGroup || e.State == CommitState.Initial || e.State == CommitState.ScheduledForModificationLimited)).ToList();
             var prjCommits = context.ProjectCommits.Where(e => e.GroupModificationId == gm.Id && (e.GroupModificationNotForCommit ?? false) == false && (e.State == CommitState.ScheduledForModification || e.State == CommitState.ScheduledModificationLegalEntityGroup || e.State == CommitState.Initial || e.State == CommitState.ScheduledForModificationLimited)).ToList();
             var resCommits = context.ResultCommits.Where(e => e.GroupModificationId == gm.Id && (e.GroupModificationNotForCommit ?? false) == false && (e.State == CommitState.ScheduledForModification || e.State == CommitState.ScheduledModificationLegalEntityGroup || e.State == CommitState.Initial || e.State == CommitState.ScheduledForModificationLimited)).ToList();
@@ -825,9 +826,8 @@ namespace LanriZa.AuthorizedRepresentative.GroupModificationModule
             newGM.Number = max == null ? 1 : max.Number + 1;
 
             context.GroupModifications.Add(newGM);
-            // The note is added without a group id set here. It is left to the model's
-            // relationship mapping to tie it to a group.
-            context.GroupModificationNotes.Add(new GroupModificationNote { Note = notForCommitNote, UserId = userContext.UserId, DateAdded = DateTime.Now });
+            // The note is attached through the new group's notes, so it is saved with that group.
+            newGM.Notes = new List<GroupModificationNote> { new GroupModificationNote { Note = notForCommitNote, UserId = userContext.UserId, DateAdded = DateTime.Now } };
 
             // Saving first gives the new group its database id, which the held-back commits need.
             // Their moves are saved only by the caller's next SaveChanges.
