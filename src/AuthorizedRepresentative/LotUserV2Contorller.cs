@@ -42,6 +42,8 @@ namespace LanriZa.AuthorizedRepresentative
         [Route("User/{userId:int}")]
         public IHttpActionResult GetUserLots(int userId)
         {
+            permissionVerificator.VerifyInternalUser("registerRnd#read");
+
             using (var con = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
                 con.Open();
@@ -62,6 +64,8 @@ namespace LanriZa.AuthorizedRepresentative
         [Route("Lot/{lotId:int}")]
         public IHttpActionResult GetLotUsers(int lotId, LotType lotType)
         {
+            permissionVerificator.VerifyInternalUser("registerRnd#read");
+
             using (var con = new SqlConnection(ConfigurationProvider.Configuration.MainDbConnectionString))
             {
                 con.Open();
@@ -141,6 +145,8 @@ namespace LanriZa.AuthorizedRepresentative
             int limit = 10,
             int offset = 0)
         {
+            permissionVerificator.VerifyInternalUser("registerRnd#read");
+
             return Ok(emsContext.Users.Where(e => e.Fullname.Contains(textFilter)).OrderBy(e => e.Fullname).Skip(offset).Take(limit).Select(e => new {UserId = e.Id, Name = e.Username + " (" + e.Fullname + ")"}).ToList());
         }
     }
