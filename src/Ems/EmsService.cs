@@ -128,9 +128,9 @@ namespace LanriZa.Ems
 
             if (commit != null)
             {
-                // The EMS link is matched by case id equal to the link's DocId and by the register
-                // entry id.
-                var docCaseLink = emsContext.DocCaseLinks.SingleOrDefault(e => e.CaseId == applicationCaseLink.DocId && e.RegisterEntryId == applicationCaseLink.Id);
+                // The EMS link is matched by the register entry id and by the link's DocId, stored
+                // either as case id or, when the case is a root document, as doc id.
+                var docCaseLink = emsContext.DocCaseLinks.SingleOrDefault(e => (e.CaseId == applicationCaseLink.DocId || e.DocId == applicationCaseLink.DocId) && e.RegisterEntryId == applicationCaseLink.Id);
                 if (docCaseLink != null)
                 {
                     emsContext.DocCaseLinks.Remove(docCaseLink);
@@ -965,7 +965,7 @@ namespace LanriZa.Ems
             context.SaveChanges();
 
             // update DocCaseLink to EMS
-            var applicationCaseLinkUserFinal = context.Set<TLotUser>().First(t => t.LotId == applicationCaseLinkUser.LotId);
+            var applicationCaseLinkUserFinal = context.Set<TLotUser>().FirstOrDefault(t => t.LotId == applicationCaseLinkUser.LotId);
 
             // The local lot-user change is already saved when EMS is called. A failed EMS update
             // raises an error after that save.
