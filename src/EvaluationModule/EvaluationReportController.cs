@@ -123,6 +123,8 @@ namespace LanriZa.EvaluationModule
         [HttpPut]
         public IHttpActionResult Put(EvaluationReportBasic model)
         {
+            var existingReport = service.GetById(model.Id);
+            permissionVerificator.VerifyAuthorizedUser(existingReport.Basic.OrganizationLotId, typeof(OrganizationLot));
             permissionVerificator.VerifyAuthorizedUser(model.OrganizationLotId, typeof(OrganizationLot));
             var actWorkflow = new ActionWorkflow { Note = "EvaluationReport:Put(basic): Поправка на основна информация на оценка" };
             actionWorkflowService.Create(actWorkflow);
@@ -253,6 +255,7 @@ namespace LanriZa.EvaluationModule
         [Route("Export")]
         public IHttpActionResult Export(EvaluationReportFilterDto filter)
         {
+            permissionVerificator.VerifyIfInternalUser("registerRnd#read");
             var chg = new ActionWorkflow { Note = "EvaluationReport:Export: Експортиране на оценки" };
             actionWorkflowService.Create(chg);
             if (filter == null )
