@@ -143,7 +143,18 @@ namespace LanriZa.FinancingOrganizationModule
         [HttpPost]
         public IHttpActionResult GetCaseLinkData(ICollection<int> ids)
         {
-            var data = this.commitRepository.Where(e => ids.Contains(e.Id))
+            this.permissionVerificator.VerifyIfInternalUser("registerRnd#read");
+
+            var query = this.commitRepository.Where(e => ids.Contains(e.Id));
+
+            if (this.userContext.IsPublicUser)
+            {
+                var lotIds = this.lotUserService.GetAuthorizedLotIds(typeof(FinancingOrganizationLot));
+
+                query = query.Where(e => lotIds.Contains(e.LotId));
+            }
+
+            var data = query
                 .Select(e => new { Details = "Причина за заявлението: " + e.Reason });
 
             return this.Ok(data);
