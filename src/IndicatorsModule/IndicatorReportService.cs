@@ -34,9 +34,12 @@ namespace LanriZa.IndicatorsModule
                 if(item.Value != null)
                 {
                     // Values are rounded to three decimals on the loaded entities, for example
-                    // 1.23456 becomes 1.235; these are tracked, so a later SaveChanges on this
-                    // context can store the rounded values.
+                    // 1.23456 becomes 1.235; the rounding is kept out of change tracking, so a
+                    // later SaveChanges on this context does not store the rounded values.
                     item.Value = Math.Round((double)item.Value, 3);
+                    var valueEntry = this.context.Entry(item).Property(e => e.Value);
+                    valueEntry.OriginalValue = valueEntry.CurrentValue;
+                    valueEntry.IsModified = false;
                 }
             }
 
