@@ -141,15 +141,14 @@ namespace LanriZa.Infrastructure.EmailSender.Services
         }
 
         /// <summary>
-        /// Returns 32 uppercase hex characters; non-ASCII characters turn into '?' before hashing,
-        /// so templates differing only in them share a key.
+        /// Returns 32 uppercase hex characters computed over the UTF-8 bytes of the input.
         /// </summary>
         private string GetMd5Hash(string input)
         {
             using (MD5 md5Hash = MD5.Create())
             {
                 // Convert the input string to a byte array and compute the hash.
-                byte[] data = md5Hash.ComputeHash(Encoding.ASCII.GetBytes(input));
+                byte[] data = md5Hash.ComputeHash(Encoding.UTF8.GetBytes(input));
 
                 // Create a new Stringbuilder to collect the bytes
                 // and create a string.
