@@ -123,7 +123,7 @@ namespace LanriZa.Infrastructure.ExcelProcessor
                         var memberType = value.Type;
 
                         //format cell value
-                        if (memberType == typeof(bool) || memberType == typeof(bool?))
+                        if ((memberType == typeof(bool) || memberType == typeof(bool?)) && worksheet.Cells[rowCounter, counter].Value != null)
                         {
                             var boolValue = (bool)worksheet.Cells[rowCounter, counter].Value;
                             var strValue = "Не";
@@ -217,7 +217,10 @@ namespace LanriZa.Infrastructure.ExcelProcessor
             worksheet.Name = area.Name;
             // Appends the area name to the caption already in A2.
             worksheet.Cells[2, 1].Value = worksheet.Cells[2, 1].Value?.ToString() + area.Name;
-            worksheet.InsertRow(rowNumber + 1, list.Count() - 1, rowNumber);
+            if (list.Count() > 1)
+            {
+                worksheet.InsertRow(rowNumber + 1, list.Count() - 1, rowNumber);
+            }
             for (var i = 0; i < list.Count(); i++)
             {
                 columnNumber = 1;
@@ -345,7 +348,7 @@ namespace LanriZa.Infrastructure.ExcelProcessor
                 foreach (var value in memberExpressions)
                 {
                     object cellValue = null;
-                    if (value.Expression.Type == item.GetType())
+                    if (value.Expression is ParameterExpression)
                     {
                         cellValue = item.GetType().GetProperty(value.Member.Name)
                            .GetValue(item, null);
@@ -376,7 +379,7 @@ namespace LanriZa.Infrastructure.ExcelProcessor
                     var memberType = value.Type;
 
                     //format cell value
-                    if (memberType == typeof(bool) || memberType == typeof(bool?))
+                    if ((memberType == typeof(bool) || memberType == typeof(bool?)) && worksheet.Cells[rowCounter, counter].Value != null)
                     {
                         var boolValue = (bool)worksheet.Cells[rowCounter, counter].Value;
                         var strValue = "Не";
