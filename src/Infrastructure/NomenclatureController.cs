@@ -153,6 +153,7 @@ namespace LanriZa.Infrastructure
             }
             catch (DbUpdateException)
             {
+                throw;
             }
         }
         /// <summary>
