@@ -49,6 +49,9 @@ namespace LanriZa.Lots.OrganizationModule.Services
             var chk = new OrganizationSpecialityPart().GetAggregateRootIncludes(dbContext).
                 SingleOrDefault(e => e.InitialPartId == modifiedPart.InitialPartId && e.CommitId == actualCommit.Id && (edQualification == "doctor" ? e.Entity.EducationalQualification.Alias == edQualification : e.Entity.EducationalQualification.Alias != "doctor" || e.Entity.EducationalQualificationId == null));
 
+            if (chk == null)
+                return NotFound();
+
             // Each entry maps a property name to a pair of values: the proposed one first, the
             // accepted one second.
             var comparation = partCompareService.CompareObjects(modifiedPart.Entity, chk.Entity);
@@ -108,6 +111,9 @@ namespace LanriZa.Lots.OrganizationModule.Services
 
             var chk = new OrganizationAccreditedResearchAreaPart().GetAggregateRootIncludes(dbContext).
                 SingleOrDefault(e => e.InitialPartId == modifiedPart.InitialPartId && e.CommitId == actualCommit.Id);
+
+            if (chk == null)
+                return NotFound();
 
             var comparation = partCompareService.CompareObjects(modifiedPart.Entity, chk.Entity);
 
