@@ -105,8 +105,8 @@ namespace LanriZa.Lots.OrganizationModule.Services
                             postgreConnection.Execute(sqlQuery, new
                             {
                                 @uic = organizationView.Uic?.Trim(),
-                                @name = organizationView.OrganizationName.Replace("'", "''"),
-                                @namealt = organizationView.OrganizationNameAlt.Replace("'", "''"),
+                                @name = organizationView.OrganizationName,
+                                @namealt = organizationView.OrganizationNameAlt,
                                 @institutiontype = organizationTypeId,
                                 @parentid = parentLotId,
                                 @isactive = organizationView.IsActive,
@@ -172,8 +172,8 @@ namespace LanriZa.Lots.OrganizationModule.Services
                             {
                                 @id = organizationView.LotId,
                                 @uic = organizationView.Uic?.Trim(),
-                                @name = organizationView.OrganizationName.Replace("'", "''"),
-                                @namealt = organizationView.OrganizationNameAlt.Replace("'", "''"),
+                                @name = organizationView.OrganizationName,
+                                @namealt = organizationView.OrganizationNameAlt,
                                 @institutiontype = organizationTypeId,
                                 @parentid = parentLotId,
                                 @isactive = organizationView.IsActive,
@@ -276,7 +276,7 @@ namespace LanriZa.Lots.OrganizationModule.Services
             postgreConnection.Execute(createQuery, new
             {
                 @id = speciality.Id,
-                @name = speciality.Name.Replace("'", "''"),
+                @name = speciality.Name,
                 @createdate = speciality.CreateDate,
                 @isactive = speciality.IsActive,
                 @institutionid = speciality.InstitutionId,
@@ -321,7 +321,7 @@ namespace LanriZa.Lots.OrganizationModule.Services
             // though this is an update.
             postgreConnection.Execute(sqlQuery, new
             {
-                @name = speciality.Name.Replace("'", "''"),
+                @name = speciality.Name,
                 @isactive = speciality.IsActive,
                 @createdate = speciality.CreateDate,
                 @institutionid = speciality.InstitutionId,
@@ -421,7 +421,7 @@ namespace LanriZa.Lots.OrganizationModule.Services
                 postgreConnection.Execute(createQuery, new
                 {
                     @id = ddsEducationalForm.Id,
-                    @name = ddsEducationalForm.Name.Replace("'", "''"),
+                    @name = ddsEducationalForm.Name,
                     @isactive = ddsEducationalForm.IsActive,
                     @version = ddsEducationalForm.Version,
                     @vieworder = ddsEducationalForm.ViewOrder
@@ -462,7 +462,7 @@ namespace LanriZa.Lots.OrganizationModule.Services
                 postgreConnection.Execute(createQuery, new
                 {
                     @id = ddsEducationalQualification.Id,
-                    @name = ddsEducationalQualification.Name.Replace("'", "''"),
+                    @name = ddsEducationalQualification.Name,
                     @isactive = ddsEducationalQualification.IsActive,
                     @version = ddsEducationalQualification.Version,
                     @vieworder = ddsEducationalQualification.ViewOrder
@@ -504,7 +504,7 @@ namespace LanriZa.Lots.OrganizationModule.Services
                 postgreConnection.Execute(createQuery, new
                 {
                     @id = ddsNationalStatisticalInstitute.Id,
-                    @name = ddsNationalStatisticalInstitute.Name.Replace("'", "''"),
+                    @name = ddsNationalStatisticalInstitute.Name,
                     @isactive = ddsNationalStatisticalInstitute.IsActive,
                     @version = ddsNationalStatisticalInstitute.Version,
                     @vieworder = ddsNationalStatisticalInstitute.ViewOrder,
@@ -555,7 +555,7 @@ namespace LanriZa.Lots.OrganizationModule.Services
 
                 postgreConnection.Execute(createQuery, new
                 {
-                    @name = ddsResearchArea.Name.Replace("'", "''"),
+                    @name = ddsResearchArea.Name,
                     @isactive = ddsResearchArea.IsActive,
                     @version = ddsResearchArea.Version,
                     @vieworder = ddsResearchArea.ViewOrder,
