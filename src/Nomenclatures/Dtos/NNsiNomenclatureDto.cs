@@ -7,8 +7,8 @@ namespace LanriZa.Nomenclatures.Dtos
 {
     public class NsiNomenclatureFilter
     {
-        public int Offset { get; set; } = 100;
-        public int Limit { get; set; }
+        public int Offset { get; set; }
+        public int Limit { get; set; } = 100;
         public string Code { get; set; }
         public string Name { get; set; }
         public int? RootId { get; set; }
