@@ -8,8 +8,8 @@ namespace LanriZa.Nomenclatures.Dtos
 
     public class SpecialityNomenclatureFilter
     {
-        public int Offset { get; set; } = 100;
-        public int Limit { get; set; }
+        public int Offset { get; set; }
+        public int Limit { get; set; } = 100;
         public string Code { get; set; }
         public string Name { get; set; }
         public int? ResearchAreaId { get; set; }
