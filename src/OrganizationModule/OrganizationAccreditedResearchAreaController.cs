@@ -56,6 +56,7 @@ namespace LanriZa.OrganizationModule
         {
             permissionVerificator.VerifyUserTypeOrPermission("registerRnd#edit", "rndSpecialityUser");
             var commitId = risContext.OrganizationAccreditedResearchAreaParts.Single(e => e.Id == partId).CommitId;
+            ValidateUniqueResearchAreaForUniversity(commitId, entity.ResearchAreaId, partId);
             entity.ModifyDate = DateTime.Now;
             return base.PutEntity(partId, entity);
         }
