@@ -96,7 +96,7 @@ namespace LanriZa.Portal.Models
 										inner join OrganizationBasicPart obp on obp.id = oc.Id
 										inner join OrganizationBasic ob on obp.EntityId = ob.Id
 										inner join OrganizationLotUser olu on oc.LotId = olu.LotId
-									where olu.UserId = @userId and (oc.State = 3 or oc.State = 4) and (oc.State = 3 or oc.State = 4) and ob.OrganizationLotId is not null
+									where olu.UserId = @userId and (obp.State = 3 or obp.State = 4) and (oc.State = 3 or oc.State = 4) and ob.OrganizationLotId is not null
 									union
 									select olu.LotId from OrganizationLotUser olu
 									where UserId = @userId";
