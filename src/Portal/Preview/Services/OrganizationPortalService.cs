@@ -135,8 +135,8 @@ namespace LanriZa.Portal.Preview.Services
         private void LoadSubordinationOrganization(OrganizationPreview preview)
         {
             // This requires OrganizationBasicPreview to be set. CreatePreview sets it only when
-            // the commit has a basic part, and without it this line throws.
-            if (preview.OrganizationBasicPreview.OrganizationBasic.OrganizationLotId.HasValue)
+            // the commit has a basic part, and without it nothing is loaded here.
+            if (preview.OrganizationBasicPreview != null && preview.OrganizationBasicPreview.OrganizationBasic.OrganizationLotId.HasValue)
             {
                 // Single expects exactly one Confirmed or Current commit for the superior lot. It
                 // throws when there are none or when there are several.
@@ -264,11 +264,12 @@ namespace LanriZa.Portal.Preview.Services
             var programPriority = new OrganizationProgramInterestPreview { OrganizationProgramInterest = part.Entity };
             if (part.Entity.ProgramPriorityInitialPartId.HasValue)
             {
-                // Single throws if the program lot has no Confirmed or Current commit, even when
-                // GetCommit above returned one.
+                // The priority stays unset if the program lot has no Confirmed or Current commit,
+                // even when GetCommit above returned one.
                 var programId = context.ProgramCommits
-                    .Single(c => c.LotId == part.Entity.ProgramLotId && (c.State == CommitStates.Confirmed || c.State == CommitStates.Current)).Id;
-                programPriority.ProgramPriority = customLogicService.GetPart<ProgramPriorityPart, ProgramPriority>(part.Entity.ProgramPriorityInitialPartId.Value, programId, context)?.Entity;
+                    .SingleOrDefault(c => c.LotId == part.Entity.ProgramLotId && (c.State == CommitStates.Confirmed || c.State == CommitStates.Current))?.Id;
+                if (programId.HasValue)
+                    programPriority.ProgramPriority = customLogicService.GetPart<ProgramPriorityPart, ProgramPriority>(part.Entity.ProgramPriorityInitialPartId.Value, programId.Value, context)?.Entity;
             }
 
             // The result still carries the interest, and possibly the priority, when the program
