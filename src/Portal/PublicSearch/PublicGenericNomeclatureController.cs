@@ -116,8 +116,14 @@ namespace LanriZa.Portal.PublicSearch
                    return commit;
                }, new { Id = id });
 
-                // Single throws unless exactly one matching row exists for the lot.
-                return Ok(res.Single());
+                // SingleOrDefault throws if more than one matching row exists for the lot.
+                var result = res.SingleOrDefault();
+                if (result == null)
+                {
+                    return NotFound();
+                }
+
+                return Ok(result);
             }
         }
 
