@@ -123,8 +123,18 @@ namespace LanriZa.PurposeModule
         [HttpPost]
         public IHttpActionResult GetCaseLinkData(ICollection<int> ids)
         {
-            var purposeCommits = commitRepository
-                .Where(e => ids.Contains(e.Id))
+            permissionVerificator.VerifyIfInternalUser("registerRnd#read");
+
+            var commitsQuery = commitRepository
+                .Where(e => ids.Contains(e.Id));
+
+            if (userContext.IsPublicUser)
+            {
+                var lotIds = lotUserService.GetAuthorizedLotIds(typeof(PurposeLot));
+                commitsQuery = commitsQuery.Where(e => lotIds.Contains(e.LotId));
+            }
+
+            var purposeCommits = commitsQuery
                 .Select(e => new
                 {
                     Details = "Причина за заявлението: " + e.Reason
