@@ -175,16 +175,13 @@ namespace LanriZa.Reports.Dtos
             {
                 string organizationLotIds = "";
 
-                int first = OrganizationLotIds.First();
-                int last = OrganizationLotIds.Last();
-
                 foreach (var id in OrganizationLotIds)
                 {
-                    // A comma goes after every id except one equal to the last id. The first !=
-                    // last test keeps a one-item list free of commas.
-                    if (id != last && first != last)
+                    // A comma goes before every id except the first one, so a one-item list has
+                    // no commas.
+                    if (organizationLotIds.Length > 0)
                     {
-                        organizationLotIds += $"{id},";
+                        organizationLotIds += $",{id}";
                     }
                     else
                     {
@@ -344,14 +341,11 @@ namespace LanriZa.Reports.Dtos
             {
                 string organizationLotIds = "";
 
-                int first = OrganizationLotIds.First();
-                int last = OrganizationLotIds.Last();
-
                 foreach (var id in OrganizationLotIds)
                 {
-                    if (id != last && first != last)
+                    if (organizationLotIds.Length > 0)
                     {
-                        organizationLotIds += $"{id},";
+                        organizationLotIds += $",{id}";
                     }
                     else
                     {
@@ -627,14 +621,11 @@ namespace LanriZa.Reports.Dtos
             {
                 string organizationLotIds = "";
 
-                int first = OrganizationLotIds.First();
-                int last = OrganizationLotIds.Last();
-
                 foreach (var id in OrganizationLotIds)
                 {
-                    if (id != last && first != last)
+                    if (organizationLotIds.Length > 0)
                     {
-                        organizationLotIds += $"{id},";
+                        organizationLotIds += $",{id}";
                     }
                     else
                     {
@@ -1141,14 +1132,12 @@ namespace LanriZa.Reports.Dtos
                 string organizationLotIds = "";
 
                 // The ids are joined with commas as in the other filters: [3, 7, 9] gives "3,7,9".
-                int first = OrganizationLotIds.First();
-                int last = OrganizationLotIds.Last();
 
                 foreach (var id in OrganizationLotIds)
                 {
-                    if (id != last && first != last)
+                    if (organizationLotIds.Length > 0)
                     {
-                        organizationLotIds += $"{id},";
+                        organizationLotIds += $",{id}";
                     }
                     else
                     {
