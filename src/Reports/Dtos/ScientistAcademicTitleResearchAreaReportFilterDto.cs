@@ -160,7 +160,7 @@ namespace LanriZa.Reports.Dtos
                         }
                         else
                         {
-                            expr += "and (ar.DismissActDate >= CAST('" + this.ContractDateSuspensionFrom.Value.ToString("yyyy-MM-dd") + "' AS timestamp) and ar.isCurrent = 0) ";
+                            expr += "and (ar.DismissActDate >= CAST('" + this.ContractDateSuspensionFrom.Value.ToString("yyyy-MM-dd") + "' AS timestamp) and ar.isCurrent = false) ";
                         }
 
                     }
@@ -173,7 +173,7 @@ namespace LanriZa.Reports.Dtos
                         }
                         else
                         {
-                            expr += "and (ar.DismissActDate <= CAST('" + this.ContractDateSuspensionTo.Value.ToString("yyyy-MM-dd") + "' AS timestamp) and ar.isCurrent = 0) ";
+                            expr += "and (ar.DismissActDate <= CAST('" + this.ContractDateSuspensionTo.Value.ToString("yyyy-MM-dd") + "' AS timestamp) and ar.isCurrent = false) ";
                         }
                     }
 
