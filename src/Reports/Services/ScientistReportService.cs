@@ -194,6 +194,7 @@ namespace LanriZa.Reports.Services
                 // OrganizationName sorts ascending; all other choices sort largest first.
                 return filter.ScientistReportOrderEnum switch
                 {
+                    null => result,
                     var s when s == ScientistReportOrderEnum.OrganizationName => result.OrderBy(t => t.GetType().GetProperty(filter.ScientistReportOrderEnum?.ToString()).GetValue(t, null)).ToList(),
                     _ => result.OrderByDescending(t => t.GetType().GetProperty(filter.ScientistReportOrderEnum?.ToString()).GetValue(t, null)).ToList()
                 };
