@@ -22,9 +22,9 @@ namespace LanriZa.ScientistModule
         [Route("getByName")]
         public IHttpActionResult GetByName(string name = null)
         {
-            // SingleOrDefault throws if more than one title contains the text, and returns null if
+            // FirstOrDefault returns the first title that contains the text, and returns null if
             // none does.
-            var result = repository.SingleOrDefault(e => e.Name.Contains(name));
+            var result = repository.FirstOrDefault(e => e.Name.Contains(name));
             return Ok(result);
         }
 
