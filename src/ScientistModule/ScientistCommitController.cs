@@ -99,7 +99,7 @@ namespace LanriZa.ScientistModule
                     {
                         if (academicTitle.OrganizationFacultyLotId != null)
                         {
-                            var id = context.OrganizationCommits.SingleOrDefault(e => e.LotId == academicTitle.OrganizationLotId && (e.State == CommitStates.ChangeFixed || e.State == CommitStates.ActiveWithChange || e.State == CommitStates.Active)).Id;
+                            var id = context.OrganizationCommits.SingleOrDefault(e => e.LotId == academicTitle.OrganizationLotId && (e.State == CommitStates.ChangeFixed || e.State == CommitStates.ActiveWithChange || e.State == CommitStates.Active))?.Id;
 
                             academicTitle.OrganizationFacultyCommit = CustomLogicService.GetActualCommit<OrganizationCommit>(academicTitle.OrganizationFacultyLotId, true, context);
                         }
@@ -124,6 +124,7 @@ namespace LanriZa.ScientistModule
         [Route("connectRegisterDissertationsPersonWithScientistLot")]
         public void ConnectLotWithRegisterDissertationsPerson(int lotId, int personId)
         {
+            permissionVerificator.Verify("registerRnd#edit", lotId, typeof(ScientistLot));
             var lot = context.ScientistLots.Single(e => e.Id == lotId);
             lot.RegisterDissertationsPersonId = personId;
             context.SaveChanges();
@@ -133,6 +134,7 @@ namespace LanriZa.ScientistModule
         [Route("DisconnectRegisterDissertationsPerson")]
         public void DisconnectRegisterDissertationsPerson(int lotId)
         {
+            permissionVerificator.Verify("registerRnd#edit", lotId, typeof(ScientistLot));
             var lot = context.ScientistLots.Single(e => e.Id == lotId);
             lot.RegisterDissertationsPersonId = null;
             context.SaveChanges();
