@@ -946,9 +946,18 @@ namespace LanriZa
 
 			int suffix = 1;
 
-			// Needs EducationalQualification and ResearchArea loaded on the passed entity. Post
-			// calls this before nulling the navigation properties, so the incoming object must
-			// carry them.
+			// Needs EducationalQualification and ResearchArea on the passed entity; when the
+			// incoming object carries only their ids, they are loaded here.
+			if (speciality.EducationalQualification == null)
+			{
+				speciality.EducationalQualification = rndContext.EducationalQualifications.Find(speciality.EducationalQualificationId);
+			}
+
+			if (speciality.ResearchArea == null)
+			{
+				speciality.ResearchArea = rndContext.Set<ResearchArea>().Find(speciality.ResearchAreaId);
+			}
+
 			switch (speciality.EducationalQualification.Alias)
 			{
 				case "profBachelor":
@@ -979,7 +988,7 @@ namespace LanriZa
 		/// </summary>
 		private OrganizationCommit GetMainOrganization(OrganizationCommit currentCommit)
 		{
-			while (currentCommit.OrganizationBasicPart?.Entity?.OrganizationLotId != null)
+			while (currentCommit?.OrganizationBasicPart?.Entity?.OrganizationLotId != null)
 			{
 				currentCommit = risDbContext
 					.OrganizationCommits
