@@ -52,12 +52,11 @@ namespace LanriZa.Infrastructure.EmailSender.Services
         {
             EmailType emailType = this.context.EmailTypes.Single(e => e.Alias == EmailType.NewSpecialityCreated);
 
-            // Single quotes are doubled in the institution and speciality names before rendering;
-            // the other fields are passed as they are.
+            // All fields are passed as they are.
             var model = new
             {
-                institutionName = institutionName.Replace("'", "''"),
-                speciaityName = organizationSpeciality.Name.Replace("'", "''"),
+                institutionName = institutionName,
+                speciaityName = organizationSpeciality.Name,
                 resaerchArea = organizationSpeciality?.ResearchArea?.Code + " " + organizationSpeciality?.ResearchArea?.Name,
                 regionNClassification = organizationSpeciality?.NsiRegion?.Code + " " + organizationSpeciality?.NsiRegion?.Name,
                 nsi = organizationSpeciality?.NationalStatisticalInstitute?.Code + " " + organizationSpeciality?.NationalStatisticalInstitute?.Name,
