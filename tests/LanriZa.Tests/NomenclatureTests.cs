@@ -154,6 +154,9 @@ namespace LanriZa.Tests
             var counter = Query<int>(Config.MainDbConnectionString, "select counter from researchareaspecialitycounter where id = @area", new { area });
             Assert.Equal(($"0406{counter:0000}2", true, userId), ((string)speciality["Code"], (bool)speciality["IsVerified"], (int)speciality["CreatedByUserId"]));
             Assert.Equal("Speciality_Exists", Error(admin.PostAsync("api/Nomenclature/Speciality", Json(new { Name = " " + name.ToUpper(), body.ResearchAreaId, body.EducationalQualificationId }))));
+            // Posted with the ids alone, the area and the qualification are read from the register.
+            var byIds = Ok(admin.PostAsync("api/Nomenclature/Speciality", Json(new { Name = Unique("Networks"), body.ResearchAreaId, body.EducationalQualificationId })));
+            Assert.Equal($"0406{counter + 1:0000}2", (string)byIds["Code"]);
 
             var filtered = Ok(admin.PostAsync("api/Nomenclature/Speciality/Filtered", Json(new { Name = name.ToLower(), Offset = 0, Limit = 10 })));
             Assert.Equal((1, fullname), ((int)filtered["total"], (string)filtered["items"][0]["CreatedByUsername"]));
@@ -288,6 +291,7 @@ namespace LanriZa.Tests
             Assert.Equal(parent, (int)Ok(admin.GetAsync($"api/Nomenclature/NationalStatisticalInstitute/ByChildCode?childCode={code}"))["Id"]);
             var filtered = Ok(admin.PostAsync("api/Nomenclature/NationalStatisticalInstitute/Filtered", Json(new { Code = code, RootId = root, Offset = 0, Limit = 10 })));
             Assert.Equal(new[] { root, parent, id }, Ids(filtered["condensedNsiNomenclatures"]).OrderBy(i => i));
+            Assert.Equal(new[] { root, parent, id }, Ids(Ok(admin.PostAsync("api/Nomenclature/NationalStatisticalInstitute/Filtered", Json(new { Code = code, RootId = root })))["condensedNsiNomenclatures"]).OrderBy(i => i));
         }
 
         [Fact]

@@ -251,6 +251,7 @@ namespace LanriZa.Tests
             Assert.Equal(lots.OrderBy(l => l), found["Result"].Select(p => (int)p["LotId"]).OrderBy(l => l));
             var row = Ok(client.PostAsync("api/Report/Scientist", Json(new { ScientistReportOrderEnum = 1, OrganizationLotIds = new[] { parentLot } }))).Single(r => (int)r["OrganizationLotId"] == parentLot);
             Assert.Equal((2, 1, 1), ((int)row["ScientistCount"], (int)row["ScientistProfessorCount"], (int)row["ScientistDocentCount"]));
+            Assert.Equal(2, (int)Ok(client.PostAsync("api/Report/Scientist", Json(new { OrganizationLotIds = new[] { parentLot } }))).Single(r => (int)r["OrganizationLotId"] == parentLot)["ScientistCount"]);
         }
 
         [Fact]

@@ -46,6 +46,7 @@ namespace LanriZa.Tests
             var child = Json(new { Id = id, LotId = scientistLotId, LotType = 6, ParentLotId = lotId, ScientistJoinType = 1 });
             var childCommitId = (int)Ok(admin.PostAsync("api/GroupModification/addNewLot", child))["CommitId"];
             Assert.Equal(childCommitId, (int)Ok(rep.GetAsync($"api/GroupModification/{id}"))["ChildModifications"].Single()["CommitId"]);
+            Assert.Equal(scientistLotId, (int)Ok(rep.GetAsync("api/GroupModificationNomenclature/Lot?LotType=6&Limit=5&TextFilter=" + Uri.EscapeDataString(name)))["Result"].Single()["LotId"]);
             Assert.Equal("Lot_CommitAlreadyInThisModification", Error(admin.PostAsync("api/GroupModification/addNewLot", Json(new { Id = id, LotId = scientistLotId, LotType = 6, ParentLotId = lotId, ScientistJoinType = 1 })).Result));
             Assert.Equal("GroupModification_ContainsUnfinishedChanges", Error(rep.DeleteAsync($"api/GroupModification/{id}").Result));
             Ok(rep.GetAsync($"api/GroupModification/{id}/cancelAllChanges"));
@@ -67,6 +68,15 @@ namespace LanriZa.Tests
             Ok(rep.GetAsync($"api/GroupModification/returnToDraft/{id}"));
             Ok(rep.DeleteAsync($"api/GroupModification/{id}"));
             Assert.Equal(0, Query<int>(Ris, "select count(*) from groupmodification where id = @id", new { id }));
+            // Finishing with a held-back scientist moves it into a new draft group that carries the note.
+            var next = (int)Ok(rep.PostAsync("api/GroupModification", Json(new { Type = 1, LotId = lotId })))["Id"];
+            var held = (int)Ok(admin.PostAsync("api/GroupModification/addNewLot", Json(new { Id = next, LotId = scientistLotId, LotType = 6, ParentLotId = lotId, ScientistJoinType = 1 })))["CommitId"];
+            Assert.Equal(HttpStatusCode.NoContent, admin.GetAsync($"api/ScientistCommit/{held}/ChangeNotForCommitFlag?flag=true").Result.StatusCode);
+            Ok(rep.GetAsync($"api/GroupModification/declareModification/{next}"));
+            Ok(admin.GetAsync($"api/GroupModification/reviewModification/{next}"));
+            Ok(admin.PostAsync("api/GroupModification/finishModification", Json(new { Id = next, CommitDate = DateTime.Today, NotForCommitNote = "later " + name })));
+            Assert.Equal(Query<int>(Ris, "select groupmodificationid from scientistcommit where id = @held", new { held }),
+                Query<int>(Ris, "select groupmodificationid from groupmodificationnote where note = @note", new { note = "later " + name }));
         }
 
         [Fact]
@@ -181,9 +191,11 @@ namespace LanriZa.Tests
 
             created["Year"] = 2024;
             created["Indicators"][0]["Value"] = 7;
+            created["Indicators"][1]["Value"] = 1.23456;
             Ok(admin.PutAsync($"api/indicatorReport/{id}", Json(created)));
             Assert.Equal((2024, 7.0), Query<(int, double)>(Ris, "select r.year, i.value from indicatorreport r join indicator i on i.indicatorreportid = r.id where i.id = @first", new { first }));
             Assert.Equal(2, (int)Ok(admin.PutAsync($"api/indicatorReport/setNextStatus/{id}", null))["State"]);
+            Assert.Equal(1.23456, Query<double>(Ris, "select value from indicator where id = @second", new { second = (int)created["Indicators"][1]["Id"] }));
             var list = Ok(admin.PostAsync("api/indicatorReport/filtered", Json(new { Limit = 1000 })));
             Assert.Contains(list["List"], r => (int)r["Id"] == id);
             Assert.Equal(1, (int)Ok(admin.PutAsync($"api/indicatorReport/setPreviousStatus/{id}", null))["State"]);
