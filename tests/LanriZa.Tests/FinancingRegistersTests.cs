@@ -11,7 +11,7 @@ namespace LanriZa.Tests
 {
     /// <summary>
     /// The competition, complex, financed organisation, financed person and financing organisation
-    /// registers (jobs 10-14): lots, their versions, one single and one collection part each, and the
+    /// registers: lots, their versions, one single and one collection part each, and the
     /// lists around them.
     /// </summary>
     public class FinancingRegistersTests

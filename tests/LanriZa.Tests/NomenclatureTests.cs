@@ -13,9 +13,9 @@ using Xunit;
 namespace LanriZa.Tests
 {
     /// <summary>
-    /// Reference lists (job 3): the generic list controllers and those with their own rules, the
+    /// Reference lists: the generic list controllers and those with their own rules, the
     /// speciality and statistical classification lists with the registers they keep in step, the RAS
-    /// person lists; and the user address (job 31).
+    /// person lists; and the user address.
     /// </summary>
     public class NomenclatureTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace LanriZa.Tests
 {
     /// <summary>
-    /// The organisation register (job 4): lots, their versions and parts, the lists around them and
+    /// The organisation register: lots, their versions and parts, the lists around them and
     /// the dissertations register kept in step when a version is entered.
     /// </summary>
     public class OrganizationTests

@@ -14,7 +14,7 @@ namespace LanriZa.Tests
 {
     /// <summary>
     /// The public portal: applications with codes, public search and nomenclatures, previews,
-    /// captcha, feedback to the helpdesk and news (jobs 21-26).
+    /// captcha, feedback to the helpdesk and news.
     /// </summary>
     public class PortalTests
     {

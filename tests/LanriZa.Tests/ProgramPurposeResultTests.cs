@@ -10,7 +10,7 @@ using Xunit;
 namespace LanriZa.Tests
 {
     /// <summary>
-    /// The programme, purpose and result registers (jobs 7, 8 and 9): lots, their versions and
+    /// The programme, purpose and result registers: lots, their versions and
     /// parts, and the lists around them.
     /// </summary>
     public class ProgramPurposeResultTests

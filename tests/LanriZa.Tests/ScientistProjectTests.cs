@@ -10,7 +10,7 @@ using Xunit;
 namespace LanriZa.Tests
 {
     /// <summary>
-    /// The scientist register (job 5) and the project register (job 6): lots, their versions and
+    /// The scientist register and the project register: lots, their versions and
     /// parts, and the lists that join projects and scientists.
     /// </summary>
     public class ScientistProjectTests

@@ -11,9 +11,9 @@ using Xunit;
 namespace LanriZa.Tests
 {
     /// <summary>
-    /// The statistics downloads of the report register (job 27: ReportController.3, .5 and .6, and the
-    /// research-area export of .2) over organisations entered in the register and scientists, ranks,
-    /// degrees and publications in the RAS register's tables.
+    /// The statistics downloads of the report register (the set, faculty and scientist preview
+    /// exports, and the research-area export) over organisations entered in the register and
+    /// scientists, ranks, degrees and publications in the RAS register's tables.
     /// </summary>
     public class StatisticsReportTests
     {

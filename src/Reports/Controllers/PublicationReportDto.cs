@@ -1,7 +1,7 @@
 namespace LanriZa.Reports.Controllers
 {
     /// <summary>
-    /// One organisation of the publication statistics export (ReportController.3): its scientists,
+    /// One organisation of the publication statistics export (ReportController.SetExports): its scientists,
     /// their publications and how many of these are indexed in Scopus (by the journal's SJR and SNIP
     /// quartile) and in Web of Science (by index). The per-publication row of the other reports is
     /// LanriZa.Reports.Dtos.PublicationReportDto; inside this namespace this type is meant.
