@@ -30,7 +30,7 @@ namespace LanriZa.Reports.Controllers
             // The provider is called while the request is being handled. The stream lambda below
             // runs later, when the response body is written, and it only reads this captured
             // result.
-            var result = _facultyStatusReportProvider.ExportAll();
+            var result = facultyStatusReportProvider.ExportAll();
 
             // Only the body is set here. The workbook is produced inside the PushContent callback,
             // so nothing is built into memory before this method returns.
@@ -221,7 +221,7 @@ namespace LanriZa.Reports.Controllers
         {
             // Rows come from the statistics provider for all faculties, not from the faculty
             // status provider. That is the only difference from the ExportAll endpoint.
-            var result = _scientistStatisticProvider.ExportForAllFacultites();
+            var result = scientistStatisticProvider.ExportForAllFacultites();
 
             // The body is produced lazily by the PushContent callback when the response is sent.
             HttpResponseMessage response = new HttpResponseMessage()

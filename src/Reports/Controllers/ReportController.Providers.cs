@@ -9,20 +9,18 @@ using LanriZa.Reports.Services.Implementations;
 namespace LanriZa.Reports.Controllers
 {
     /// <summary>
-    /// The services and report providers of the statistics downloads, under the names their pieces
-    /// of the controller give them, over the services the controller is given.
+    /// The report providers of the statistics downloads, made over the services the controller is
+    /// given.
     /// </summary>
     public partial class ReportController : ApiController
     {
-        private PublicationReportService _publicationReportService => publicationReportService;
+        private FacultyStatusReportProvider facultyStatusReportProvider => new FacultyStatusReportProvider(scientistFacultyReportService, context);
 
-        private FacultyStatusReportProvider _facultyStatusReportProvider => new FacultyStatusReportProvider(scientistFacultyReportService, context);
-
-        private ScientistStatisticProvider _scientistStatisticProvider => new ScientistStatisticProvider(scientistAcademicTitleReportService, context);
+        private ScientistStatisticProvider scientistStatisticProvider => new ScientistStatisticProvider(scientistAcademicTitleReportService, context);
 
         private ScientistFileProvider scientistFileProvider => new ScientistFileProvider();
 
-        private ScientistPreviewReportService _service => new ScientistPreviewReportService(context, scientistPreviewFacultyReportService);
+        private ScientistPreviewReportService scientistPreviewReportService => new ScientistPreviewReportService(context, scientistPreviewFacultyReportService);
 
         /// <summary>
         /// The research areas with applications to the filter's fund in the year.

@@ -26,7 +26,7 @@ namespace LanriZa.Reports.Controllers
             ExcelProcessorReport processorReport = new ExcelProcessorReport();
             // Data is loaded before the response is built, so a failing query surfaces as an
             // ordinary error response instead of a broken download.
-            var result = await _service.ScientistPreviewFacultyReport(filter);
+            var result = await scientistPreviewReportService.ScientistPreviewFacultyReport(filter);
 
             var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK)
             {
@@ -93,7 +93,7 @@ namespace LanriZa.Reports.Controllers
         [HttpGet]
         public async Task<HttpResponseMessage> ExportScientistPreviewFacultyResearchAreaToExcel([FromUri] ScientistPreviewFacultyResearchAreaFilterDto filter)
         {
-            var result = await _service.ScientistPreviewFacultyResearchAreaReport(filter);
+            var result = await scientistPreviewReportService.ScientistPreviewFacultyResearchAreaReport(filter);
             // Only the List part of the service result is exported. It is kept in a separate
             // variable so the lambda can replace it with a filtered list.
             ICollection<ScientistPreviewFacultyResearchAreaReportDto> reportList = result.List;

@@ -39,7 +39,7 @@ namespace LanriZa.Reports.Controllers
             // The report is fetched before the response is created, but the Where filter below is
             // applied only when the callback runs. Organisations whose PublicationCount is zero or
             // less are left out of the file.
-            var result = _publicationReportService.GetPublicationReport();
+            var result = publicationReportService.GetPublicationReport();
             // Each selector below produces one column, and the order of the selectors sets the
             // column order in the sheet. ColumnName is the header text shown to users, so changing
             // it changes the downloaded file.
@@ -95,7 +95,7 @@ namespace LanriZa.Reports.Controllers
         {
             // Organisations whose ScientistCount is zero or less are dropped later by the Where
             // filter inside the callback. If no organisation remains, the sheet gets no data rows.
-            var result = _publicationReportService.GetScientistReport();
+            var result = publicationReportService.GetScientistReport();
             var processorReport = new ExcelProcessorReport();
             HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK);
 
