@@ -99,8 +99,6 @@ namespace LanriZa.ScientistModule
                     {
                         if (academicTitle.OrganizationFacultyLotId != null)
                         {
-                            var id = context.OrganizationCommits.SingleOrDefault(e => e.LotId == academicTitle.OrganizationLotId && (e.State == CommitStates.ChangeFixed || e.State == CommitStates.ActiveWithChange || e.State == CommitStates.Active))?.Id;
-
                             academicTitle.OrganizationFacultyCommit = CustomLogicService.GetActualCommit<OrganizationCommit>(academicTitle.OrganizationFacultyLotId, true, context);
                         }
                     }
