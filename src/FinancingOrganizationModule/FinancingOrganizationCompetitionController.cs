@@ -7,6 +7,8 @@ namespace LanriZa.FinancingOrganizationModule
 
     using LanriZa.ActionWorkflows.Models;
     using LanriZa.ActionWorkflows.Services;
+    using LanriZa.FinancingOrganizationModule.Models;
+    using LanriZa.Infrastructure.Permissions;
     using AbInfrastructure.Register;
 
     [RoutePrefix("api/FinancingOrganizationCompetition")]
@@ -18,17 +20,21 @@ namespace LanriZa.FinancingOrganizationModule
 
         private readonly ActionWorkflowService actionWorkflowService;
 
-        public FinancingOrganizationCompetitionController(RisDbContext context, ActionWorkflowService actionWorkflowService)
+        private readonly PermissionVerificator permissionVerificator;
+
+        public FinancingOrganizationCompetitionController(RisDbContext context, ActionWorkflowService actionWorkflowService, PermissionVerificator permissionVerificator)
         {
             this.context = context;
             this.commitRepository = context.Set<LanriZa.CompetitionModule.Models.CompetitionCommit>();
             this.actionWorkflowService = actionWorkflowService;
+            this.permissionVerificator = permissionVerificator;
         }
 
         [Route("{id:int}")]
         public IHttpActionResult Get(int id)
         {
             var lotId = this.context.FinancingOrganizationCommits.Single(e => e.Id == id).LotId;
+            this.permissionVerificator.Verify("registerRnd#read", lotId, typeof(FinancingOrganizationLot));
 
             var actionWorkflow = new ActionWorkflow()
                                      {

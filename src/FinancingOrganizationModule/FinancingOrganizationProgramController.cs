@@ -9,6 +9,7 @@ using LanriZa.Nomenclatures;
 using LanriZa.FinancingOrganizationModule.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.ActionWorkflows.Models;
+using LanriZa.Infrastructure.Permissions;
 
 namespace LanriZa.FinancingOrganizationModule
 {
@@ -18,12 +19,14 @@ namespace LanriZa.FinancingOrganizationModule
         private readonly DbSet<ProgramCommit> commitRepository;
         private readonly RisDbContext context;
         private readonly ActionWorkflowService actionWorkflowService;
+        private readonly PermissionVerificator permissionVerificator;
 
-        public FinancingOrganizationProgramController(RisDbContext context, ActionWorkflowService actionWorkflowService)
+        public FinancingOrganizationProgramController(RisDbContext context, ActionWorkflowService actionWorkflowService, PermissionVerificator permissionVerificator)
         {
             this.context = context;
             commitRepository = context.Set<ProgramCommit>();
             this.actionWorkflowService = actionWorkflowService;
+            this.permissionVerificator = permissionVerificator;
         }
 
         [Route("{id:int}")]
@@ -31,6 +34,7 @@ namespace LanriZa.FinancingOrganizationModule
         {
             var fundingCommit = context.FinancingOrganizationCommits.Single(e => e.Id == id);
             int lotId = fundingCommit.LotId;
+            permissionVerificator.Verify("registerRnd#read", lotId, typeof(FinancingOrganizationLot));
 
             var workflow = new ActionWorkflow()
             {

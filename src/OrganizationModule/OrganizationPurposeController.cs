@@ -4,6 +4,7 @@ using System.Web.Http;
 
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
+using LanriZa.Infrastructure.Permissions;
 using LanriZa.Lots.OrganizationModule.Models;
 using LanriZa.PurposeModule.Models;
 using AbInfrastructure.Register;
@@ -15,13 +16,16 @@ namespace LanriZa.OrganizationModule
     {
         private readonly DbSet<PurposeCommit> commitRepository;
         private readonly RisDbContext context;
+        private readonly PermissionVerificator permissionVerificator;
         private readonly ActionWorkflowService actionWorkflowService;
 
         public OrganizationPurposeController(RisDbContext context,
+                                        PermissionVerificator permissionVerificator,
                                         ActionWorkflowService actionWorkflowService)
         {
             this.context = context;
             this.commitRepository = context.Set<PurposeCommit>();
+            this.permissionVerificator = permissionVerificator;
             this.actionWorkflowService = actionWorkflowService;
         }
         
@@ -30,6 +34,7 @@ namespace LanriZa.OrganizationModule
         {
             var lotId = this.context.OrganizationCommits
                 .Single(e => e.Id == id).LotId;
+            this.permissionVerificator.Verify("registerRnd#read", lotId, typeof(OrganizationLot));
 
             var actionWorkflow = new ActionWorkflow
             {

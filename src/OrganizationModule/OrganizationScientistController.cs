@@ -5,6 +5,7 @@ using System.Web.Http;
 
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
+using LanriZa.Infrastructure.Permissions;
 using LanriZa.Lots.OrganizationModule.Models;
 using LanriZa.Lots.ScientistModule;
 using LanriZa.Lots.ScientistModule.Models;
@@ -17,15 +18,18 @@ namespace LanriZa.OrganizationModule
     {
         private readonly DbSet<ScientistCommit> commitRepository;
         private readonly RisDbContext context;
+        private readonly PermissionVerificator permissionVerificator;
         private readonly ActionWorkflowService actionWorkflowService;
         private readonly RasScientistCommitNomenclatureService rasScientistCommitNomenclatureService;
 
         public OrganizationScientistController(RisDbContext context,
+                                        PermissionVerificator permissionVerificator,
                                         ActionWorkflowService actionWorkflowService,
                                         RasScientistCommitNomenclatureService rasScientistCommitNomenclatureService)
         {
             this.context = context;
             this.commitRepository = context.Set<ScientistCommit>();
+            this.permissionVerificator = permissionVerificator;
             this.actionWorkflowService = actionWorkflowService;
             this.rasScientistCommitNomenclatureService = rasScientistCommitNomenclatureService;
         }
@@ -35,6 +39,7 @@ namespace LanriZa.OrganizationModule
         {
             var commit = this.context.OrganizationCommits
                 .Include(e => e.OrganizationBasicPart.Entity).Single(e => e.Id == id);
+            this.permissionVerificator.Verify("registerRnd#read", commit.LotId, typeof(OrganizationLot));
 
             var actionWorkflow = new ActionWorkflow
             {

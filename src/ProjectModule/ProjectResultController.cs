@@ -5,6 +5,7 @@ using AbInfrastructure.Register;
 using LanriZa.ActionWorkflows.Models;
 using LanriZa.ActionWorkflows.Services;
 using LanriZa.Infrastructure;
+using LanriZa.Infrastructure.Permissions;
 using LanriZa.ResultModule.Models;
 using LanriZa.Services;
 using System.Data.Entity;
@@ -18,15 +19,18 @@ namespace LanriZa.ProjectModule
         private readonly DbSet<ResultCommit> commitRepository;
         private readonly RisDbContext context;
         private readonly ActionWorkflowService actionWorkflowService;
+        private readonly PermissionVerificator permissionVerificator;
 
         public ProjectResultController(
             RisDbContext context,
-            ActionWorkflowService actionWorkflowService
+            ActionWorkflowService actionWorkflowService,
+            PermissionVerificator permissionVerificator
         )
         {
             this.context = context;
             this.commitRepository = context.Set<ResultCommit>();
             this.actionWorkflowService = actionWorkflowService;
+            this.permissionVerificator = permissionVerificator;
         }
         [Route("{id:int}")]
         public IHttpActionResult Get(int id)
@@ -34,6 +38,7 @@ namespace LanriZa.ProjectModule
             // The id is a commit id, but results are matched by the project's lot, so every result
             // recorded against any commit of the same project is returned.
             var projectLotId = context.ProjectCommits.SingleOrDefault(e => e.Id == id).LotId;
+            permissionVerificator.Verify("registerRnd#read", projectLotId, typeof(ProjectLot));
             var actionWorkflow = new ActionWorkflow() { ProjectLotId = projectLotId, Note = $"ProjectResult:GetById: Преглед на резултатите към проект с Id - {id} " };
             // The lookup is logged before the results are queried, so a logged view does not prove
             // results were found.

@@ -24,15 +24,18 @@ namespace LanriZa.AuthorizedRepresentative.GroupModificationModule
         private readonly UserContext userContext;
         private readonly EmsDbContext emsContext;
 
-        public GroupModificationNomenclatureUserController(EmsDbContext emsContext)
+        public GroupModificationNomenclatureUserController(EmsDbContext emsContext, PermissionVerificator permissionVerificator)
         {
             this.emsContext = emsContext;
+            this.permissionVerificator = permissionVerificator;
         }
 
         [Route("")]
         [HttpGet]
         public IHttpActionResult GetUser([FromUri] NomenclatureFilter filter)
         {
+            permissionVerificator.VerifyIfInternalUser("registerRnd#read");
+
             if (filter == null)
             {
                 filter = new NomenclatureFilter();
@@ -59,6 +62,8 @@ namespace LanriZa.AuthorizedRepresentative.GroupModificationModule
         [HttpGet]
         public IHttpActionResult GetExpertUser([FromUri] NomenclatureFilter filter)
         {
+            permissionVerificator.VerifyIfInternalUser("registerRnd#read");
+
             if (filter == null)
             {
                 filter = new NomenclatureFilter();
