@@ -23,9 +23,9 @@ namespace LanriZa.RisNews
         
         [HttpPost]
         [Route("search")]
+        [CaptchaValidation]
         public IHttpActionResult GetNewsSearch([FromBody]string titleWords, [FromUri]CaptchaModel captcha)
         {
-            // The captcha model is bound from the query string but never read in this action.
             var model = context.Set<News>().Where(GetPredicate(titleWords)).OrderByDescending(e=>e.PublishDate).ToList();
             return Ok(model);
         }
