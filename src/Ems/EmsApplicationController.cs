@@ -63,6 +63,11 @@ namespace LanriZa.Ems
                 predicate = predicate.And(t => t.ApplicationCaseLinkUsers.Any(a => a.LotId == filter.lotId));
             }
 
+            if (filter.LotType != 0)
+            {
+                predicate = predicate.And(t => t.LotType == filter.LotType);
+            }
+
             var query = this.context.ApplicationCaseLinks
                 .Include(t => t.ApplicationCaseLinkUsers)
                 .Where(predicate);

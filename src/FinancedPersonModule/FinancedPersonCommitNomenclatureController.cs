@@ -107,7 +107,7 @@ namespace LanriZa.FinancedPersonModule
                 .Include(e => e.FinancedPersonBasicPart.Entity)
                 .Include(e => e.Lot)
                 .Where(predicate)
-                .Where(e => e.State == AbInfrastructure.Register.CommitState.Actual || e.State == AbInfrastructure.Register.CommitState.Modification || e.State == AbInfrastructure.Register.CommitState.InitialDraft)
+                .Where(e => e.State == AbInfrastructure.Register.CommitState.Actual || e.State == AbInfrastructure.Register.CommitState.ActualWithModification || e.State == AbInfrastructure.Register.CommitState.InitialDraft)
                 .OrderBy(e => e.FinancedPersonBasicPart.Entity.Name);
 
             return Ok(commits.ToList());

@@ -107,7 +107,7 @@ namespace LanriZa.FinancingOrganizationModule
                     .Include(e => e.ComplexBasicPart.Entity)
                     .Include(e => e.Lot)
                     .Where(predicate)
-                    .Where(e => e.State == DocumentState.InRegistration || e.State == DocumentState.Modification || e.State == DocumentState.Actual)
+                    .Where(e => e.State == DocumentState.InRegistration || e.State == DocumentState.Actual || e.State == DocumentState.Closed)
                     .OrderBy(e => e.ComplexBasicPart.Entity.Name);
 
             return Ok(result.ToList());

@@ -117,7 +117,7 @@ namespace LanriZa.FinancingOrganizationModule
                 .Include(e => e.FinancedOrganizationBasicPart.Entity)
                 .Include(e => e.Lot)
                 .Where(predicate)
-                .Where(e => e.State == CommitState.Actual || e.State == CommitState.Modification || e.State == CommitState.Draft)
+                .Where(e => e.State == CommitState.Actual || e.State == CommitState.ActualWithModification || e.State == CommitState.Draft)
                 .OrderBy(e => e.FinancedOrganizationBasicPart.Entity.Name);
 
             return Ok(query.ToList());

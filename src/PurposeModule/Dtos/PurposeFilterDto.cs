@@ -42,6 +42,11 @@ namespace LanriZa.PurposeModule.Dtos
                 predicate = predicate.AndOrStringContains(keys, PurposeName);
             }
 
+            if (OrganizationLotId.HasValue)
+            {
+                predicate = predicate.AndEquals<PurposeCommit, int>(e => e.PurposeBasicPart.Entity.OrganizationLotId, OrganizationLotId);
+            }
+
             if (LotNumber.HasValue)
             {
                 predicate = predicate.And(e => e.Lot.Number == LotNumber.Value);
