@@ -553,7 +553,7 @@ namespace LanriZa.Portal.PublicSearch
                        cc.State = 4)
                 left join {nameof(CompetitionBasicPart)} cbp on cc.Id = cbp.Id
                 left join {nameof(CompetitionBasic)} cb on cbp.EntityId = cb.Id
-                left join {nameof(ProgramCommit)} progc on pfi.ProgramLotPrimaryFinancingId = progc.Id and
+                left join {nameof(ProgramCommit)} progc on pfi.ProgramLotPrimaryFinancingId = progc.LotId and
                       (progc.State = 3 or
                        progc.State = 4)
                 left join {nameof(ProgramBasicPart)} progbp on progc.Id = progbp.Id
@@ -1321,7 +1321,10 @@ namespace LanriZa.Portal.PublicSearch
                         // area is added to the object in the page result, because the ResultCommit
                         // built by this query is thrown away.
                         var result = lookup[((Entity)resultCommit).Id];
-                        result.ResultBasicPart.Entity.ResultResearchAreas.Add(resultResearchArea);
+                        if (resultResearchArea != null)
+                        {
+                            result.ResultBasicPart.Entity.ResultResearchAreas.Add(resultResearchArea);
+                        }
 
                         return resultCommit;
                     },
@@ -1387,8 +1390,8 @@ namespace LanriZa.Portal.PublicSearch
                 if (!string.IsNullOrEmpty(filter.ComplexKeywords))
                 {
                     query += $@" and
-                      (IsNull(co.KeyWords, '') like '%' + @ComplexKeywords + '%' or
-                            IsNull(co.KeyWordsAlt, '') like '%' + @ComplexKeywords + '%')";
+                      (IsNull(cb.KeyWords, '') like '%' + @ComplexKeywords + '%' or
+                            IsNull(cb.KeyWordsAlt, '') like '%' + @ComplexKeywords + '%')";
                 }
 
                 // Matches a complex only when every listed organization lot has a commit in state
