@@ -173,7 +173,7 @@ namespace LanriZa.Reports.Controllers
                             (e =>
                                 new ExcelTableTupleReportDto
                                 {
-                                    CellItem = $"{e.CnMonographicInterBookOllowTeach+e.CnMonographicInterBookOllowTeach}",
+                                    CellItem = $"{e.CnMonographicInterBookOllowTeach}",
                                     ColumnName = "Студии/монографии/преп.  учебници (брой)."
                                 }
                             ),

@@ -111,9 +111,9 @@ namespace LanriZa.Reports.Services
 									ScEmpoymentContractCount = organization.ScEmpoymentContractCount
 								});
 								parentOrganization.HasFaculty = true;
-							}
 
-							organizations.Remove(organization);
+								organizations.Remove(organization);
+							}
 						}
 					}
 				}

@@ -47,11 +47,11 @@ namespace LanriZa.Lots.OrganizationModule.Services
         public List<KeyValuePair<string, Tuple<object, object>>> PartCompare<T>(T first, T second) where T : class
         {
             var differences = new List<KeyValuePair<string, Tuple<object, object>>>();
-            var propInfoList = first.GetType().GetProperties();
+            var propInfoList = (first ?? second).GetType().GetProperties();
             foreach (var fi in propInfoList)
             {
-                var firstObj = fi.GetValue(first, null);
-                var secondObj = fi.GetValue(second, null);
+                var firstObj = first == null ? null : fi.GetValue(first, null);
+                var secondObj = second == null ? null : fi.GetValue(second, null);
                 // Null and empty strings count as equal; any other change of text is reported.
                 if (fi.PropertyType == typeof(string))
                 {
@@ -62,16 +62,16 @@ namespace LanriZa.Lots.OrganizationModule.Services
                 }
                 else if (fi.Name != nameof(IEntity.Id) && fi.Name != "Version")
                 {
-                    // Nullable types other than int? and decimal? (e.g. bool?, DateTime?) fall
+                    // Nullable types other than int?, decimal? and DateTime? (e.g. bool?) fall
                     // through to the recursive branch instead of value comparison.
-                    if (fi.PropertyType.IsPrimitive || typeof(int?) == fi.PropertyType || typeof(decimal?) == fi.PropertyType)
+                    if (fi.PropertyType.IsPrimitive || typeof(int?) == fi.PropertyType || typeof(decimal?) == fi.PropertyType || typeof(DateTime) == fi.PropertyType || typeof(DateTime?) == fi.PropertyType)
                     {
                         CompareObject(firstObj, secondObj, fi);
                     }
                     else if (!SkipUpdateAttribute.IsDeclared(fi) && !SkipPropertyCompareAttribute.IsDeclared(fi) && !typeof(IEnumerable).IsAssignableFrom(fi.PropertyType))
                     {
-                        // Recursion reads properties from the type of firstObj, so it expects
-                        // firstObj to be non-null whenever it is entered.
+                        // Recursion reads properties from the type of whichever object is set; the
+                        // other side's values are then null.
                         if (firstObj != null || secondObj != null)
                         {
                             differences = differences.Concat(PartCompare<object>(firstObj,secondObj)).ToList();
