@@ -75,6 +75,7 @@ namespace LanriZa.Tests
             // The public search lists the actual commit, also while a modification is open, and
             // no erased complex.
             Ok(client.PostAsync($"api/ComplexLot/{ids.lotId}/StartModification", null));
+            Assert.Equal(new[] { ids.second }, Ok(client.GetAsync($"api/ComplexCommitNomenclature?textFilter={name}")).Select(c => (int)c["Id"]));
             var erased = Create(client, "Complex", Unique("Complex"));
             Finish(client, "Complex", (int)erased["LotId"]);
             Ok(client.PostAsync("api/ComplexLot/EraseModification", Json(new { LotId = (int)erased["LotId"], Reason = "closed" })));
@@ -95,6 +96,8 @@ namespace LanriZa.Tests
             Assert.Equal(ids.second, (int)Ok(client.GetAsync($"api/FinancedOrganizationCommitNomenclature/{ids.lotId}"))["Id"]);
             var found = Ok(client.PostAsync("api/FinancedOrganizationCommit/Actual/Filtered", Json(new { Limit = 10, LotNumber = ids.number })));
             Assert.Equal(new[] { ids.second }, found["data"].Select(c => (int)c["Id"]));
+            Ok(client.PostAsync($"api/FinancedOrganizationLot/{ids.lotId}/StartModification", null));
+            Assert.Equal(new[] { ids.second }, Ok(client.GetAsync($"api/FinancedOrganizationCommitNomenclature?textFilter={name}")).Select(c => (int)c["Id"]));
         }
 
         [Fact]
@@ -112,6 +115,8 @@ namespace LanriZa.Tests
             Assert.Equal(name, (string)Ok(client.GetAsync($"api/FinancedPersonCommit/{ids.second}"))["FinancedPersonBasicPart"]["Entity"]["Name"]);
             var found = Ok(client.PostAsync("api/FinancedPersonCommit/Actual/Filtered", Json(new { Limit = 10, LotNumber = ids.number })));
             Assert.Equal((ids.second, uic.Substring(0, 6) + new string('*', uic.Length - 6)), ((int)found["commits"][0]["Id"], (string)found["commits"][0]["FinancedPersonBasicPart"]["Entity"]["Uic"]));
+            Ok(client.PostAsync($"api/FinancedPersonLot/{ids.lotId}/StartModification", null));
+            Assert.Equal(new[] { ids.second }, Ok(client.GetAsync($"api/FinancedPersonCommitNomenclature?textFilter={name}")).Select(c => (int)c["Id"]));
         }
 
         [Fact]
@@ -161,6 +166,8 @@ namespace LanriZa.Tests
             Assert.Equal(new[] { fundLot }, Ok(client.GetAsync($"api/FinancingOrganizationCommitNomenclature/MultiSelect?textFilter={fundNumber}"))["Result"].Select(c => (int)c["LotId"]));
             Assert.Equal(fundCommit, (int)Ok(client.GetAsync($"api/FinancingOrganizationCommitNomenclature/{fundLot}"))["Id"]);
             Assert.Equal(new[] { (int)programme["Id"] }, Ok(client.GetAsync($"api/FinancingOrganizationProgram/{fundCommit}")).Select(c => (int)c["Id"]));
+            foreach (var list in new[] { "FinancingOrganizationProgram", "FinancingOrganizationCompetition" })
+                Assert.Equal("Permissions_NotEnoughGeneralPermissions", Error(TestServer.As("emsUser", NewUserId(), "registerRnd#edit").GetAsync($"api/{list}/{fundCommit}").Result));
             var found = Ok(client.PostAsync("api/FinancingOrganizationCommit/Actual/Filtered", Json(new { Limit = 10, ProgramCommitIds = new int[0], CompetitionCommitIds = new[] { (int)competition["Id"] } })));
             Assert.Equal(new[] { fundCommit }, found["list"].Select(c => (int)c["Id"]));
         }

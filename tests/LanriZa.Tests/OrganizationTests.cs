@@ -240,6 +240,8 @@ namespace LanriZa.Tests
             Assert.Equal((1, facultyLot), ((int)faculties["total_count"], (int)faculties["data"][0]["Lot"]["Id"]));
             foreach (var list in new[] { "OrganizationProject", "OrganizationProjectPartner", "OrganizationPurpose", "OrganizationComplex/{0}/OrganizationConsoritumMembers" })
                 Assert.Empty(Ok(client.GetAsync("api/" + string.Format(list.Contains("{0}") ? list : list + "/{0}", parentCommit))));
+            foreach (var list in new[] { "OrganizationPurpose", "OrganizationScientist" })
+                Assert.Equal("Permissions_NotEnoughGeneralPermissions", Error(TestServer.As("emsUser", NewUserId(), "registerRnd#edit").GetAsync($"api/{list}/{parentCommit}").Result));
 
             // Two persons of the RAS register's tables holding positions at the entered organisation:
             // the RAS stand-in lists them, the program's report counts them.

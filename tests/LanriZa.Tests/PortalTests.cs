@@ -120,11 +120,17 @@ namespace LanriZa.Tests
             var news = Ok(admin.PostAsync("api/news", Json(new { Title = title + " announced", Description = "text", NewsStatus = 1, PublishDate = DateTime.Now })));
             int id = (int)news["Id"];
             var portal = TestServer.Anonymous();
-            Assert.Empty(Ok(portal.PostAsync("api/Public/News/search", Json(title))));
+            string Captcha()
+            {
+                var guid = (string)Ok(portal.GetAsync("api/Public/Captcha/Guid?width=140&height=35"));
+                return $"?Guid={guid}&Code={CaptchaImage.GetCachedCaptcha(guid).Text}";
+            }
+            Assert.Equal(HttpStatusCode.BadRequest, portal.PostAsync("api/Public/News/search", Json(title)).Result.StatusCode);
+            Assert.Empty(Ok(portal.PostAsync("api/Public/News/search" + Captcha(), Json(title))));
 
             Assert.Equal(2, (int)Ok(admin.PutAsync($"api/news/{id}/changeStatus", Json(2))));
             Ok(admin.PutAsync($"api/news/{id}", Json(new { Title = title + " opened", Description = "new text", NewsStatus = 3 })));
-            Assert.Equal(new[] { (id, title + " opened") }, Ok(portal.PostAsync("api/Public/News/search", Json(title + " x"))).Select(n => ((int)n["Id"], (string)n["Title"])));
+            Assert.Equal(new[] { (id, title + " opened") }, Ok(portal.PostAsync("api/Public/News/search" + Captcha(), Json(title + " x"))).Select(n => ((int)n["Id"], (string)n["Title"])));
             Assert.Equal((2, "new text"), Query<(int, string)>(Ris, "select newsstatus, description from news where id = @id", new { id }));
             Assert.Contains(Ok(admin.PostAsync("api/news/filtered", Json(new { NewsStatus = 2 }))), n => (int)n["Id"] == id);
             Assert.True(Ok(portal.GetAsync("api/Public/News/summary?count=3")).Count() <= 3);

@@ -88,6 +88,7 @@ namespace LanriZa.Tests
             Assert.Equal(new[] { 3, 5 }, Ok(client.GetAsync($"api/PurposeLot/{lotId}/Commits")).Select(c => (int)c["State"]));
             Assert.Equal(second, (int)Ok(client.GetAsync($"api/PurposeCommit/GetIdsByNumber/{number}"))["CommitId"]);
             Assert.Equal(new[] { second }, Ok(client.PostAsync("api/PurposeCommit/Actual/Filtered", Json(new { PurposeName = name, Limit = 10 })))["Commits"].Select(c => (int)c["Id"]));
+            Assert.Empty(Ok(client.PostAsync("api/PurposeCommit/Actual/Filtered", Json(new { PurposeName = name, OrganizationLotId = Organization(client), Limit = 10 })))["Commits"]);
             Assert.Equal(new[] { lotId }, Ok(client.GetAsync($"api/PurposeCommitNomenclature?organizationLotId={organizationLot}")).Select(c => (int)c["LotId"]));
             Assert.Equal(second, (int)Ok(client.GetAsync($"api/PurposeCommitNomenclature/{lotId}"))["Id"]);
 

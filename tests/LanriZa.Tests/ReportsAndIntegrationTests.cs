@@ -64,6 +64,8 @@ namespace LanriZa.Tests
             Assert.Equal(lotId, (int)lots["Result"].Single()["LotId"]);
             var users = Ok(admin.GetAsync("api/GroupModificationNomenclature/User?Limit=5&TextFilter=" + Uri.EscapeDataString(repName)));
             Assert.Equal(repId, (int)users["Result"].Single()["Id"]);
+            foreach (var list in new[] { "User", "User/Expert" })
+                Assert.Equal("Permissions_NotEnoughGeneralPermissions", Error(TestServer.As("emsUser", 7, "registerRnd#edit").GetAsync("api/GroupModificationNomenclature/" + list).Result));
 
             Ok(rep.GetAsync($"api/GroupModification/returnToDraft/{id}"));
             Ok(rep.DeleteAsync($"api/GroupModification/{id}"));
@@ -232,6 +234,7 @@ namespace LanriZa.Tests
 
             var found = Ok(admin.PostAsync("api/EmsApplication/Filtered", Json(new { lotId, Limit = 10 })));
             Assert.Equal(caseId, (int)found["requests"].Single()["Id"]);
+            Assert.Empty(Ok(admin.PostAsync("api/EmsApplication/Filtered", Json(new { lotId, LotType = 6, Limit = 10 })))["requests"]);
             var shown = Ok(admin.GetAsync($"api/ApplicationDetails/{caseId}"));
             Assert.Equal((name, docId), ((string)shown["LotInformation"]["BasicPartName"], (int)shown["EmsDoc"]["DocId"]));
             Assert.Equal(1, Query<int>(Ris, "select count(*) from actionworkflow where note = @note", new { note = $"ApplicationDetails:Get: Преглед на заявление с ел. подпис с id: {caseId}" }));

@@ -94,6 +94,9 @@ namespace LanriZa.Tests
             var resultLotId = (int)Ok(client.PostAsync("api/ResultLot", Json(new { Name = name + " result", OrganizationLotId = organizationLotId, ProjectLotId = lotId })))["LotId"];
             Finish(client, resultLotId, "ResultLot");
             Assert.Equal(new[] { resultLotId }, Ok(client.GetAsync($"api/ProjectResult/{first}")).Select(r => (int)r["LotId"]));
+            Assert.Equal("Permissions_NotEnoughGeneralPermissions", Error(TestServer.As("emsUser", NewUserId(), "registerRnd#edit").GetAsync($"api/ProjectResult/{first}").Result));
+            var results = Ok(TestServer.Anonymous().PostAsync("api/Public/Search/Result", Json(new { ResultName = name + " result", Limit = 10 })));
+            Assert.Empty(results["Result"].Single()["ResultBasicPart"]["Entity"]["ResultResearchAreas"]);
         }
 
         [Fact]
@@ -207,8 +210,14 @@ namespace LanriZa.Tests
             var created = Ok(client.PostAsync("api/ProjectLot", Json(new { Name = name, OrganizationLotId = organizationLotId })));
             int lotId = (int)created["LotId"], first = (int)created["Id"];
             Assert.Equal("Project_CannotRemoveOrganization", Error(client.PutAsync($"api/ProjectCommit/ProjectBasic/{first}", Json(new { Id = (int)created["ProjectBasicPart"]["EntityId"], Name = name })).Result));
+            var fund = (int)Ok(client.PostAsync("api/FinancingOrganizationLot", Json(new { Name = name + " fund", NameAlt = name })))["LotId"];
+            Finish(client, fund, "FinancingOrganizationLot");
+            var programme = (int)Ok(client.PostAsync("api/ProgramLot", Json(new { Name = name + " programme", FinancingOrganizationLotId = fund })))["LotId"];
+            Finish(client, programme, "ProgramLot");
+            Ok(client.PostAsync($"api/ProgramLot/{programme}/StartModification", null));
+            Finish(client, programme, "ProgramLot");
             var financing = Ok(client.GetAsync($"api/ProjectCommit/ProjectFinancingInformation/{first}"));
-            Ok(client.PutAsync($"api/ProjectCommit/ProjectFinancingInformation/{first}", Json(new { Id = (int)financing["EntityId"], PrimaryFinancingBudget = 1000m })));
+            Ok(client.PutAsync($"api/ProjectCommit/ProjectFinancingInformation/{first}", Json(new { Id = (int)financing["EntityId"], PrimaryFinancingBudget = 1000m, ProgramLotPrimaryFinancingId = programme })));
             Ok(client.PostAsync($"api/ProjectCommit/ProjectPartnerOrganization/{first}", Json(new { OrganizationLotId = organizationLotId })));
             Finish(client, lotId, "ProjectLot");
 
@@ -216,6 +225,8 @@ namespace LanriZa.Tests
             var picked = Ok(client.GetAsync($"api/ProjectCommitNomenclature/MultiSelect?textFilter={number}"));
             Assert.Contains(picked["Result"], c => (int)c["LotId"] == lotId);
             Assert.Equal(1, (int)Ok(client.PostAsync("api/ProjectCommit/Actual/Filtered", Json(new { ProjectName = name, Offset = 0, Limit = 10 })))["TotalRecords"]);
+            var listed = Ok(TestServer.Anonymous().PostAsync("api/Public/Search/Project", Json(new { ProjectName = name, Limit = 10 })))["Result"].Single();
+            Assert.Equal(programme, (int)listed["ProjectFinancingInformationPart"]["Entity"]["ProgramCommitPrimaryFinancing"]["LotId"]);
 
             var second = (int)Ok(client.PostAsync($"api/ProjectLot/{lotId}/StartModification", null))["Id"];
             Assert.Equal("Part_CannotBeErased", Error(client.PostAsync($"api/ProjectCommit/ProjectBasic/{second}/Erase", null).Result));

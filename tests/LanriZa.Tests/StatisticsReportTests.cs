@@ -58,6 +58,8 @@ namespace LanriZa.Tests
             var preview = Row(Sheet(Admin.GetAsync("api/Report/Preview/Export")), lot.ToString());
             Assert.Equal(new[] { name, "Професор", "4 Природни науки, математика и информатика", "4.6 Информатика и компютърни науки", "Robotics" },
                 new[] { "Организация", "Научно звание", "Научна област", "Закрепена научна област", "Закрепена научна специалност" }.Select(h => preview[h]));
+            var experience = Ok(Admin.PostAsync("api/Report/ScientistExperience", TestServer.Json(new { OrganizationLotIds = new[] { faculty } })));
+            Assert.Equal(new[] { facultyName }, experience.Select(o => (string)o["OrganizationName"]));
         }
 
         [Fact]
@@ -67,10 +69,11 @@ namespace LanriZa.Tests
             var (other, _) = Organization();
             var last = Unique("Area");
             var first = RasRegister.Person("Ivan", last, institutionId: organization, areaCode: "4.6", doctor: true, publication: "Unindexed");
-            RasRegister.Person("Petar", Unique("Area"), institutionId: other, areaCode: "4.6");
+            var second = RasRegister.Person("Petar", Unique("Area"), institutionId: other, areaCode: "4.6", publication: "Study");
             RasRegister.Person("Maria", Unique("Area"), institutionId: other, areaCode: "4.5");
             Ras("update person set hindexscopus = 7, hascharacterevaluationincybele = true where id in (select pp.entityid from personpart pp join rascommit rc on rc.id = pp.id where rc.lotid = @lot)", new { lot = first });
             Ras("update publication set typeid = (select id from publicationtype where alias = 'noCitationsJournal') where id in " + Parts("publication"), new { lot = first });
+            Ras("update publication set typeid = (select id from publicationtype where alias = 'monographicInterBookOllowTeach') where id in " + Parts("publication"), new { lot = second });
             var area = Query<int>(Ris, "select id from researcharea where code = '4.6'");
             var result = Ok(Admin.PostAsync("api/ResultLot", TestServer.Json(new { OrganizationLotId = organization, Name = Unique("Patent"), ResultType = 1, ResultSpecificationType = 1, ResultResearchAreas = new[] { new { ResearchAreaId = area } } })));
             Ok(Admin.PostAsync("api/ResultLot/FinishModification", TestServer.Json(new { LotId = (int)result["LotId"] })));
@@ -85,7 +88,7 @@ namespace LanriZa.Tests
             Assert.Equal(new[] { "4.5 Математика", "4.6 Информатика и компютърни науки" }, directions.Select(r => r["Област на науката"]));
             var expected = new Dictionary<string, string>
             {
-                { "Професионално направление", "4. Природни науки, математика и информатика" }, { "Научни публикации", "1" }, { "Участници", "2" },
+                { "Професионално направление", "4. Природни науки, математика и информатика" }, { "Научни публикации", "1" }, { "Студии/монографии", "1" }, { "Участници", "2" },
                 { "Патенти", "1" }, { "Хирш индекс - Scopus", "1" }, { "Хирш индекс - WoS", "0" }, { "Заявления в сесия за компл.", "2" },
                 { "Откази от финансиране от НСФ (небюдж.)", "1" }, { "Приключили проекти за финанс. от НСФ (бюдж.)", "0" }, { "Учен положил", "True" }
             };
