@@ -27,7 +27,7 @@ namespace LanriZa.FinancedOrganizationModule
 
         /// <summary>
         /// Undoes a pending change to the basic part. A Temporary part is only reset; a New part is
-        /// replaced by the entity of the Unchanged commit in the same lot.
+        /// replaced by the entity of the ActualWithModification commit in the same lot.
         /// </summary>
         public override IHttpActionResult CancelModification(int id)
         {
@@ -55,12 +55,12 @@ namespace LanriZa.FinancedOrganizationModule
             }
 
             var currentCommit = context.Set<FinancedOrganizationCommit>().Single(e => e.Id == part.Id);
-            // SingleOrDefault throws if more than one commit in the lot is Unchanged, so at most
-            // one is expected.
+            // SingleOrDefault throws if more than one commit in the lot is ActualWithModification, so
+            // at most one is expected.
             var previousCommit = context.Set<FinancedOrganizationCommit>().SingleOrDefault(e => e.LotId == currentCommit.LotId && e.State == CommitState.ActualWithModification);
 
-            // With no Unchanged commit there is nothing to restore, so the change is refused
-            // rather than leaving the part empty.
+            // With no ActualWithModification commit there is nothing to restore, so the change is
+            // refused rather than leaving the part empty.
             if (previousCommit == null)
             {
                 validator.ThrowErrorMessage(SystemErrorCode.Part_CannotBeDeleted);

@@ -29,8 +29,8 @@ namespace LanriZa.PurposeModule
 		}
 
 		/// <summary>
-		/// Undoes a pending change. A part in Edited state simply reverts to Current. A New part is
-		/// rolled back to the entity of the lot's Current commit.
+		/// Undoes a pending change. A part in Deleted state simply reverts to Current. A New part is
+		/// rolled back to the entity of the lot's ActualWithModification commit.
 		/// </summary>
 		public override IHttpActionResult CancelModification(int id)
 		{
@@ -39,7 +39,7 @@ namespace LanriZa.PurposeModule
 			VerifyPermissionByPartId("registerRnd#edit", id);
 			VerifyGroupModificationAuthor(id);
 
-			// Single throws unless the part exists and is in New or Edited state, so Current parts
+			// Single throws unless the part exists and is in New or Deleted state, so Current parts
 			// cannot be cancelled.
 			var part = new PurposeBasicPart().GetAggregateRootIncludes(context)
 				.Single(e => e.Id == id
@@ -62,8 +62,8 @@ namespace LanriZa.PurposeModule
 					.SingleOrDefault(e => e.LotId == currentCommit.LotId
 					&& e.State == CommitState.ActualWithModification);
 
-			// With no Current commit on the lot, a New part has nothing to revert to;
-			// ThrowErrorMessage is expected to stop execution here.
+			// With no ActualWithModification commit on the lot, a New part has nothing to revert
+			// to; ThrowErrorMessage is expected to stop execution here.
 			if (previousCommit == null)
 			{
 				validator.ThrowErrorMessage(SystemErrorCode.Part_CannotBeDeleted);

@@ -42,8 +42,8 @@ namespace LanriZa.Lots.OrganizationModule
             // units are found.
             this.actionWorkflowService.Create(workflow);
 
-            // Only commits whose part state is Added, Changed or Accepted and whose unit is active
-            // are listed; any other state is left out.
+            // Only Draft, Actual and ActualWithModification commits whose unit is active are listed;
+            // any other state is left out.
             var entities = this.commitRepository.Include(e => e.OrganizationBasicPart.Entity)
                 .Where(e => e.OrganizationBasicPart.Entity.OrganizationLotId == parentLotId
                    && (e.State == CommitState.Draft || e.State == CommitState.Actual || e.State == CommitState.ActualWithModification) && e.OrganizationBasicPart.Entity.IsActive)
